@@ -1,0 +1,8 @@
+using System;
+
+[Serializable]
+public class ScenerioFunding
+{
+    public string Text;
+    public float Amount;
+}

@@ -1,0 +1,8 @@
+using System;
+
+[Serializable]
+public class ScenerioResource
+{
+    public string Resource;
+    public float Amount;
+}

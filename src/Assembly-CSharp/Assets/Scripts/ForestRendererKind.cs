@@ -1,0 +1,10 @@
+using UnityEngine;
+
+public class ForestRendererKind : MonoBehaviour
+{
+
+    public ForestRendererKind()
+    {
+    }
+
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+public class MoneyEffect : MonoBehaviour
+{
+	public TopBar topBar;
+
+	public void AfterAnimation()
+	{
+		topBar.MoneyEffect();
+	}
+}

@@ -1,0 +1,136 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Assets.Scripts;
+using Assets.Scripts.AI;
+using Pathfinding;
+using UnityEngine;
+using Debug = UnityEngine.Debug;
+
+public partial class TrailerBuildingScript : MonoBehaviour 
+{
+    public GameObject CarStartPosition;
+    public GameObject CarEndPosition;
+
+    public float AddBuildingResourceTime = 0.1f;
+
+    public Building BuildingPrefab;
+
+    public bool BuildImmediate;
+    public bool ActionBuildingStart = false;
+    public float BuildingTruckOverridenSpeed = 0;
+    public float BuildTimeMultiplier = 0.1f;
+
+    public Animal AnimalPrefab;
+    public float AnimalsCount;
+    public float AnimalsSpawnTime = 0.1f;
+    public bool SpawnImmediate;
+    public bool ActionAnimalsStart = false;
+
+    private bool _actionAnimalsStarted = false;
+    private bool _sctionBuildingStarted = false;
+    
+    private Building _building;
+    private Staff _staff;
+    private Assets.Scripts.Machines.Vehicle _vehicle;
+    
+    private Staff _staff2;
+    private Assets.Scripts.Machines.Vehicle _vehicle2;
+    private Machine _machine;
+
+    private bool bCoroutine;
+
+    private void Start()
+    {
+        GameManager.TrailerScene = true;
+    }
+
+    private void Update()
+    {
+        if (ActionBuildingStart && !_sctionBuildingStarted)
+        {
+            _sctionBuildingStarted = true;
+
+            if (_building == null && BuildingPrefab != null)
+            {
+                _building = Instantiate(BuildingPrefab);
+                _building.transform.parent = transform;
+                _building.transform.localPosition = Vector3.zero;
+                _building.transform.forward = transform.forward;
+                _building.BuildImmediate = BuildImmediate;
+                _building.BuildTime = _building.BuildTime * BuildTimeMultiplier;
+            }
+        }
+        else if (ActionAnimalsStart && !_actionAnimalsStarted)
+        {
+            _actionAnimalsStarted = true;
+            Execute2();
+        }
+    }
+
+    public void Execute()
+    {
+        _staff = Instantiate(GameManager.Staff);
+        _staff.transform.SetParent(transform);
+        _staff.transform.position = CarStartPosition.transform.position;
+        _staff.ExternalStaff = true;
+        _vehicle = Instantiate(GameManager.Machines.FirstOrDefault(m => m.MachineTag.ToLower() == "buildingmaterialstruck")) as Assets.Scripts.Machines.Vehicle;
+        _vehicle.transform.position = CarStartPosition.transform.position;
+        _vehicle.transform.forward = CarStartPosition.transform.forward;
+        _vehicle.ExternalMachine = true;
+        _staff.EnterVehicle(_vehicle);
+
+        _staff.StartCoroutine(Coroutine());
+    }
+
+    public void StartBuilding(Assets.Scripts.Machines.Vehicle v)
+    {
+        _vehicle = v;
+        if (bCoroutine)
+            return;
+        
+        bCoroutine = true;
+        StartCoroutine(Coroutine());
+    }
+
+    private IEnumerator Coroutine()
+    {
+        foreach (var cs in _building.ConstructionSockets.Reverse().ToList())
+        {
+            yield return new WaitForSeconds(AddBuildingResourceTime);
+            _building.FillConstructionSocket(cs);
+        }
+
+        var t = _vehicle.transform.Find("ConstructionMaterials");
+        if (t != null)
+            t.RemoveAllChilds( false);
+        
+        _building.StartBuilding();
+    }
+
+    private IEnumerator Coroutine2(AnimalsSpawn animalsSpawn)
+    {
+        yield return new WaitForEndOfFrame();
+        yield return _staff2.DriveToBuildingCoroutine(_building);
+
+        var animalsBuilding = _building as AnimalsBuilding;
+        while (AnimalsCount > 0)
+        {
+            yield return new WaitForSeconds(AnimalsSpawnTime);
+            animalsBuilding.SpawnAnimal(0, true);
+            AnimalsCount--;
+        }
+
+        animalsSpawn.transform.RemoveAllChilds(false);
+
+        yield return _staff2.MachineMovementCoroutine(CarEndPosition.transform.position, true, GraphMaskExt.Vehicles,
+            Assets.Scripts.Machines.Vehicle.APPROXIMATION_DEFAULT);
+
+        _staff2.IsBusy = false;
+        Destroy(_staff2.gameObject);
+        Destroy(_machine.gameObject);
+        Destroy(_vehicle2.gameObject);
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class SettingsButton : MonoBehaviour {
+
+    public void ShowSettings()
+    {
+        SettingsModal.ShowModal();
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Assets.Scripts.Machines
+{
+    public class SprayingMachine : Machine
+    {
+        public bool IsOrchardSprayer = false;
+    }
+}

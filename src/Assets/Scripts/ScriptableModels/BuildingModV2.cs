@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class BuildingModv2 : BuildingMod
+{
+	public Sprite IconSmall;
+}

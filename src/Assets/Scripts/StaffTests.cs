@@ -1,0 +1,24 @@
+using Assets.Scripts.Tool;
+using ModIO.UI;
+using RootMotion.FinalIK;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using KinematicCharacterController;
+using DG.Tweening;
+
+public class StaffTests : MonoBehaviour
+{
+    public Staff Staff;
+    public InteractionObject SteeringWheel;
+    public InteractionSystem InteractionSystem;
+
+    public void Start()
+    {
+
+        Staff.StaffMesh.SetToolMask(HandlingType.BothHanded, 1);
+        InteractionSystem.StartInteraction(FullBodyBipedEffector.LeftHand, SteeringWheel, false);
+        InteractionSystem.StartInteraction(FullBodyBipedEffector.RightHand, SteeringWheel, false);
+
+    }
+}

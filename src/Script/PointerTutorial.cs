@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class PointerTutorial : MonoBehaviour
+{
+    public TutorialPartId tutorialPartId;
+    public int tutorialStepId;
+}

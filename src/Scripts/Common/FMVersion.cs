@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class FMVersion : MonoBehaviour
+{
+    public string VersionValue;
+}

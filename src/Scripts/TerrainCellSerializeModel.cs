@@ -1,0 +1,11 @@
+using System;
+using UnityEngine;
+
+[Serializable]
+public class TerrainCellSerializeModel
+{
+    public float[,,] SplatMaps;
+    public float[,] Heights;
+    public TreeInstance[] Trees;
+
+}

@@ -1,0 +1,5 @@
+using Assets.Scripts.Buildings;
+using UnityEngine;
+
+public class GlasshouseBuildingModal : BuildingModal {
+}
