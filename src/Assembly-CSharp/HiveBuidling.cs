@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Assets.Scripts;
 using Assets.Scripts.Contracts;
-using Assets.Scripts.Helpers;
 using UnityEngine;
 
 public class HiveBuidling : Building

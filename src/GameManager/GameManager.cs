@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using Assets.Scripts.Machines;
-using Assets.Scripts.Misc;
 
 /// <summary>
 /// Manages trucks inbound and outbout of the farm.

@@ -717,7 +717,7 @@ namespace Assets.Scripts
                                             int.TryParse(m.Groups[3].Value, out contractStep);
                                             if(contractStep >= 0)
                                             {
-                                                Contracts.ContractsManager.Instance.ContractCheat(contractStep);
+                                                Contracts.ContractsManager.Instance.ContractCheat(contractStep, true);
                                             }
                                         }
                                     }

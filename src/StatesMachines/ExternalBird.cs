@@ -1,4 +1,3 @@
-using Gameframe.SaveFile;
 using System;
 using System.Collections;
 using System.Collections.Generic;

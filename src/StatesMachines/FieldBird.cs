@@ -1,5 +1,3 @@
-using Gameframe.SaveFile;
-using Gameframe.SettingsFile;
 using System;
 using UnityEngine;
 using Assets.Scripts;

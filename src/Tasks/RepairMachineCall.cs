@@ -127,7 +127,7 @@ public class RepairMachineCall : Call
 				machinePos = socket.transform.position;
 			}
 		}
-		yield return _staff.MachineMovementCoroutine(machinePos, approximate: true, GraphMaskExt.Vehicles, _machine.Collider.size.magnitude);
+		yield return _staff.MachineMovementCoroutine(machinePos, pathMovement: true, GraphMaskExt.Vehicles, _machine.Collider.size.magnitude);
 		_staff.ExitVehicle();
 		_vehicle.SetIsWorking(true);
 
@@ -187,7 +187,7 @@ public class RepairMachineCall : Call
 		{
 			GameManager.MasterRoad.GetEndPosition(_vehicle.transform.position, out endPosition);
 		}
-		yield return _staff.MachineMovementCoroutine(endPosition, approximate: true, GraphMaskExt.Vehicles, Assets.Scripts.Machines.Vehicle.APPROXIMATION_DEFAULT);
+		yield return _staff.MachineMovementCoroutine(endPosition, pathMovement: true, GraphMaskExt.Vehicles, Assets.Scripts.Machines.Vehicle.APPROXIMATION_DEFAULT);
 		PoolManager.Instance.ReturnMachine(_vehicle);
 		_machine.IsWaitingForMechanic = false;
 		UnityEngine.Object.Destroy(_staff.gameObject);

@@ -1,12 +1,10 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Assets.Scripts.Models.Progression.Quests;
 using Debug = UnityEngine.Debug;
 using Assets.Scripts;
 using UnityEngine;
 using Random = UnityEngine.Random;
-using Assets.Scripts.Models.SaveGame;
 
 public class StaffMesh : MonoBehaviour, StateMachine.Listener
 {

@@ -48,6 +48,6 @@ public class StaffPathfinding : MonoBehaviour
     private bool CheckDestinationReached(Vector3 currentPosition, float approximation, Vector3? destination)
     {
         if (!destination.HasValue) return false;
-        return XZDistance(currentPosition, destination.Value) < approximation;
+        return currentPosition.XZDistance(destination.Value) < approximation;
     }
 }

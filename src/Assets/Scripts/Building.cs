@@ -9,7 +9,6 @@ using Assets.Scripts.Foliage;
 using I2.Loc;
 using Assets.Scripts.Selectors;
 using System.Text.RegularExpressions;
-using Pathfinding.Util;
 using Debug = UnityEngine.Debug;
 
 [RequireComponent(typeof(BoxCollider))]

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Assets.Scripts;
 using Assets.Scripts.Machines;
-using PathologicalGames;
 using UnityEngine;
 
 public class CollectingBalesCall : FieldPositionsCall
@@ -16,7 +15,7 @@ public class CollectingBalesCall : FieldPositionsCall
         Tractor = tractor;
         Trailer = trailerForBales;
 
-        ahy = listener;
+        _listener = listener;
     }
 
     public CollectingBalesCall(Model model) : base(model)
@@ -278,7 +277,7 @@ public class CollectingBalesCall : FieldPositionsCall
             }
         }
 
-        Field.FinishCollectingBales(ArePositionsWaiting ? FieldState.BalingPaused : FieldState.Bales);
+        Field.FinishCollectingBales(ArePositionsWaiting ? FieldState.BalingPaused : FieldState.Bales, true);
         yield return ReturnResource(haySocketTransform);
 
         Field.Bales.Clear();
@@ -296,7 +295,7 @@ public class CollectingBalesCall : FieldPositionsCall
 
         yield return Staff.BackToHome(true);
 
-        Field.FinishCollectingBales(ArePositionsWaiting ? FieldState.BalingPaused : FieldState.Bales);
+        Field.FinishCollectingBales(ArePositionsWaiting ? FieldState.BalingPaused : FieldState.Bales, true);
         if (Field.Bales != null)
         {
             Field.Bales.Clear();
@@ -328,12 +327,12 @@ public class CollectingBalesCall : FieldPositionsCall
     {
         List<FieldPosition> positions = new List<FieldPosition>();
         bool hasBorderPositions = borderPositionsDistance > 0f;
-        if (ahy.GetAlongAxis() == Vector3.right)
+        if (_listener.GetAlongAxis() == Vector3.right)
         {
             machineSize = new Vector3(machineSize.z, 0f, machineSize.x);
         }
         Vector3 halfSize = machineSize * 0.5f;
-        if (ahy.GetAlongAxis() == Vector3.right)
+        if (_listener.GetAlongAxis() == Vector3.right)
         {
             int columnCount = Mathf.CeilToInt((bounds.size.x - 2f * (borderPositionsDistance + halfSize.x)) / machineSize.x);
             int rowCount = Mathf.CeilToInt(bounds.size.z / machineSize.z);

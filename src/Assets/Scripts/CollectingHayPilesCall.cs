@@ -4,7 +4,6 @@ using System.Linq;
 using Assets.Scripts;
 using Assets.Scripts.Machines;
 using UnityEngine;
-using UnityEngine.Serialization;
 
 public class CollectingHayPilesCall : ChestTrailerCall
 {

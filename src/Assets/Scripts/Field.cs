@@ -9,7 +9,6 @@ using Assets.Scripts.Tasks;
 using I2.Loc;
 using Pathfinding;
 using UnityEngine;
-using UnityEngine.Serialization;
 using Random = UnityEngine.Random;
 
 namespace Assets.Scripts
@@ -2282,7 +2281,7 @@ namespace Assets.Scripts
             return new StoredResource(bale.Resource, 300);
         }
 
-        public void FinishCollectingBales(FieldState state, bool withMachine)
+        public void FinishCollectingBales(FieldState state, bool withMachine = false)
         {
             DidLastProcessUsedMachine = withMachine;
             if (state == FieldState.CollectedBales)
@@ -2909,7 +2908,7 @@ namespace Assets.Scripts
             }
         }
 
-        public float EstimateHarvestAmount(float quality)
+        public float EstimateHarvestAmount(float quality = 1f)
         {
             float amount = 0;
             foreach (var item in _plantCombinedMeshInfos)

@@ -626,6 +626,7 @@ public static class GameManager
         UnitySingleton<AudioManager>.Initialize();
         UnitySingleton<ResourcesManager>.Initialize();
         UnitySingleton<UiManager>.Initialize();
+        if (ThreadAdapter == null) ThreadAdapter = UnitySingleton<UiManager>.Instance.gameObject.AddComponent<UnityThreadAdapter>();
     }
 
     public static void InitiateCursor(Texture2D cursor, Vector2 clickSpot)
@@ -878,6 +879,21 @@ public static class GameManager
             return BuildingsDictionary[name];
 
         return null;
+    }
+
+    // A random point on the farm's roads, or on the master road while none is built (TraderCall's arrival).
+    public static void GetRandomRoadPosition(out Vector3 position)
+    {
+        var roads = RoadsManager.Instance != null ? RoadsManager.Instance.Roads : null;
+        if (roads != null && roads.Count > 0)
+        {
+            var road = roads[UnityEngine.Random.Range(0, roads.Count)];
+            position = Vector3.Lerp(road.From, road.To, UnityEngine.Random.value);
+        }
+        else
+        {
+            position = MasterRoad != null ? Vector3.Lerp(MasterRoad.From, MasterRoad.To, UnityEngine.Random.value) : Vector3.zero;
+        }
     }
 
     public static Road GetRoad(string path)

@@ -1,6 +1,5 @@
 using System.Collections;
 
-using Memory;
 
 using UnityEngine.SceneManagement;
 using UnityEngine.Video;

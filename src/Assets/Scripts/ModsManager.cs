@@ -20,7 +20,7 @@ public class ModsManager : UnitySingleton<ModsManager>
     {
         if (bIsFreeGame)
         {
-            SteamHelper.bWaitingForLoadingMods = true;
+            SteamHelper.bWaitingForLoadingMods = SteamHelper.Initialized;
             SteamHelper.LoadMods();
         }
         base.Init();

@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using UnityEngine.VR;
 using UnityStandardAssets.ImageEffects;
 using UnityStandardAssets.Water;
 

@@ -8,7 +8,6 @@ using Field = Assets.Scripts.Field;
 using Random = UnityEngine.Random;
 using System;
 using Assets.Scripts.Foliage;
-using Tenkoku.Effects;
 using UnityEngine.SceneManagement;
 
 public class SeasonsManager : MonoBehaviour

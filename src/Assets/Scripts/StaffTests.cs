@@ -1,11 +1,6 @@
-using Assets.Scripts.Tool;
-using ModIO.UI;
 using RootMotion.FinalIK;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using KinematicCharacterController;
-using DG.Tweening;
 
 public class StaffTests : MonoBehaviour
 {

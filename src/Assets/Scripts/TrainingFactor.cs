@@ -1,6 +1,3 @@
-using Assets.Scripts.Singletons;
-using Training;
-using Assets.Scripts.Infrastructure;
 public static class TrainingFactor
 {
     public static float StaffSrengthFactor = 1f;

@@ -6,7 +6,6 @@ using Assets.Scripts.Foliage;
 using Assets.Scripts.Loans;
 using Assets.Scripts.Machines;
 using Assets.Scripts.Tasks;
-using Assets.Scripts.Tutorial;
 using cakeslice;
 using I2.Loc;
 using System.Collections;

@@ -15,7 +15,7 @@ public class BuildingModal : Modal {
         Building.ModalActive = true;
         if (Building.IsBeingBuilt) {
             var ob = Building as OwnersBuilding;
-            if (ob == null || ob.BuildingSize == Building.BuildingSize.Small) {
+            if (ob == null || ob.BuildingSize == BuildingSize.S) {
                 gameObject.SetActive(false);
                 BuildingConstructionModal.Instantiate(b);
                 StopAllCoroutines();

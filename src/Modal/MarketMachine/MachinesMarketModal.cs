@@ -10,7 +10,6 @@ using Assets.Scripts.Machines;
 using I2.Loc;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.Assertions;
 
 public class MachinesMarketModal : Modal
 {

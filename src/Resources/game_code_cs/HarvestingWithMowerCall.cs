@@ -2,12 +2,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Assets.Scripts;
-using Assets.Scripts.Calls;
 using Assets.Scripts.Machines;
 using UnityEngine;
-using UnityEngine.AI;
 using Random = UnityEngine.Random;
-using Assets.Scripts.Machines.Attachments;
 using System.Linq;
 using UnityEngine;
 using System;
@@ -147,7 +144,7 @@ public class HarvestingWithMowerCall : FieldPositionsCall
             {
                 break;
             }
-            if (ahy.GetMonoBehaviour() == null)
+            if (_listener.GetMonoBehaviour() == null)
             {
                 break;
             }

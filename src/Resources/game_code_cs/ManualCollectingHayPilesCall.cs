@@ -2,9 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Assets.Scripts;
-using Assets.Scripts.Calls;
 using UnityEngine;
-using Assets.Scripts.Quests;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Random = UnityEngine.Random;
@@ -31,7 +29,7 @@ public class ManualCollectingHayPilesCall : FieldPositionsCall
 
     public ManualCollectingHayPilesCall(Model model) : base(model)
     {
-        ahy = ahy as Listener;
+        _listener = _listener as Listener;
         StaffList = LogisticManager.Instance.Staff.Where(s => model.StaffIds.Contains(s.Id)).ToList();
     }
 
@@ -49,7 +47,7 @@ public class ManualCollectingHayPilesCall : FieldPositionsCall
         base.Execute();
         if(_loadModel != null)
         {
-            ahy = Field;
+            _listener = Field;
             Field.CutEverything();
 
             Field.State = FieldState.CollectingBales;

@@ -2,9 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Assets.Scripts;
-using Assets.Scripts.Calls;
 using UnityEngine;
-using Assets.Scripts.Quests;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Random = UnityEngine.Random;
@@ -31,7 +29,7 @@ public class RakingCall : FieldPositionsCall
 
     public RakingCall(Model model) : base(model)
     {
-        _listener = ahy as Listener;
+        _listener = base._listener as Listener;
         StaffList = LogisticManager.Instance.Staff.Where(s => model.StaffIds.Contains(s.Id)).ToList();
     }
 

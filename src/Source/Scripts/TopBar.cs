@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using DG.Tweening;
-using UnityEngine.UI.Extensions;
 using System.Linq;
 
 public class TopBar : MonoBehaviour 

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using Assets.Scripts;
-using Assets.Scripts.Models.SaveGame;
 using UnityEngine;
 using static Extensions;
 
@@ -19,7 +18,7 @@ namespace Assets.Scripts
         {
             base.Awake();
 
-            var gos = FindChildrenWithNameContains(gameObject, false, true, "harvestbox");
+            var gos = gameObject.FindChildrenWithNameContains(false, true, "harvestbox");
             if (gos != null && gos.Count > 0)
             {
                 _harvestBoxGameObject = gos[0];

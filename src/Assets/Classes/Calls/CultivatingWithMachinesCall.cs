@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using Assets.Scripts.Machines;
 using System;
-using UnityEngine.Serialization;
 
 public class CultivatingWithMachinesCall : FieldPositionsCall
 {

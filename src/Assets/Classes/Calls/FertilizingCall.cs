@@ -30,8 +30,8 @@ public class FertilizingCall : PositionsCall
 		base(model)
 	{
 		_listener = ListenerObject as Assets.Scripts.Field;
-		this.CallResource = model.Resource.GetObject();
-		FertilizeResource = this.CallResource as FertilizingResource;
+		this.resource = model.Resource.GetObject();
+		FertilizeResource = this.resource as FertilizingResource;
 	}
 	public override void Execute()
 	{

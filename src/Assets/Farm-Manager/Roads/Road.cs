@@ -1,4 +1,3 @@
-using Assets.Scripts.ResourceSystem.Persistance;
 using System;
 using System.Collections.Generic;
 using System.Linq;

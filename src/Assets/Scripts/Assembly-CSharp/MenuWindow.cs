@@ -8,7 +8,6 @@ using Assets.Scripts;
 using I2.Loc;
 using Steamworks;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnRandom = UnityEngine.Random;

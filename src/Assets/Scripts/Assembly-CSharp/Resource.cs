@@ -1,5 +1,4 @@
 using Assets.Scripts;
-using Assets.Scripts.UI;
 using I2.Loc;
 using System;
 using System.Linq;

@@ -158,7 +158,7 @@ namespace Assets.Scripts.Buildings
 
             if (ContractsManager.Instance != null && _saveModel == null)
             {
-                ContractsManager.Instance.GetContractByGameplay(Gameplay.BuildAnOwnersBuilding);
+                ContractsManager.Instance.GetContractByGameplay(ContractGamePlay.BuildAnOwnersBuilding);
             }
             base.BuildCompleted();
         }

@@ -3,11 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Assets.Scripts;
-using DataModels;
 using Assets.Scripts.Machines;
 using Pathfinding;
 using UnityEngine;
-using Visuals;
 
 public class BalingCall : FieldPositionsCall
 {

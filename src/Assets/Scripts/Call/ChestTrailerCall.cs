@@ -3,10 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Assets.Scripts;
-using DataModels;
 using Assets.Scripts.Machines;
 using UnityEngine;
-using Visuals;
 
 public class ChestTrailerCall : FieldPositionsCall
 {

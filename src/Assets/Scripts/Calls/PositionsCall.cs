@@ -7,6 +7,8 @@ using UnityEngine;
 [System.Serializable]
 public class PositionsCall : Call
 {
+    public new interface Listener : Call.Listener { Vector3 GetAlongAxis(); }
+
     private readonly Listener _listener;
 
     private readonly List<Vector3> _positionsWaiting;

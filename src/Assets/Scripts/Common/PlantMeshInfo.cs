@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Assets.Scripts.Environment;
 using Assets.Scripts.Foliage;
-using Assets.Scripts.Resources;
 using UnityEngine;
 using Random = UnityEngine.Random;
 

@@ -1,10 +1,6 @@
 using Assets.Scripts.Contracts;
 using Assets.Scripts.Foliage;
 using Assets.Scripts.Models;
-using Assets.Scripts.UI.Environment;
-using Assets.Scripts.UI.Michsky.UI.ModernUIPack;
-using Assets.Scripts.UI.Modals;
-using Assets.Scripts.UI.Modals.OwnersBuilding;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using Assets.Scripts.Buildings;
 using Assets.Scripts.Contracts;
 using Assets.Scripts.Machines;
 using Assets.Scripts.Models;
-using Assets.Scripts.Resources;
 using Assets.Scripts.Tasks;
 using Pathfinding;
 using System;
@@ -827,7 +826,7 @@ public class Staff : MonoBehaviour
     /// <summary>
     /// Current vehicle drives staff through entrane door of current building and drives to field
     /// </summary>
-    public IEnumerator DriveToFieldCoroutine(Field field, Vector3? destinationOnField, Vector3? positionAfter)
+    public IEnumerator DriveToFieldCoroutine(Field field, Vector3? destinationOnField = null, Vector3? positionAfter = null)
     {
         return _coroutines.DriveToFieldCoroutine(this, field, destinationOnField, positionAfter);
     }
@@ -1146,7 +1145,7 @@ public class Staff : MonoBehaviour
         StartCoroutine(MachineMovementCoroutine(destination, pathMovement, mask, approximation));
     }
 
-    public IEnumerator MachineMovementCoroutine(Vector3 destination, bool pathMovement, int mask, float approximation, bool checkIfStuck = false)
+    public IEnumerator MachineMovementCoroutine(Vector3 destination, bool pathMovement = false, int mask = GraphMaskExt.Vehicles, float approximation = 1f, bool checkIfStuck = false)
     {
         if (CurrentVehicle == null)
             yield break;
@@ -2312,7 +2311,7 @@ public class Staff : MonoBehaviour
     }
 
 
-    public enum Mesh { Default, Beekeeper, Sprayer, Vet, Delivery, Trader, None }
+    public enum Mesh { Default, Beekeeper, Sprayer, Vet, Delivery, Trader, None, Bob }
 
     public UnityEngine.Sprite GetStaffWorkingFieldIcon()
     {

@@ -1,12 +1,9 @@
 using Assets.Scripts.Models;
-using Doozy.Engine.UI;
-using Helper;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using I2.Loc;
 using System;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Assets.Scripts;
-using Assets.Scripts.UI.Sidebars;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Assets.Scripts.Models;
-using CreativeSpore.SuperTilemapEditor;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

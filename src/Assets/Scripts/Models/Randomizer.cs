@@ -1,7 +1,6 @@
 using I2.Loc;
 using System;
 using UnityEngine;
-using UnityEngine.XR;
 
 namespace Assets.Scripts.Models
 {

@@ -1,6 +1,5 @@
 using Assets.Scripts.AI;
 using Assets.Scripts.Loans;
-using Assets.Scripts.UI.Modals.OwnersBuilding;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,18 +1,9 @@
 using Assets.Scripts.Contracts;
-using Assets.Scripts.Models.Data.Stats;
-using Assets.Scripts.Models.Empire.Offers;
-using Assets.Scripts.Models.Staff;
-using Assets.Scripts.Models.Stats;
-using Assets.Scripts.Models.World;
-using Assets.Scripts.Mods.Maps;
-using Assets.Scripts.PC.Season;
-using Assets.Scripts.UI.InGame;
 using Pathfinding;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.Remoting.Messaging;
 using System.Runtime.Serialization;
 using UnityEngine;
 

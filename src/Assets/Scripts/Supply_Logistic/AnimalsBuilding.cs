@@ -1,12 +1,10 @@
 using System;
 using System.Linq;
-using ArabicSupport;
 using Assets.Scripts;
 using Assets.Scripts.AI;
 using Assets.Scripts.Contracts;
 using Assets.Scripts.Machines;
 using Assets.Scripts.Models;
-using Assets.Scripts.Progress;
 using System.Collections;
 using System.Collections.Generic;
 using I2.Loc;
@@ -1063,7 +1061,7 @@ public class AnimalsBuilding : Building
 		if (animal == null)
 			return;
 		RemoveAnimals(new List<Animal> { animal });
-		ContractsManager.Instance.OnSellAnimal(CurrentAnimalPrefab);
+		ContractsManager.Instance.OnSellAnimal(CurrentAnimalPrefab, 1);
 		
 	}
 

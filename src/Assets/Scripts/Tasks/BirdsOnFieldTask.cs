@@ -30,7 +30,7 @@ namespace Assets.Scripts.Tasks
         {
             get
             {
-                return field.birdsOnFieldCurrentTask / birdsNumber;
+                return this.field.birdsOnFieldCurrentTask / birdsNumber;
             }
         }
 

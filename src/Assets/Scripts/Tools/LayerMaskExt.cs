@@ -21,7 +21,7 @@ public static class LayerMaskExt
 		return obj.layer == Terrain;
 	}
 
-	public static bool IsRoad(GameObject obj)
+	public static bool IsRoad(this GameObject obj)
 	{
 		return obj.layer == Road;
 	}

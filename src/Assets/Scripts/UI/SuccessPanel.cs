@@ -1,5 +1,3 @@
-using FirstGearGames.SmoothCameraShaker;
-using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

@@ -20,7 +20,7 @@ public class SeedResource : Resource
         }
     }
 
-    public override float GetAmountPerAction(float areaSize)
+    public override float GetAmountPerAction(float areaSize = 1f)
     {
         return SeedAmountPerSow * areaSize;
     }

@@ -7,7 +7,6 @@ using UnityEngine.UI;
 using Assets.Scripts.Tasks;
 using Assets.Scripts.Contracts;
 using I2.Loc;
-using Assets.Scripts.UI;
 
 [AddComponentMenu("FarmManager/Scenerio/Scenerio")]
 public class Scenerio : MonoBehaviour

@@ -14,7 +14,7 @@ public class HarvestingCall : FieldCall {
     }
 
     public HarvestingCall(HarvestingCall.Model model) : base(model) {
-        this.Listener = (this as Call).Listener as HarvestingCallListener;
+        this.Listener = CallListener as HarvestingCallListener;
         this.waitForPlayerChoice = model.WaitForPlayerChoice;
     }
 

@@ -56,7 +56,7 @@ public class SowingCall : FieldCall
 
     public SowingCall(Model model) : base(model)
     {
-        Listener = _parant as SowingCallListener;
+        Listener = CallListener as SowingCallListener;
         Resource = model.Resource.GetObject();
         SeedResource = Resource as SeedResource;
 
@@ -150,7 +150,7 @@ public class SowingCall : FieldCall
                 yield return new WaitForSeconds(10);
 
             yield return new WaitUntil(() => !staff.WaiteInHouse);
-            yield return staff.ExitCurrentBuildingCoroutine(releaseToken: false);
+            yield return staff.ExitCurrentBuildingCoroutine();
             staff.TooltipAbove.AddProgress(Field.WorkTooltip, staff.Energy);
             while (staff.HasEnergy && ShouldWork)
             {

@@ -50,7 +50,7 @@ public class SowingWithMachinesCall : FieldPositionsCall
 
     public SowingWithMachinesCall(Model model) : base(model)
     {
-        _listener = _parant as SowingCall.SowingCallListener;
+        _listener = CallListener as SowingCall.SowingCallListener;
         Field = LogisticManager.Instance.Fields.FirstOrDefault(s => s.Id == model.FieldId);
         SeedResource = model.Resource.GetObject() as SeedResource;
 

@@ -332,10 +332,10 @@ public class HarvestingWithCombineHarvesterCall : ChestTrailerCall
                 if (position == null)
                     break;
 
-                if (ahy.GetMonoBehaviour() == null)
+                if (_listener.GetMonoBehaviour() == null)
                     break;
 
-                yield return staff.MachineMovementCoroutine(position.Position, vehicleMask: GraphMaskExt.Vehicles, approximation: Vehicle.APPROXIMATION_CLOSE);
+                yield return staff.MachineMovementCoroutine(position.Position, mask: GraphMaskExt.Vehicles, approximation: Vehicle.APPROXIMATION_CLOSE);
 
                 if (machine.IsInFrontVehicle)
                 {
@@ -411,11 +411,11 @@ public class HarvestingWithCombineHarvesterCall : ChestTrailerCall
 
         if (node.Walkable)
         {
-            yield return staff.MachineMovementCoroutine(position, true, vehicleMask: GraphMaskExt.Vehicles, approximation: Vehicle.APPROXIMATION_CLOSE);
+            yield return staff.MachineMovementCoroutine(position, true, mask: GraphMaskExt.Vehicles, approximation: Vehicle.APPROXIMATION_CLOSE);
         }
         else
         {
-            yield return staff.MachineMovementCoroutine(machineMovementPosition, true, vehicleMask: GraphMaskExt.Vehicles, approximation: Vehicle.APPROXIMATION_CLOSE);
+            yield return staff.MachineMovementCoroutine(machineMovementPosition, true, mask: GraphMaskExt.Vehicles, approximation: Vehicle.APPROXIMATION_CLOSE);
         }
 
         GameObject combinePipe = null;
@@ -451,7 +451,7 @@ public class HarvestingWithCombineHarvesterCall : ChestTrailerCall
 
         var newPoint = combineHarvester.PathFindingPoint.transform.position + targetDirr.normalized * distance;
 
-        yield return staff.MachineMovementCoroutine(newPoint, false, vehicleMask: GraphMaskExt.Vehicles, approximation: Vehicle.APPROXIMATION_CLOSE);
+        yield return staff.MachineMovementCoroutine(newPoint, false, mask: GraphMaskExt.Vehicles, approximation: Vehicle.APPROXIMATION_CLOSE);
 
         int counter = 0;
 
@@ -537,7 +537,7 @@ public class HarvestingWithCombineHarvesterCall : ChestTrailerCall
     {
         yield return new WaitForSeconds(2);
 
-        additionalAmount += Field.CreateHayPile(position.Position, ahy.GetAlongAxis(), amount, true);
+        additionalAmount += Field.CreateHayPile(position.Position, _listener.GetAlongAxis(), amount, true);
     }
 
     public override Call.Model GetModel()

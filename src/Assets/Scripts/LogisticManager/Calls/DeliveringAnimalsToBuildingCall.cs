@@ -42,7 +42,7 @@ public class DeliveringAnimalsCall : AnimalsBuildingCall
     
     private Staff _staff;
     private Assets.Scripts.Machines.Vehicle _vehicle;
-    private Assets.Scripts.Machines.Machine _machine;
+    private Machine _machine;
     private Animal _animalPrefab;
     private AnimalsSpawn _animalsSpawn;
     public List<int> DeliverAnimalsStages = new List<int>();

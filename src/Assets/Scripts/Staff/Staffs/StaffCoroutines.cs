@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Pathfinding;
 using UnityEngine;
-using Assets.Scripts.ShopSystem;
 using Assets.Scripts.Machines;
 
 public class StaffCoroutines : MonoBehaviour

@@ -1,6 +1,5 @@
 using Assets.Scripts.Buildings;
 using I2.Loc;
-using Michsky.UI.ModernUIPack;
 using System;
 using System.Collections.Generic;
 using System.Linq;

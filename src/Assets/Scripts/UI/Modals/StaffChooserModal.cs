@@ -1,5 +1,4 @@
 using Assets.Scripts.Buildings;
-using Assets.Scripts.UI.Panels;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -6,7 +6,6 @@ using Assets.Scripts;
 using Assets.Scripts.Models;
 using System.Linq;
 using System.Collections.Generic;
-using Assets.Scripts.Tutorial;
 using I2.Loc;
 using cakeslice;
 

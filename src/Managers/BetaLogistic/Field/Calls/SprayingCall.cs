@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Assets.Scripts;
-using Assets.Scripts.Localization;
 using UnityEngine;
 
 public class SprayingCall : FieldCall

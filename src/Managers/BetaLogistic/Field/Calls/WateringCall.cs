@@ -3,9 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using Assets.Scripts.UI.InGame;
 using Assets.Scripts;
-using Assets.Scripts.Localization;
 
 public class WateringCall : FieldCall
 {

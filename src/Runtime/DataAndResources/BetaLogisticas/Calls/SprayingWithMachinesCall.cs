@@ -3,12 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Assets.Scripts;
-using Assets.Scripts.GlobalCalls.MaintenanceCenterCalls;
-using Assets.Scripts.Localization;
 using Assets.Scripts.Machines;
-using Assets.Scripts.UI.InGame;
-using Assets.Scripts.Utils;
-using Field;
 using UnityEngine;
 
 public class SprayingWithMachinesCall : FieldPositionsCall

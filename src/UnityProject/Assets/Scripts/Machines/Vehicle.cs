@@ -920,7 +920,7 @@ namespace Assets.Scripts.Machines
         private Vector3 _lastPos = Vector3.zero;
         private Vector3 _currentVelocity = Vector3.zero;
 
-        public void SetPathFindingPointPosition(Vector3? position)
+        public void SetPathFindingPointPosition(Vector3? position = null)
         {
             if (PathFindingPoint == null)
                 return;

@@ -1,6 +1,5 @@
 using Assets.Scripts;
 using Assets.Scripts.Contracts;
-using Assets.Scripts.Utils;
 using I2.Loc;
 using System;
 using System.Linq;

@@ -1,11 +1,8 @@
 using Assets.Scripts;
 using Assets.Scripts.AI;
 using Assets.Scripts.Contracts;
-using Assets.Scripts.Employees;
 using Assets.Scripts.Models;
-using Assets.Scripts.SData;
 using Assets.Scripts.Threading;
-using Assets.Scripts.Weather;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,7 +10,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading;
-using JalraTra.Intl;
 using UnityEngine;
 
 public class SavesManager

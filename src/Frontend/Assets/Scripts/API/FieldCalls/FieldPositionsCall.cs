@@ -13,6 +13,8 @@ using Assets.Scripts;
  * SHOULD, because thats the task of the GeneratePositionsFunction to generate them, including additional waypoints
  */
 public class FieldPositionsCall : FieldCall {
+    public new interface Listener : FieldCall.Listener { }
+
 
     protected List<FieldPosition> _positionsWaiting;
     protected List<FieldPosition> _positionsDone;

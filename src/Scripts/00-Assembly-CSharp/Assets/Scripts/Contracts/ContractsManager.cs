@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Collections;
 using System.Collections.Generic;
-using Assets.Scripts.UI.Panels;
 using UnityEngine;
 using Assets.Scripts.Buildings;
 using Assets.Scripts.AI;
@@ -67,7 +66,7 @@ namespace Assets.Scripts.Contracts
 
             Contract item;
             while ((item = (from contract in ContractsActive
-                            where contract.Deadline.HasValue && contract.Deadline < UI.TimeManager.Instance.GameTime
+                            where contract.Deadline.HasValue && contract.Deadline < TimeManager.Instance.GameTime
                             select contract).FirstOrDefault()) != null)
             {
                 MessagesManager.Instance.AddMessage(false, "Contracts.ExceededDeadline");
@@ -682,7 +681,7 @@ namespace Assets.Scripts.Contracts
             if (Scenerio.Instance != null)
             {
                 var conditions = Scenerio.Instance.GetCurrentScenerioConditions();
-                for (var i = 0; i < conditions.Count; i++)
+                for (var i = 0; i < conditions.Length; i++)
                 {
                     if (conditions[i] is ScenerioFieldCondition)
                     {
@@ -773,7 +772,7 @@ namespace Assets.Scripts.Contracts
             FinishContractsOfType<TrainAStaffContract>();
         }
 
-        public void OnBuyAMachine(Vehicles.MarketMachine marketMachine)
+        public void OnBuyAMachine(MarketMachine marketMachine)
         {
             SteamHelper.AchievementSet("achievement21");
             if (ContractsActive == null)
@@ -818,7 +817,7 @@ namespace Assets.Scripts.Contracts
             FinishContractsOfType<FulfilWarehouseContract>();
         }
 
-        public void OnDailyCheckResourcesAmont(List<Logistic.ResourcesManager.ResourceAmountsHistory> resourcesAmountsHistories)
+        public void OnDailyCheckResourcesAmont(List<ResourcesManager.ResourceAmountsHistory> resourcesAmountsHistories)
         {
             if (ContractsActive == null)
                 return;
