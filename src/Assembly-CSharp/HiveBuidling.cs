@@ -22,16 +22,16 @@ public class HiveBuidling : Building
         get
         {
             var result = new List<Field>();
-            foreach (var field in LogisticManager.Instance.Fields)
+            foreach (var @field in LogisticManager.Instance.Fields)
             {
                 foreach (var honeyResource in Apiary.HoneyResources)
                 {
-                    if (field.Resource != null && field.Resource.Plant == honeyResource.NeededPlant &&
-                        field.State < PlantProcess.Premature &&
-                        field.State >= PlantProcess.Full &&
-                        field.transform.position.XZDistance(transform.position) < MaxDistanceToPlants)
+                    if (@field.Resource != null && @field.Resource.Plant == honeyResource.NeededPlant &&
+                        @field.State < PlantProcess.Premature &&
+                        @field.State >= PlantProcess.Full &&
+                        @field.transform.position.XZDistance(transform.position) < MaxDistanceToPlants)
                     {
-                        result.Add(field);
+                        result.Add(@field);
                     }
                 }
             }

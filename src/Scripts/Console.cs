@@ -249,7 +249,7 @@ namespace Assets.Scripts
                                             Log("You have to open field modal for field you want to cultivate.");
                                             return;
                                         }
-                                        fieldModal.Field.Cultivated(fieldModal.Field.Bounds);
+                                        fieldModal.Field.Cultivated(fieldModal.Field.Bounds, 1f, false);
                                         fieldModal.Field.State = FieldState.Cultivated;
                                         break;
                                     }

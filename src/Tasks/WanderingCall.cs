@@ -73,7 +73,7 @@ public class WanderingCall : Call
 		}
 		if (!_staff.IsBusy)
 		{
-			yield return _staff.BackToHome(openDoors: true, rigidbody: false);
+			yield return _staff.BackToHome(removeTootlipBefore: true, removeTool: false);
 		}
 		LogisticManager.Instance.Unregister(this);
 		_staff.WanderingCall = null;

@@ -531,7 +531,7 @@ public class ProductionBuilding :
                     }
                     else
                     {
-                        LogisticManager.Instance.Register(new TransportingInResourcesCall(CurrentProuctionNew.ResourceNeeded, resourceAmountToDeliver, this, staff, VehicleProduction.FirstOrDefault()));
+                        LogisticManager.Instance.Register(new TransportingInResourcesCall(CurrentProuctionNew.ResourceNeeded, resourceAmountToDeliver, this, staff, VehicleProduction.FirstOrDefault(), null));
                     }
 
                     yield return new WaitUntil(() => { return IsTransporting == false; });
@@ -555,7 +555,7 @@ public class ProductionBuilding :
 
                             StoredResources.Take(CurrentProuctionNew.ResourceNeeded, numberToTransport);
 
-                            var price = Balancer.AnimalSellPrice(asResourceAnimal);
+                            var price = Balancer.AnimalSellPrice(asResourceAnimal, (int)asResourceAnimal.AgeStage);
                             for (int k=0;k<numberToTransport;k++)
                             {
                                 GameManager.Wallet.Sell("ANIMAL." + asResourceAnimal.Name, asResourceAnimal.BasePrice, Mathf.FloorToInt(numberToTransport));

@@ -13,7 +13,7 @@ public static class Extensions
         return Mathf.Sqrt(dx * dx + dz * dz);
     }
 
-    public static float Distance(Vector3 a, Vector3 b)
+    public static float Distance(this Vector3 a, Vector3 b)
     {
         return Vector3.Distance(a, b);
     }

@@ -2551,7 +2551,7 @@ namespace Assets.Scripts
                     {
 
                         var Body = String.Format(LocalizationManager.GetTermTranslation("DestroyFieldQuestionBody"), this.Resource.Plant.Product.LocalizedName);
-                        QuestionModal.Choose("DestroyFieldQuestionHeader", Body, () => { DestroyField(destroyWithoutAsking: true); });
+                        QuestionModal.Choose("DestroyFieldQuestionHeader", Body, () => { DestroyField(destroyWithoutAsking: true); }, null, true);
                     }
                 }
             }

@@ -130,7 +130,7 @@ public class BridgeContainer
         var bridge = new GameObject("Bridge");
         bridge.transform.SetParent(RoadsManager.roadsContainer);
 
-        var br = bridge.AddComponent<Assets.Scripts.Bridge>();
+        var br = bridge.AddComponent<Bridge>();
         
         if (Roads.Count > 0) br.IsDestroyable = Roads[0].IsDestroyable;
 

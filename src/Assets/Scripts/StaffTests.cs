@@ -11,7 +11,7 @@ public class StaffTests : MonoBehaviour
     public void Start()
     {
 
-        Staff.StaffMesh.SetToolMask(HandlingType.BothHanded, 1);
+        Staff.StaffMesh.SetToolMask(Assets.Scripts.Tool.HandlingType.BothHanded, 1);
         InteractionSystem.StartInteraction(FullBodyBipedEffector.LeftHand, SteeringWheel, false);
         InteractionSystem.StartInteraction(FullBodyBipedEffector.RightHand, SteeringWheel, false);
 

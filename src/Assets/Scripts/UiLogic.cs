@@ -394,7 +394,7 @@ public class UiLogic : MonoBehaviour
                                     return;
                                 if (field != null && !field.DestroyThisField)
                                 {
-                                    field.DestroyField(force: false);
+                                    field.DestroyField(destroyWithoutAsking: false);
                                 }
                                 HideProjector();
                                 return;
@@ -504,7 +504,7 @@ public class UiLogic : MonoBehaviour
                                         var animalTask = TaskManager.Instance.CurrentTasks.Where(item => item is AnimalRunAwayTask).Cast<AnimalRunAwayTask>().Where(item => item.Animal == animal).FirstOrDefault();
                                         if (animalTask != null)
                                         {
-                                            animalTask.Remove();
+                                            animalTask.Remove(false);
                                             return;
                                         }
                                     }

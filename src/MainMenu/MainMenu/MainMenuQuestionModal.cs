@@ -40,7 +40,7 @@ public class MainMenuQuestionModal : Modal
 
     #region Singleton
 
-    public static MainMenuQuestionModal Choose(string headerString, string bodyString, System.Action actionClick, System.Action<SaveData> actionClickData, SaveData data = null)
+    public static MainMenuQuestionModal Choose(string headerString, string bodyString, System.Action actionClick, System.Action<SaveData> actionClickData = null, SaveData data = null)
     {
         if (_prefab == null)
         {

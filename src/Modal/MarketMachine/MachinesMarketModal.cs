@@ -506,7 +506,7 @@ public class MachinesMarketModal : Modal
         MonoBehaviourHelpers.RemoveAllChilds(PurposeList);
         foreach (var resource in marketMachine.Machine.GetPurposes(true))
         {
-            SpriteListItem.Instantiate(PurposeList, resource.Sprite);
+            SpriteListItem.Instantiate(PurposeList, resource.Sprite, null, null);
         }
 
         MonoBehaviourHelpers.RemoveAllChilds(CompatibleMachines);

@@ -239,7 +239,7 @@ public class FieldActionModal
             var machineInstance = Instantiate(_fieldMachineListItemPrefab);
             machineInstance.transform.SetParent(AutoList, false);
             var chooseResource = ResourceIsChoose();
-            machineInstance.SetData(this, chooseResource, UpdateMachinesUsage, true, OrchardWork, types: machine.Split(','));
+            machineInstance.SetData(this, chooseResource, UpdateMachinesUsage, true, OrchardWork, machineType: machine.Split(','));
 
             if (machine == "chesttrailer" && _useKisten)
             {
@@ -258,13 +258,13 @@ public class FieldActionModal
         {
             var machineVehicle = trailer.MachinePicker.Value.VehicleTag;
 
-            machine.SetData(this, ResourceIsChoose(), UpdateMachinesUsage, true, OrchardWork, types: new[] { machineVehicle});
+            machine.SetData(this, ResourceIsChoose(), UpdateMachinesUsage, true, OrchardWork, machineType: new[] { machineVehicle});
         }
 
         if (machine.MachinePicker.Value != null && trailer.MachinePicker.Value == null)
         {
             var machines = Machine.GetMachinesByVehicle(machine.MachinePicker.Value.MachineTag, _machinesTypes[1]);
-            trailer.SetData(this, ResourceIsChoose(), UpdateMachinesUsage, true, OrchardWork, types: machines);
+            trailer.SetData(this, ResourceIsChoose(), UpdateMachinesUsage, true, OrchardWork, machineType: machines);
         }
 
         if (_machinesList.Count > 2)
@@ -275,13 +275,13 @@ public class FieldActionModal
             {
                 var secondMachineVehicle = secondTrailer.MachinePicker.Value.VehicleTag;
 
-                second.SetData(this, ResourceIsChoose(), UpdateMachinesUsage, true, OrchardWork, types: new[] { secondMachineVehicle });
+                second.SetData(this, ResourceIsChoose(), UpdateMachinesUsage, true, OrchardWork, machineType: new[] { secondMachineVehicle });
             }
 
             if (second.MachinePicker.Value != null && secondTrailer.MachinePicker.Value == null)
             {
                 var secondMachines = Machine.GetMachinesByVehicle(second.MachinePicker.Value.MachineTag, _machinesTypes[3]);
-                secondTrailer.SetData(this, ResourceIsChoose(), UpdateMachinesUsage, true, OrchardWork, types: secondMachines);
+                secondTrailer.SetData(this, ResourceIsChoose(), UpdateMachinesUsage, true, OrchardWork, machineType: secondMachines);
             }
         }
     }

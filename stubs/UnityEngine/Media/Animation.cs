@@ -51,6 +51,11 @@ namespace UnityEngine
         }
     }
 
+    public class AnimatorControllerParameter
+    {
+        public string name;
+    }
+
     public class Animator : Behaviour
     {
         public string[] States = new string[0];
@@ -58,7 +63,7 @@ namespace UnityEngine
         public AnimatorCullingMode cullingMode;
         public AnimatorUpdateMode updateMode;
 
-        private readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
+        private readonly Dictionary<string, object> values = new Dictionary<string, object>();
         private readonly Dictionary<int, float> layerWeights = new Dictionary<int, float>();
         private readonly List<StateMachineBehaviour> behaviours = new List<StateMachineBehaviour>();
         private AnimatorStateInfo state;
@@ -140,22 +145,39 @@ namespace UnityEngine
 
         public void SetInteger(string name, int value)
         {
-            if (parameters.TryGetValue(name, out var old) && old is int i && i == value)
+            if (values.TryGetValue(name, out var old) && old is int i && i == value)
             {
                 return;
             }
-            parameters[name] = value;
+            values[name] = value;
             Enter(value >= 0 && value < States.Length ? States[value] : name + "." + value);
         }
 
         public int GetInteger(string name)
         {
-            return parameters.TryGetValue(name, out var v) && v is int i ? i : 0;
+            return values.TryGetValue(name, out var v) && v is int i ? i : 0;
         }
 
-        public void SetBool(string name, bool value) { parameters[name] = value; }
-        public void SetFloat(string name, float value) { parameters[name] = value; }
+        public void SetBool(string name, bool value) { values[name] = value; }
+        public void SetFloat(string name, float value) { values[name] = value; }
         public void SetLayerWeight(int layerIndex, float weight) { layerWeights[layerIndex] = weight; }
+
+        // The controller's parameters: those set so far, and a trigger for each state (a trigger enters its state).
+        public AnimatorControllerParameter[] parameters
+        {
+            get
+            {
+                var names = new List<string>(values.Keys);
+                foreach (var s in States)
+                {
+                    if (!names.Contains(s))
+                    {
+                        names.Add(s);
+                    }
+                }
+                return names.ConvertAll(n => new AnimatorControllerParameter { name = n }).ToArray();
+            }
+        }
 
         public int GetLayerIndex(string layerName)
         {
@@ -180,7 +202,7 @@ namespace UnityEngine
         // Back to the default state and parameters, with new behaviours.
         public void Rebind()
         {
-            parameters.Clear();
+            values.Clear();
             layerWeights.Clear();
             behaviours.Clear();
             hasState = false;

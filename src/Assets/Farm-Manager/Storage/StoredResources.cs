@@ -39,7 +39,7 @@ public class StoredResources
     public bool HasAny => StoredCapacity > 0.0001f;
     public bool UseExpired = true;
 
-    public StoredResources(float capacity, bool useExpired)
+    public StoredResources(float capacity, bool useExpired = true)
     {
         StoredResourcesList = new List<StoredResource>();
         ReservedStoredResourcesList = new List<StoredResource>();

@@ -10,6 +10,6 @@ public class CampaignWindow : MonoBehaviour
 
     public void StartPrintText()
     {
-        campaignChapterModal.StartPrintText();
+        campaignChapterModal.StartPrintText(true);
     }
 }

@@ -85,6 +85,31 @@ public partial class TrailerBuildingScript : MonoBehaviour
         _staff.StartCoroutine(Coroutine());
     }
 
+    // Animals truck: staff drives a vehicle with the animals' transport machine to the building (see Coroutine2)
+    public void Execute2()
+    {
+        _staff2 = Instantiate(GameManager.Staff);
+        _staff2.transform.SetParent(transform);
+        _staff2.transform.position = CarStartPosition.transform.position;
+        _staff2.ExternalStaff = true;
+        _machine = Instantiate(GameManager.Machines.FirstOrDefault(m => m.MachineTag == AnimalPrefab.TransportMachineTag));
+        _vehicle2 = Instantiate(GameManager.Machines.FirstOrDefault(m => m.MachineTag == _machine.VehicleTag)) as Assets.Scripts.Machines.Vehicle;
+        foreach (Machine m in new Machine[] { _machine, _vehicle2 })
+        {
+            m.transform.position = CarStartPosition.transform.position;
+            m.transform.forward = CarStartPosition.transform.forward;
+            m.ExternalMachine = true;
+        }
+        AnimalsSpawn animalsSpawn = AnimalsSpawn.Create(_machine.gameObject.FindChildrenWithNameContains(false, true, "spawn").FirstOrDefault(), null);
+        for (int i = 0; i < AnimalsCount; i++)
+        {
+            animalsSpawn.Spawn(AnimalPrefab);
+        }
+        _vehicle2.Attach(_machine, true);
+        _staff2.EnterVehicle(_vehicle2);
+        _staff2.StartCoroutine(Coroutine2(animalsSpawn));
+    }
+
     public void StartBuilding(Assets.Scripts.Machines.Vehicle v)
     {
         _vehicle = v;

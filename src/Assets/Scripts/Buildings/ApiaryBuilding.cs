@@ -230,7 +230,7 @@ namespace Assets.Scripts.Buildings
 		/// </summary>
 		public void Sell()
 		{
-			this.GameManager.UIModelView.Demolish(this);
+			GameManager.UIModelView.Demolish(this);
 
 			RefreshTooltip();
 		}

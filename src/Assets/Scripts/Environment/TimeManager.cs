@@ -204,7 +204,7 @@ public class TimeManager : MonoBehaviour
 		{
 			float num = 0f;
 			float num2 = 0f;
-			Building[] allBuildings = LogisticManager.Instance.GetAllBuildings<Building>();
+			List<Building> allBuildings = LogisticManager.Instance.GetAllBuildings<Building>();
 			foreach (Building building in allBuildings)
 			{
 				num2 += building.GetMonthly;
@@ -219,7 +219,7 @@ public class TimeManager : MonoBehaviour
 				GameManager.Wallet.Pay("BuildingMonthlyCost", num2);
 			}
 			float num3 = 0f;
-			WindTurbineBuilding[] allBuildings2 = LogisticManager.Instance.GetAllBuildings<WindTurbineBuilding>();
+			List<WindTurbineBuilding> allBuildings2 = LogisticManager.Instance.GetAllBuildings<WindTurbineBuilding>();
 			foreach (WindTurbineBuilding windTurbineBuilding in allBuildings2)
 			{
 				num3 += windTurbineBuilding.kWh;

@@ -469,7 +469,7 @@ public class Staff : MonoBehaviour
         {
             return -1f;
         }
-        return Abilities[ability].TrainPrice();
+        return Wallet.TrainPrice(Abilities[ability]);
     }
 
     /// <summary>
@@ -507,7 +507,7 @@ public class Staff : MonoBehaviour
                 trainStaffTask.SetIsDone(true);
             }
         }
-        GameManager.Wallet.Pay("WALLET.Pay.StaffTrained", trainPrice, args: new string[]
+        GameManager.Wallet.Pay("WALLET.Pay.StaffTrained", trainPrice, formatP: new string[]
         {
             this.FullName,
             ability.name,
@@ -2004,7 +2004,7 @@ public class Staff : MonoBehaviour
 
     public void SetState(StaffMeshState state)
     {
-        this.StaffMesh.SetState(state);
+        this.StaffMesh.SetState(state, null);
     }
 
     public IEnumerator SetStateCoroutine(StaffMeshState state, string finishingStateName = null)

@@ -314,7 +314,7 @@ public class MarketModal : Modal
                     sortedResource = GameManager.AnimalResources;
                     break;
                 case 4:
-                    sortedResource = GameManager.ChemicalResources.Union(GameManager.FertilizingResources).ToArray();
+                    sortedResource = GameManager.ChemicalResources.Union<Resource>(GameManager.FertilizingResources).ToArray();
                     break;
                 case 5:
                     sortedResource = GameManager.ProductionResources;

@@ -1076,7 +1076,7 @@ public class LogisticManager : MonoBehaviour
             }
             else
             {
-                float amountToSell = warehouse.StoredResources.Check(storedResource.Resource, amountLeft, reserveForDelivering: false);
+                float amountToSell = warehouse.StoredResources.Check(storedResource.Resource, amountLeft, unitMatters: false);
                 var toSell = new StoredResource(storedResource.Resource, storedResource.Amount) { Amount = amountToSell };
                 Register(DeliveringResourcesCall.Create(warehouse, null, toSell, null));
                 deliveryTimeOffset += 20f;

@@ -369,8 +369,8 @@ namespace Assets.Scripts.Selectors
                     }
                     if (_scarecrow)
                     {
-                        var field = item.GetComponent<Field>();
-                        if (field)
+                        var @field = item.GetComponent<Field>();
+                        if (@field)
                             continue;
                     }
                     return false;

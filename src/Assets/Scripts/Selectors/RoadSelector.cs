@@ -360,11 +360,11 @@ namespace Assets.Scripts.Selectors
 
                     // check field
                     bool isFildFound = false;
-                    foreach (UserFieldItem field in TerrainGrid.Instance.UserField.UserFields)
+                    foreach (UserFieldItem @field in TerrainGrid.Instance.UserField.UserFields)
                     {
-                        if(field.ColliderBounds.Intersects(collider.bounds))
+                        if(@field.ColliderBounds.Intersects(collider.bounds))
                         {
-                            if(!field.Owned)
+                            if(!@field.Owned)
                             {
                                 return false;
                             }
@@ -419,11 +419,11 @@ namespace Assets.Scripts.Selectors
 
                 bool isFildFound = false;
                 Bounds bounds = new Bounds(new Vector3(_firstCell.x, 0, _firstCell.y), new Vector3(_width, 0, _width));
-                foreach (UserFieldItem field in TerrainGrid.Instance.UserField.UserFields)
+                foreach (UserFieldItem @field in TerrainGrid.Instance.UserField.UserFields)
                 {
-                    if (field.ColliderBounds.Intersects(bounds))
+                    if (@field.ColliderBounds.Intersects(bounds))
                     {
-                        if (!field.Owned)
+                        if (!@field.Owned)
                         {
                             return false;
                         }

@@ -226,12 +226,12 @@ namespace Assets.Scripts.Selectors
                     return false;
                 }
 
-                foreach (var field in TerrainGrid.Instance.UserField.UserFields)
+                foreach (var @field in TerrainGrid.Instance.UserField.UserFields)
                 {
-                    if (!field.Owned)
+                    if (!@field.Owned)
                     {
                         
-                        if (field.ColliderBounds.Intersects(_selectedBounds))
+                        if (@field.ColliderBounds.Intersects(_selectedBounds))
                         {
                             return false;
                         }
@@ -239,11 +239,11 @@ namespace Assets.Scripts.Selectors
                 }
 
                 var fields = 0;
-                foreach (var field in TerrainGrid.Instance.UserField.UserFields)
+                foreach (var @field in TerrainGrid.Instance.UserField.UserFields)
                 {
-                    if (field.Owned)
+                    if (@field.Owned)
                     {
-                        if (field.Collider.bounds.Intersects(_selectedBounds))
+                        if (@field.Collider.bounds.Intersects(_selectedBounds))
                         {
                             fields++;
                         }
@@ -300,11 +300,11 @@ namespace Assets.Scripts.Selectors
                     return false;
                 }
 
-                foreach (var field in TerrainGrid.Instance.UserField.UserFields)
+                foreach (var @field in TerrainGrid.Instance.UserField.UserFields)
                 {
-                    if (!field.Owned)
+                    if (!@field.Owned)
                     {
-                        if (field.Collider.bounds.Contains(relativePoint))
+                        if (@field.Collider.bounds.Contains(relativePoint))
                         {
                             return false;
                         }
@@ -312,11 +312,11 @@ namespace Assets.Scripts.Selectors
                 }
 
                 var fields = 0;
-                foreach (var field in TerrainGrid.Instance.UserField.UserFields)
+                foreach (var @field in TerrainGrid.Instance.UserField.UserFields)
                 {
-                    if (field.Owned)
+                    if (@field.Owned)
                     {
-                        if (field.Collider.bounds.Contains(relativePoint))
+                        if (@field.Collider.bounds.Contains(relativePoint))
                         {
                             fields++;
                         }

@@ -42,12 +42,7 @@ public class StaffBuildingModal : BuildingModal
         {
             StaffListItem.Instantiate(StaffListContainer.transform, 
                 staff, 
-                OnStaffListItemClick, 
-                canTransferMinimun: true, 
-                canShowPayroll: true, 
-                canShowTransfer: true, 
-                showPosition: false, 
-                showMoney: false);
+                OnStaffListItemClick);
         }
 
         if (_staffBuilding.HasAvailableBeds)

@@ -481,7 +481,7 @@ public class ActionsMenu : MonoBehaviour
 
         this.Clear();
 
-        RoadsManager.Instance.NewRoadSelector(type);
+        RoadsManager.Instance.NewRoadSelector(type, null);
 
         RoadsActionButton.isOn = false;
     }
@@ -519,7 +519,7 @@ public class ActionsMenu : MonoBehaviour
         MarketModal tempFind = GameManager.UIModelView.Modals.GetComponentInChildren<MarketModal>();
         if (tempFind == null)
         {
-            MarketModal.Instantiate();
+            MarketModal.Instantiate(null);
         }
     }
 
@@ -570,7 +570,7 @@ public class ActionsMenu : MonoBehaviour
 
         this.Clear();
 
-        UI.Renovation();
+        UI.Renovation(true);
     }
 
     private void Clear()

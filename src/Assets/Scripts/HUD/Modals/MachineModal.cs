@@ -116,13 +116,13 @@ public class MachineModal : Modal {
             Machine.PutMachineToParking();
         }
         else if (Machine.IsParked && !Machine.IsBusyExecutingCall) {
-            GarageChooserModal.Choose(g => GarageChoosen(g), machine: Machine);
+            GarageChooserModal.Choose(g => GarageChoosen(g), true, Machine);
         }
     }
 
     void GarageChoosen(GarageBuilding foundGarage) {
         if (foundGarage == null) {
-            MessagesManager.Instance.AddMessage(message: LocalizationManager.GetTermTranslation("MESSAGE.Repark.NoEmptyGarage"));
+            MessagesManager.Instance.AddMessage(true, LocalizationManager.GetTermTranslation("MESSAGE.Repark.NoEmptyGarage"));
             return;
         }
 
@@ -206,7 +206,7 @@ public class MachineModal : Modal {
         }
     }
     public void Sell() {
-        MachinesMarketModal.Create(sell: Machine);
+        MachinesMarketModal.Create(ExclusiveMachine: Machine);
     }
 
     public static MachineModal Instantiate(Machine machine, Modal modal) {

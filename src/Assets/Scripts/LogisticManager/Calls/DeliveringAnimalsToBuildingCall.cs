@@ -140,10 +140,10 @@ public class DeliveringAnimalsCall : AnimalsBuildingCall
         List<GameObject> animalSpawns = _machine.gameObject.FindChildrenWithNameContains(false, true, "spawn");
         if (animalSpawns.Count > 0)
         {
-            _animalsSpawn = AnimalsSpawn.Create(animalSpawns[0]);
+            _animalsSpawn = AnimalsSpawn.Create(animalSpawns[0], null);
             for (int i = 0; i < DeliverAnimalsStages.Count; i++)
             {
-                _animalsSpawn.Spawn(_animalPrefab, forceSpawn:true);
+                _animalsSpawn.Spawn(_animalPrefab, newInstance:true);
             }
         }
         
@@ -158,7 +158,7 @@ public class DeliveringAnimalsCall : AnimalsBuildingCall
 
         if (DeliverAnimalsStages.Count > 0)
         {
-            yield return _staff.DriveToBuildingCoroutine(AnimalsBuilding, needToWaitTimeToComplete: true);
+            yield return _staff.DriveToBuildingCoroutine(AnimalsBuilding, checkIfStuck: true);
         }
 
         _machine.MakeMovable(false);
@@ -219,7 +219,7 @@ public class DeliveringAnimalsCall : AnimalsBuildingCall
         //Before execution Execute spawns all animals, otherwise spawn the additional one
         if (IsExecuted)
         {
-            _animalsSpawn.Spawn(_animalPrefab, forceSpawn:true);
+            _animalsSpawn.Spawn(_animalPrefab, newInstance:true);
         }
     }
 }

@@ -76,7 +76,7 @@ public class DeliveringBuildingResourcesCall : BuildingCall
 
         if (Building != null)
         {
-            yield return _staff.DriveToBuildingCoroutine(Building, needToWaitTimeToComplete: false);
+            yield return _staff.DriveToBuildingCoroutine(Building, checkIfStuck: false);
         }
 
         if (!IsInterrupted && Building != null)

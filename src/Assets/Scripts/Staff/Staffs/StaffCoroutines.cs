@@ -194,7 +194,7 @@ public class StaffCoroutines : MonoBehaviour
         if (parking.ClosestMachineEntrance == null)
             yield break;
 
-        Vector3 waypoint = parking.ClosestMachineEntrance.GetWaypoint();
+        Vector3 waypoint = parking.ClosestMachineEntrance.GetWaypoint(false);
         Vector3 parkingPosition = staff.CurrentVehicle.GarageParking.transform.position;
         bool driveToWayPoint = waypoint.XZDistance(parkingPosition) < staff.CurrentVehicle.PathFindingPoint.transform.position.XZDistance(parkingPosition);
         if (driveToWayPoint)
@@ -514,7 +514,7 @@ public class StaffCoroutines : MonoBehaviour
             yield break;
         if (entrance == null)
         {
-            entrance = building.GetClosestEntranceForStuff(transform.position, overrideEnableCheck: entranceEnable);
+            entrance = building.GetClosestEntranceForStuff(transform.position, entranceEnable: entranceEnable);
         }
 
         if (entrance == null || entrance.Type == EntranceType.Normal)
@@ -760,7 +760,7 @@ public class StaffCoroutines : MonoBehaviour
     {
         Vector3 entrancePosition = bounds.ClosestPoint(staff.transform.position);
 
-        yield return StartCoroutine(staff.PathMovementCoroutine(entrancePosition));
+        yield return StartCoroutine(staff.PathMovementCoroutine(entrancePosition, GraphMaskExt.Staff));
 
         if (inside)
         {
@@ -781,7 +781,7 @@ public class StaffCoroutines : MonoBehaviour
 
     public IEnumerator GoPositionCoroutine(Staff staff, Vector3 pos)
     {
-        yield return StartCoroutine(staff.PathMovementCoroutine(pos));
+        yield return StartCoroutine(staff.PathMovementCoroutine(pos, GraphMaskExt.Staff));
     }
 
     public IEnumerator GoThroughEntranceCoroutine(Staff staff, Entrance entrance, bool goInside, Building b = null)

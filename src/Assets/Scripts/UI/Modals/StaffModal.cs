@@ -86,11 +86,11 @@ public class StaffModal : Modal
         {
             if (_listItem == null)
             {
-                _listItem = ResourceListItem.Instantiate(Storage, _staff.StoredResources.StoredResourcesList[0]);
+                _listItem = ResourceListItem.Instantiate(Storage, _staff.StoredResources.StoredResourcesList[0], null);
             }
             else
             {
-                _listItem.SetData(_staff.StoredResources.StoredResourcesList[0]);
+                _listItem.SetData(_staff.StoredResources.StoredResourcesList[0], null);
             }
 
             showStorage = true;

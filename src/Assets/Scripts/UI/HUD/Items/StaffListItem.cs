@@ -183,7 +183,7 @@ public class StaffListItem : MonoBehaviour
 
     private static StaffListItem _prefab;
 
-    public static StaffListItem Instantiate(Transform parent, Staff staff, System.Action<Staff> onClick, System.Action<bool> ClearStaff, bool showExhaustedPanel = true, bool showHireTime = true, bool showAction = false, bool staffPicker = false, bool workingInBuilding = false)
+    public static StaffListItem Instantiate(Transform parent, Staff staff, System.Action<Staff> onClick, System.Action<bool> ClearStaff = null, bool showExhaustedPanel = true, bool showHireTime = true, bool showAction = false, bool staffPicker = false, bool workingInBuilding = false)
     {
         if (_prefab == null)
         {

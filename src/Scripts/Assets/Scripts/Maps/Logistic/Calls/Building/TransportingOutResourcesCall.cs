@@ -122,7 +122,7 @@ public class TransportingOutResourcesCall : BuildingCall
 
         Staff.TooltipAbove.Add("warehouse");
         yield return Staff.GoCollectMachinesCoroutine(new Machine[] { _vehicle });
-        yield return Staff.TakeMachineOutCoroutine(_vehicle);
+        yield return Staff.TakeMachineOutCoroutine(_vehicle, null);
         yield return Staff.DriveToBuildingCoroutine(ReservedResource.Building);
         yield return new WaitForSeconds(3f);
 
