@@ -5,17 +5,14 @@ using UnityEngine;
 
 public static class MonoBehaviourHelpers
 {
-    // Destroys every child of the transform, at once if immediate, else at the end of the frame.
-    public static void RemoveAllChilds(this Transform transform, bool immediate = false)
+    // Destroys the children of the transform; with activeOnly, the inactive ones (the list templates that the
+    // callers deactivate before the call) stay.
+    public static void RemoveAllChilds(this Transform transform, bool activeOnly = false)
     {
         for (int i = transform.childCount - 1; i >= 0; i--)
         {
             var child = transform.GetChild(i).gameObject;
-            if (immediate)
-            {
-                UnityEngine.Object.DestroyImmediate(child);
-            }
-            else
+            if (!activeOnly || child.activeSelf)
             {
                 UnityEngine.Object.Destroy(child);
             }

@@ -608,6 +608,10 @@ namespace UnityEngine
             {
                 if (v.ValueKind == JsonValueKind.String)
                 {
+                    if (!IsArt(type))
+                    {
+                        Debug.LogWarning(file + ": plain string " + v.GetString() + " for a " + type.Name + " (not an art type)");
+                    }
                     return Placeholder(type, v.GetString());
                 }
                 if (v.TryGetProperty("ref", out JsonElement r))

@@ -1,6 +1,10 @@
-// Stand-in for UnityEngine.Events: UnityAction delegates and UnityEvent(T...) with runtime listeners.
+// Stand-in for UnityEngine.Events: UnityAction delegates and UnityEvent(T...) with runtime listeners and the
+// persistent calls set in the inspector (target, method name, an optional argument), run before the runtime ones.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
 
 namespace UnityEngine.Events
 {
@@ -10,8 +14,40 @@ namespace UnityEngine.Events
     public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
     [Serializable]
+    public class PersistentCall
+    {
+        public Object m_Target;
+        public string m_MethodName;
+        public string m_Argument;
+
+        internal void Invoke(object[] args)
+        {
+            // A GameObject target stands for the component on it that has the method.
+            IEnumerable<object> targets = m_Target is GameObject go ? go.GetComponents<Component>() : new object[] { m_Target };
+            foreach (object target in targets.Where(t => t != null))
+            {
+                MethodInfo method = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                    .Where(m => m.Name == m_MethodName).OrderBy(m => m.GetParameters().Length == args.Length ? 0 : 1).FirstOrDefault();
+                if (method == null)
+                {
+                    continue;
+                }
+                ParameterInfo[] ps = method.GetParameters();
+                object[] values = ps.Length == 0 ? new object[0] : ps.Length == args.Length ? args
+                    : new object[] { ps[0].ParameterType.IsEnum ? Enum.Parse(ps[0].ParameterType, m_Argument) : Convert.ChangeType(m_Argument, ps[0].ParameterType, CultureInfo.InvariantCulture) };
+                method.Invoke(target, values);
+                return;
+            }
+            Debug.LogWarning("UnityEvent: no method " + m_MethodName + " on " + m_Target);
+        }
+    }
+
+    [Serializable]
     public abstract class UnityEventBase
     {
+        [SerializeField]
+        private List<PersistentCall> m_Calls = new List<PersistentCall>();
+
         [NonSerialized]
         private List<Delegate> list;
 
@@ -35,9 +71,19 @@ namespace UnityEngine.Events
             listeners.Clear();
         }
 
-        // A copy, so listeners may add or remove listeners while the event runs.
-        protected Delegate[] Calls()
+        public void AddPersistentListener(Object target, string methodName, string argument = null)
         {
+            m_Calls.Add(new PersistentCall { m_Target = target, m_MethodName = methodName, m_Argument = argument });
+        }
+
+        // Runs the persistent calls, then gives a copy of the runtime listeners, so listeners may add or remove
+        // listeners while the event runs.
+        protected Delegate[] Calls(params object[] args)
+        {
+            foreach (PersistentCall call in m_Calls.ToArray())
+            {
+                call.Invoke(args);
+            }
             return listeners.ToArray();
         }
     }
@@ -65,7 +111,7 @@ namespace UnityEngine.Events
 
         public void Invoke(T0 arg0)
         {
-            foreach (UnityAction<T0> call in Calls())
+            foreach (UnityAction<T0> call in Calls(arg0))
             {
                 call(arg0);
             }
@@ -80,7 +126,7 @@ namespace UnityEngine.Events
 
         public void Invoke(T0 arg0, T1 arg1)
         {
-            foreach (UnityAction<T0, T1> call in Calls())
+            foreach (UnityAction<T0, T1> call in Calls(arg0, arg1))
             {
                 call(arg0, arg1);
             }
