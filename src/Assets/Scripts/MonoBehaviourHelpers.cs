@@ -7,7 +7,7 @@ public static class MonoBehaviourHelpers
 {
     // Destroys the children of the transform; with activeOnly, the inactive ones (the list templates that the
     // callers deactivate before the call) stay.
-    public static void RemoveAllChilds(this Transform transform, bool activeOnly = false)
+    public static void RemoveAllChilds(this Transform transform, bool activeOnly = true)
     {
         for (int i = transform.childCount - 1; i >= 0; i--)
         {

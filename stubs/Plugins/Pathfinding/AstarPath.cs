@@ -80,7 +80,7 @@ public class AstarPath : MonoBehaviour
             var grid = g as GridGraph;
             if (grid != null && grid.nodes != null)
             {
-                grid.FloodFill();
+                grid.areasDirty = true;
             }
         }
         if (OnGraphsUpdated != null)

@@ -233,9 +233,13 @@ namespace Pathfinding
             return false;
         }
 
+        // Set by graph updates: the regions are found again before the next query.
+        internal bool areasDirty;
+
         // Connected walkable regions, so that a search between two regions fails at once.
         internal void FloodFill()
         {
+            areasDirty = false;
             foreach (GraphNode n in nodes)
             {
                 n.Area = 0;
@@ -320,6 +324,10 @@ namespace Pathfinding
         // The closest suitable node, searched ring by ring around the position's cell.
         public override NNInfo GetNearestForce(Vector3 position, NNConstraint constraint)
         {
+            if (areasDirty)
+            {
+                FloodFill();
+            }
             var nn = new NNInfo();
             if (nodes == null || nodes.Length == 0)
             {
@@ -421,6 +429,10 @@ namespace Pathfinding
         // A* from start to end; the cost of a step is its length (in mm) plus the penalty of the node entered.
         internal List<GraphNode> FindPath(GraphNode start, GraphNode end, Heuristic heuristic, float heuristicScale)
         {
+            if (areasDirty)
+            {
+                FloodFill();
+            }
             if (start.Area != end.Area)
             {
                 return null;

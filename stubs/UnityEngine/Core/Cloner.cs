@@ -125,7 +125,7 @@ namespace UnityEngine
             {
                 if (!(c is Transform) && !c.destroyed)
                 {
-                    var copy = (Component)Activator.CreateInstance(c.GetType(), true);
+                    var copy = (Component)Object.New(c.GetType());
                     copy.gameObject = go;
                     go.components.Add(copy);
                     map[c] = copy;

@@ -111,7 +111,7 @@ namespace UnityEngine
             {
                 return componentType.IsInstanceOfType(m_Transform) ? m_Transform : ReplaceTransform(componentType);
             }
-            var c = (Component)Activator.CreateInstance(componentType, true);
+            var c = (Component)New(componentType);
             c.gameObject = this;
             Cloner.FillNulls(c, 0);
             components.Add(c);

@@ -2,6 +2,8 @@
 // Instantiate (see Cloner), FindObjectOfType(s) over the scene, DontDestroyOnLoad.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace UnityEngine
@@ -20,6 +22,25 @@ namespace UnityEngine
         }
 
         public int GetInstanceID() => instanceId;
+
+        // A new engine object as Unity makes one: with no parameterless constructor of its own, it is created
+        // uninitialized and the nearest base class's parameterless constructor runs on it.
+        internal static object New(Type type)
+        {
+            if (type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
+            {
+                return Activator.CreateInstance(type, true);
+            }
+            object o = RuntimeHelpers.GetUninitializedObject(type);
+            Type t = type.BaseType;
+            ConstructorInfo ctor;
+            while ((ctor = t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)) == null)
+            {
+                t = t.BaseType;
+            }
+            ctor.Invoke(o, null);
+            return o;
+        }
 
         public override string ToString() => destroyed ? "null" : name + " (" + GetType().FullName + ")";
 

@@ -306,7 +306,15 @@ namespace UnityEngine
                 }
                 foreach (MonoBehaviour mb in ready)
                 {
-                    if (!mb.destroyed)
+                    if (!mb.destroyed && !mb.enabledCalled)
+                    {
+                        // Deactivated by an earlier Start in this list: it starts once active again.
+                        lock (sync)
+                        {
+                            startQueue.Add(mb);
+                        }
+                    }
+                    else if (!mb.destroyed)
                     {
                         mb.started = true;
                         SendMessage(mb, "Start");

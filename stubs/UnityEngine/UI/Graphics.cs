@@ -9,9 +9,11 @@ namespace UnityEngine.UI
     {
         [SerializeField] private Color m_Color = Color.white;
         [SerializeField] private Material m_Material;
+        static Material defaultMaterial;
 
         public virtual Color color { get { return m_Color; } set { m_Color = value; } }
-        public virtual Material material { get { return m_Material; } set { m_Material = value; } }
+        // As in Unity, the default UI material when none is set.
+        public virtual Material material { get { return m_Material != null ? m_Material : defaultMaterial ??= new Material(); } set { m_Material = value; } }
         public RectTransform rectTransform { get { return transform as RectTransform; } }
     }
 

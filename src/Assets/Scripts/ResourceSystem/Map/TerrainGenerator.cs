@@ -446,13 +446,17 @@ public static class TerrainGenerator
                         for (var j = item.Collider.bounds.min.z; j < item.Collider.bounds.max.z; j++)
                         {
                             pointsDone++;
-                            if (SampleHeight(new Vector3(i, 0, j), true) < WaterHeight) pointsWater++;
+                            if (GetHeightValue((int) i, (int) j) < WaterHeight) pointsWater++;
                         }
                     }
                 }
             }
 
-            if (pointsWater / pointsDone > 0.5f) break;
+            if (pointsWater / pointsDone < 0.4f) break;
+
+            TerrainGrid.Instance.Seed = (int) (Random.value * int.MaxValue);
+            Random.InitState(TerrainGrid.Instance.Seed);
+            SetSeed(TerrainGrid.Instance.Seed);
         } while (true);
 
         if (onEnd != null)

@@ -1,0 +1,231 @@
+// The two scenes the game loads, as the Unity editor would have saved them: the objects, their components and
+// the inspector references the code reads (shared/analysis/startup.md, section 2).
+using System.Collections.Generic;
+using Assets.Scripts;
+using Assets.Scripts.Contracts;
+using Assets.Scripts.Models;
+using Assets.Scripts.Tasks;
+using Tenkoku.Core;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.Video;
+using static FarmHost.Build;
+
+namespace FarmHost
+{
+    internal static class Scenes
+    {
+        // Terrain cells: one heightmap sample per metre, as TerrainGenerator reads them.
+        const int CellSize = 512;
+        const int MapResolution = 256;
+        static readonly string[] Splats = { "Grass", "Grass 2", "GrassFlowers", "Mud", "FieldCracks1", "FieldCultivated1",
+            "FieldHorizontal1", "FieldVertical1", "Asphalt", "Paved", "Dirt" };
+
+        public static void Register()
+        {
+            UnityEngine.SceneManagement.SceneManager.RegisterBuilder("MainMenuScene", MainMenuScene);
+            UnityEngine.SceneManagement.SceneManager.RegisterBuilder("Main", MainScene);
+        }
+
+        static void MainMenuScene()
+        {
+            GameObject camera = Go("MenuCamera", null, typeof(Camera), typeof(AudioListener), typeof(VideoPlayer), typeof(AudioSource));
+            GameObject canvas = Ui("MainMenuCanvas", null, typeof(Canvas), typeof(CanvasScaler));
+            var logic = Add<MainMenuUiLogic>(canvas);
+            logic.Canvas = canvas.GetComponent<Canvas>();
+            logic.Camera = camera.GetComponent<Camera>();
+            logic.vPlayer = camera.GetComponent<VideoPlayer>();
+            logic.welsaliaAudioSource = camera.GetComponent<AudioSource>();
+            logic.BackgroundImage = Ui<Image>("BackgroundImage", canvas.transform);
+            logic.Menu = Menu(canvas.transform);
+            logic.LoadingInfo = Ui("LoadingInfo", canvas.transform);
+            logic.LoadingState = Ui<Text>("LoadingState", logic.LoadingInfo.transform);
+            Finish();
+        }
+
+        // The menu window: the main menu's and the in-game one (UiLogic.Menu).
+        static MenuWindow Menu(Transform canvas)
+        {
+            GameObject go = Ui("MenuWindow", canvas, typeof(Animator));
+            var menu = Add<MenuWindow>(go);
+            menu.LoadGamesList = List<LoadGamePrefab>("LoadGamesList", go.transform, "LoadGame");
+            menu.SaveGamesList = List<SaveGamePrefab>("SaveGamesList", go.transform, "SaveGame");
+            menu.SceneriosList = List<LoadScenerioPrefab>("SceneriosList", go.transform, "LoadScenerio");
+            menu.SettingsToggles = Ui("SettingsToggles", Ui("Tabs", Ui("Settings", go.transform).transform).transform);
+            menu.Language = Options("Language", go.transform, "English", "Polski", "Français", "Deutsch", "Español", "Русский",
+                "Türkçe", "Português", "Italiano", "中文", "Українська", "한국어");
+            menu.AutoSave = Options("AutoSave", go.transform, "Off", "5 min", "15 min", "30 min", "60 min");
+            menu.TemperatureScale = Options("TemperatureScale", go.transform, "Celsius", "Fahrenheit");
+            Unset(menu, "EscInfo"); // EscInfoShow finds the "CanvasEsc" canvas
+            menu.NewGame = Ui<Button>("NewGame", go.transform);
+            menu.NewCampaign = Ui<Button>("NewCampaign", go.transform);
+            menu.Continue = Ui<Button>("Continue", go.transform);
+            menu.Continue.gameObject.SetActive(false);
+            menu.BackToGame = Ui<Button>("BackToGame", go.transform);
+            menu.ExitToMenu = Ui<Button>("ExitToMenu", go.transform);
+            menu.LoadGame = Ui<Toggle>("LoadGame", go.transform);
+            menu.Scenerios = Ui<Toggle>("Scenerios", go.transform);
+            Click(menu.NewGame, menu, "NewGameAction");
+            Click(menu.NewCampaign, menu, "NewCampaing");
+            Click(menu.Continue, menu, "ContinueGameAction");
+            Click(menu.BackToGame, menu, "Hide");
+            Click(menu.ExitToMenu, menu, "ExitToMenuAction");
+            menu.LoadGame.onValueChanged.AddPersistentListener(menu, "RefreshSavegames");
+            menu.Scenerios.onValueChanged.AddPersistentListener(menu, "RefreshScenerios");
+            return menu;
+        }
+
+        // A scroll list with its item template, whose button calls the item's method.
+        static GameObject List<T>(string name, Transform parent, string click) where T : Component
+        {
+            GameObject list = Ui(name, Ui(name + "Scroll", parent).transform);
+            GameObject item = Ui("Item", list.transform, typeof(Button));
+            Click(item.GetComponent<Button>(), Add<T>(item), click);
+            return list;
+        }
+
+        static Dropdown Options(string name, Transform parent, params string[] options)
+        {
+            var dropdown = Ui<Dropdown>(name, parent);
+            dropdown.AddOptions(new List<string>(options));
+            return dropdown;
+        }
+
+        static void MainScene()
+        {
+            Go("UserObjectesRoot", null);
+
+            GameObject camera = Go("Main Camera", null, typeof(Camera), typeof(AudioListener), typeof(BoxCollider), typeof(CameraController));
+            camera.tag = "MainCamera";
+
+            var astar = Add<AstarPath>(Go("A*", null));
+            Add<TenkokuModule>(Go("Tenkoku DynamicSky", null));
+
+            GameObject world = Go("Terrain", null);
+            world.transform.position = new Vector3(0, -30, 0);
+            var grid = Add<TerrainGrid>(world);
+            Add<DevelopementHelper>(world);
+            grid.AstarPath = astar;
+            grid.FaunaContainer = Go("Fauna", world.transform);
+            grid.Water = Go("Water", null).transform;
+            grid.Water.position = new Vector3(0, TerrainGenerator.WaterHeightAbsolute, 0);
+            grid.Horizon = Go("Horizon", null).transform;
+            for (int i = 0; i < 9; i++)
+            {
+                grid._terrains.Add(Terrain(world.transform, i / 3, i % 3));
+            }
+            grid.Terrain = grid._terrains[0];
+            grid.TerrainMaterial = new Material(Shader.Find("Nature/Terrain/Custom"));
+
+            GameObject userField = Go("UserField", world.transform);
+            grid.UserField = Add<UserField>(userField);
+            grid.UserField.Prefab = Projector("UserfieldSelectorProjector", userField.transform);
+            grid.UserField.StraightLinePrefab = Projector("UserfieldSelectorProjector", userField.transform);
+
+            GameObject managers = Go("Managers", null);
+            foreach (System.Type type in new[] { typeof(LogisticManager), typeof(TimeManager), typeof(SeasonsManager),
+                typeof(ContractsManager), typeof(MarketManager), typeof(TrainingsManager), typeof(TaskManager), typeof(Wallet),
+                typeof(ForestRenderer), typeof(PoolManager) })
+            {
+                Add(Go(type.Name, managers.transform), type);
+            }
+            ForestRenderer forest = managers.GetComponentInChildren<ForestRenderer>();
+            forest.QuadObject = Go("Quad", forest.transform, typeof(MeshFilter), typeof(MeshRenderer));
+            forest.QuadObject.SetActive(false);
+
+            Hud(camera.GetComponent<CameraController>());
+            Finish();
+        }
+
+        static Projector Projector(string path, Transform parent)
+        {
+            Projector projector = Object.Instantiate(Resources.Load<Projector>(path), parent);
+            projector.material = new Material(Shader.Find("Projector/Multiply"));
+            return projector;
+        }
+
+        static RawImage Layer(string name, Transform parent)
+        {
+            var layer = Ui<RawImage>(name, parent);
+            layer.texture = new Texture2D(256, 256);
+            return layer;
+        }
+
+        static Terrain Terrain(Transform parent, int x, int z)
+        {
+            var data = new TerrainData();
+            data.heightmapResolution = CellSize + 1;
+            data.alphamapResolution = MapResolution;
+            data.detailResolution = MapResolution;
+            data.size = new Vector3(CellSize, 100, CellSize);
+            var splats = new SplatPrototype[Splats.Length];
+            for (int i = 0; i < splats.Length; i++)
+            {
+                splats[i] = new SplatPrototype { texture = new Texture2D(1, 1) { name = Splats[i] } };
+            }
+            data.splatPrototypes = splats;
+            data.detailPrototypes = new[] { new DetailPrototype(), new DetailPrototype(), new DetailPrototype() };
+
+            GameObject go = Go("Terrain " + x + "," + z, parent, typeof(Terrain), typeof(TerrainCollider));
+            go.layer = LayerMask.NameToLayer("Terrain");
+            go.transform.localPosition = new Vector3(x * CellSize, 0, z * CellSize);
+            var terrain = go.GetComponent<Terrain>();
+            terrain.terrainData = data;
+            return terrain;
+        }
+
+        static void Hud(CameraController camera)
+        {
+            GameObject canvas = Ui("Canvas", null, typeof(Canvas), typeof(CanvasScaler));
+            MenuWindow menuWindow = Menu(canvas.transform);
+            Ui<Text>("Info", Ui("CanvasEsc", null, typeof(Canvas), typeof(Animator)).transform); // the "saved" line
+            var ui = Add<UiLogic>(canvas);
+            ui.Menu = menuWindow;
+            ui.Canvas = canvas.GetComponent<Canvas>();
+            ui.Modals = Ui("Modals", canvas.transform, typeof(CanvasGroup)).transform;
+            ui.ModalCanvasGroup = ui.Modals.GetComponent<CanvasGroup>();
+            ui.AnimalsBuildingModalPrefab = Resources.Load<AnimalsBuildingModal>("HUD/AnimalsBuildingModal");
+            ui.BlueProjector = Resources.Load<Projector>("SelectorProjector");
+
+            GameObject topBar = Ui("TopBar", canvas.transform, typeof(Animator));
+            var bar = Add<TopBar>(topBar);
+            bar.Animator = topBar.GetComponent<Animator>();
+            bar.Money = Ui<Text>("Money", Ui("MoneyBox", Ui("MoneyPanel", topBar.transform).transform).transform);
+            bar.MoneyChangeEffect = Ui("MoneyChangeEffect", topBar.transform, typeof(Text), typeof(Animator));
+            bar.TrainingsManagment = Ui("TrainingsManagment", topBar.transform);
+            Ui("TrainingItem", bar.TrainingsManagment.transform, typeof(TrainingItem));
+
+            GameObject actions = Ui("ActionsMenu", canvas.transform, typeof(Animator));
+            var menu = Add<ActionsMenu>(actions);
+            menu.UI = ui;
+            menu.Animator = actions.GetComponent<Animator>();
+            var groups = new[] { "animals", "garage", "people", "production", "warehouse", "misc" };
+            menu.BuildingGroups = System.Array.ConvertAll(groups, g => new BuildingGroup { Type = g });
+            menu.BuildingGroupsHover = new Sprite[groups.Length];
+            menu.buldingsFilter = Ui("buldingsFilter", actions.transform).transform;
+            Ui<Image>("Icon", Ui("Filter", menu.buldingsFilter, typeof(Toggle)).transform);
+            menu.BuildingsList = Ui("BuildingsList", actions.transform).transform;
+            Ui("Item", menu.BuildingsList, typeof(Button));
+            menu.BuildingDescriptionPanel = Add<BuildingDescriptionPanel>(Ui("BuildingDescriptionPanel", actions.transform));
+            menu.RoadDescription = Add<RoadDescription>(Ui("RoadDescription", actions.transform));
+            menu.road1 = Ui("road1", actions.transform, typeof(HoverListener));
+            menu.road2 = Ui("road2", actions.transform, typeof(HoverListener));
+
+            GameObject mini = Ui("MiniMap", canvas.transform, typeof(Animator));
+            var map = Add<MiniMap>(mini);
+            map.BaseLayer = Layer("BaseLayer", mini.transform);
+            map.BuildingsLayer = Layer("BuildingsLayer", mini.transform);
+            map.FieldsLayer = Layer("FieldsLayer", mini.transform);
+            map.RoadsLayer = Layer("RoadsLayer", mini.transform);
+            map.ScreenCamera = Go("MiniMapCamera", null, typeof(Camera)).GetComponent<Camera>();
+            map.ScreenCamera.orthographic = true;
+
+            var messages = Add<MessagesManager>(Ui("MessagesManager", canvas.transform));
+            messages.ButtonOk = Ui<Button>("ButtonOk", messages.transform);
+            Click(messages.ButtonOk, messages, "Ok");
+
+            var console = Add<Assets.Scripts.Console>(Ui("Console", canvas.transform));
+            console._camera = camera;
+        }
+    }
+}
