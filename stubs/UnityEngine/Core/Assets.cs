@@ -45,14 +45,19 @@ namespace UnityEngine
         public override string ToString() => text;
     }
 
+    // As in Unity, reading the result before the load is done finishes the load at once.
     public class ResourceRequest : AsyncOperation
     {
-        public Object asset { get; internal set; }
+        Object m_Asset;
+
+        public Object asset { get { Finish(); return m_Asset; } internal set { m_Asset = value; } }
     }
 
     public class AssetBundleCreateRequest : AsyncOperation
     {
-        public AssetBundle assetBundle { get; internal set; }
+        AssetBundle m_AssetBundle;
+
+        public AssetBundle assetBundle { get { Finish(); return m_AssetBundle; } internal set { m_AssetBundle = value; } }
     }
 
     public sealed class AssetBundle : Object

@@ -652,8 +652,20 @@ namespace UnityEngine
 
         public bool allowSceneActivation { get; set; } = true;
 
+        internal void Finish()
+        {
+            if (!isDone)
+            {
+                Complete();
+            }
+        }
+
         internal void Complete()
         {
+            if (isDone)
+            {
+                return;
+            }
             try
             {
                 completion?.Invoke();
