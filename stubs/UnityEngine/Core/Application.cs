@@ -20,7 +20,7 @@ namespace UnityEngine
         static string m_DataPath;
         static string m_PersistentDataPath;
 
-        // UNITY_DATA_PATH, else Assets beside the binaries, else src/Assets found upwards from the working folder.
+        // UNITY_DATA_PATH, else Assets beside the binaries, else src/Assets found upwards from the working folder or the binaries.
         public static string dataPath
         {
             get
@@ -46,12 +46,15 @@ namespace UnityEngine
             {
                 return beside;
             }
-            for (DirectoryInfo dir = new DirectoryInfo(Directory.GetCurrentDirectory()); dir != null; dir = dir.Parent)
+            foreach (string start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
             {
-                string candidate = Path.Combine(dir.FullName, "src", "Assets");
-                if (Directory.Exists(candidate))
+                for (DirectoryInfo dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
                 {
-                    return candidate;
+                    string candidate = Path.Combine(dir.FullName, "src", "Assets");
+                    if (Directory.Exists(candidate))
+                    {
+                        return candidate;
+                    }
                 }
             }
             return beside;
