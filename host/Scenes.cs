@@ -56,6 +56,17 @@ namespace FarmHost
                 "Türkçe", "Português", "Italiano", "中文", "Українська", "한국어");
             menu.AutoSave = Options("AutoSave", go.transform, "Off", "5 min", "15 min", "30 min", "60 min");
             menu.TemperatureScale = Options("TemperatureScale", go.transform, "Celsius", "Fahrenheit");
+            menu.Overall = Options("Overall", go.transform, "Low", "Medium", "High", "Ultra", "Custom");
+            menu.VSync = Options("VSync", go.transform, "Off", "On");
+            menu.ShadowsQuality = Options("ShadowsQuality", go.transform, "Off", "Hard", "Soft");
+            menu.ShadowsResolution = Options("ShadowsResolution", go.transform, "Low", "Medium", "High", "Very high");
+            menu.ShadowDistance = Options("ShadowDistance", go.transform, "0 m", "100 m", "200 m", "300 m");
+            menu.TexturesQuality = Options("TexturesQuality", go.transform, "Half", "Full");
+            menu.LOD = Options("LOD", go.transform, "Low", "Medium", "High");
+            menu.AntiAliasing = Options("AntiAliasing", go.transform, "Off", "On");
+            menu.WaterMode = Options("WaterMode", go.transform, "Low", "High");
+            menu.WeatherMode = Options("WeatherMode", go.transform, "Low", "High");
+            menu.FX = Options("FX", go.transform, "Off", "On");
             Unset(menu, "EscInfo"); // EscInfoShow finds the "CanvasEsc" canvas
             menu.NewGame = Ui<Button>("NewGame", go.transform);
             menu.NewCampaign = Ui<Button>("NewCampaign", go.transform);
@@ -186,6 +197,9 @@ namespace FarmHost
             ui.ModalCanvasGroup = ui.Modals.GetComponent<CanvasGroup>();
             ui.AnimalsBuildingModalPrefab = Resources.Load<AnimalsBuildingModal>("HUD/AnimalsBuildingModal");
             ui.BlueProjector = Resources.Load<Projector>("SelectorProjector");
+            ui.cursorDemolish = new Texture2D(32, 32) { name = "cursorDemolish" };
+            ui.cursorRenovation = new Texture2D(32, 32) { name = "cursorRenovation" };
+            ui.cursorDefault = new Texture2D(32, 32) { name = "cursorDefault" };
 
             GameObject topBar = Ui("TopBar", canvas.transform, typeof(Animator));
             var bar = Add<TopBar>(topBar);
@@ -193,6 +207,21 @@ namespace FarmHost
             bar.Money = Ui<Text>("Money", Ui("MoneyBox", Ui("MoneyPanel", topBar.transform).transform).transform);
             bar.MoneyChangeEffect = Ui("MoneyChangeEffect", topBar.transform, typeof(Text), typeof(Animator));
             bar.TrainingsManagment = Ui("TrainingsManagment", topBar.transform);
+            bar.DynamicWatchedResource = Ui<DynamicWatchedResource>("DynamicWatchedResource", topBar.transform);
+            bar.DynamicWatchedResource.Wrap = Ui("Wrap", bar.DynamicWatchedResource.transform);
+            bar.DynamicWatchedResource.Icon = Ui<Image>("Icon", bar.DynamicWatchedResource.Wrap.transform);
+            bar.DynamicWatchedResource.Amount = Ui<Text>("Amount", bar.DynamicWatchedResource.Wrap.transform);
+            // The pause and speed toggles: one group, the normal speed on.
+            var speed = Add<ToggleGroup>(Ui("Speed", topBar.transform));
+            bar.Resume = Ui<Toggle>("Resume", speed.transform);
+            bar.Time1 = Ui<Toggle>("Time1", speed.transform);
+            bar.Time2 = Ui<Toggle>("Time2", speed.transform);
+            bar.Time3 = Ui<Toggle>("Time3", speed.transform);
+            foreach (Toggle toggle in new[] { bar.Resume, bar.Time1, bar.Time2, bar.Time3 })
+            {
+                toggle.group = speed;
+            }
+            bar.Time1.isOn = true;
             Ui("TrainingItem", bar.TrainingsManagment.transform, typeof(TrainingItem));
 
             GameObject actions = Ui("ActionsMenu", canvas.transform, typeof(Animator));

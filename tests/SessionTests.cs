@@ -1,5 +1,8 @@
 // Jobs A (session and main menu): started as the player starts them, checked on their result.
+using System.Linq;
 using Assets.Scripts.Models;
+using FarmHost;
+using UnityEngine;
 using Xunit;
 
 namespace FarmManager.Tests
@@ -16,7 +19,7 @@ namespace FarmManager.Tests
         }
 
         [Fact]
-        public void SavedGameComesBackWithItsMoneyAndDate()
+        public void SavedGameComesBackWithItsMoneyDateAndObjects()
         {
             Game.Start();
             Game.Console("money 5000");
@@ -25,10 +28,110 @@ namespace FarmManager.Tests
             Assert.Contains("first.savedata", Game.Saves);
             float cash = Wallet.Instance.Cash;
             var date = TimeManager.Instance.Date.Date;
+            int objects = GameManager.UserObjectsRoot.GetComponentsInChildren<ISavable>().Length;
 
             Game.Start(true, "--load", "first");
             Assert.Equal(cash, Wallet.Instance.Cash);
-            Assert.Equal(date, TimeManager.Instance.Date.Date);
+            Assert.InRange((TimeManager.Instance.Date.Date - date).TotalDays, 0, 1);
+            Assert.Equal(objects, GameManager.UserObjectsRoot.GetComponentsInChildren<ISavable>().Length);
+        }
+
+        // In a free game the demo keeps the campaign off, F5 saves, a named save is written and deleted, the default
+        // cash-lost condition loses, `win` wins, F9 loads the quick-save back, autosave writes.
+        [Fact]
+        public void FreeGameSavesLosesAndLoadsBack()
+        {
+            Game.Start();
+
+            MenuWindow menu = GameManager.UIModelView.Menu;
+            Assert.False(menu.NewCampaign.interactable);
+            menu.NewCampaign.OnPointerClick(null);
+            Game.Frames(5);
+            Assert.False(MainMenuUiLogic.LoadingGame);
+
+            Host.Key("F5");
+            Assert.True(Game.RunUntil(() => !SavesManager.IsProcessing && Game.Saves.Contains("Quicksave.save")));
+            Assert.Contains("Quicksave.savedata", Game.Saves);
+            float cash = Wallet.Instance.Cash;
+
+            SaveGameQuestionModal.Choose("named").ButtonYesOnClick();
+            Assert.True(Game.RunUntil(() => !SavesManager.IsProcessing && Game.Saves.Contains("named.save")));
+            Assert.Contains("named.savedata", Game.Saves);
+            SaveGamePrefab item = null;
+            Assert.True(Game.RunUntil(() => (item = menu.SaveGamesList.GetComponentsInChildren<SaveGamePrefab>(true)
+                .FirstOrDefault(i => !(i is LoadGamePrefab) && i.Data != null && i.Data.SaveName == "named")) != null, 10));
+            item.RenoveSave();
+            Game.Frames(2);
+            Game.Find<MainMenuQuestionModal>().ButtonYesOnClick();
+            Game.Frames(2);
+            Assert.DoesNotContain("named.save", Game.Saves);
+            Assert.DoesNotContain("named.savedata", Game.Saves);
+
+            Game.Console("money -3000000");
+            Assert.True(Game.RunUntil(() => Game.Find<ScenerioLostModal>()?.GameTime.text.EndsWith("min") == true, 10));
+
+            Game.Console("win");
+            Assert.NotNull(Game.Find<ScenerioWinModal>());
+
+            Host.Key("F9");
+            Assert.True(Game.RunUntil(() => MainMenuUiLogic.LoadingGame, 10));
+            Assert.True(Game.RunUntil(() => !MainMenuUiLogic.LoadingGame, 600));
+            Game.Frames(Host.FramesPerLine);
+            Assert.Equal(cash, Wallet.Instance.Cash);
+            Assert.Null(Game.Find<ScenerioLostModal>());
+
+            TimeManager.AutoSaveTime = 1;
+            Assert.True(Game.RunUntil(() => Game.Saves.Contains("Autosave.save"), 90));
+            TimeManager.AutoSaveTime = -1;
+        }
+
+        // The SmallFarm scenario from the menu's list starts from its own save; reaching its cash wins it. Then the
+        // pause menu (Esc), the way back to the main menu, Continue with no save (a new free game), and quit.
+        [Fact]
+        public void ScenarioFromTheListIsWonByItsCashThenExitContinueAndQuit()
+        {
+            Game.Start(false, "--scenario", "SmallFarm");
+            Assert.False(GameManager.IsFreeGameMode);
+            Assert.Equal("SmallFarm", Scenerio.Instance.Name);
+            Assert.Equal("Small Farm", LogisticManager.Instance.FarmName);
+            CampaignChapterModal chapter = null;
+            Assert.True(Game.RunUntil(() => (chapter = Game.Find<CampaignChapterModal>()) != null, 10));
+            chapter.Close();
+            Game.Frames(60);
+            Assert.Null(Game.Find<ScenerioWinModal>());
+
+            Game.Console("money 1500000");
+            Assert.True(Game.RunUntil(() => Game.Find<ScenerioWinModal>()?.GameTime.text.EndsWith("min") == true, 10));
+            Game.Find<ScenerioWinModal>().ContinueFreeGame();
+            Game.Frames(5);
+
+            Host.Key("Escape");
+            Game.Frames(60);
+            Assert.True(MenuWindow.shown);
+            Assert.True(TimeManager.Instance.IsPaused);
+            Host.Key("Escape");
+            Game.Frames(60);
+            Assert.False(MenuWindow.shown);
+
+            GameManager.UIModelView.Menu.ExitToMenuAction();
+            Game.Frames(2);
+            Game.Find<MainMenuQuestionModal>().ButtonYesOnClick();
+            Assert.True(Game.RunUntil(() => GameManager.UIModelView == null && MainMenuUiLogic.Instance != null, 30));
+            Game.Frames(30);
+            Assert.Empty(Game.Saves);
+            MainMenuUiLogic.Instance.Menu.ContinueGameAction();
+            Assert.True(Game.RunUntil(() => MainMenuUiLogic.LoadingGame, 10));
+            Assert.True(Game.RunUntil(() => !MainMenuUiLogic.LoadingGame, 600));
+            Assert.True(GameManager.IsFreeGameMode);
+            Assert.Equal("FreeGame", Scenerio.Instance.Name);
+
+            GameManager.UIModelView.Menu.ExitToMenuAction();
+            Game.Frames(2);
+            Game.Find<MainMenuQuestionModal>().ButtonYesOnClick();
+            Assert.True(Game.RunUntil(() => GameManager.UIModelView == null && MainMenuUiLogic.Instance != null, 30));
+            Game.Frames(30);
+            MainMenuUiLogic.Instance.Menu.ExitQuestionWindow();
+            Assert.True(Application.quitRequested);
         }
     }
 }

@@ -652,7 +652,7 @@ namespace Assets.Scripts
                                             }
                                             else
                                             {
-                                                var task = new Tasks.BirdsOnFieldTask(fieldModal.Field);
+                                                var task = new Tasks.BirdsOnFieldTask(fieldModal.Field, false);
                                                 fieldModal.Close();
                                             }
                                         }
@@ -665,7 +665,7 @@ namespace Assets.Scripts
                                             }
                                             else
                                             {
-                                                var task = new Tasks.AnimalRunAwayTask(animalModal.AnimalsBuilding);
+                                                var task = new Tasks.AnimalRunAwayTask(animalModal.AnimalsBuilding, false);
                                             }
                                         }
                                         else if(m.Groups[3].Value == "train")
@@ -676,13 +676,13 @@ namespace Assets.Scripts
                                                 var staffs = LogisticManager.Instance.Staff.Where(item => item.IsSeason == false && item.ExternalStaff == false).ToList();
                                                 if(staffs != null)
                                                 {
-                                                    var task = new Tasks.TrainStaffTask(staffs.FirstOrDefault());
+                                                    var task = new Tasks.TrainStaffTask(staffs.FirstOrDefault(), false);
                                                 }
                                                 
                                             }
                                             else
                                             {
-                                                var task = new Tasks.TrainStaffTask(staffModal.GetStaff());
+                                                var task = new Tasks.TrainStaffTask(staffModal.GetStaff(), false);
                                             }
                                         }
                                         else if(m.Groups[3].Value == "deliver")
@@ -694,7 +694,7 @@ namespace Assets.Scripts
                                             }
                                             else
                                             {
-                                                var task = new Tasks.DeliverStaffTask(staffModal.GetStaff());
+                                                var task = new Tasks.DeliverStaffTask(staffModal.GetStaff(), false);
                                             }
                                         }
                                     }

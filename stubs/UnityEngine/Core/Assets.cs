@@ -72,10 +72,19 @@ namespace UnityEngine
                 return null;
             }
             var bundle = new AssetBundle { name = Path.GetFileName(path) };
-            using (JsonDocument doc = AssetLoader.Parse(path))
+            try
             {
-                JsonElement list = doc.RootElement.GetProperty("assets");
-                bundle.assets = AssetLoader.LoadSet(list.EnumerateArray().ToList(), path);
+                using (JsonDocument doc = AssetLoader.Parse(path))
+                {
+                    JsonElement list = doc.RootElement.GetProperty("assets");
+                    bundle.assets = AssetLoader.LoadSet(list.EnumerateArray().ToList(), path);
+                }
+            }
+            catch (JsonException)
+            {
+                // Not a bundle (e.g. a mod's .ini or .png beside the bundles).
+                Debug.LogError("Unable to read header from archive file: " + path);
+                return null;
             }
             return bundle;
         }

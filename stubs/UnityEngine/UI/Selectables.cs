@@ -80,6 +80,7 @@ namespace UnityEngine.UI
         }
 
         [SerializeField] private bool m_IsOn;
+        [SerializeField] private ToggleGroup m_Group;
         public ToggleEvent onValueChanged = new ToggleEvent();
 
         public bool isOn
@@ -90,8 +91,22 @@ namespace UnityEngine.UI
                 if (m_IsOn != value)
                 {
                     m_IsOn = value;
+                    if (value && m_Group != null)
+                    {
+                        m_Group.NotifyToggleOn(this);
+                    }
                     onValueChanged.Invoke(value);
                 }
+            }
+        }
+
+        public ToggleGroup group
+        {
+            get { return m_Group; }
+            set
+            {
+                m_Group = value;
+                value?.toggles.Add(this);
             }
         }
 
@@ -100,6 +115,23 @@ namespace UnityEngine.UI
             if (CanClick(eventData))
             {
                 isOn = !isOn;
+            }
+        }
+    }
+
+    // As in Unity: of the toggles of a group, the one turned on turns the others off.
+    public class ToggleGroup : UIBehaviour
+    {
+        internal readonly List<Toggle> toggles = new List<Toggle>();
+
+        internal void NotifyToggleOn(Toggle toggle)
+        {
+            foreach (Toggle other in toggles)
+            {
+                if (other != toggle)
+                {
+                    other.isOn = false;
+                }
             }
         }
     }

@@ -739,7 +739,7 @@ public class MarketModal : Modal
         if (resource != null)
             DrawResourcesGraph(resource.Resource);
 
-        Text tradeButtonText = TradeButton.GetComponentInChildren<Text>();
+        Text tradeButtonText = TradeButton.GetComponentInChildren<Text>(true);
         float tradeAmount = 0;
         if (resource != null && resource.Resource != null)
             tradeAmount = LogisticManager.Instance.GetAutotradeAmount(resource.Resource);

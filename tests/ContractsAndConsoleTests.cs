@@ -1,0 +1,172 @@
+// Jobs J (contracts, mods, developer console): one free game, booted with a small grain mod in the mods folder.
+using System;
+using System.IO;
+using System.Linq;
+using Assets.Scripts;
+using Assets.Scripts.Contracts;
+using Assets.Scripts.Buildings;
+using Assets.Scripts.Loans;
+using Assets.Scripts.Tasks;
+using Assets.Scripts.Models;
+using UnityEngine;
+using Xunit;
+
+namespace FarmManager.Tests
+{
+    public class ModdedGame
+    {
+        public const string Grain = "Testgrainmod";
+
+        // The mods folder is read once, at the start of a free game: the mod is there for the boot only.
+        public ModdedGame()
+        {
+            string mods = Path.Combine(Application.streamingAssetsPath, "mods");
+            string[] files = new[] { "main", "young", "harvest", "overriped", "icon" }.Select(n => Path.Combine(mods, Grain + "_" + n + ".png")).Append(Path.Combine(mods, Grain + ".ini")).ToArray();
+            byte[] png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
+            try
+            {
+                foreach (string file in files.Take(5))
+                {
+                    File.WriteAllBytes(file, png);
+                }
+                File.WriteAllText(files[5], "[Resource]\nName=" + Grain + "\nStorage=Seeds\n[Grain]\n[Plant]\nGrowingTime=3\n[Market]\nInitBasePrice=7.5\n");
+                Game.Start();
+            }
+            finally
+            {
+                foreach (string file in files)
+                {
+                    File.Delete(file);
+                }
+            }
+        }
+    }
+
+    public class ContractsAndConsoleTests : IClassFixture<ModdedGame>
+    {
+        [Fact]
+        public void ContractsOfEveryKindAreTakenPaidOnFulfilmentAndCancelledPastTheirDeadline()
+        {
+            var manager = ContractsManager.Instance;
+            // The console's "contract <n>" draws the random contract of kind n; 1 (buy machine) needs a garage, 10 (train) staff.
+            foreach (int kind in new[] { 0, 2, 3, 4, 5, 6, 7, 8, 9 })
+            {
+                Game.Console("contract " + kind);
+            }
+            var kinds = new[] { typeof(BuildContract), typeof(CreateAFieldContract), typeof(CutContract), typeof(GrowAnimalContract), typeof(HireAStaffContract), typeof(SellAnimalContract), typeof(SowingContract), typeof(TakeALoanContract), typeof(TakeAnimalResourceContract) };
+            Assert.All(kinds, kind => Assert.Contains(manager.ContractsActive, c => c.GetType() == kind && c.Status == ContractStatus.Active && c.Deadline.HasValue));
+
+            // Taking a loan fulfils the loan contract: the loan and the reward are paid.
+            var contract = manager.ContractsActive.OfType<TakeALoanContract>().Single();
+            Loan loan = GameManager.Wallet.AllAvailableLoans.First();
+            float cash = Wallet.Instance.Cash;
+            GameManager.UIModelView.OnTakeLoan(loan);
+            Assert.Equal(ContractStatus.Success, contract.Status);
+            Assert.Contains(contract, manager.ContractsEnded);
+            Assert.Equal(cash + loan.Amount + contract.MoneyReward, Wallet.Instance.Cash, 1f);
+
+            // Past their deadline (at most 90 days ahead) the others are cancelled unpaid.
+            var others = manager.ContractsActive.ToList();
+            cash = Wallet.Instance.Cash;
+            Game.Console("days 100");
+            Assert.All(others, c => Assert.Equal(ContractStatus.Failed, c.Status));
+            Assert.DoesNotContain(manager.ContractsActive, c => others.Contains(c));
+            Assert.True(Wallet.Instance.Cash <= cash);
+        }
+
+        [Fact]
+        public void GrainModFromTheModsFolderIsASeed()
+        {
+            SeedResource seed = GameManager.SeedResources.Single(s => s.DisplayName == ModdedGame.Grain);
+            Assert.Equal(7.5f, seed.InitialBasePrice);
+            Assert.Equal(3, seed.Plant.GrowingTime);
+            Assert.Equal(PlantType.Grain, seed.Plant.Type);
+            Assert.NotNull(seed.Sprite);
+        }
+
+        [Fact]
+        public void ConsoleCommandsChangeTheGameAndMistakesDoNotBreakIt()
+        {
+            float cash = Wallet.Instance.Cash;
+            Game.Console("money 1234");
+            Assert.Equal(cash + 1234f, Wallet.Instance.Cash, 1f);
+
+            DateTime date = TimeManager.Instance.Date;
+            Game.Console("days 3");
+            Assert.InRange((TimeManager.Instance.Date - date).TotalDays, 3, 4);
+
+            Game.Console("listseeds");
+            Assert.Contains("\n" + GameManager.SeedResources.First().DisplayName.ToLower(), Game.ConsoleText);
+
+            Game.Console("buildimmediate 1");
+            Assert.True(Building.BuildImmediateStatic);
+            Game.Console("buildimmediate 0");
+            Assert.False(Building.BuildImmediateStatic);
+
+            Game.Console("setweather Rainy");
+            Assert.Equal(WeatherType.Rainy, SeasonsManager.Instance.GetWeather());
+
+            // "history <n>" sells n grants of 0..n-1: a sale of nothing is not written.
+            cash = Wallet.Instance.Cash;
+            Game.Console("history 3");
+            Assert.Equal(2, Wallet.Instance.GetHistory().Count(h => h.Name == "TreeGrants"));
+            Assert.Equal(cash + 3f, Wallet.Instance.Cash, 1f);
+            Game.Console("clearhistory");
+            Assert.Empty(Wallet.Instance.GetHistory());
+
+            // "contract_random": a contract on the next day (a second one of a kind already taken is dropped: try again).
+            int contracts = ContractsManager.Instance.ContractsActive.Count;
+            for (int i = 0; i < 5 && ContractsManager.Instance.ContractsActive.Count == contracts; i++)
+            {
+                Game.Console("contract_random");
+                Assert.Equal(0, ContractsManager.Instance.NewContractWaitDays);
+                Game.Console("days 1");
+            }
+            Assert.True(ContractsManager.Instance.ContractsActive.Count > contracts);
+
+            float scale = Time.timeScale;
+            Game.Console("timescale 2");
+            Assert.Equal(2f, Time.timeScale);
+            Time.timeScale = scale;
+
+            // Mistakes: an unknown resource, a missing argument; the console answers and goes on.
+            Game.Console("addresource nosuchthing 5");
+            Assert.Contains("Could not find a resource of name: nosuchthing", Game.ConsoleText);
+            date = TimeManager.Instance.Date;
+            Game.Console("days");
+            Assert.True((TimeManager.Instance.Date - date).TotalDays < 1);
+            cash = Wallet.Instance.Cash;
+            Game.Console("money");
+            Assert.Equal(cash + 10000f, Wallet.Instance.Cash, 1f);
+        }
+    }
+
+    public class MiniTasksTests
+    {
+        // A farm with an owners house, a staff house and one hired staff (hiring fulfils a hire contract).
+        static Staff HireOnNewFarm()
+        {
+            Game.Start();
+            var house = (OwnersBuilding)Farm.Build("OwnersHouse", new Vector3(700, 0, 740));
+            var staffHouse = (StaffBuilding)Farm.Build("StaffHouse", new Vector3(780, 0, 740));
+            Assert.NotNull(house);
+            Assert.NotNull(staffHouse);
+            Game.Console("contract 5");
+            var hire = ContractsManager.Instance.ContractsActive.OfType<HireAStaffContract>().Single();
+            house.Hire(StaffHeader.Randomize(), staffHouse);
+            Assert.Equal(ContractStatus.Success, hire.Status);
+            Assert.True(Game.RunUntil(() => LogisticManager.Instance.Staff.Count > 0, 30f));
+            return LogisticManager.Instance.Staff.Single();
+        }
+
+        [Fact]
+        public void ConsoleTrainTaskIsSetForAStaff()
+        {
+            Staff staff = HireOnNewFarm();
+            Game.Console("task train");
+            var train = TaskManager.Instance.CurrentTasks.OfType<TrainStaffTask>().Single();
+            Assert.Equal(staff, train.Staff);
+            Assert.True(staff.Abilities[train.AbilityToTrain] < 1f);
+        }
+    }
+}
