@@ -140,6 +140,16 @@ namespace FarmHost
             {
                 Add(Go(type.Name, managers.transform), type);
             }
+            // The farm trainings, ids 1..55 as TrainingInfo.Benefit reads them; a next level of a factor follows the one before.
+            int[] nextLevels = { 2, 3, 5, 6, 9, 10, 12, 13, 15, 16, 18, 19, 21, 22, 29, 33, 34, 44, 45 };
+            var trainings = new TrainingInfo[55];
+            for (int i = 0; i < trainings.Length; i++)
+            {
+                int parent = System.Array.IndexOf(nextLevels, i + 1) >= 0 ? i : 0;
+                int level = parent == 0 ? 1 : trainings[parent - 1].Parent == 0 ? 2 : 3;
+                trainings[i] = new TrainingInfo { Id = i + 1, Parent = parent, Price = 10000f * level, TimeInDays = 10f * level };
+            }
+            managers.GetComponentInChildren<TrainingsManager>().Trainings = trainings;
             ForestRenderer forest = managers.GetComponentInChildren<ForestRenderer>();
             forest.QuadObject = Go("Quad", forest.transform, typeof(MeshFilter), typeof(MeshRenderer));
             forest.QuadObject.SetActive(false);
@@ -179,6 +189,7 @@ namespace FarmHost
 
             GameObject go = Go("Terrain " + x + "," + z, parent, typeof(Terrain), typeof(TerrainCollider));
             go.layer = LayerMask.NameToLayer("Terrain");
+            // 30 m down: TerrainGenerator's water line is 0.3 of the height (WaterHeight) and -0.3 m (WaterHeightAbsolute).
             go.transform.localPosition = new Vector3(x * CellSize, 0, z * CellSize);
             var terrain = go.GetComponent<Terrain>();
             terrain.terrainData = data;
@@ -200,6 +211,7 @@ namespace FarmHost
             ui.cursorDemolish = new Texture2D(32, 32) { name = "cursorDemolish" };
             ui.cursorRenovation = new Texture2D(32, 32) { name = "cursorRenovation" };
             ui.cursorDefault = new Texture2D(32, 32) { name = "cursorDefault" };
+            Object.Instantiate(Resources.Load<TooltipsPanel>("HUD/TooltipsPanel")).transform.SetParent(canvas.transform, false);
 
             GameObject topBar = Ui("TopBar", canvas.transform, typeof(Animator));
             var bar = Add<TopBar>(topBar);

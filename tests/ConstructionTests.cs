@@ -1,8 +1,11 @@
 // Jobs D (construction and land): started as the player starts them, checked on their result.
 using System.Linq;
 using Assets.Scripts;
+using Assets.Scripts.Buildings;
 using Assets.Scripts.Models;
 using UnityEngine;
+using Assets.Scripts.Foliage;
+using UnityEngine.UI;
 using Xunit;
 
 namespace FarmManager.Tests
@@ -12,7 +15,7 @@ namespace FarmManager.Tests
         [Fact]
         public void BuildingsAndFieldsArePaidAndPlacedByTheirRules()
         {
-            Game.Start();
+            Game.Start(false, "--seed", "1234");
             float cash = Wallet.Instance.Cash;
             Building house = Farm.Build("OwnersHouse", new Vector3(740, 0, 800));
             Assert.NotNull(house);
@@ -20,7 +23,8 @@ namespace FarmManager.Tests
             Assert.Equal(cash - 50000f, Wallet.Instance.Cash);
             Assert.Null(Farm.Build("OwnersHouse", new Vector3(800, 0, 830)));
 
-            Assert.NotNull(Farm.Build("Warehouse", new Vector3(800, 0, 800)));
+            Building warehouse = Farm.Build("Warehouse", new Vector3(800, 0, 800));
+            Assert.NotNull(warehouse);
             Assert.Equal(cash - 90000f, Wallet.Instance.Cash);
 
             // A field pays 5 per square metre; a click without a drag is refused, a short drag widened to 10 m.
@@ -31,11 +35,270 @@ namespace FarmManager.Tests
             Field widened = Farm.NewField(new Vector3(800, 0, 720), 5, 5);
             Assert.Equal(10f, Mathf.Round(widened.GetComponent<BoxCollider>().bounds.size.x));
 
-            // Not enough money: the wind turbine (90000) is not placed.
+            // A long drag is cut to the small owner's house's 50 m; no field over the plot's edge or over a building.
+            Field large = Farm.NewField(new Vector3(720, 0, 840), 70, 70);
+            Assert.Equal(50f, Mathf.Round(large.GetComponent<BoxCollider>().bounds.size.z));
+            Assert.Null(Farm.NewField(new Vector3(870, 0, 700), 20, 20));
+            Assert.Null(Farm.NewField(warehouse.transform.position, 20, 20));
+
+            // Not enough money: the wind turbine (90000) is not placed (once the trees under the fields are cut and sold).
+            Settle();
             Game.Console("money " + (int)(89000f - Wallet.Instance.Cash));
             Assert.Equal(89000f, Wallet.Instance.Cash);
             Assert.Null(Farm.Build("WindTurbine", new Vector3(820, 0, 820)));
             Assert.Equal(89000f, Wallet.Instance.Cash);
+        }
+
+        // Runs until the trees cut under new buildings, fields and roads are down (each sold for 100).
+        internal static void Settle()
+        {
+            Assert.True(Game.RunUntil(() => Object.FindObjectsOfType<TreeCutter>().Length == 0, 30f));
+        }
+
+        // The point nearest (x, z) on an 8 m grid within 16 m that has no tree within 20 m, so that none stands in the way of a click.
+        internal static Vector3 OpenSpot(float x, float z)
+        {
+            var trees = ForestRenderer.Instance.GetTrees().Where(t => t != null).Select(t => t.transform.position).ToList();
+            int[] steps = { 0, 8, -8, 16, -16 };
+            foreach (int dz in steps)
+            {
+                foreach (int dx in steps)
+                {
+                    if (!trees.Any(t => Mathf.Abs(t.x - x - dx) < 20f && Mathf.Abs(t.z - z - dz) < 20f))
+                    {
+                        return new Vector3(x + dx, 0, z + dz);
+                    }
+                }
+            }
+            return new Vector3(x, 0, z);
+        }
+
+        // Demolish mode from the actions menu, a click on the point of the world (a building's body, the ground under
+        // a field, road or tree), then Escape ends the mode.
+        internal static void Demolish(Vector3 point)
+        {
+            ActionsMenu.Instance.Demolish();
+            Input.mousePosition = Camera.main.WorldToScreenPoint(point);
+            Game.Frames(2);
+            Input.PressMouseButton(0);
+            Game.Frames(1);
+            Input.ReleaseMouseButton(0);
+            Game.Frames(2);
+            FarmHost.Host.Key("Escape");
+        }
+
+        // F2 and the paved road's button, then a drag on the terrain from one cell to the other; Escape puts the selector away.
+        internal static void Road(Vector2 from, Vector2 to)
+        {
+            FarmHost.Host.Key("F2");
+            ActionsMenu.Instance.Road("Paved");
+            Farm.PointAt(from.x, from.y);
+            Game.Frames(3);
+            Input.PressMouseButton(0);
+            Game.Frames(2);
+            Farm.PointAt(to.x, to.y);
+            Game.Frames(20);
+            Input.ReleaseMouseButton(0);
+            Game.Frames(3);
+            FarmHost.Host.Key("Escape");
+        }
+    }
+
+    public class ConstructionFarm
+    {
+        public readonly Building House;
+
+        public ConstructionFarm()
+        {
+            Game.Start(false, "--seed", "1234");
+            House = Farm.Build("OwnersHouse", new Vector3(740, 0, 800));
+        }
+    }
+
+    // One seeded farm with the owner's house; each test works on its own part of it.
+    public class ConstructionTestsOnOneFarm : IClassFixture<ConstructionFarm>
+    {
+        readonly ConstructionFarm farm;
+
+        public ConstructionTestsOnOneFarm(ConstructionFarm farm)
+        {
+            this.farm = farm;
+        }
+
+        // Demolish mode: a built warehouse gives back 25 %, one under construction all of it; a field without crop goes at once.
+        [Fact]
+        public void DemolishRefundsBuildingsAndRemovesFieldsAndRoads()
+        {
+            Building built = Farm.Build("Warehouse", ConstructionTests.OpenSpot(800, 840));
+            Building unfinished = Farm.Build("Warehouse", ConstructionTests.OpenSpot(800, 800), false);
+            ConstructionTests.Settle();
+            float cash = Wallet.Instance.Cash;
+            ConstructionTests.Demolish(built.transform.position);
+            Assert.True(built == null);
+            Assert.Equal(cash + 10000f, Wallet.Instance.Cash);
+            ConstructionTests.Demolish(unfinished.transform.position);
+            Assert.True(unfinished == null);
+            Assert.Equal(cash + 50000f, Wallet.Instance.Cash);
+
+            Vector3 p = ConstructionTests.OpenSpot(700, 730);
+            Field field = Farm.NewField(p, 20, 20);
+            ConstructionTests.Demolish(Farm.Ground(p.x, p.z));
+            Assert.True(Game.RunUntil(() => field == null, 5f));
+
+            // A paved road of 40 m: 11 pieces of 4 m, paid 10 + 10 per 4 m along the slope; one piece demolished.
+            ConstructionTests.Settle();
+            p = ConstructionTests.OpenSpot(780, 714);
+            float x = Mathf.Floor(p.x / 4f) * 4f + 2f;
+            int roads = RoadsManager.Instance.Roads.Count;
+            cash = Wallet.Instance.Cash;
+            ConstructionTests.Road(new Vector2(x, p.z - 20f), new Vector2(x, p.z + 20f));
+            Assert.Equal(roads + 11, RoadsManager.Instance.Roads.Count);
+            Assert.InRange(cash - Wallet.Instance.Cash, 110f, 115f);
+            ConstructionTests.Demolish(Farm.Ground(x, p.z));
+            Game.Frames(2);
+            Assert.Equal(roads + 10, RoadsManager.Instance.Roads.Count);
+        }
+
+        // A decorative tree (300) becomes a tree of the forest; in demolish mode a click cuts it, sold for 100.
+        [Fact]
+        public void TreesArePlantedAndCutOnOwnedLand()
+        {
+            Assert.True(Game.RunUntil(() => SavesManager.MasterRoadCreated, 30f));
+            ConstructionTests.Settle();
+            var before = ForestRenderer.Instance.GetTrees();
+            float cash = Wallet.Instance.Cash;
+            Game.Console("buildimmediate 1");
+            UiManager.Instance.Building(GameManager.Buildings.First(b => b.Name == "DecorativeTree").gameObject);
+            for (int i = 0; i < 6 && Wallet.Instance.Cash == cash; i++)
+            {
+                Farm.Click(700 + 6 * i, 840);
+            }
+            if (Object.FindObjectOfType<Assets.Selectors.Selector>() != null)
+            {
+                FarmHost.Host.Key("Escape");
+            }
+            Assert.Equal(cash - 300f, Wallet.Instance.Cash);
+            var planted = ForestRenderer.Instance.GetTrees().Except(before).Single();
+
+            ConstructionTests.Demolish(Farm.Ground(planted.transform.position.x, planted.transform.position.z));
+            Assert.True(Game.RunUntil(() => planted == null, 30f));
+            Assert.Equal(cash - 200f, Wallet.Instance.Cash);
+        }
+
+        // A click on the glasshouse opens its field's modal; the auto-watering button pays for it once and hides.
+        [Fact]
+        public void GlasshouseGetsAutoWateringFromItsFieldModal()
+        {
+            var glasshouse = (GlasshouseBuilding)Farm.Build("Glasshouse", new Vector3(740, 0, 690));
+            ConstructionTests.Settle();
+            Vector3 p = glasshouse.transform.position;
+            Farm.Click(p.x, p.z);
+            FieldModal modal = Object.FindObjectOfType<FieldModal>();
+            Button button = modal.GetComponentsInChildren<Button>(true).First(b => b.name == "AutowateringUpgrade");
+            float cash = Wallet.Instance.Cash;
+            button.OnPointerClick(null);
+            Assert.True(glasshouse.HasUpgrade("autowatering"));
+            Assert.Equal(cash - GlasshouseBuilding.AutoWateringUpgradePrice, Wallet.Instance.Cash);
+            Assert.False(button.gameObject.activeSelf);
+            modal.Close();
+        }
+    }
+
+    public class OwnersHouseFarm
+    {
+        public float UpgradePaid = -1f;
+
+        public OwnersHouseFarm()
+        {
+            Game.Start(false, "--seed", "1234");
+            Farm.Build("OwnersHouse", new Vector3(740, 0, 800));
+        }
+    }
+
+    // The owner's house chain (S, then M): its modal's upgrade tab and, from M on, buying land up to the demo's 3 plots.
+    public class OwnersHouseTests : IClassFixture<OwnersHouseFarm>
+    {
+        readonly OwnersHouseFarm farm;
+
+        public OwnersHouseTests(OwnersHouseFarm farm)
+        {
+            this.farm = farm;
+        }
+
+        static OwnersBuilding House => LogisticManager.Instance.GetAllBuildings<OwnersBuilding>().Single();
+
+        static OwnersBuildingModal Open()
+        {
+            House.ShowModal();
+            Game.Frames(3);
+            return Object.FindObjectOfType<OwnersBuildingModal>();
+        }
+
+        // Once per farm: the S house's upgrade tab, its OK pays the next house's price, the old house gives way to the larger one.
+        void Upgrade()
+        {
+            if (farm.UpgradePaid >= 0f)
+            {
+                return;
+            }
+            Game.Console("money 200000");
+            OwnersBuilding old = House;
+            Assert.Equal(BuildingSize.S, old.BuildingSize);
+            OwnersBuildingModal modal = Open();
+            Assert.True(modal.UpgradeTab.activeSelf);
+            modal.UpgradeTab.GetComponent<Toggle>().OnPointerClick(null);
+            Game.Frames(3);
+            Assert.True(modal.OkButton.interactable);
+            float cash = Wallet.Instance.Cash;
+            modal.OkButton.OnPointerClick(null);
+            farm.UpgradePaid = cash - Wallet.Instance.Cash;
+            Assert.True(Game.RunUntil(() => old == null && modal == null, 10f));
+        }
+
+        [Fact]
+        public void UpgradePaysAndReplacesTheOwnersHouse()
+        {
+            Upgrade();
+            Assert.Equal(BuildingSize.M, House.BuildingSize);
+            // The M house's price, less the 25 % the old house's demolition gives back.
+            Assert.Equal(House.GetPrice - 50000f / 4f, farm.UpgradePaid);
+            Assert.True(Game.RunUntil(() => !House.IsBeingBuilt, 30f));
+        }
+
+        // Buy land from the M house: a click on a neighbouring plot, the modal's buy button pays the price it shows
+        // (40000 for the 2nd plot, then half of it more ×1.25^(owned-1)); the demo refuses a 4th.
+        [Fact]
+        public void BuyLandPaysPerPlotUpToTheDemoLimit()
+        {
+            Upgrade();
+            Game.Console("money 200000");
+            UserField land = TerrainGrid.Instance.UserField;
+            OwnersBuildingModal modal = Open();
+            Assert.True(modal.BuyNewLand.interactable);
+            modal.BuyNewLand.OnPointerClick(null);
+            Game.Frames(3);
+            Assert.True(land.BuingMode);
+            float[] prices = { 40000f, 65000f, 0f };
+            for (int i = 0; i < 3; i++)
+            {
+                UserFieldItem plot = land.UserFields.First(u => u.CanBuy);
+                Input.mousePosition = Camera.main.WorldToScreenPoint(plot.Position);
+                Game.Frames(2);
+                Input.PressMouseButton(0);
+                Game.Frames(1);
+                Input.ReleaseMouseButton(0);
+                Game.Frames(2);
+                BuyNewLandModal buy = Object.FindObjectOfType<BuyNewLandModal>();
+                float cash = Wallet.Instance.Cash;
+                Assert.Equal(i < 2, buy.ButtonBuy.interactable);
+                buy.ButtonBuy.OnPointerClick(null);
+                Game.Frames(2);
+                Assert.Equal(prices[i], cash - Wallet.Instance.Cash);
+                Assert.Equal(i < 2, plot.Owned);
+            }
+            Assert.Equal(3, land.UserFields.Count(u => u.Owned));
+            FarmHost.Host.Key("Escape");
+            Assert.False(land.BuingMode);
         }
     }
 }

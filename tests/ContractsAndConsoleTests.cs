@@ -9,6 +9,7 @@ using Assets.Scripts.Loans;
 using Assets.Scripts.Tasks;
 using Assets.Scripts.Models;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace FarmManager.Tests
@@ -141,32 +142,103 @@ namespace FarmManager.Tests
         }
     }
 
-    public class MiniTasksTests
+    // A farm with an owners house, a staff house and one hired staff (hiring fulfils a hire contract).
+    public class HiredFarm
     {
-        // A farm with an owners house, a staff house and one hired staff (hiring fulfils a hire contract).
-        static Staff HireOnNewFarm()
+        public Staff Staff;
+        public OwnersBuilding House;
+
+        public HiredFarm()
         {
             Game.Start();
-            var house = (OwnersBuilding)Farm.Build("OwnersHouse", new Vector3(700, 0, 740));
+            House = (OwnersBuilding)Farm.Build("OwnersHouse", new Vector3(700, 0, 740));
             var staffHouse = (StaffBuilding)Farm.Build("StaffHouse", new Vector3(780, 0, 740));
-            Assert.NotNull(house);
+            Assert.NotNull(House);
             Assert.NotNull(staffHouse);
             Game.Console("contract 5");
             var hire = ContractsManager.Instance.ContractsActive.OfType<HireAStaffContract>().Single();
-            house.Hire(StaffHeader.Randomize(), staffHouse);
+            House.Hire(StaffHeader.Randomize(), staffHouse);
             Assert.Equal(ContractStatus.Success, hire.Status);
             Assert.True(Game.RunUntil(() => LogisticManager.Instance.Staff.Count > 0, 30f));
-            return LogisticManager.Instance.Staff.Single();
+            Staff = LogisticManager.Instance.Staff.Single();
+        }
+    }
+
+    public class MiniTasksTests : IClassFixture<HiredFarm>
+    {
+        readonly HiredFarm farm;
+
+        public MiniTasksTests(HiredFarm farm)
+        {
+            this.farm = farm;
         }
 
+        // The console's train and deliver tasks for the staff of the open staff modal, finished from the modal: the
+        // hand-over pays the "DeliveryPackage" reward, the task's training is free; the success panel shows. Birds
+        // With no task left, the manager draws one within its days. Birds are set on the open field.
         [Fact]
-        public void ConsoleTrainTaskIsSetForAStaff()
+        public void TasksAreFinishedAndRewardedAndTheManagerDrawsOne()
         {
-            Staff staff = HireOnNewFarm();
+            Staff staff = farm.Staff;
+            staff.ShowModal();
+            Game.Frames(5);
+            StaffModal modal = Game.Find<StaffModal>();
             Game.Console("task train");
+            Game.Console("task deliver");
             var train = TaskManager.Instance.CurrentTasks.OfType<TrainStaffTask>().Single();
+            var deliver = TaskManager.Instance.CurrentTasks.OfType<DeliverStaffTask>().Single();
             Assert.Equal(staff, train.Staff);
-            Assert.True(staff.Abilities[train.AbilityToTrain] < 1f);
+            Assert.Equal(staff, deliver.Staff);
+            Assert.True(staff.HasDeliveryPackage);
+            float level = staff.Abilities[train.AbilityToTrain];
+            float cash = Wallet.Instance.Cash;
+            modal.Delivery.GetComponent<Button>().onClick.Invoke();
+            AbilitiesListItem ability = modal.AbilitiesContainer.GetComponentsInChildren<AbilitiesListItem>().Single(i => i.Name.text == train.AbilityToTrain.LocalizedName);
+            ability.PriceText.transform.parent.GetComponent<Button>().onClick.Invoke();
+            Assert.True(Game.RunUntil(() => TaskManager.Instance.CurrentTasks.Count == 0, 5f));
+            Assert.False(staff.HasDeliveryPackage);
+            Assert.True(staff.Abilities[train.AbilityToTrain] > level);
+            float reward = Wallet.Instance.GetHistory().Single(h => h.Name == "DeliveryPackage").Amount;
+            Assert.InRange(reward, 50f, 250f);
+            Assert.Equal(cash + reward, Wallet.Instance.Cash, 1f);
+            Assert.NotNull(Game.Find<SuccessPanel>());
+            modal.Close();
+
+            Time.timeScale = 200f;
+            Assert.True(Game.RunUntil(() => TaskManager.Instance.CurrentTasks.Count > 0, 90f));
+            Time.timeScale = 1f;
+            MiniTask drawn = TaskManager.Instance.CurrentTasks.Single();
+            Assert.True(drawn is DeliverStaffTask || drawn is TrainStaffTask);
+
+            // Birds come to the open field (they never land here: the stand-in runs no bird animator controller).
+            Field field = Farm.NewField(new Vector3(740, 0, 720), 20, 20);
+            Assert.NotNull(field);
+            field.ShowModal();
+            Game.Frames(5);
+            Game.Console("task bird");
+            Assert.Contains(TaskManager.Instance.CurrentTasks, t => t is BirdsOnFieldTask b && b.field == field);
+            Assert.True(field.birdsOnField);
+            Assert.NotEmpty(field.GetComponentsInChildren<ExternalBird>());
+        }
+
+        // A contract rejected from the owners house's contracts tab.
+        [Fact]
+        public void ContractIsRejectedFromTheOwnersHouseList()
+        {
+            Game.Console("contract 7");
+            var sowing = ContractsManager.Instance.ContractsActive.OfType<SowingContract>().Last();
+            GameManager.UIModelView.ShowOwnersBuildingView(OwnersBuildingModal.ContractsView);
+            // The list shows the active contracts in their order, each with its reject button.
+            OwnersBuildingModal modal = null;
+            ContractListItem[] items = null;
+            Assert.True(Game.RunUntil(() => (modal = Game.Find<OwnersBuildingModal>()) != null
+                && (items = modal.Contracts.GetComponentsInChildren<ContractListItem>().Where(i => i.RejectButton.activeSelf).ToArray()).Length == ContractsManager.Instance.ContractsActive.Count, 10f));
+            items[ContractsManager.Instance.ContractsActive.IndexOf(sowing)].RejectButton.GetComponent<Button>().onClick.Invoke();
+            Assert.Equal(ContractStatus.Rejected, sowing.Status);
+            Assert.DoesNotContain(sowing, ContractsManager.Instance.ContractsActive);
+            Assert.Contains(sowing, ContractsManager.Instance.ContractsEnded);
+            modal.Close();
+            Game.Frames(2);
         }
     }
 }

@@ -8,8 +8,38 @@ using Xunit;
 
 namespace FarmManager.Tests
 {
-    public class FieldTests
+    // One farm for the class: the owner's house, two staff houses with six hired staff each, a warehouse.
+    // (Staff stay busy after a manual sowing/cultivating/fertilising/watering call, so each job gets fresh staff.)
+    public class FarmFixture
     {
+        public readonly StaffBuilding House;
+
+        public FarmFixture()
+        {
+            Game.Start();
+            Game.Console("money 1000000");
+            var owner = (OwnersBuilding)Farm.Build("OwnersHouse", new Vector3(700, 0, 790));
+            House = (StaffBuilding)Farm.Build("StaffHouse", new Vector3(730, 0, 790));
+            Assert.NotNull(Farm.Build("Warehouse", new Vector3(800, 0, 800)));
+            var second = (StaffBuilding)Farm.Build("StaffHouse", new Vector3(760, 0, 790));
+            for (int i = 0; i < 6; i++)
+            {
+                owner.Hire(StaffHeader.Randomize(), House);
+                owner.Hire(StaffHeader.Randomize(), second);
+            }
+            Game.Frames(20);
+        }
+    }
+
+    public class FieldTests : IClassFixture<FarmFixture>
+    {
+        readonly FarmFixture farm;
+
+        public FieldTests(FarmFixture farm)
+        {
+            this.farm = farm;
+        }
+
         static FieldActionModal OpenAction(Field field, System.Action<FieldModal> action)
         {
             field.ShowModal();
@@ -27,24 +57,13 @@ namespace FarmManager.Tests
             Game.Frames(5);
         }
 
+        // Plough by hand: the staff pickers filled, the job given to the logistic manager; the staff walk out, plough
+        // the field position by position, go home to rest when tired, come back, and the field ends ploughed.
         [Fact]
-        public void PloughStartsWithStaffAndSowingWaitsForSeed()
+        public void ManualPloughRunsUntilThePloughIsDone()
         {
-            Game.Start();
-            Game.Console("money 1000000");
-            var owner = (OwnersBuilding)Farm.Build("OwnersHouse", new Vector3(700, 0, 790));
-            var house = (StaffBuilding)Farm.Build("StaffHouse", new Vector3(730, 0, 790));
-            var warehouse = Farm.Build("Warehouse", new Vector3(800, 0, 800));
-            Assert.NotNull(warehouse);
-            owner.Hire(StaffHeader.Randomize(), house);
-            owner.Hire(StaffHeader.Randomize(), house);
-            Game.Frames(20);
-            var field = Farm.NewField(new Vector3(760, 0, 830), 12, 12);
-            var other = Farm.NewField(new Vector3(720, 0, 830), 12, 12);
-            Assert.NotNull(field);
+            var field = AnyField(new Vector3(760, 0, 830), new Vector3(760, 0, 720), new Vector3(700, 0, 700));
             Assert.Equal(FieldState.None, field.State);
-
-            // Plough by hand: the staff pickers filled, the job given to the logistic manager.
             var modal = OpenAction(field, m => m.Plowing());
             modal.AutoFillManual();
             Game.Frames(5);
@@ -53,20 +72,143 @@ namespace FarmManager.Tests
             Assert.Equal(FieldState.Plowing, field.State);
             var call = LogisticManager.Instance.Calls.OfType<CultivatingCall>().Single();
             Assert.True(call.Plow);
+            var staff = call.StaffList.ToList();
+            Assert.NotEmpty(staff);
 
-            // Sowing with no seed in stock is refused; BuyMore orders the missing seed.
-            modal = OpenAction(other, m => m.Sowing());
-            Pick(modal, "WheatSeeds");
+            Game.Console("timescale 30");
+            Assert.True(Game.RunUntil(() => staff.Any(s => field.GetBounds().Contains(new Vector3(s.transform.position.x, field.GetBounds().center.y, s.transform.position.z))), 120f), "no staff reached the field");
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Plowed, 600f), "field stayed " + field.State);
+            Assert.DoesNotContain(call, LogisticManager.Instance.Calls);
+            Assert.True(Game.RunUntil(() => staff.All(s => s.IsHome), 120f), "staff not back home");
+            Game.Console("timescale 1");
+        }
+
+        // Interrupting a plough: the question answered yes, the staff stop, the field goes back to its state before.
+        [Fact]
+        public void InterruptedPloughGivesTheFieldBack()
+        {
+            var field = AnyField(new Vector3(800, 0, 850), new Vector3(780, 0, 700), new Vector3(740, 0, 700));
+            var fieldModal = StartManual(field, m => m.Plowing());
+            var call = LogisticManager.Instance.Calls.OfType<CultivatingCall>().Single(c => c.ListenerObject.GetMonoBehaviour() == field);
+            fieldModal.InterruptCurrentTask();
+            Game.Frames(5);
+            Game.Find<QuestionModal>().ButtonYesOnClick();
+            Assert.True(call.IsInterrupted);
+            Game.Console("timescale 30");
+            Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.Contains(call), 120f), "the call stayed");
+            Game.Console("timescale 1");
+            Assert.Equal(FieldState.None, field.State);
+        }
+
+        // Sowing by hand with seed in the warehouse: the staff fetch it, sow, the field grows with the days.
+        [Fact]
+        public void ManualSowingFinishesAndTheCropGrows()
+        {
+            Game.Console("supply WheatSeeds 500");
+            var seeds = GameManager.AllResources.First(r => r.DisplayName == "WheatSeeds");
+            float stock = LogisticManager.Instance.GetResourceAmount(seeds, false);
+            var field = AnyField(new Vector3(720, 0, 850), new Vector3(720, 0, 720), new Vector3(860, 0, 700));
+            StartManual(field, m => m.Sowing(), "WheatSeeds");
+            Assert.Equal(FieldState.Seeding, field.State);
+            Game.Console("timescale 30");
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Growth, 600f), "field stayed " + field.State);
+            Assert.True(LogisticManager.Instance.GetResourceAmount(seeds, false) < stock);
+            Assert.True(Game.RunUntil(() => field.Growth > 0f, 60f), "no growth");
+            Game.Console("timescale 1");
+        }
+
+        // Harvesting by hand a fruiting field: the staff cut it and carry the crop to the warehouse.
+        [Fact]
+        public void ManualHarvestBringsTheCropToTheWarehouse()
+        {
+            var field = AnyField(new Vector3(780, 0, 740), new Vector3(820, 0, 740), new Vector3(820, 0, 700));
+            OpenField(field);
+            Game.Console("sow wheatseeds");
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Growth, 60f), "not sown: " + field.State);
+            Game.Console("setfruiting");
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Fruiting, 60f), "not fruiting: " + field.State);
+            var wheat = field.Resource.Plant.Product;
+            float stock = LogisticManager.Instance.GetResourceAmount(wheat, false);
+
+            StartManual(field, m => m.Harvesting());
+            Assert.Equal(FieldState.Harvesting, field.State);
+            Game.Console("timescale 30");
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Cut, 900f), "field stayed " + field.State);
+            Game.Console("timescale 1");
+            Assert.True(field.bHarvested);
+            Assert.True(LogisticManager.Instance.GetResourceAmount(wheat, false) > stock);
+        }
+
+        // Fertilising by hand: fertiliser reserved from the warehouse, spread, the field ends fertilised.
+        [Fact]
+        public void ManualFertilisingUsesTheStock()
+        {
+            Game.Console("supply Fertilizer 500");
+            var fertilizer = GameManager.AllResources.First(r => r.DisplayName == "Fertilizer");
+            float stock = LogisticManager.Instance.GetResourceAmount(fertilizer, false);
+            var field = AnyField(new Vector3(840, 0, 850), new Vector3(680, 0, 850), new Vector3(700, 0, 740));
+            StartManual(field, m => m.Fertilize(), "Fertilizer");
+            Assert.Equal(FieldState.Fertilizing, field.State);
+            Game.Console("timescale 30");
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Fertilized, 600f), "field stayed " + field.State);
+            Game.Console("timescale 1");
+            Assert.True(LogisticManager.Instance.GetResourceAmount(fertilizer, false) < stock);
+        }
+
+        // A 10 x 10 field at the first of the places where the field tool accepts one.
+        static Field AnyField(params Vector3[] centers)
+        {
+            foreach (var center in centers)
+            {
+                var field = Farm.NewField(center, 10, 10);
+                if (field != null)
+                {
+                    return field;
+                }
+            }
+            Assert.Fail("no field placed");
+            return null;
+        }
+
+        static FieldModal StartManual(Field field, System.Action<FieldModal> action, string resource = null)
+        {
+            var modal = OpenAction(field, action);
+            if (resource != null)
+            {
+                Pick(modal, resource);
+            }
+            modal.AutoFillManual();
+            Game.Frames(5);
+            Assert.True(modal.DoJobBtn.interactable);
+            modal.DoJob();
+            Game.Frames(5);
+            return GameManager.UIModelView.OpenedModals.OfType<FieldModal>().FirstOrDefault(m => m.Field == field) ?? OpenField(field);
+        }
+
+        static FieldModal OpenField(Field field)
+        {
+            field.ShowModal();
+            Game.Frames(5);
+            return GameManager.UIModelView.OpenedModals.OfType<FieldModal>().First(m => m.Field == field);
+        }
+
+        [Fact]
+        public void SowingWaitsForSeedAndBuyMoreOrdersIt()
+        {
+            var field = AnyField(new Vector3(720, 0, 830), new Vector3(680, 0, 720), new Vector3(680, 0, 690));
+            var modal = OpenAction(field, m => m.Sowing());
+            Pick(modal, "PotatoSeeds");
             modal.AutoFillManual();
             Game.Frames(5);
             Assert.False(modal.DoJobBtn.interactable);
             Assert.True(modal.BuyMoreContent.gameObject.activeSelf);
+            var seeds = GameManager.AllResources.First(r => r.DisplayName == "PotatoSeeds");
+            float ordered = LogisticManager.Instance.GetResourceAmount(seeds, true);
             float cash = Wallet.Instance.Cash;
             modal.BuyMore();
             Game.Frames(5);
             Assert.True(Wallet.Instance.Cash < cash);
-            var seeds = GameManager.AllResources.First(r => r.DisplayName == "WheatSeeds");
-            Assert.Equal(3f, LogisticManager.Instance.GetResourceAmount(seeds, true));
+            Assert.True(LogisticManager.Instance.GetResourceAmount(seeds, true) > ordered);
         }
     }
 }

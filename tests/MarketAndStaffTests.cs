@@ -1,4 +1,4 @@
-// Jobs H and I (market prices, loans, staff): started as the player starts them, checked on their result.
+// Jobs H and I (market prices, loans, economy, staff, trainings): started as the player starts them, checked on their result.
 using System.Linq;
 using Assets.Scripts.Buildings;
 using Assets.Scripts.Models;
@@ -40,33 +40,180 @@ namespace FarmManager.Tests
             }
         }
 
-        [Fact]
-        public void LoanIsPaidOutAndRepaidInMonthlyInstalments()
+        static OwnersBuildingModal OwnersView(int view)
         {
-            var loan = GameManager.Loans.OrderBy(l => l.Amount).First();
-            GameManager.UIModelView.OnTakeLoan(loan);
-            Assert.Contains(Wallet.Instance.GetHistory(), t => t.Name == "Loan" && t.Amount == loan.Amount);
-            var taken = Wallet.Instance.TakenLoans.Keys.Single(l => l.Amount == loan.Amount);
-            Assert.Equal(0, taken.InstallmentPaid);
+            LogisticManager.Instance.GetAllBuildings<OwnersBuilding>().Single().ShowModalWithView(view);
+            Game.Frames(10);
+            return GameManager.UIModelView.Modals.GetComponentInChildren<OwnersBuildingModal>();
+        }
 
-            // Two game hours before the next month begins.
+        static Staff Hire()
+        {
+            var before = LogisticManager.Instance.Staff.ToList();
+            LogisticManager.Instance.GetAllBuildings<OwnersBuilding>().Single().Hire(StaffHeader.Randomize(), null);
+            Game.Frames(5);
+            return LogisticManager.Instance.Staff.Except(before).Single();
+        }
+
+        [Fact]
+        public void LoansNeedTheTrainingThenArePaidOutAndRepaidMonthly()
+        {
+            var modal = OwnersView(6);
+            Assert.True(modal.NewLoanNeedTraining.activeSelf);
+            Assert.False(modal.NewLoanContainer.activeSelf);
+
+            modal.Close();
+            Game.Frames(2);
+            Game.Console("finishtraining 28");
+            modal = OwnersView(6);
+            var items = modal.LoansListContainer.GetComponentsInChildren<LoansToTakeOutListItem>();
+            Assert.Equal(GameManager.Loans.Count(), items.Length);
+            Assert.False(items.Single(i => i.Amount.text == "1000000").TakeButton.interactable);
+            float cash = Wallet.Instance.Cash;
+            items.Single(i => i.Amount.text == "50000").TakeButton.onClick.Invoke();
+            Assert.Equal(cash + 50000f, Wallet.Instance.Cash);
+            var taken = Wallet.Instance.TakenLoans.Keys.Single(l => l.Amount == 50000f);
+            Assert.Equal(0, taken.InstallmentPaid);
+            modal = OwnersView(7);
+            Assert.Single(modal.LoansHistory.GetComponentsInChildren<TableItem>());
+            modal.Close();
+            Game.Frames(2);
+
+            // Twelve game minutes before the next month begins.
             var date = TimeManager.Instance.Date;
-            TimeManager.Instance.GameTime = TimeManager.RealToGameTime(new System.DateTime(date.Year, date.Month, 1).AddMonths(1)) - 10f;
+            TimeManager.Instance.GameTime = TimeManager.RealToGameTime(new System.DateTime(date.Year, date.Month, 1).AddMonths(1)) - 1f;
             Assert.True(Game.RunUntil(() => taken.InstallmentPaid > 0, 30f));
             Assert.Contains(Wallet.Instance.GetHistory(), t => t.Name == "WALLET.Pay.LoanInstallment" && Mathf.Abs(t.Amount + taken.OneRate) < 0.5f);
         }
 
         [Fact]
+        public void EconomyViewListsTheTransactionsAndReportsOfTheYear()
+        {
+            Wallet.Instance.Pay("Wages", 123f);
+            Wallet.Instance.Income("WindTurbineEnergy", 77f);
+            var modal = OwnersView(0);
+            Assert.Equal(Wallet.Instance.Cash.ToString("#,#", GameManager.NumberFormatter), modal.Saldo.text);
+            var rows = modal.TransactionsHistory.GetComponentsInChildren<TableItem>();
+            Assert.Equal(Wallet.Instance.GetHistory().Count, rows.Length);
+            Assert.Contains(rows, r => r.Text2.text == "-123");
+            modal.Incomes.isOn = false;
+            Game.Frames(1);
+            rows = modal.TransactionsHistory.GetComponentsInChildren<TableItem>();
+            Assert.Equal(Wallet.Instance.GetHistory(false, true).Count, rows.Length);
+            Assert.DoesNotContain(rows, r => r.Text2.text == "77");
+
+            modal = OwnersView(2);
+            modal.ReportOutcomeToggle.isOn = true;
+            Game.Frames(2);
+            var wages = modal.ReportOther.GetComponentsInChildren<ReportListItem>().Single(i => i.GetName() == "Wages");
+            Assert.Equal(Mathf.FloorToInt(Wallet.Instance.GetHistory(false, true).Where(t => t.Name == "Wages").Sum(t => t.Amount)).ToString(), wages.Earning.text);
+            modal.Close();
+            Game.Frames(2);
+        }
+
+        [Fact]
+        public void TrainingIsPaidRunsAloneAndGivesItsFactor()
+        {
+            var warehouse = LogisticManager.Instance.GetAllBuildings<WarehouseBuilding>().Single();
+            float capacity = warehouse.StoredResources.Capacity;
+            var training = TrainingsManager.Instance.GetTraining(32);
+            var modal = OwnersView(4);
+            int visible = TrainingsManager.Instance.Trainings.Count(t => t.IsVisible);
+            Assert.True(Game.RunUntil(() => modal.Trainings.GetComponentsInChildren<TrainingListItem>().Count(i => i.updateTraining) == visible, 5f));
+            var items = modal.Trainings.GetComponentsInChildren<TrainingListItem>();
+            Assert.DoesNotContain(items, i => i.Title.text == TrainingsManager.Instance.GetTraining(33).LocalizedName);
+            float cash = Wallet.Instance.Cash;
+            items.Single(i => i.Title.text == training.LocalizedName).TrainButton.onClick.Invoke();
+            Game.Frames(5);
+            Assert.Equal(cash - training.Price, Wallet.Instance.Cash);
+            Assert.Same(training, TrainingsManager.Instance.Current);
+            Assert.All(modal.Trainings.GetComponentsInChildren<TrainingListItem>().Where(i => i.updateTraining && i.TrainButton.gameObject.activeSelf), i => Assert.False(i.TrainButton.interactable));
+            modal.Close();
+            Game.Frames(2);
+
+            Time.timeScale = 400f;
+            bool done = Game.RunUntil(() => training.Trained, 5f);
+            Time.timeScale = 1f;
+            Assert.True(done);
+            Assert.Null(TrainingsManager.Instance.Current);
+            Assert.Equal(1.1f, TrainingFactor.StorageCapacityFactor);
+            Assert.Equal(capacity * 1.1f, warehouse.StoredResources.Capacity, 1);
+            Assert.True(TrainingsManager.Instance.GetTraining(33).IsVisible);
+        }
+
+        [Fact]
+        public void EmployeeIsTrainedForPayDismissedWithAProRatedWageOrRelocated()
+        {
+            var staff = Hire();
+            var home = staff.Home;
+            staff.ShowModal();
+            Game.Frames(5);
+            var modal = GameManager.UIModelView.Modals.GetComponentsInChildren<StaffModal>().Single(m => m.GetStaff() == staff);
+            var ability = staff.Abilities.First(a => a.Value < 1f).Key;
+            var item = modal.GetComponentsInChildren<AbilitiesListItem>().Single(i => i.Name.text == ability.LocalizedName);
+            float level = staff.Abilities[ability];
+            // Free when a training task asks for it (TrainStaffTask), else paid by the level.
+            float price = Mathf.Max(0f, staff.TrainPrice(ability));
+            int paid = Wallet.Instance.GetHistory().Count(t => t.Name == "WALLET.Pay.StaffTrained" && t.Amount == -price);
+            item.PriceText.transform.parent.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Assert.Equal(System.Math.Min(level + 0.2f, 1f), staff.Abilities[ability], 3);
+            Assert.Equal(paid + 1, Wallet.Instance.GetHistory().Count(t => t.Name == "WALLET.Pay.StaffTrained" && t.Amount == -price));
+
+            staff.SetDeliveryPackage(true);
+            modal.OnClickDelivery();
+            Assert.False(staff.HasDeliveryPackage);
+
+            float wage = staff.Wage * TimeManager.Instance.Date.Day / 31;
+            modal.ReleaseButton.onClick.Invoke();
+            Game.Frames(2);
+            Assert.DoesNotContain(staff, home.Staff);
+            Assert.Contains(Wallet.Instance.GetHistory(), t => t.Name == "Wages" && Mathf.Abs(t.Amount + wage) < 0.05f);
+
+            staff = Hire();
+            home = staff.Home;
+            staff.ShowModal();
+            Game.Frames(5);
+            modal = GameManager.UIModelView.Modals.GetComponentsInChildren<StaffModal>().Single(m => m.GetStaff() == staff);
+            var other = (StaffBuilding)Farm.Build("StaffHouse", new Vector3(730f, 0f, 830f));
+            modal.RelocateButton.onClick.Invoke();
+            Game.Frames(5);
+            var chooser = GameManager.UIModelView.Modals.GetComponentInChildren<StaffHouseChooserModal>();
+            chooser.StaffHouseListContainer.GetComponentsInChildren<StaffHouseListItem>().Single(i => i.StaffHouse == other).Click();
+            Game.Frames(2);
+            Assert.Same(other, staff.Home);
+            Assert.Contains(staff, other.Staff);
+            Assert.DoesNotContain(staff, home.Staff);
+        }
+
+        [Fact]
+        public void StaffPickedInTheMillModalIsAssignedToIt()
+        {
+            var staff = Hire();
+            var mill = Farm.Build("Mill", new Vector3(760f, 0f, 800f));
+            mill.ShowModal();
+            Game.Frames(10);
+            var picker = GameManager.UIModelView.Modals.GetComponentsInChildren<StaffPicker>().First();
+            picker.ChooseStaff();
+            Game.Frames(5);
+            var chooser = GameManager.UIModelView.Modals.GetComponentInChildren<StaffChooserModal>();
+            chooser.StaffListContainer.GetComponentsInChildren<StaffListItem>().Single(i => i.Staff == staff).Click();
+            Game.Frames(10);
+            Assert.Contains(staff, mill.AssignedStaff);
+            Assert.Same(mill, staff.AssignedProductionBuilding);
+            Assert.False(staff.CanBePicked);
+        }
+
+        [Fact]
         public void HiredStaffMovesIntoAFreeBed()
         {
-            var house = LogisticManager.Instance.GetAllBuildings<StaffBuilding>().Single();
+            var houses = LogisticManager.Instance.GetAllBuildings<StaffBuilding>();
             var owners = LogisticManager.Instance.GetAllBuildings<OwnersBuilding>().Single();
-            int staff = house.Staff.Count;
+            int staff = houses.Sum(h => h.Staff.Count);
 
             owners.Hire(StaffHeader.Randomize(), null);
-            Assert.Equal(staff + 1, house.Staff.Count);
+            Assert.Equal(staff + 1, houses.Sum(h => h.Staff.Count));
             owners.Hire(StaffHeader.Randomize(true), null);
-            Assert.Equal(staff + 1, house.Staff.Count);
+            Assert.Equal(staff + 1, houses.Sum(h => h.Staff.Count));
         }
     }
 }

@@ -9,39 +9,17 @@ namespace FarmManager.Tests
 {
     public class SessionTests
     {
+        // A new free game with the chosen name, seed and cash: the demo keeps the campaign off; a console save, F5,
+        // a named save written and deleted through the question modals' buttons; the default cash-lost condition
+        // loses, `win` wins; F9, the in-game menu's load question and F8 load back; autosave writes; the menu's
+        // list loads a save on the next start.
         [Fact]
-        public void NewFreeGameStartsWithTheChosenNameSeedAndCash()
+        public void FreeGameSavesLosesAndLoadsBack()
         {
             Game.Start(false, "--name", "Test Farm", "--seed", "1234", "--cash", "250000");
             Assert.Equal("Test Farm", LogisticManager.Instance.FarmName);
             Assert.Equal(1234, Game.Find<TerrainGrid>().Seed);
             Assert.Equal(250000f, Wallet.Instance.Cash);
-        }
-
-        [Fact]
-        public void SavedGameComesBackWithItsMoneyDateAndObjects()
-        {
-            Game.Start();
-            Game.Console("money 5000");
-            Game.Console("save first");
-            Assert.True(Game.RunUntil(() => !SavesManager.IsProcessing));
-            Assert.Contains("first.savedata", Game.Saves);
-            float cash = Wallet.Instance.Cash;
-            var date = TimeManager.Instance.Date.Date;
-            int objects = GameManager.UserObjectsRoot.GetComponentsInChildren<ISavable>().Length;
-
-            Game.Start(true, "--load", "first");
-            Assert.Equal(cash, Wallet.Instance.Cash);
-            Assert.InRange((TimeManager.Instance.Date.Date - date).TotalDays, 0, 1);
-            Assert.Equal(objects, GameManager.UserObjectsRoot.GetComponentsInChildren<ISavable>().Length);
-        }
-
-        // In a free game the demo keeps the campaign off, F5 saves, a named save is written and deleted, the default
-        // cash-lost condition loses, `win` wins, F9 loads the quick-save back, autosave writes.
-        [Fact]
-        public void FreeGameSavesLosesAndLoadsBack()
-        {
-            Game.Start();
 
             MenuWindow menu = GameManager.UIModelView.Menu;
             Assert.False(menu.NewCampaign.interactable);
@@ -49,12 +27,21 @@ namespace FarmManager.Tests
             Game.Frames(5);
             Assert.False(MainMenuUiLogic.LoadingGame);
 
+            Game.Console("money 5000");
+            Game.Console("save first");
+            Assert.True(Game.RunUntil(() => !SavesManager.IsProcessing && Game.Saves.Contains("first.save")));
+            Assert.Contains("first.savedata", Game.Saves);
+            float first = Wallet.Instance.Cash;
+            var date = TimeManager.Instance.Date.Date;
+            int objects = GameManager.UserObjectsRoot.GetComponentsInChildren<ISavable>().Length;
+
+            Game.Console("money 1000");
             Host.Key("F5");
             Assert.True(Game.RunUntil(() => !SavesManager.IsProcessing && Game.Saves.Contains("Quicksave.save")));
             Assert.Contains("Quicksave.savedata", Game.Saves);
-            float cash = Wallet.Instance.Cash;
+            float quick = Wallet.Instance.Cash;
 
-            SaveGameQuestionModal.Choose("named").ButtonYesOnClick();
+            Click(SaveGameQuestionModal.Choose("named"), "ButtonYes");
             Assert.True(Game.RunUntil(() => !SavesManager.IsProcessing && Game.Saves.Contains("named.save")));
             Assert.Contains("named.savedata", Game.Saves);
             SaveGamePrefab item = null;
@@ -62,7 +49,7 @@ namespace FarmManager.Tests
                 .FirstOrDefault(i => !(i is LoadGamePrefab) && i.Data != null && i.Data.SaveName == "named")) != null, 10));
             item.RenoveSave();
             Game.Frames(2);
-            Game.Find<MainMenuQuestionModal>().ButtonYesOnClick();
+            Click(Game.Find<MainMenuQuestionModal>(), "ButtonYes");
             Game.Frames(2);
             Assert.DoesNotContain("named.save", Game.Saves);
             Assert.DoesNotContain("named.savedata", Game.Saves);
@@ -74,15 +61,44 @@ namespace FarmManager.Tests
             Assert.NotNull(Game.Find<ScenerioWinModal>());
 
             Host.Key("F9");
-            Assert.True(Game.RunUntil(() => MainMenuUiLogic.LoadingGame, 10));
-            Assert.True(Game.RunUntil(() => !MainMenuUiLogic.LoadingGame, 600));
-            Game.Frames(Host.FramesPerLine);
-            Assert.Equal(cash, Wallet.Instance.Cash);
+            Loaded();
+            Assert.Equal(quick, Wallet.Instance.Cash);
             Assert.Null(Game.Find<ScenerioLostModal>());
+
+            Click(LoadGameQuestionModal.Choose(SavesManager.LoadSavedGames().Single(d => d.SaveName == "first")), "ButtonYes");
+            Loaded();
+            Assert.Equal(first, Wallet.Instance.Cash);
+
+            // F8 (debug builds, as this one) loads the quick-save in place, without the menu scene.
+            Assert.True(Debug.isDebugBuild);
+            Host.Key("F8");
+            Assert.True(Game.RunUntil(() => !SavesManager.InitializedScene, 10));
+            Assert.True(Game.RunUntil(() => SavesManager.InitializedScene, 600));
+            Game.Frames(Host.FramesPerLine);
+            Assert.Equal(quick, Wallet.Instance.Cash);
 
             TimeManager.AutoSaveTime = 1;
             Assert.True(Game.RunUntil(() => Game.Saves.Contains("Autosave.save"), 90));
             TimeManager.AutoSaveTime = -1;
+
+            Game.Start(true, "--load", "first");
+            Assert.Equal(first, Wallet.Instance.Cash);
+            Assert.InRange((TimeManager.Instance.Date.Date - date).TotalDays, 0, 1);
+            Assert.Equal(objects, GameManager.UserObjectsRoot.GetComponentsInChildren<ISavable>().Length);
+        }
+
+        // A button of a view, clicked: it reaches the handler its persistent call names.
+        static void Click(Component view, string button)
+        {
+            view.transform.Find(button).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        }
+
+        // A load through the main menu scene, to its end.
+        static void Loaded()
+        {
+            Assert.True(Game.RunUntil(() => MainMenuUiLogic.LoadingGame, 10));
+            Assert.True(Game.RunUntil(() => !MainMenuUiLogic.LoadingGame, 600));
+            Game.Frames(Host.FramesPerLine);
         }
 
         // The SmallFarm scenario from the menu's list starts from its own save; reaching its cash wins it. Then the
@@ -124,6 +140,23 @@ namespace FarmManager.Tests
             Assert.True(Game.RunUntil(() => !MainMenuUiLogic.LoadingGame, 600));
             Assert.True(GameManager.IsFreeGameMode);
             Assert.Equal("FreeGame", Scenerio.Instance.Name);
+
+            // With saves, Continue loads the newest.
+            Game.Console("money 4321");
+            Game.Console("save older");
+            Assert.True(Game.RunUntil(() => !SavesManager.IsProcessing && Game.Saves.Contains("older.save")));
+            Game.Console("money 1000");
+            Game.Console("save newer");
+            Assert.True(Game.RunUntil(() => !SavesManager.IsProcessing && Game.Saves.Contains("newer.save")));
+            float cash = Wallet.Instance.Cash;
+            GameManager.UIModelView.Menu.ExitToMenuAction();
+            Game.Frames(2);
+            Game.Find<MainMenuQuestionModal>().ButtonYesOnClick();
+            Assert.True(Game.RunUntil(() => GameManager.UIModelView == null && MainMenuUiLogic.Instance != null, 30));
+            Game.Frames(30);
+            MainMenuUiLogic.Instance.Menu.ContinueGameAction();
+            Loaded();
+            Assert.Equal(cash, Wallet.Instance.Cash);
 
             GameManager.UIModelView.Menu.ExitToMenuAction();
             Game.Frames(2);

@@ -1,4 +1,9 @@
 // Jobs B and C (settings, time, camera, HUD, tutorials): started as the player starts them, checked on their result.
+using System;
+using System.Linq;
+using Assets.Scripts;
+using Assets.Scripts.Buildings;
+using Assets.Scripts.Loans;
 using Assets.Scripts.Models;
 using FarmHost;
 using UnityEngine;
@@ -6,7 +11,7 @@ using Xunit;
 
 namespace FarmManager.Tests
 {
-    public class SettingsAndTimeTests
+    public class SettingsTests
     {
         [Fact]
         public void SettingsApplyAndComeBackOnTheNextStart()
@@ -52,10 +57,67 @@ namespace FarmManager.Tests
             Assert.False(menu.EnableTutorial.isOn);
         }
 
+    }
+
+    public class NewFreeGame
+    {
+        public NewFreeGame()
+        {
+            Game.Start();
+        }
+    }
+
+    // One free game for the time and HUD jobs; each works on its own objects.
+    public class TimeAndHudTests : IClassFixture<NewFreeGame>
+    {
+        // The month's end, reached in TimeManager.Update: the buildings' running costs, the staff's wages and the
+        // loan's instalment are paid, the wind turbine's energy and the trees on the owned land are sold.
+        [Fact]
+        public void MonthEndSettlesCostsWagesLoanWindAndTrees()
+        {
+            var house = Owned<OwnersBuilding>("OwnersHouse", new Vector3(700, 0, 740));
+            var staffHouse = Owned<StaffBuilding>("StaffHouse", new Vector3(780, 0, 740));
+            Assert.NotNull(Owned<WindTurbineBuilding>("WindTurbine", new Vector3(840, 0, 820)));
+            house.Hire(StaffHeader.Randomize(), staffHouse);
+            Assert.True(Game.RunUntil(() => staffHouse.Staff.Count > 0, 30f));
+            Loan loan = GameManager.Wallet.AllAvailableLoans.First();
+            GameManager.UIModelView.OnTakeLoan(loan);
+
+            DateTime date = TimeManager.Instance.Date;
+            Game.Console("days " + (DateTime.DaysInMonth(date.Year, date.Month) - date.Day));
+            Assert.Equal(date.Month, TimeManager.Instance.Date.Month);
+            float monthly = LogisticManager.Instance.GetAllBuildings<Building>().Sum(b => b.GetMonthly);
+            float wages = staffHouse.Staff.Sum(s => s.Wage);
+            float grants = TimeManager.Instance.TreeBonus();
+            int before = Wallet.Instance.GetHistory().Count;
+            Time.timeScale = 20f;
+            Assert.True(Game.RunUntil(() => TimeManager.Instance.Date.Month != date.Month, 20f));
+            Time.timeScale = 1f;
+
+            var paid = Wallet.Instance.GetHistory().Skip(before).ToList();
+            Assert.Equal(-monthly, paid.Single(h => h.Name == "BuildingMonthlyCost").Amount, 1f);
+            Assert.Equal(-wages, paid.Single(h => h.Name == "Wages").Amount, 1f);
+            Assert.Equal(-loan.OneRate, paid.Single(h => h.Name == "WALLET.Pay.LoanInstallment").Amount, 1f);
+            Assert.True(paid.Single(h => h.Name == "WindTurbineEnergy").Amount > 0f);
+            Assert.Equal(grants, paid.Where(h => h.Name == "TreeGrants").Sum(h => h.Amount), 1f);
+            Assert.True(grants > 0f);
+        }
+
+        // The farm's building of that name, built if it is not there yet (one owners house only): at the position or,
+        // where this game's terrain refuses it there, at another point of the owned plot.
+        internal static T Owned<T>(string name, Vector3 position) where T : Building
+        {
+            T built = LogisticManager.Instance.GetAllBuildings<T>().FirstOrDefault(b => b.Name == name) ?? (T)Farm.Build(name, position);
+            for (int i = 0; i < 12 && built == null; i++)
+            {
+                built = (T)Farm.Build(name, new Vector3(690 + i % 4 * 50, 0, 700 + i / 4 * 70));
+            }
+            return built;
+        }
+
         [Fact]
         public void SpeedKeysAndPause()
         {
-            Game.Start();
             Host.Key("3");
             Assert.Equal(7f, Time.timeScale);
             Host.Key("2");
@@ -77,7 +139,6 @@ namespace FarmManager.Tests
         [Fact]
         public void CameraMapWatchedResourceAndTutorial()
         {
-            Game.Start();
             var camera = GameManager.CameraController;
             camera.DefaultCameraPosition();
             Vector3 center = camera.LookingPoint;
@@ -110,6 +171,62 @@ namespace FarmManager.Tests
             var tutorial = Game.Find<TutorialCampaign>();
             Assert.NotNull(tutorial);
             Assert.True(TutorialCampaign.isActive);
+        }
+    }
+
+    public class ViewsTests
+    {
+        // The views the jobs open, each from the code that opens it, one after another, log no error. A game of its own:
+        // a closed market modal leaves destroyed items in the resource list pool (see the report).
+        [Fact]
+        public void ViewsOpenFromTheirOpenersWithoutErrors()
+        {
+            var errors = new System.Collections.Generic.List<string>();
+            // Exceptions only, but those of the trees that a new building cuts (TreeCutter: reported, not a view's).
+            Action<LogType, string> log = (type, text) =>
+            {
+                if (type == LogType.Exception && !text.Contains("TreeCutter"))
+                {
+                    errors.Add(text);
+                }
+            };
+            Game.Start();
+            Debug.logged += log;
+            try
+            {
+                Field field = Farm.NewField(new Vector3(740, 0, 700), 20, 20);
+                Open<OwnersBuildingModal>(() => TimeAndHudTests.Owned<OwnersBuilding>("OwnersHouse", new Vector3(700, 0, 740)).ShowModal());
+                Open<StaffBuildingModal>(() => TimeAndHudTests.Owned<StaffBuilding>("StaffHouse", new Vector3(780, 0, 740)).ShowModal());
+                Open<WarehouseBuildingModal>(() => TimeAndHudTests.Owned<WarehouseBuilding>("Warehouse", new Vector3(700, 0, 810)).ShowModal());
+                Open<ProductionBuildingModal>(() => TimeAndHudTests.Owned<ProductionBuilding>("Mill", new Vector3(760, 0, 820)).ShowModal());
+                Open<AnimalsBuildingModal>(() => TimeAndHudTests.Owned<AnimalsBuilding>("Cowshed", new Vector3(700, 0, 850)).ShowModal());
+                Open<ApiaryBuildingModal>(() => TimeAndHudTests.Owned<ApiaryBuilding>("Apiary", new Vector3(800, 0, 850)).ShowModal());
+                Open<WindTurbineBuildingModal>(() => TimeAndHudTests.Owned<WindTurbineBuilding>("WindTurbine", new Vector3(840, 0, 820)).ShowModal());
+                Open<MarketModal>(() => Game.Find<ActionsMenu>().ShowMarketModal());
+                Open<MachinesMarketModal>(() => GameManager.UIModelView.ShowMachinesMarketModal());
+                field.ShowModal();
+                Game.Frames(30);
+                Game.Find<FieldModal>().SowBtn.onClick.Invoke();
+                Game.Frames(30);
+                Assert.NotNull(Game.Find<FieldActionModal>());
+                Modal.CloseAll();
+                Game.Frames(5);
+                Assert.NotNull(Game.Find<ScenerioInfoWindow>());
+            }
+            finally
+            {
+                Debug.logged -= log;
+            }
+            Assert.Empty(errors);
+        }
+
+        static void Open<T>(Action opener) where T : Component
+        {
+            opener();
+            Game.Frames(30);
+            Assert.NotNull(Game.Find<T>());
+            Modal.CloseAll();
+            Game.Frames(5);
         }
     }
 }

@@ -167,13 +167,14 @@ public class UserFieldItem : MonoBehaviour
 
     public void Own(bool bought = false)
     {
+        float price = Price;
         Owned = true;
         SetActive(true);
         UnitySingleton<MiniMap>.Instance.SetCamera();
         SetProjectors();
         if (bought)
         {
-            GameManager.Wallet.Pay("NewLand", Price, 1);
+            GameManager.Wallet.Pay("NewLand", price, 1);
             TerrainGrid.Instance.UserField.BuyMoreLand(true);
             SteamHelper.AchievementSet("achievement17");
             UnitySingleton<MiniMap>.Instance.Init();

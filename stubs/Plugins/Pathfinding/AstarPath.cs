@@ -17,7 +17,8 @@ public class AstarPath : MonoBehaviour
     public float heuristicScale = 1f;
 
     // With no graphs set, the game's three grid graphs are made, in the order GraphMaskExt counts them
-    // (bit i of a graph mask is graphs[i]): 0 vehicles, 1 staff, 2 road planning (colliders only).
+    // (bit i of a graph mask is graphs[i]): 0 vehicles, 1 staff, 2 road planning (colliders only, on the roads' 4 m cells;
+    // trees do not block it: RoadSelector lets a road over trees and cuts them).
     private void Awake()
     {
         active = this;
@@ -27,14 +28,14 @@ public class AstarPath : MonoBehaviour
             {
                 DefaultGraph(LayerMask.GetMask("Building", "PathBlocker", "Tree", "BuildingDecoration"), 1000, 40f),
                 DefaultGraph(LayerMask.GetMask("Building", "PathBlocker", "Tree", "BuildingDecoration"), 1000, 40f),
-                DefaultGraph(LayerMask.GetMask("Building", "PathBlocker", "Tree", "Field"), 0, 90f),
+                DefaultGraph(LayerMask.GetMask("Building", "PathBlocker", "Field"), 0, 90f, 4f),
             };
         }
     }
 
-    static GridGraph DefaultGraph(int mask, uint penalty, float slope)
+    static GridGraph DefaultGraph(int mask, uint penalty, float slope, float size = 2f)
     {
-        return new GridGraph { nodeSize = 2f, width = 64, depth = 64, initialPenalty = penalty, maxSlope = slope, collisionMask = mask };
+        return new GridGraph { nodeSize = size, width = 64, depth = 64, initialPenalty = penalty, maxSlope = slope, collisionMask = mask };
     }
 
     private void OnDestroy()

@@ -359,7 +359,8 @@ namespace Pathfinding
                         {
                             continue;
                         }
-                        float dist = (ClosestOnNode(n, position) - position).magnitude;
+                        Vector3 d = ClosestOnNode(n, position) - position;
+                        float dist = new Vector2(d.x, d.z).magnitude; // in the graph's plane, as a grid graph finds a point's node
                         if (dist < bestDist && dist <= maxDist)
                         {
                             best = n;

@@ -294,16 +294,21 @@ namespace UnityEngine
             DestroyTree();
         }
 
+        // The object's own OnDestroy first: a child that it moves out of the tree then (a pool's Return) stays.
         void DestroyTree()
         {
+            foreach (Component c in components.ToArray())
+            {
+                if (c != m_Transform)
+                {
+                    c.DestroyComponent();
+                }
+            }
             foreach (Transform child in m_Transform.children.ToArray())
             {
                 child.gameObject.DestroyTree();
             }
-            foreach (Component c in components.ToArray())
-            {
-                c.DestroyComponent();
-            }
+            m_Transform.DestroyComponent();
             destroyed = true;
             PlayerLoop.Unregister(this);
         }

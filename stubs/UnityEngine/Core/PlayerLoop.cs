@@ -1,6 +1,6 @@
 // Stand-in for Unity's player loop, which the host drives: PlayerLoop.Frame(step) runs one frame.
-// Order: time advances; async operations complete; Start for new scripts; FixedUpdate (fixed steps);
-// Update; coroutines; LateUpdate; end-of-frame coroutines; pending Destroy; input reset.
+// Order: time advances; async operations complete; Start for new scripts; FixedUpdate + physics (fixed steps);
+// Update; coroutines; animators' root motion; LateUpdate; end-of-frame coroutines; pending Destroy; input reset.
 // Messages are found by reflection (private ones too, in base classes) and cached per type.
 using System;
 using System.Collections;
@@ -37,6 +37,7 @@ namespace UnityEngine
                 fixedAccumulator -= Time.fixedDeltaTime;
                 Time.BeginFixedStep();
                 SendToAll("FixedUpdate");
+                Rigidbody.Simulate(Time.fixedDeltaTime);
                 ResumeCoroutines(Phase.Fixed);
                 Time.EndFixedStep();
             }
@@ -48,6 +49,7 @@ namespace UnityEngine
             RunStarts();
             SendToAll("Update");
             ResumeCoroutines(Phase.Update);
+            Animator.ApplyRootMotion(Time.deltaTime);
             SendToAll("LateUpdate");
             ResumeCoroutines(Phase.EndOfFrame);
             DestroyPending();

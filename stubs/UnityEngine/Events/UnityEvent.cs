@@ -33,7 +33,7 @@ namespace UnityEngine.Events
                     continue;
                 }
                 ParameterInfo[] ps = method.GetParameters();
-                object[] values = ps.Length == 0 ? new object[0] : ps.Length == args.Length ? args
+                object[] values = ps.Length == 0 ? new object[0] : ps.Length == args.Length && m_Argument == null ? args
                     : new object[] { ps[0].ParameterType.IsEnum ? Enum.Parse(ps[0].ParameterType, m_Argument) : Convert.ChangeType(m_Argument, ps[0].ParameterType, CultureInfo.InvariantCulture) };
                 method.Invoke(target, values);
                 return;

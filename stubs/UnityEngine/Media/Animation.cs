@@ -3,6 +3,8 @@
 // state of that name; an int parameter enters the state named at that index of the `States` list (stand-in data,
 // e.g. the staff's states by their "State" value). Each state plays through at once: its behaviours get
 // OnStateEnter then OnStateExit, and the state stays current with normalizedTime 1.
+// Root motion: while a state listed in `RootMotion` (stand-in data: its clip's forward speed in m/s, and the float
+// parameter that multiplies the state's speed, if any) is current, the player loop moves the object forward.
 using System;
 using System.Collections.Generic;
 
@@ -62,6 +64,17 @@ namespace UnityEngine
         public float speed = 1f;
         public AnimatorCullingMode cullingMode;
         public AnimatorUpdateMode updateMode;
+        public RootMotionState[] RootMotion = new RootMotionState[0];
+
+        [Serializable]
+        public struct RootMotionState
+        {
+            public string State;
+            public float Speed;
+            public string Multiplier;
+        }
+
+        private static readonly List<Animator> moving = new List<Animator>();
 
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
         private readonly Dictionary<int, float> layerWeights = new Dictionary<int, float>();
@@ -111,6 +124,10 @@ namespace UnityEngine
                 return;
             }
             state = next;
+            if (RootMotion.Length > 0 && !moving.Contains(this))
+            {
+                moving.Add(this);
+            }
             if (depth > 8)
             {
                 return;
@@ -130,6 +147,26 @@ namespace UnityEngine
             finally
             {
                 depth--;
+            }
+        }
+
+        // The animation step of the frame: each animator in a root-motion state moves its object forward.
+        internal static void ApplyRootMotion(float deltaTime)
+        {
+            for (int i = moving.Count - 1; i >= 0; i--)
+            {
+                Animator a = moving[i];
+                int k = a.destroyed ? -1 : Array.FindIndex(a.RootMotion, m => Info(m.State).fullPathHash == a.state.fullPathHash);
+                if (k < 0)
+                {
+                    moving.RemoveAt(i);
+                }
+                else if (a.isActiveAndEnabled && a.gameObject.Live)
+                {
+                    RootMotionState m = a.RootMotion[k];
+                    float factor = m.Multiplier != null && a.values.TryGetValue(m.Multiplier, out var v) && v is float f ? f : 1f;
+                    a.transform.position += a.transform.forward * (m.Speed * a.speed * factor * deltaTime);
+                }
             }
         }
 

@@ -1,5 +1,5 @@
 // Stand-in for Unity's colliders, rigidbody and joints: they keep their values; a collider's world bounds
-// (from its transform) are what Physics queries test.
+// (from its transform) are what Physics queries test. Rigidbodies move in the physics step (joints are not simulated).
 using System;
 
 namespace UnityEngine
@@ -165,6 +165,39 @@ namespace UnityEngine
         public float drag;
         public bool isKinematic;
         public bool detectCollisions = true;
+
+        static readonly System.Collections.Generic.List<Rigidbody> bodies = new System.Collections.Generic.List<Rigidbody>();
+        bool resting;
+
+        public Rigidbody()
+        {
+            bodies.Add(this);
+        }
+
+        // The physics step: a non-kinematic body falls by gravity, moves by its velocity and rests on the terrain;
+        // a body at rest on the ground sleeps until it is given a velocity.
+        internal static void Simulate(float dt)
+        {
+            bodies.RemoveAll(b => b.destroyed);
+            int terrain = LayerMask.GetMask("Terrain");
+            foreach (Rigidbody b in bodies.ToArray())
+            {
+                if (b.isKinematic || b.m_GameObject == null || !b.m_GameObject.Live || b.resting && b.velocity == Vector3.zero)
+                {
+                    continue;
+                }
+                b.velocity += new Vector3(0f, -9.81f, 0f) * dt;
+                Vector3 p = b.transform.position + b.velocity * dt;
+                b.resting = false;
+                if (Physics.Raycast(p + Vector3.up * 100f, Vector3.down, out RaycastHit hit, 200f, terrain) && hit.point.y >= p.y)
+                {
+                    p.y = hit.point.y;
+                    b.velocity.y = 0f;
+                    b.resting = true;
+                }
+                b.transform.position = p;
+            }
+        }
 
         // ForceMode.Force over one physics step.
         public void AddForce(Vector3 force)

@@ -83,6 +83,12 @@ namespace UnityEngine.UI
         [SerializeField] private ToggleGroup m_Group;
         public ToggleEvent onValueChanged = new ToggleEvent();
 
+        // As in Unity: the toggle joins the group set in the inspector.
+        protected virtual void Awake()
+        {
+            m_Group?.toggles.Add(this);
+        }
+
         public bool isOn
         {
             get { return m_IsOn; }

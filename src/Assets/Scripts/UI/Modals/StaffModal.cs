@@ -239,7 +239,7 @@ public class StaffModal : Modal
 
     }
 
-    public static StaffModal Instantiate(Staff staff, Modal modal)
+    public static StaffModal Instantiate(Staff staff, Modal modal = null)
     {
         if (_prefab == null)
             _prefab = Resources.Load<StaffModal>("HUD/StaffModal");
