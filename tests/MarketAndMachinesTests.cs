@@ -58,8 +58,8 @@ namespace FarmManager.Tests
         public void BoughtResourceIsPaidAndBroughtByTruckToTheWarehouse()
         {
             var seeds = GameManager.GetResource("WheatSeeds");
-            float cash = Wallet.Instance.Cash, stock = warehouse.StoredResources.Amount(seeds);
             var market = Market(false, "WheatSeeds", 10);
+            float cash = Wallet.Instance.Cash, stock = warehouse.StoredResources.Amount(seeds);
             market.BuyAction();
             Assert.Equal(cash - 10 * Price("WheatSeeds"), Wallet.Instance.Cash, 2);
             Assert.Equal(stock, warehouse.StoredResources.Amount(seeds));
@@ -72,8 +72,8 @@ namespace FarmManager.Tests
         {
             Game.Console("supply PotatoSeeds 20");
             var seeds = GameManager.GetResource("PotatoSeeds");
-            float cash = Wallet.Instance.Cash, stock = warehouse.StoredResources.Amount(seeds);
             var market = Market(true, "PotatoSeeds", 5);
+            float cash = Wallet.Instance.Cash, stock = warehouse.StoredResources.Amount(seeds);
             market.SellAction();
             Assert.Equal(cash + 5 * Price("PotatoSeeds"), Wallet.Instance.Cash, 2);
             Assert.True(Game.RunUntil(NoDelivery, 200f));
