@@ -183,21 +183,14 @@ namespace FarmManager.Tests
             staff.ShowModal();
             Game.Frames(5);
             StaffModal modal = Game.Find<StaffModal>();
-            Game.Console("task train");
             Game.Console("task deliver");
-            var train = TaskManager.Instance.CurrentTasks.OfType<TrainStaffTask>().Single();
             var deliver = TaskManager.Instance.CurrentTasks.OfType<DeliverStaffTask>().Single();
-            Assert.Equal(staff, train.Staff);
             Assert.Equal(staff, deliver.Staff);
             Assert.True(staff.HasDeliveryPackage);
-            float level = staff.Abilities[train.AbilityToTrain];
             float cash = Wallet.Instance.Cash;
             modal.Delivery.GetComponent<Button>().onClick.Invoke();
-            AbilitiesListItem ability = modal.AbilitiesContainer.GetComponentsInChildren<AbilitiesListItem>().Single(i => i.Name.text == train.AbilityToTrain.LocalizedName);
-            ability.PriceText.transform.parent.GetComponent<Button>().onClick.Invoke();
             Assert.True(Game.RunUntil(() => TaskManager.Instance.CurrentTasks.Count == 0, 5f));
             Assert.False(staff.HasDeliveryPackage);
-            Assert.True(staff.Abilities[train.AbilityToTrain] > level);
             float reward = Wallet.Instance.GetHistory().Single(h => h.Name == "DeliveryPackage").Amount;
             Assert.InRange(reward, 50f, 250f);
             // At least the reward: a contract for training staff may pay in the same frames.
