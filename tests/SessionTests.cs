@@ -29,7 +29,7 @@ namespace FarmManager.Tests
 
             Game.Console("money 5000");
             Game.Console("save first");
-            Assert.True(Game.RunUntil(() => !SavesManager.IsProcessing && Game.Saves.Contains("first.save")));
+            Assert.True(Host.Await(() => !SavesManager.IsProcessing && Game.Saves.Contains("first.save")));
             Assert.Contains("first.savedata", Game.Saves);
             float first = Wallet.Instance.Cash;
             var date = TimeManager.Instance.Date.Date;
@@ -37,12 +37,12 @@ namespace FarmManager.Tests
 
             Game.Console("money 1000");
             Host.Key("F5");
-            Assert.True(Game.RunUntil(() => !SavesManager.IsProcessing && Game.Saves.Contains("Quicksave.save")));
+            Assert.True(Host.Await(() => !SavesManager.IsProcessing && Game.Saves.Contains("Quicksave.save")));
             Assert.Contains("Quicksave.savedata", Game.Saves);
             float quick = Wallet.Instance.Cash;
 
             Click(SaveGameQuestionModal.Choose("named"), "ButtonYes");
-            Assert.True(Game.RunUntil(() => !SavesManager.IsProcessing && Game.Saves.Contains("named.save")));
+            Assert.True(Host.Await(() => !SavesManager.IsProcessing && Game.Saves.Contains("named.save")));
             Assert.Contains("named.savedata", Game.Saves);
             SaveGamePrefab item = null;
             Assert.True(Game.RunUntil(() => (item = menu.SaveGamesList.GetComponentsInChildren<SaveGamePrefab>(true)
@@ -73,12 +73,13 @@ namespace FarmManager.Tests
             Assert.True(Debug.isDebugBuild);
             Host.Key("F8");
             Assert.True(Game.RunUntil(() => !SavesManager.InitializedScene, 10));
-            Assert.True(Game.RunUntil(() => SavesManager.InitializedScene, 600));
+            Assert.True(Host.Await(() => SavesManager.InitializedScene));
             Game.Frames(Host.FramesPerLine);
             Assert.Equal(quick, Wallet.Instance.Cash);
 
             TimeManager.AutoSaveTime = 1;
-            Assert.True(Game.RunUntil(() => Game.Saves.Contains("Autosave.save"), 90));
+            Assert.True(Game.RunUntil(() => SavesManager.IsProcessing || Game.Saves.Contains("Autosave.save"), 90));
+            Assert.True(Host.Await(() => !SavesManager.IsProcessing && Game.Saves.Contains("Autosave.save")));
             TimeManager.AutoSaveTime = -1;
 
             Game.Start(true, "--load", "first");
@@ -97,7 +98,7 @@ namespace FarmManager.Tests
         static void Loaded()
         {
             Assert.True(Game.RunUntil(() => MainMenuUiLogic.LoadingGame, 10));
-            Assert.True(Game.RunUntil(() => !MainMenuUiLogic.LoadingGame, 600));
+            Assert.True(Host.Await(() => !MainMenuUiLogic.LoadingGame));
             Game.Frames(Host.FramesPerLine);
         }
 
@@ -134,26 +135,27 @@ namespace FarmManager.Tests
             Game.Find<MainMenuQuestionModal>().ButtonYesOnClick();
             Assert.True(Game.RunUntil(() => GameManager.UIModelView == null && MainMenuUiLogic.Instance != null, 30));
             Game.Frames(30);
+            Assert.True(Host.Await(() => MainMenuUiLogic.Instance.Menu.loadedSaveData != null));
             Assert.Empty(Game.Saves);
             MainMenuUiLogic.Instance.Menu.ContinueGameAction();
             Assert.True(Game.RunUntil(() => MainMenuUiLogic.LoadingGame, 10));
-            Assert.True(Game.RunUntil(() => !MainMenuUiLogic.LoadingGame, 600));
+            Assert.True(Host.Await(() => !MainMenuUiLogic.LoadingGame));
             Assert.True(GameManager.IsFreeGameMode);
             Assert.Equal("FreeGame", Scenerio.Instance.Name);
 
             // With saves, Continue loads the newest.
             Game.Console("money 4321");
             Game.Console("save older");
-            Assert.True(Game.RunUntil(() => !SavesManager.IsProcessing && Game.Saves.Contains("older.save")));
+            Assert.True(Host.Await(() => !SavesManager.IsProcessing && Game.Saves.Contains("older.save")));
             Game.Console("money 1000");
             Game.Console("save newer");
-            Assert.True(Game.RunUntil(() => !SavesManager.IsProcessing && Game.Saves.Contains("newer.save")));
+            Assert.True(Host.Await(() => !SavesManager.IsProcessing && Game.Saves.Contains("newer.save")));
             float cash = Wallet.Instance.Cash;
             GameManager.UIModelView.Menu.ExitToMenuAction();
             Game.Frames(2);
             Game.Find<MainMenuQuestionModal>().ButtonYesOnClick();
             Assert.True(Game.RunUntil(() => GameManager.UIModelView == null && MainMenuUiLogic.Instance != null, 30));
-            Game.Frames(30);
+            Assert.True(Host.Await(() => MainMenuUiLogic.Instance.Menu.Continue.gameObject.activeSelf));
             MainMenuUiLogic.Instance.Menu.ContinueGameAction();
             Loaded();
             Assert.Equal(cash, Wallet.Instance.Cash);

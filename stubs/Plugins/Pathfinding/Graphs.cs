@@ -155,7 +155,8 @@ namespace Pathfinding
         // Walkability from the ground (terrain height and slope) and from the blocking colliders.
         void RecalculateCells(int x0, int z0, int x1, int z1, bool resetPenalty)
         {
-            Terrain[] terrains = UnityEngine.Object.FindObjectsOfType<Terrain>();
+            // Each terrain's place and size, read once for all the cells.
+            (TerrainData data, Vector3 origin, Vector3 size)[] terrains = Array.ConvertAll(UnityEngine.Object.FindObjectsOfType<Terrain>(), t => (t.terrainData, t.transform.position, t.terrainData.size));
             Vector3 corner = Corner;
             float d = nodeSize / 2f;
             for (int z = z0; z <= z1; z++)
@@ -186,12 +187,11 @@ namespace Pathfinding
                 return;
             }
             float radius = collisionDiameter * nodeSize / 2f;
-            foreach (Collider c in UnityEngine.Object.FindObjectsOfType<Collider>())
+            // The colliders of the mask within the cells' area, widened by the check's radius.
+            Vector3 min = corner + new Vector3(x0 * nodeSize - radius, 0f, z0 * nodeSize - radius);
+            Vector3 max = corner + new Vector3((x1 + 1) * nodeSize + radius, 0f, (z1 + 1) * nodeSize + radius);
+            foreach (Collider c in Physics.OverlapBox((min + max) / 2f, new Vector3((max.x - min.x) / 2f, 1e6f, (max.z - min.z) / 2f), Quaternion.identity, collisionMask))
             {
-                if (!c.enabled || !c.gameObject.activeInHierarchy || (collisionMask & (1 << c.gameObject.layer)) == 0)
-                {
-                    continue;
-                }
                 Bounds cb = c.bounds;
                 int cx0, cz0, cx1, cz1;
                 CellRange(cb, radius, out cx0, out cz0, out cx1, out cz1);
@@ -211,21 +211,19 @@ namespace Pathfinding
         }
 
         // The ground height beside a node, or the node's own height off the terrains.
-        static float Height(Terrain[] terrains, Vector3 p, float fallback)
+        static float Height((TerrainData data, Vector3 origin, Vector3 size)[] terrains, Vector3 p, float fallback)
         {
             float h;
             return Height(terrains, p, out h) ? h : fallback;
         }
 
-        static bool Height(Terrain[] terrains, Vector3 p, out float h)
+        static bool Height((TerrainData data, Vector3 origin, Vector3 size)[] terrains, Vector3 p, out float h)
         {
-            foreach (Terrain t in terrains)
+            foreach (var (data, o, s) in terrains)
             {
-                Vector3 o = t.transform.position;
-                Vector3 s = t.terrainData.size;
                 if (p.x >= o.x && p.x <= o.x + s.x && p.z >= o.z && p.z <= o.z + s.z)
                 {
-                    h = o.y + t.SampleHeight(p);
+                    h = o.y + data.GetInterpolatedHeight01((p.x - o.x) / s.x, (p.z - o.z) / s.z) * s.y;
                     return true;
                 }
             }

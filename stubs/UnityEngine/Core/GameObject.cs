@@ -13,6 +13,8 @@ namespace UnityEngine
         // Not in a scene: a prefab asset, or a clone being built. Its scripts get no messages.
         internal bool isAsset;
         internal string sceneName;
+        // Its place in the scene's creation order (0 until it is in a scene).
+        internal long sceneOrder;
 
         public GameObject() : this("New Game Object")
         {
@@ -115,6 +117,10 @@ namespace UnityEngine
             c.gameObject = this;
             Cloner.FillNulls(c, 0);
             components.Add(c);
+            if (sceneOrder != 0)
+            {
+                PlayerLoop.Index(c);
+            }
             return c;
         }
 
@@ -127,6 +133,10 @@ namespace UnityEngine
             t.CopyFrom(old);
             components[components.IndexOf(old)] = t;
             m_Transform = t;
+            if (sceneOrder != 0)
+            {
+                PlayerLoop.Index(t);
+            }
             old.destroyed = true;
             return t;
         }

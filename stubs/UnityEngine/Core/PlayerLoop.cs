@@ -15,6 +15,11 @@ namespace UnityEngine
         // In creation order; destroyed ones are dropped lazily.
         static readonly List<GameObject> sceneObjects = new List<GameObject>();
         static int droppedObjects;
+        static long registered;
+        // Scene components by their own type, so that a search by type does not walk the whole scene;
+        // destroyed ones are dropped when a search meets them.
+        static readonly Dictionary<Type, List<Component>> componentsByType = new Dictionary<Type, List<Component>>();
+        static readonly Dictionary<Type, Type[]> typesAssignableTo = new Dictionary<Type, Type[]>();
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         static readonly List<MonoBehaviour> startQueue = new List<MonoBehaviour>();
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
@@ -70,6 +75,8 @@ namespace UnityEngine
             {
                 sceneObjects.Clear();
                 droppedObjects = 0;
+                componentsByType.Clear();
+                typesAssignableTo.Clear();
                 behaviours.Clear();
                 startQueue.Clear();
                 coroutines.Clear();
@@ -87,6 +94,28 @@ namespace UnityEngine
             lock (sync)
             {
                 sceneObjects.Add(go);
+                if (go.sceneOrder == 0)
+                {
+                    go.sceneOrder = ++registered;
+                    foreach (Component c in go.components)
+                    {
+                        Index(c);
+                    }
+                }
+            }
+        }
+
+        // A component of a scene object, in the search index.
+        internal static void Index(Component c)
+        {
+            lock (sync)
+            {
+                if (!componentsByType.TryGetValue(c.GetType(), out List<Component> list))
+                {
+                    componentsByType[c.GetType()] = list = new List<Component>();
+                    typesAssignableTo.Clear();
+                }
+                list.Add(c);
             }
         }
 
@@ -114,6 +143,10 @@ namespace UnityEngine
         // Scene objects (GameObjects or components) of a type; ScriptableObjects are not scene objects.
         internal static List<Object> FindInScene(Type type, bool includeInactive, bool firstOnly)
         {
+            if (typeof(Component).IsAssignableFrom(type))
+            {
+                return FindComponents(type, includeInactive, firstOnly);
+            }
             var found = new List<Object>();
             foreach (GameObject go in SceneObjects())
             {
@@ -138,6 +171,60 @@ namespace UnityEngine
                 }
             }
             return found;
+        }
+
+        // From the index, in scene order (the object's creation, then its component list), as the walk above gives.
+        static List<Object> FindComponents(Type type, bool includeInactive, bool firstOnly)
+        {
+            List<Component> found = SceneComponents<Component>(type);
+            if (!includeInactive)
+            {
+                found.RemoveAll(c => !c.m_GameObject.activeInHierarchy);
+            }
+            if (firstOnly && found.Count > 1)
+            {
+                Component first = found[0];
+                foreach (Component c in found)
+                {
+                    if (SceneOrder(c, first) < 0)
+                    {
+                        first = c;
+                    }
+                }
+                found = new List<Component> { first };
+            }
+            found.Sort(SceneOrder);
+            return found.ConvertAll(c => (Object)c);
+        }
+
+        // The scene's live components of a type, active or not, in no order.
+        internal static List<T> SceneComponents<T>(Type type) where T : Component
+        {
+            var found = new List<T>();
+            lock (sync)
+            {
+                if (!typesAssignableTo.TryGetValue(type, out Type[] types))
+                {
+                    typesAssignableTo[type] = types = new List<Type>(componentsByType.Keys).FindAll(type.IsAssignableFrom).ToArray();
+                }
+                foreach (Type t in types)
+                {
+                    List<Component> list = componentsByType[t];
+                    list.RemoveAll(c => c.destroyed || c.m_GameObject == null || c.m_GameObject.destroyed);
+                    foreach (Component c in list)
+                    {
+                        found.Add((T)c);
+                    }
+                }
+            }
+            return found;
+        }
+
+        internal static int SceneOrder(Component a, Component b)
+        {
+            return a.m_GameObject.sceneOrder != b.m_GameObject.sceneOrder
+                ? a.m_GameObject.sceneOrder.CompareTo(b.m_GameObject.sceneOrder)
+                : a.m_GameObject.components.IndexOf(a).CompareTo(b.m_GameObject.components.IndexOf(b));
         }
 
         // ---- Activation ----
@@ -245,28 +332,23 @@ namespace UnityEngine
 
         internal static class Messages
         {
-            static readonly Dictionary<(Type, string), MethodInfo> cache = new Dictionary<(Type, string), MethodInfo>();
+            static readonly System.Collections.Concurrent.ConcurrentDictionary<(Type, string), MethodInfo> cache = new System.Collections.Concurrent.ConcurrentDictionary<(Type, string), MethodInfo>();
 
             // A parameterless instance method of that name, in the type or its bases.
             internal static MethodInfo Find(Type type, string name)
             {
-                lock (cache)
+                return cache.GetOrAdd((type, name), key =>
                 {
-                    if (cache.TryGetValue((type, name), out MethodInfo m))
+                    for (Type t = key.Item1; t != null && t != typeof(MonoBehaviour) && t != typeof(Object); t = t.BaseType)
                     {
-                        return m;
-                    }
-                    for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Object); t = t.BaseType)
-                    {
-                        m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                        MethodInfo m = t.GetMethod(key.Item2, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                         if (m != null)
                         {
-                            break;
+                            return m;
                         }
                     }
-                    cache[(type, name)] = m;
-                    return m;
-                }
+                    return null;
+                });
             }
         }
 

@@ -38,17 +38,17 @@ namespace UnityEngine
             return bounds.Intersects(box);
         }
 
-        // The world bounds of a local box (center, size) under this collider's transform.
+        // The world bounds of a local box (center, size) under this collider's transform: the transform is affine,
+        // so the box's half axes in the world give the extents.
         protected Bounds LocalBoxToWorld(Vector3 center, Vector3 size)
         {
             var half = size * 0.5f;
-            var result = new Bounds(transform.TransformPoint(center), Vector3.zero);
-            for (int i = 0; i < 8; i++)
-            {
-                var corner = new Vector3((i & 1) == 0 ? -half.x : half.x, (i & 2) == 0 ? -half.y : half.y, (i & 4) == 0 ? -half.z : half.z);
-                result.Encapsulate(transform.TransformPoint(center + corner));
-            }
-            return result;
+            Vector3 c = transform.TransformPoint(center);
+            Vector3 x = transform.TransformPoint(center + new Vector3(half.x, 0f, 0f)) - c;
+            Vector3 y = transform.TransformPoint(center + new Vector3(0f, half.y, 0f)) - c;
+            Vector3 z = transform.TransformPoint(center + new Vector3(0f, 0f, half.z)) - c;
+            var extents = new Vector3(Mathf.Abs(x.x) + Mathf.Abs(y.x) + Mathf.Abs(z.x), Mathf.Abs(x.y) + Mathf.Abs(y.y) + Mathf.Abs(z.y), Mathf.Abs(x.z) + Mathf.Abs(y.z) + Mathf.Abs(z.z));
+            return new Bounds(c, extents * 2f);
         }
     }
 

@@ -45,15 +45,10 @@ namespace UnityEngine
         // The scene's enabled colliders on active objects whose layer is in the mask.
         private static List<Collider> Colliders(int layerMask, QueryTriggerInteraction triggers)
         {
-            var result = new List<Collider>();
-            foreach (var c in Object.FindObjectsOfType<Collider>())
-            {
-                if (c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0
-                    && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore))
-                {
-                    result.Add(c);
-                }
-            }
+            List<Collider> result = PlayerLoop.SceneComponents<Collider>(typeof(Collider));
+            result.RemoveAll(c => (layerMask & (1 << c.gameObject.layer)) == 0 || !c.enabled
+                || (c.isTrigger && triggers == QueryTriggerInteraction.Ignore) || !c.gameObject.activeInHierarchy);
+            result.Sort(PlayerLoop.SceneOrder);
             return result;
         }
 
