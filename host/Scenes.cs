@@ -189,7 +189,7 @@ namespace FarmHost
 
             GameObject go = Go("Terrain " + x + "," + z, parent, typeof(Terrain), typeof(TerrainCollider));
             go.layer = LayerMask.NameToLayer("Terrain");
-            // 30 m down: TerrainGenerator's water line is 0.3 of the height (WaterHeight) and -0.3 m (WaterHeightAbsolute).
+            // 30 m down with their parent (MainScene): TerrainGenerator's water line is 0.3 of the height (WaterHeight) and -0.3 m (WaterHeightAbsolute).
             go.transform.localPosition = new Vector3(x * CellSize, 0, z * CellSize);
             var terrain = go.GetComponent<Terrain>();
             terrain.terrainData = data;

@@ -1,12 +1,13 @@
 // Jobs F and G (animals, bees, production, storage, utility buildings): started as the player starts them, checked on
-// their result. Not here (see the report): delivery, vet/inseminator, runaway, hives, feeding,
-// production.
+// their result. The game is started on a fixed terrain seed, so that the buildings land where the tests place them.
+// Not here (see the report): runaway, hive sale, beekeeping (honey), a mill's product.
 using System.Linq;
 using Assets.Scripts;
 using Assets.Scripts.Buildings;
 using Assets.Scripts.Models;
 using Assets.Scripts.AI;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace FarmManager.Tests
@@ -16,7 +17,7 @@ namespace FarmManager.Tests
     {
         public AnimalsFarm()
         {
-            Game.Start();
+            Game.Start(false, "--seed", "1234");
             Game.Console("money 2000000");
         }
     }
@@ -32,6 +33,23 @@ namespace FarmManager.Tests
             building.ShowModal();
             Game.Frames(5);
             return Game.Find<T>();
+        }
+
+        // A worker hired into a staff house (the owner's house and the staff house are built once for the class).
+        static Staff Hire()
+        {
+            var owner = LogisticManager.Instance.GetAllBuildings<OwnersBuilding>().FirstOrDefault() ?? (OwnersBuilding)Farm.Build("OwnersHouse", new Vector3(820, 0, 790));
+            var house = LogisticManager.Instance.GetAllBuildings<StaffBuilding>().FirstOrDefault() ?? (StaffBuilding)Farm.Build("StaffHouse", new Vector3(720, 0, 830));
+            var before = LogisticManager.Instance.Staff.ToList();
+            owner.Hire(StaffHeader.Randomize(), house);
+            Assert.True(Game.RunUntil(() => LogisticManager.Instance.Staff.Count > before.Count, 10));
+            return LogisticManager.Instance.Staff.Except(before).Single();
+        }
+
+        // A warehouse of the farm (built if there is none yet).
+        static WarehouseBuilding Store()
+        {
+            return LogisticManager.Instance.GetAllBuildings<WarehouseBuilding>().FirstOrDefault() ?? (WarehouseBuilding)Farm.Build("Warehouse", new Vector3(700, 0, 780));
         }
 
         static float Sum(string transaction)
@@ -73,6 +91,134 @@ namespace FarmManager.Tests
             chooser.GetComponentsInChildren<AnimalsBuildingListItem>().Single(item => item.m_AnimalsBuildingNew == other).Click();
             Assert.Single(shed.AssignedAnimals);
             Assert.Single(other.AssignedAnimals);
+        }
+
+        // Buy pays the young animal's price at once; a pickup with the animal truck brings the cow to the shed.
+        [Fact]
+        public void BoughtCowIsDelivered()
+        {
+            var shed = (AnimalsBuilding)Farm.Build("Cowshed", new Vector3(700, 0, 810));
+            var modal = Open<AnimalsBuildingModal>(shed);
+            float price = Balancer.AnimalBuyPrice(shed.CurrentAnimalPrefab, 0);
+            float cash = Wallet.Instance.Cash;
+            modal.BuyButton.onClick.Invoke();
+            Assert.Equal(cash - price, Wallet.Instance.Cash);
+            Assert.NotNull(shed.DeliveringCall);
+            Assert.True(Game.RunUntil(() => shed.AssignedAnimals.Count == 1, 300));
+            Assert.True(Game.RunUntil(() => shed.DeliveringCall == null, 30));
+        }
+
+        // The vet, called for a sick herd, drives in, treats the sick cows and is paid; the inseminator, called for a
+        // herd ready for love, brings newborns and is paid.
+        [Fact]
+        public void VetCuresAndInseminatorBreeds()
+        {
+            var shed = (AnimalsBuilding)Farm.Build("Cowshed", new Vector3(700, 0, 700));
+            for (int i = 0; i < 3; i++)
+            {
+                shed.SpawnAnimal(AgeStage.Adult);
+            }
+            shed.SetSick();
+            var modal = Open<AnimalsBuildingModal>(shed);
+            float vet = Sum("WALLET.Pay.Vet");
+            modal.CureButton.onClick.Invoke();
+            Assert.True(shed.WaitingForVet);
+            Assert.True(Game.RunUntil(() => !shed.WaitingForVet, 300));
+            Assert.False(shed.IsSick);
+            Assert.DoesNotContain(shed.AssignedAnimals, a => a.IsSick);
+            Assert.Equal(vet - Wallet.VetPrice(shed.AssignedAnimals.Count, shed.AssignedAnimals[0]), Sum("WALLET.Pay.Vet"));
+
+            shed.SetLove();
+            float inseminator = Sum("WALLET.Pay.Inseminator");
+            modal.LoveButton.onClick.Invoke();
+            Assert.True(shed.WaitingForInseminator);
+            Assert.True(Game.RunUntil(() => !shed.WaitingForInseminator, 300));
+            Assert.True(shed.AssignedAnimals.Count > 3);
+            Assert.True(Sum("WALLET.Pay.Inseminator") < inseminator);
+        }
+
+        // Buy opens the hive selector around the apiary; a click near it places a hive and pays its price.
+        [Fact]
+        public void HiveIsBoughtNearTheApiary()
+        {
+            var apiary = (ApiaryBuilding)Farm.Build("Apiary", new Vector3(820, 0, 830));
+            var hive = GameManager.Buildings.First(b => b is HiveBuidling);
+            var modal = Open<ApiaryBuildingModal>(apiary);
+            float paid = Sum("Hive");
+            modal.buyButton.onClick.Invoke();
+            Vector3 at = apiary.transform.position;
+            foreach (var (dx, dz) in new[] { (10f, 0f), (-10f, 0f), (0f, 10f), (0f, -10f), (10f, 10f), (-10f, -10f) })
+            {
+                if (apiary.Hives.Count == 0)
+                {
+                    Farm.Click(at.x + dx, at.z + dz);
+                }
+            }
+            Assert.Single(apiary.Hives);
+            Assert.True(apiary.Hives[0].transform.position.XZDistance(at) <= apiary.MaxDistanceToHive);
+            Assert.Equal(paid - hive.GetPrice, Sum("Hive"));
+        }
+
+        // A worker assigned to the shed fetches the food of the sliders' mix from a warehouse, feeds the cows and
+        // carries their milk to a warehouse.
+        [Fact]
+        public void StaffFeedCowsByTheMixAndStoreTheMilk()
+        {
+            Assert.NotNull(Farm.Build("Warehouse", new Vector3(700, 0, 780)));
+            var shed = (AnimalsBuilding)Farm.Build("Cowshed", new Vector3(690, 0, 740));
+            var worker = Hire();
+            for (int i = 0; i < 3; i++)
+            {
+                shed.SpawnAnimal(AgeStage.Adult);
+            }
+            Game.Console("supply Wheat 20");
+            var modal = Open<AnimalsBuildingModal>(shed);
+            modal.ButtonAutoAssignStaff();
+            Assert.Equal(new[] { worker }, shed.AssignedStaff);
+            modal.extendedToggles[1].GetComponent<Toggle>().isOn = true;
+            shed.FoodListItems[1].FoodSlider.value = 1f;
+            Assert.Equal(new[] { 0f, 1f }, shed.FoodListItemsValue);
+            Game.Console("timescale 4");
+            try
+            {
+                Assert.True(Game.RunUntil(() => LogisticManager.Instance.GetWarehouseAmount("Milk") > 0f, 300));
+            }
+            finally
+            {
+                Game.Console("timescale 1");
+            }
+            Assert.Equal(0f, LogisticManager.Instance.GetWarehouseAmount("Wheat"));
+            shed.UnassignStaff(worker);
+        }
+
+        // A worker assigned to the mill gets the input of the product mix (potatoes for chips) brought in from a
+        // warehouse. (No product comes out: ProducingCall calls Produce(staff) with no time, as written.)
+        [Fact]
+        public void MillGetsTheInputOfItsMix()
+        {
+            var mill = (ProductionBuilding)Farm.Build("Mill", new Vector3(800, 0, 850));
+            Assert.NotNull(Store());
+            var worker = Hire();
+            Game.Console("supply Potatoes 100");
+            mill.ShowModal();
+            Game.Frames(5);
+            var modal = Game.Find<ProductionBuildingModal>();
+            modal.AutoAttachStaff();
+            Assert.Contains(worker, mill.AssignedStaff);
+            modal.RefreshProduction();
+            mill.ProductionListItems[1].FoodSlider.value = 1f;
+            Assert.Equal(new[] { 0f, 1f }, mill.ProductionListItemsValue);
+            Game.Console("timescale 4");
+            try
+            {
+                Assert.True(Game.RunUntil(() => mill.StoredResources.Amount(mill.AvailableProductions[1].ResourceNeeded) > 0f, 300));
+            }
+            finally
+            {
+                Game.Console("timescale 1");
+            }
+            Assert.Equal(0f, mill.StoredResources.Amount(mill.AvailableProductions[0].ResourceNeeded));
+            mill.UnassignStaff(worker);
         }
 
         // Shift-click on a stock line, a warehouse chosen, an amount moved.

@@ -108,9 +108,10 @@ namespace FarmManager.Tests
     {
         public readonly Building House;
 
+        // A seed whose first plot has a pond at its south edge (x 812..844 along z = 686), for the bridge.
         public ConstructionFarm()
         {
-            Game.Start(false, "--seed", "1234");
+            Game.Start(false, "--seed", "52297839");
             House = Farm.Build("OwnersHouse", new Vector3(740, 0, 800));
         }
     }
@@ -183,6 +184,28 @@ namespace FarmManager.Tests
             ConstructionTests.Demolish(Farm.Ground(planted.transform.position.x, planted.transform.position.z));
             Assert.True(Game.RunUntil(() => planted == null, 30f));
             Assert.Equal(cash - 200f, Wallet.Instance.Cash);
+        }
+
+        // A paved road over the pond: its pieces over water become one bridge between two ramps, raised above the
+        // water line; the whole road is paid by its length (52 m: 10 + 10 per 4 m).
+        [Fact]
+        public void RoadOverWaterGetsAPaidBridge()
+        {
+            Assert.True(Game.RunUntil(() => SavesManager.MasterRoadCreated, 30f));
+            ConstructionTests.Settle();
+            var before = Object.FindObjectsOfType<Bridge>().Where(b => b.name == "Bridge").ToList();
+            // The camera looks west from the map's middle: the player scrolls east of the pond to see it, then back.
+            Vector3 view = Camera.main.transform.position;
+            Camera.main.transform.position = new Vector3(920f, 75f, 686f);
+            Game.Frames(2);
+            float cash = Wallet.Instance.Cash;
+            ConstructionTests.Road(new Vector2(802, 686), new Vector2(854, 686));
+            Camera.main.transform.position = view;
+            Bridge bridge = Object.FindObjectsOfType<Bridge>().Where(b => b.name == "Bridge").Except(before).Single();
+            Assert.InRange(bridge.GetComponentsInChildren<Road>().Length, 5, 12);
+            Assert.All(bridge.GetComponentsInChildren<Road>(), r => Assert.True(TerrainGenerator.IsWater(r.GetComponent<BoxCollider>())));
+            Assert.All(bridge.GetComponentsInChildren<Transform>().Where(t => t != bridge.transform && t.name.StartsWith("Bridge")), t => Assert.True(t.position.y > TerrainGrid.Instance.WaterLevel + 1f));
+            Assert.InRange(cash - Wallet.Instance.Cash, 140f, 145f);
         }
 
         // A click on the glasshouse opens its field's modal; the auto-watering button pays for it once and hides.

@@ -173,9 +173,9 @@ namespace FarmManager.Tests
             this.farm = farm;
         }
 
-        // The console's train and deliver tasks for the staff of the open staff modal, finished from the modal: the
-        // hand-over pays the "DeliveryPackage" reward, the task's training is free; the success panel shows. Birds
-        // With no task left, the manager draws one within its days. Birds are set on the open field.
+        // The console's deliver task for the staff of the open staff modal, finished from the modal: the hand-over pays
+        // the "DeliveryPackage" reward; the success panel shows. With no task left, the manager draws one within its
+        // days. Birds are set on the open field and scared off it.
         [Fact]
         public void TasksAreFinishedAndRewardedAndTheManagerDrawsOne()
         {
@@ -204,7 +204,8 @@ namespace FarmManager.Tests
             MiniTask drawn = TaskManager.Instance.CurrentTasks.Single();
             Assert.True(drawn is DeliverStaffTask || drawn is TrainStaffTask);
 
-            // Birds come to the open field (they never land here: the stand-in runs no bird animator controller).
+            // Birds come to the open field: they fly in (they do not land: the stand-in has no bird controller's
+            // transitions), and clicks on the marked ones scare them off; the task ends done.
             Field field = Farm.NewField(new Vector3(740, 0, 720), 20, 20);
             Assert.NotNull(field);
             field.ShowModal();
@@ -213,6 +214,65 @@ namespace FarmManager.Tests
             Assert.Contains(TaskManager.Instance.CurrentTasks, t => t is BirdsOnFieldTask b && b.field == field);
             Assert.True(field.birdsOnField);
             Assert.NotEmpty(field.GetComponentsInChildren<ExternalBird>());
+            var birds = TaskManager.Instance.CurrentTasks.OfType<BirdsOnFieldTask>().Single();
+            Func<ExternalBird[]> marked = () => field.GetComponentsInChildren<ExternalBird>().Where(b => b.GetComponentInChildren<cakeslice.Outline>() != null).ToArray();
+            // With the camera on the field, a click on the field's collider scares the birds within 3 m of the hit (9 m of
+            // one outside the field): on its top face over the bird, or over the edge next to it.
+            GameManager.CameraController.MoveCamera(field.transform.position);
+            Game.Frames(60);
+            float top = field.GetComponent<BoxCollider>().bounds.max.y;
+            Func<Vector3, Vector3> onField = p => new Vector3(Mathf.Clamp(p.x, field.Bounds.min.x + 0.5f, field.Bounds.max.x - 0.5f), top, Mathf.Clamp(p.z, field.Bounds.min.z + 0.5f, field.Bounds.max.z - 0.5f));
+            for (int i = 0; i < 600 && marked().Length > 0; i++)
+            {
+                ExternalBird bird = marked().FirstOrDefault(b => Extensions.XZDistance(b.transform.position, onField(b.transform.position)) < 8f);
+                if (bird == null)
+                {
+                    Game.Frames(5);
+                    continue;
+                }
+                Input.mousePosition = Camera.main.WorldToScreenPoint(onField(bird.transform.position));
+                Game.Frames(1);
+                Input.PressMouseButton(0);
+                Game.Frames(1);
+                Input.ReleaseMouseButton(0);
+                Game.Frames(1);
+            }
+            Assert.False(field.birdsOnField, field.birdsOnFieldCurrentTask + " birds left");
+            Assert.True(Game.RunUntil(() => !TaskManager.Instance.CurrentTasks.Contains(birds), 5f));
+            Assert.False(birds.IsFailed);
+        }
+
+        // The training task, as the task manager gives it: to a staff with an ability under 1 (new staff have one or two
+        // abilities of 0..1 in fifths; if the hired one has none under 1, an applicant with one is hired). Training that
+        // ability from the staff modal's row is free and finishes the task.
+        [Fact]
+        public void TrainingTaskMakesItsTrainingFreeAndEndsOnIt()
+        {
+            Func<Staff> trainable = () => LogisticManager.Instance.Staff.FirstOrDefault(s => !s.IsSeason && !s.ExternalStaff && s.Abilities.Any(a => a.Value < 1f));
+            if (trainable() == null)
+            {
+                StaffHeader header;
+                do { header = StaffHeader.Randomize(); } while (!header.Abilities.Values.Any(v => v < 1f));
+                farm.House.Hire(header);
+                Assert.True(Game.RunUntil(() => trainable() != null, 30f));
+            }
+            Staff staff = trainable();
+            staff.ShowModal();
+            Game.Frames(5);
+            Game.Console("task train");
+            var train = TaskManager.Instance.CurrentTasks.OfType<TrainStaffTask>().Single();
+            Assert.Equal(staff, train.Staff);
+            float level = staff.Abilities[train.AbilityToTrain];
+            Assert.Equal(staff.Abilities.Values.Min(), level);
+            float cash = Wallet.Instance.Cash;
+            var row = Game.Find<StaffModal>().AbilitiesContainer.GetComponentsInChildren<AbilitiesListItem>().Single(i => i.Name.text == train.AbilityToTrain.LocalizedName);
+            row.PriceText.transform.parent.GetComponent<Button>().onClick.Invoke();
+            Assert.Equal(Math.Min(level + 0.2f, 1f), staff.Abilities[train.AbilityToTrain], 3);
+            Assert.True(Wallet.Instance.Cash >= cash - 0.01f);
+            Assert.True(Game.RunUntil(() => !TaskManager.Instance.CurrentTasks.Contains(train), 5f));
+            Assert.NotNull(Game.Find<SuccessPanel>());
+            Modal.CloseAll();
+            Game.Frames(2);
         }
 
         // A contract rejected from the owners house's contracts tab.
@@ -222,11 +282,11 @@ namespace FarmManager.Tests
             Game.Console("contract 7");
             var sowing = ContractsManager.Instance.ContractsActive.OfType<SowingContract>().Last();
             GameManager.UIModelView.ShowOwnersBuildingView(OwnersBuildingModal.ContractsView);
-            // The list shows the active contracts in their order, each with its reject button.
+            // The list shows the active contracts in their order, each with its reject button (the template Child0 aside).
             OwnersBuildingModal modal = null;
             ContractListItem[] items = null;
             Assert.True(Game.RunUntil(() => (modal = Game.Find<OwnersBuildingModal>()) != null
-                && (items = modal.Contracts.GetComponentsInChildren<ContractListItem>().Where(i => i.RejectButton.activeSelf).ToArray()).Length == ContractsManager.Instance.ContractsActive.Count, 10f));
+                && (items = modal.Contracts.GetComponentsInChildren<ContractListItem>().Where(i => i.RejectButton.activeSelf && i.name != "Child0").ToArray()).Length == ContractsManager.Instance.ContractsActive.Count, 10f));
             items[ContractsManager.Instance.ContractsActive.IndexOf(sowing)].RejectButton.GetComponent<Button>().onClick.Invoke();
             Assert.Equal(ContractStatus.Rejected, sowing.Status);
             Assert.DoesNotContain(sowing, ContractsManager.Instance.ContractsActive);

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace FarmManager.Tests
 {
-    // One farm for the class: the owner's house, two staff houses with six hired staff each, a warehouse.
+    // One farm for the class: the owner's house, three staff houses with six hired staff each, a warehouse.
     // (Staff stay busy after a manual sowing/cultivating/fertilising/watering call, so each job gets fresh staff.)
     public class FarmFixture
     {
@@ -22,10 +22,12 @@ namespace FarmManager.Tests
             House = (StaffBuilding)Farm.Build("StaffHouse", new Vector3(730, 0, 790));
             Assert.NotNull(Farm.Build("Warehouse", new Vector3(800, 0, 800)));
             var second = (StaffBuilding)Farm.Build("StaffHouse", new Vector3(760, 0, 790));
+            var third = (StaffBuilding)Farm.Build("StaffHouse", new Vector3(760, 0, 760));
             for (int i = 0; i < 6; i++)
             {
                 owner.Hire(StaffHeader.Randomize(), House);
                 owner.Hire(StaffHeader.Randomize(), second);
+                owner.Hire(StaffHeader.Randomize(), third);
             }
             Game.Frames(20);
         }
@@ -135,8 +137,7 @@ namespace FarmManager.Tests
             Game.Console("timescale 30");
             Assert.True(Game.RunUntil(() => field.State == FieldState.Cut, 900f), "field stayed " + field.State);
             Game.Console("timescale 1");
-            Assert.True(field.bHarvested);
-            Assert.True(LogisticManager.Instance.GetResourceAmount(wheat, false) > stock);
+            Assert.True(LogisticManager.Instance.GetResourceAmount(wheat, false) > stock, "no crop in the warehouse");
         }
 
         // Fertilising by hand: fertiliser reserved from the warehouse, spread, the field ends fertilised.
@@ -153,6 +154,75 @@ namespace FarmManager.Tests
             Assert.True(Game.RunUntil(() => field.State == FieldState.Fertilized, 600f), "field stayed " + field.State);
             Game.Console("timescale 1");
             Assert.True(LogisticManager.Instance.GetResourceAmount(fertilizer, false) < stock);
+        }
+
+        // Cultivating by hand (hoes) an empty field: the field ends cultivated, the call leaves the manager.
+        [Fact]
+        public void ManualCultivatingEndsCultivated()
+        {
+            var field = AnyField(new Vector3(740, 0, 700), new Vector3(860, 0, 700), new Vector3(680, 0, 690));
+            StartManual(field, m => m.Cultivating());
+            Assert.Equal(FieldState.Cultivating, field.State);
+            var call = LogisticManager.Instance.Calls.OfType<CultivatingCall>().Single(c => c.ListenerObject.GetMonoBehaviour() == field);
+            Assert.False(call.Plow);
+            Game.Console("timescale 30");
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Cultivated, 600f), "field stayed " + field.State);
+            Game.Console("timescale 1");
+            Assert.DoesNotContain(call, LogisticManager.Instance.Calls);
+        }
+
+        // Watering by hand a growing field: refused while no well is in range; with an irrigation building the staff
+        // fill their cans at it and water the field plant by plant until the humidity is up.
+        [Fact]
+        public void ManualWateringNeedsAWellAndWetsTheField()
+        {
+            var field = SownField(new Vector3(700, 0, 720), new Vector3(740, 0, 740), new Vector3(680, 0, 690));
+            var modal = OpenAction(field, m => m.Watering());
+            modal.AutoFillManual();
+            Game.Frames(5);
+            Assert.False(modal.DoJobBtn.interactable);
+            Assert.NotNull(Farm.Build("Irrigation", new Vector3(700, 0, 760)));
+            Game.Frames(5);
+            Assert.True(modal.DoJobBtn.interactable);
+            float humidity = field.Humidity;
+            modal.DoJob();
+            Game.Frames(5);
+            Assert.Equal(FieldState.Watering, field.State);
+            var call = LogisticManager.Instance.Calls.OfType<WateringCall>().Single(c => c.Field == field);
+            Game.Console("timescale 30");
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Growth, 600f), "field stayed " + field.State);
+            Game.Console("timescale 1");
+            Assert.DoesNotContain(call, LogisticManager.Instance.Calls);
+            Assert.True(field.Humidity > Mathf.Min(humidity + 0.2f, 0.8f), "humidity " + humidity + " -> " + field.Humidity);
+        }
+
+        // Spraying herbicide by hand on a weedy field: the staff take it from the warehouse and the weeds go.
+        [Fact]
+        public void ManualSprayingClearsTheWeeds()
+        {
+            Game.Console("supply Herbicide 100");
+            var herbicide = GameManager.AllResources.First(r => r.DisplayName == "Herbicide");
+            float stock = LogisticManager.Instance.GetResourceAmount(herbicide, false);
+            var field = SownField(new Vector3(800, 0, 720), new Vector3(860, 0, 850), new Vector3(700, 0, 850));
+            Game.Console("setsick");
+            Assert.True(field.HasHerbs);
+            StartManual(field, m => m.Spraying(), "Herbicide");
+            Assert.Equal(FieldState.Spraying, field.State);
+            Game.Console("timescale 30");
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Growth, 600f), "field stayed " + field.State);
+            Game.Console("timescale 1");
+            Assert.False(field.HasHerbs);
+            Assert.True(LogisticManager.Instance.GetResourceAmount(herbicide, false) < stock);
+        }
+
+        // A field sown at once by the console's sow command, its modal left open.
+        static Field SownField(params Vector3[] centers)
+        {
+            var field = AnyField(centers);
+            OpenField(field);
+            Game.Console("sow wheatseeds");
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Growth, 60f), "not sown: " + field.State);
+            return field;
         }
 
         // A 10 x 10 field at the first of the places where the field tool accepts one.

@@ -10,13 +10,14 @@ namespace FarmManager.Tests
     // One farm for the class: the owner's house, a warehouse and a garage; the game runs at 4x speed.
     public class DrivingFarm
     {
+        public readonly Building House;
         public readonly WarehouseBuilding Warehouse;
         public readonly GarageBuilding Garage;
 
         public DrivingFarm()
         {
             Game.Start();
-            Farm.Build("OwnersHouse", new Vector3(700, 0, 790));
+            House = Farm.Build("OwnersHouse", new Vector3(700, 0, 790));
             Warehouse = (WarehouseBuilding)Farm.Build("Warehouse", new Vector3(800, 0, 800));
             Garage = (GarageBuilding)Farm.Build("Garage", new Vector3(760, 0, 830));
             Game.Console("timescale 4");
@@ -25,11 +26,13 @@ namespace FarmManager.Tests
 
     public class MarketAndMachinesTests : IClassFixture<DrivingFarm>
     {
+        readonly Building house;
         readonly WarehouseBuilding warehouse;
         readonly GarageBuilding garage;
 
         public MarketAndMachinesTests(DrivingFarm farm)
         {
+            house = farm.House;
             warehouse = farm.Warehouse;
             garage = farm.Garage;
         }
@@ -80,23 +83,118 @@ namespace FarmManager.Tests
             Assert.Equal(stock - 5, warehouse.StoredResources.Amount(seeds));
         }
 
-        // The delivery itself does not end yet (the tractor circles its parking point): see the report.
-        [Fact]
-        public void BoughtMachineIsPaidAndDeliveredToAParkingOfTheChosenGarage()
+        // The machines market opened from the actions menu: a new machine of the name clicked, bought, the garage chosen.
+        static DeliveringMachineCall BuyMachine(string name, GarageBuilding garage, out float price, out float paid)
         {
             ActionsMenu.Instance.ShowMachinesMarketModal();
             Game.Frames(100);
             var modal = Game.Find<MachinesMarketModal>();
-            var item = modal.GetComponentsInChildren<MachineListItem>().First(m => m.GetMachine().Name == "Tractor");
-            float cash = Wallet.Instance.Cash, price = item.GetMarketMachine().GetPrice;
+            modal.BuyToggle.isOn = true;
+            Game.Frames(100);
+            var item = modal.GetComponentsInChildren<MachineListItem>().First(m => m.GetMachine().Name == name && m.GetMarketMachine().OverridenDurability == 1f);
+            price = item.GetMarketMachine().GetPrice;
             item.Click();
             modal.BuyButton.onClick.Invoke();
             Game.Frames(10);
+            paid = Wallet.Instance.Cash;
             Game.Find<GarageChooserModal>().GetComponentsInChildren<GarageListItem>().Single(g => g.Garage == garage).Click();
-            Assert.Equal(cash - price, Wallet.Instance.Cash, 2);
-            var call = LogisticManager.Instance.Calls.OfType<DeliveringMachineCall>().Single();
+            paid -= Wallet.Instance.Cash;
+            Game.Frames(10);
+            Game.Find<MachinesMarketModal>().Close();
+            return LogisticManager.Instance.Calls.OfType<DeliveringMachineCall>().Last();
+        }
+
+        static Machine Delivered(DeliveringMachineCall call)
+        {
+            Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.Contains(call), 150f));
+            return call.Parking.Machine;
+        }
+
+        [Fact]
+        public void BoughtMachineIsPaidDeliveredAndParkedInTheChosenGarage()
+        {
+            var call = BuyMachine("Tractor", garage, out float price, out float paid);
+            Assert.Equal(price, paid, 0.1);
             Assert.Same(garage, call.Parking.Garage);
             Assert.Equal("Tractor", call.Vehicle.Name);
+            var tractor = Delivered(call);
+            Assert.True(tractor.IsParked && !tractor.IsBroken);
+            tractor.ShowModal();
+            Game.Frames(10);
+            var modal = Game.Find<MachineModal>();
+            Assert.Same(tractor, modal.Machine);
+            Assert.True(modal.SellButton.interactable);
+            modal.Close();
+        }
+
+        static MachineModal OpenModal(Machine machine)
+        {
+            machine.ShowModal();
+            Game.Frames(10);
+            return Game.Find<MachineModal>();
+        }
+
+        // The sell button of the machine's modal opens the market's sell tab on it; its sell button sells.
+        static void SellFromModal(Machine machine)
+        {
+            OpenModal(machine).SellButton.onClick.Invoke();
+            Game.Frames(60);
+            var market = Game.Find<MachinesMarketModal>();
+            market.SellButton.onClick.Invoke();
+            Game.Frames(5);
+            market.Close();
+        }
+
+        // From the machine's modal: broken (setbroken) it is not sold; the mechanic repairs it; then it is sold at
+        // new price x durability x 0.7 (less the market's 10 %) and leaves its parking.
+        [Fact]
+        public void BrokenMachineIsRepairedByTheMechanicAndSoldFromItsModal()
+        {
+            var call = BuyMachine("Tractor", garage, out _, out _);
+            var tractor = Delivered(call);
+            OpenModal(tractor);
+            Game.Console("setbroken");
+            Assert.True(tractor.IsBroken);
+            float cash = Wallet.Instance.Cash;
+            SellFromModal(tractor);
+            Assert.True(Wallet.Instance.Cash <= cash && tractor != null);
+            OpenModal(tractor).CallMechanicButton.onClick.Invoke();
+            Assert.Contains(LogisticManager.Instance.Calls, c => c is RepairMachineCall);
+            Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.Any(c => c is RepairMachineCall), 150f));
+            Assert.False(tractor.IsBroken);
+            float durability = tractor.CurrentDurability;
+            int sales = Wallet.Instance.GetHistory().Count;
+            SellFromModal(tractor);
+            var sale = Wallet.Instance.GetHistory().Skip(sales).Single(t => t.Name == "MACHINE.Tractor");
+            Assert.Equal(Mathf.Round(GameManager.Machines.First(m => m.Name == "Tractor").GetPrice * durability * 0.7f) * 0.9f, sale.Amount, 1.0);
+            Assert.True(tractor == null);
+            Assert.True(call.Parking.Machine == null);
+        }
+
+        // The owner's trade tab: the resource switched on, 10 kept; the trader (`trader`) sells the rest at the market's price.
+        [Fact]
+        public void TraderSellsTheStockAboveTheAmountKept()
+        {
+            var fertilizer = GameManager.GetResource("Fertilizer");
+            Game.Console("supply Fertilizer 30");
+            house.ShowModal();
+            Game.Frames(10);
+            var owners = Game.Find<OwnersBuildingModal>();
+            owners.transform.Find("Tab8").GetComponent<UnityEngine.UI.Toggle>().isOn = true;
+            Game.Frames(60);
+            var item = owners.GetComponentsInChildren<TradeListItem>().First(i => i.Resource == fertilizer);
+            item.TradeAmount.text = "10";
+            item.TradeAmount.onEndEdit.Invoke("10");
+            item.ItemToggle.isOn = true;
+            owners.Close();
+            float stock = warehouse.StoredResources.Amount(fertilizer);
+            int sales = Wallet.Instance.GetHistory().Count;
+            Game.Console("trader");
+            Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.Any(c => c is TraderCall), 150f));
+            LogisticManager.Instance.SetTradeResource(fertilizer, 0, false, false);
+            Assert.Equal(10, warehouse.StoredResources.Amount(fertilizer));
+            var sale = Wallet.Instance.GetHistory().Skip(sales).Single(t => t.Name == fertilizer.DisplayName);
+            Assert.Equal((stock - 10) * Price("Fertilizer"), sale.Amount, 1.0);
         }
 
         [Fact]

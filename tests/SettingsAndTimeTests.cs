@@ -172,6 +172,47 @@ namespace FarmManager.Tests
             Assert.NotNull(tutorial);
             Assert.True(TutorialCampaign.isActive);
         }
+
+        // The building modal's "show on map": the camera moves to look at the building.
+        [Fact]
+        public void ShowOnMapMovesTheCameraToTheObject()
+        {
+            var house = Owned<OwnersBuilding>("OwnersHouse", new Vector3(700, 0, 740));
+            var camera = GameManager.CameraController;
+            camera.MoveCamera(house.transform.position + new Vector3(60f, 0f, 60f));
+            Game.Frames(90);
+            house.ShowModal();
+            Game.Frames(5);
+            Game.Find<OwnersBuildingModal>().ShowOnMap();
+            Game.Frames(90);
+            Modal.CloseAll();
+            // Aimed as CameraController.MoveCamera aims: the view's axis meets the height 0 under the building.
+            Transform view = camera.transform;
+            Vector3 off = view.position - view.forward * (view.position.y / view.forward.y) - house.transform.position;
+            Assert.True(Mathf.Abs(off.x) < 1f && Mathf.Abs(off.z) < 1f, "aimed off by " + off);
+        }
+
+        // Tab shows the tooltips above the fields (a sown field's shows its crop), Tab again hides them.
+        [Fact]
+        public void TabTogglesTheFieldTooltips()
+        {
+            GameManager.CameraController.DefaultCameraPosition();
+            Field field = new[] { new Vector3(830, 0, 700), new Vector3(700, 0, 690), new Vector3(760, 0, 850) }.Select(c => Farm.NewField(c, 10, 10)).FirstOrDefault(f => f != null);
+            field.ShowModal();
+            Game.Frames(5);
+            Game.Console("sow wheatseeds");
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Growth, 60f), "not sown: " + field.State);
+            Modal.CloseAll();
+            Game.Frames(2);
+            TooltipAboveField tooltip = field.TooltipAboveField;
+            bool visible = GameManager.UIModelView.FieldTooltipsVisible;
+            Assert.Equal(visible, tooltip.gameObject.activeSelf);
+            Host.Key("Tab");
+            Assert.Equal(!visible, tooltip.gameObject.activeSelf);
+            Host.Key("Tab");
+            Assert.Equal(visible, tooltip.gameObject.activeSelf);
+            Assert.Equal(field.Resource.Plant.Product.Sprite, tooltip.InfoIcon.sprite);
+        }
     }
 
     public class ViewsTests

@@ -18,7 +18,7 @@ public class AstarPath : MonoBehaviour
 
     // With no graphs set, the game's three grid graphs are made, in the order GraphMaskExt counts them
     // (bit i of a graph mask is graphs[i]): 0 vehicles, 1 staff, 2 road planning (colliders only, on the roads' 4 m cells;
-    // trees do not block it: RoadSelector lets a road over trees and cuts them).
+    // trees do not block it: RoadSelector lets a road over trees and cuts them; flat, so that a path turns only where it turns).
     private void Awake()
     {
         active = this;
@@ -28,14 +28,14 @@ public class AstarPath : MonoBehaviour
             {
                 DefaultGraph(LayerMask.GetMask("Building", "PathBlocker", "Tree", "BuildingDecoration"), 1000, 40f),
                 DefaultGraph(LayerMask.GetMask("Building", "PathBlocker", "Tree", "BuildingDecoration"), 1000, 40f),
-                DefaultGraph(LayerMask.GetMask("Building", "PathBlocker", "Field"), 0, 90f, 4f),
+                DefaultGraph(LayerMask.GetMask("Building", "PathBlocker", "Field"), 0, 90f, 4f, false),
             };
         }
     }
 
-    static GridGraph DefaultGraph(int mask, uint penalty, float slope, float size = 2f)
+    static GridGraph DefaultGraph(int mask, uint penalty, float slope, float size = 2f, bool heightCheck = true)
     {
-        return new GridGraph { nodeSize = size, width = 64, depth = 64, initialPenalty = penalty, maxSlope = slope, collisionMask = mask };
+        return new GridGraph { nodeSize = size, width = 64, depth = 64, initialPenalty = penalty, maxSlope = slope, collisionMask = mask, heightCheck = heightCheck };
     }
 
     private void OnDestroy()

@@ -118,6 +118,8 @@ namespace Pathfinding
         public float maxSlope = 90f;
         public float collisionDiameter = 1f;
         public float collisionHeight = 2f;
+        // Nodes placed at the ground's height (A*'s collision.heightCheck); off, they stay at the graph's center height.
+        public bool heightCheck = true;
         public GraphNode[] nodes;
 
         long[] cost;
@@ -167,7 +169,7 @@ namespace Pathfinding
                     Vector3 p = corner + new Vector3((x + 0.5f) * nodeSize, 0f, (z + 0.5f) * nodeSize);
                     float h;
                     bool ground = Height(terrains, p, out h);
-                    p.y = ground ? h : center.y;
+                    p.y = ground && heightCheck ? h : center.y;
                     node.position = (Int3)p;
                     node.Walkable = ground;
                     if (resetPenalty)

@@ -2,7 +2,9 @@
 // AnimationCurve evaluates its keys (Hermite, as Unity). No controller asset is here: a trigger or Play enters the
 // state of that name; an int parameter enters the state named at that index of the `States` list (stand-in data,
 // e.g. the staff's states by their "State" value). Each state plays through at once: its behaviours get
-// OnStateEnter then OnStateExit, and the state stays current with normalizedTime 1.
+// OnStateEnter then OnStateExit, and the state stays current with normalizedTime 1. The default state (`States[0]`,
+// if the data lists states) is entered so at the animator's first animation step, unless the code entered a state
+// before. Play takes a state's short name too (the first state of `States` with that last part).
 // Root motion: while a state listed in `RootMotion` (stand-in data: its clip's forward speed in m/s, and the float
 // parameter that multiplies the state's speed, if any) is current, the player loop moves the object forward.
 using System;
@@ -75,6 +77,7 @@ namespace UnityEngine
         }
 
         private static readonly List<Animator> moving = new List<Animator>();
+        private static readonly List<Animator> starting = new List<Animator>();
 
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
         private readonly Dictionary<int, float> layerWeights = new Dictionary<int, float>();
@@ -82,6 +85,7 @@ namespace UnityEngine
         private AnimatorStateInfo state;
         private bool hasState;
         private int depth;
+        private bool entered;
 
         // Unity's hash of a name: its CRC-32.
         public static int StringToHash(string name)
@@ -128,6 +132,12 @@ namespace UnityEngine
             {
                 moving.Add(this);
             }
+            Played(next);
+        }
+
+        private void Played(AnimatorStateInfo next)
+        {
+            entered = true;
             if (depth > 8)
             {
                 return;
@@ -150,9 +160,22 @@ namespace UnityEngine
             }
         }
 
-        // The animation step of the frame: each animator in a root-motion state moves its object forward.
+        // The animation step of the frame: a new animator enters its default state; each animator in a root-motion state
+        // moves its object forward.
         internal static void ApplyRootMotion(float deltaTime)
         {
+            for (int i = starting.Count - 1; i >= 0; i--)
+            {
+                Animator a = starting[i];
+                if (a.destroyed || a.entered || a.isActiveAndEnabled && a.gameObject.Live)
+                {
+                    starting.RemoveAt(i);
+                    if (!a.destroyed && !a.entered)
+                    {
+                        a.Played(a.GetCurrentAnimatorStateInfo(0));
+                    }
+                }
+            }
             for (int i = moving.Count - 1; i >= 0; i--)
             {
                 Animator a = moving[i];
@@ -172,7 +195,7 @@ namespace UnityEngine
 
         public void Play(string stateName)
         {
-            Enter(stateName);
+            Enter(Array.Find(States, s => s.EndsWith("." + stateName)) ?? stateName);
         }
 
         public void SetTrigger(string name)
@@ -233,6 +256,10 @@ namespace UnityEngine
             }
             var created = ScriptableObject.CreateInstance<T>();
             behaviours.Add(created);
+            if (!entered && States.Length > 0 && !starting.Contains(this))
+            {
+                starting.Add(this);
+            }
             return created;
         }
 

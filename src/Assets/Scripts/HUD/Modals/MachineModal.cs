@@ -209,7 +209,7 @@ public class MachineModal : Modal {
         MachinesMarketModal.Create(ExclusiveMachine: Machine);
     }
 
-    public static MachineModal Instantiate(Machine machine, Modal modal) {
+    public static MachineModal Instantiate(Machine machine, Modal modal = null) {
         if (machine.ModalActive || machine.ExternalMachine) {
             return null;
         }

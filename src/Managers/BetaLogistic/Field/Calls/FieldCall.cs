@@ -22,7 +22,7 @@ public class FieldCall : Call
     protected Model _loadModel;
     protected List<PlantMeshInfo> _plantsWaiting = new List<PlantMeshInfo>();
     protected List<Bounds> _waitingBounds = new List<Bounds>();
-    private readonly List<PlantMeshInfo> _plantsDone = new List<PlantMeshInfo>();
+    private readonly HashSet<PlantMeshInfo> _plantsDone = new HashSet<PlantMeshInfo>();
     private readonly HashSet<PlantMeshInfo> _plantsReserved = new HashSet<PlantMeshInfo>();
     private int _plantsCount;
 
@@ -74,11 +74,13 @@ public class FieldCall : Call
 
     protected Call.Listener CallListener => ListenerObject;
 
-    public bool ArePlantsWaiting => _plantsWaiting.Count > 0;
+    // A finished plant stays in _plantsWaiting until its caller takes it off (the area loops remove it by index
+    // after FinishPlant, the harvest loops leave it): done plants are not waiting.
+    public bool ArePlantsWaiting => _plantsWaiting.Any(p => !_plantsDone.Contains(p));
 
-    public int PlantsWaitingCount => _plantsWaiting.Count;
+    public int PlantsWaitingCount => _plantsWaiting.Count(p => !_plantsDone.Contains(p));
 
-    public float Progress => _plantsCount == 0 ? 0f : 1f - (float)_plantsWaiting.Count / _plantsCount;
+    public float Progress => _plantsCount == 0 ? 0f : 1f - (float)PlantsWaitingCount / _plantsCount;
 
     protected bool ShouldWork => !IsInterrupted && ArePlantsWaiting && _listener != null;
 
@@ -131,7 +133,7 @@ public class FieldCall : Call
         var closestDistance = float.MaxValue;
         foreach (var plant in _plantsWaiting)
         {
-            if (_plantsReserved.Contains(plant))
+            if (_plantsReserved.Contains(plant) || _plantsDone.Contains(plant))
             {
                 continue;
             }
@@ -172,7 +174,7 @@ public class FieldCall : Call
             }
             var bounds = _waitingBounds[index];
             _waitingBounds.RemoveAt(index);
-            if (_plantsWaiting.Any(p => bounds.Contains(p.AbsolutePosition)))
+            if (_plantsWaiting.Any(p => !_plantsDone.Contains(p) && bounds.Contains(p.AbsolutePosition)))
             {
                 return bounds;
             }
@@ -191,12 +193,8 @@ public class FieldCall : Call
         {
             return;
         }
-        _plantsWaiting.Remove(plant);
         _plantsReserved.Remove(plant);
-        if (!_plantsDone.Contains(plant))
-        {
-            _plantsDone.Add(plant);
-        }
+        _plantsDone.Add(plant);
         if (Field != null)
         {
             Field.SetProgress(Progress);
