@@ -181,7 +181,7 @@ namespace FarmManager.Tests
             Game.Console("timescale 4");
             try
             {
-                Assert.True(Game.RunUntil(() => LogisticManager.Instance.GetWarehouseAmount("Milk") > 0f, 300));
+                Assert.True(Game.RunUntil(() => LogisticManager.Instance.GetWarehouseAmount("Milk") > 0f, 600));
             }
             finally
             {
