@@ -16,13 +16,14 @@ namespace FarmManager.Tests
 
         public FarmFixture()
         {
-            Game.Start();
+            Game.Start(false, "--seed", "1234");
             Game.Console("money 1000000");
             var owner = (OwnersBuilding)Farm.Build("OwnersHouse", new Vector3(700, 0, 790));
             House = (StaffBuilding)Farm.Build("StaffHouse", new Vector3(730, 0, 790));
             Assert.NotNull(Farm.Build("Warehouse", new Vector3(800, 0, 800)));
             var second = (StaffBuilding)Farm.Build("StaffHouse", new Vector3(760, 0, 790));
             var third = (StaffBuilding)Farm.Build("StaffHouse", new Vector3(760, 0, 760));
+            Assert.All(new[] { House, second, third }, Assert.NotNull);
             for (int i = 0; i < 6; i++)
             {
                 owner.Hire(StaffHeader.Randomize(), House);
