@@ -1,4 +1,4 @@
-// Jobs J (contracts, mods, developer console): one free game, booted with a small grain mod in the mods folder.
+// Jobs J (contracts, mods, developer console): free games booted with small mods in the mods folder.
 using System;
 using System.IO;
 using System.Linq;
@@ -18,19 +18,23 @@ namespace FarmManager.Tests
     {
         public const string Grain = "Testgrainmod";
 
-        // The mods folder is read once, at the start of a free game: the mod is there for the boot only.
         public ModdedGame()
         {
-            string mods = Path.Combine(Application.streamingAssetsPath, "mods");
-            string[] files = new[] { "main", "young", "harvest", "overriped", "icon" }.Select(n => Path.Combine(mods, Grain + "_" + n + ".png")).Append(Path.Combine(mods, Grain + ".ini")).ToArray();
             byte[] png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
+            var files = new[] { "main", "young", "harvest", "overriped", "icon" }.Select(n => (Grain + "_" + n + ".png", png));
+            StartWith(files.Append((Grain + ".ini", System.Text.Encoding.UTF8.GetBytes("[Resource]\nName=" + Grain + "\nStorage=Seeds\n[Grain]\n[Plant]\nGrowingTime=3\n[Market]\nInitBasePrice=7.5\n"))).ToArray());
+        }
+
+        // The mods folder is read once, at the start of a free game: the mods are there for the boot only.
+        public static void StartWith(params (string Name, byte[] Content)[] mods)
+        {
+            string[] files = mods.Select(m => Path.Combine(Application.streamingAssetsPath, "mods", m.Name)).ToArray();
             try
             {
-                foreach (string file in files.Take(5))
+                for (int i = 0; i < files.Length; i++)
                 {
-                    File.WriteAllBytes(file, png);
+                    File.WriteAllBytes(files[i], mods[i].Content);
                 }
-                File.WriteAllText(files[5], "[Resource]\nName=" + Grain + "\nStorage=Seeds\n[Grain]\n[Plant]\nGrowingTime=3\n[Market]\nInitBasePrice=7.5\n");
                 Game.Start();
             }
             finally
@@ -40,6 +44,37 @@ namespace FarmManager.Tests
                     File.Delete(file);
                 }
             }
+        }
+    }
+
+    // A free game booted with an asset-bundle mod: a plant with its crop and seeds, a warehouse and a trailer. (Not with
+    // the grain mod: its seed's plant has no crop, and the mods' loading reads every seed's crop.)
+    public class BundleModdedGame
+    {
+        public BundleModdedGame()
+        {
+            ModdedGame.StartWith(("testmod", System.Text.Encoding.UTF8.GetBytes("""
+                {"assets":[
+                {"name":"TestmodPlant","components":[{"type":"PlantMod","fields":{"ProductResource":"Testmodcorn","GrowingTime":4}}]},
+                {"name":"TestmodCorn","components":[{"type":"ResourceMod","fields":{"Name":"Testmodcorn","ResourceModType":"FoliageResources","StorageType":"Creals","InitialBasePrice":2}}]},
+                {"name":"TestmodSeeds","components":[{"type":"ResourceMod","fields":{"Name":"Testmodseeds","ResourceModType":"SeedResources","Plant":"TestmodPlant","InitialBasePrice":3}}]},
+                {"name":"TestmodShed","components":[{"type":"BuildingMod","fields":{"Type":"Warehouse","Name":"Testmodshed","Price":1000,"BuildingSize":"S","ResourceTypes":["Creals"],"Capacity":100}},{"type":"BoxCollider"}]},
+                {"name":"TestmodTrailer","components":[{"type":"MachineMod","fields":{"Name":"Testmodtrailer","Type":"Trailers","Price":1000,"Size":"S"}}]}]}
+                """)));
+        }
+    }
+
+    public class BundleModTests : IClassFixture<BundleModdedGame>
+    {
+        // An asset-bundle mod in the mods folder adds its crop and seeds, its warehouse to the build list and its trailer to the machines market.
+        [Fact]
+        public void BundleModFromTheModsFolderAddsItsResourcesBuildingAndMachine()
+        {
+            SeedResource seed = GameManager.SeedResources.Single(s => s.DisplayName == "Testmodseeds");
+            Assert.Equal(4, seed.Plant.GrowingTime);
+            Assert.Same(GameManager.FoliageResources.Single(r => r.DisplayName == "Testmodcorn"), seed.Plant.Product);
+            Assert.Equal(100, Assert.IsType<WarehouseBuilding>(GameManager.Buildings.Single(b => b.Name == "Testmodshed")).Capacity);
+            Assert.Contains(MarketManager.Instance.Machines, m => m.Machine.Name == "Testmodtrailer" && m.Machine.Type.Name == "Trailers");
         }
     }
 
@@ -130,6 +165,31 @@ namespace FarmManager.Tests
             Assert.Equal(2f, Time.timeScale);
             Time.timeScale = scale;
 
+            // The seed and the command list shown; the time of day, the hours' speed, the frame rate, the smallest field set.
+            Game.Console("showseed");
+            Assert.EndsWith("\n" + TerrainGrid.Instance.Seed, Game.ConsoleText);
+            Game.Console("list");
+            Assert.EndsWith("\nsetframe {x}\nprerenovate", Game.ConsoleText);
+            Game.Console("time 06:30:00");
+            Assert.Equal(6, SeasonsManager.Instance.TimeOfDay.Hours);
+            float hours = TimeManager.HoursMultiplier;
+            Game.Console("daysspeed 0.8");
+            Assert.Equal(0.8f, TimeManager.HoursMultiplier);
+            TimeManager.HoursMultiplier = hours;
+            Game.Console("setframe 30");
+            Assert.Equal(30, Application.targetFrameRate);
+            Game.Console("fieldsize 20");
+            Assert.Equal(20, ActionsMenu.MinFieldSize);
+            ActionsMenu.MinFieldSize = 10;
+
+            // The camera put back where it started, wherever it is moved.
+            Game.Console("resetcam");
+            var camera = GameManager.CameraController.transform;
+            Vector3 start = camera.position;
+            camera.position += new Vector3(50f, 0f, 50f);
+            Game.Console("resetcam");
+            Assert.True(Vector3.Distance(start, camera.position) < 1f);
+
             // Mistakes: an unknown resource, a missing argument; the console answers and goes on.
             Game.Console("addresource nosuchthing 5");
             Assert.Contains("Could not find a resource of name: nosuchthing", Game.ConsoleText);
@@ -139,6 +199,12 @@ namespace FarmManager.Tests
             cash = Wallet.Instance.Cash;
             Game.Console("money");
             Assert.Equal(cash + 10000f, Wallet.Instance.Cash, 1f);
+
+            // "exit" hides the console that the back quote key showed.
+            FarmHost.Host.Key("BackQuote");
+            Assert.True(Assets.Scripts.Console.IsVisible);
+            Game.Console("exit");
+            Assert.False(Assets.Scripts.Console.IsVisible);
         }
     }
 
