@@ -216,6 +216,36 @@ namespace FarmManager.Tests
             Assert.True(LogisticManager.Instance.GetResourceAmount(herbicide, false) < stock);
         }
 
+        // The console's field commands act on the field whose modal is open, as Console.cs says.
+        [Fact]
+        public void ConsoleFieldCommandsActOnTheOpenField()
+        {
+            var field = AnyField(new Vector3(840, 0, 720), new Vector3(680, 0, 820), new Vector3(840, 0, 780));
+            OpenField(field);
+            Game.Console("plow");
+            Assert.Equal(FieldState.Plowed, field.State);
+            Game.Console("cultivate");
+            Assert.Equal(FieldState.Cultivated, field.State);
+            Game.Console("fertilize 0.8");
+            Assert.Equal(FieldState.Fertilized, field.State);
+            Assert.Equal(0.8f, field.FertilizedQuality, 3);
+            Game.Console("sow wheatseeds");
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Growth, 60f), "not sown: " + field.State);
+            Game.Console("water 0.9");
+            Assert.Equal(0.9f, field.Humidity, 3);
+            Game.Console("setgrow 0.5");
+            Assert.Equal(0.5f, field.Growth, 3);
+            Game.Console("setfruiting");
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Fruiting, 60f), "not fruiting: " + field.State);
+            Game.Console("overripe 0.7");
+            Assert.Equal(0.7f, field.Overripe, 3);
+            Game.Console("setsick");
+            Assert.True(field.HasFungs && field.HasInsects && field.HasHerbs);
+            Game.Console("cure");
+            Assert.False(field.HasFungs || field.HasInsects || field.HasHerbs);
+            Assert.Equal(0f, field.Overripe);
+        }
+
         // A field sown at once by the console's sow command, its modal left open.
         static Field SownField(params Vector3[] centers)
         {
