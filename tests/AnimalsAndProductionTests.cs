@@ -1,6 +1,6 @@
 // Jobs F and G (animals, bees, production, storage, utility buildings): started as the player starts them, checked on
 // their result. The game is started on a fixed terrain seed, so that the buildings land where the tests place them.
-// Not here (see the report): runaway, hive sale, beekeeping (honey), a mill's product.
+// Not here (see the report): runaway.
 using System.Linq;
 using Assets.Scripts;
 using Assets.Scripts.Buildings;
@@ -137,26 +137,72 @@ namespace FarmManager.Tests
             Assert.True(Sum("WALLET.Pay.Inseminator") < inseminator);
         }
 
-        // Buy opens the hive selector around the apiary; a click near it places a hive and pays its price.
-        [Fact]
-        public void HiveIsBoughtNearTheApiary()
+        // The farm's apiary (built once for the class) and a hive bought through its modal: Buy opens the hive
+        // selector around the apiary, a click near it places the hive. The camera is left on the apiary.
+        static HiveBuidling BuyHive()
         {
-            var apiary = (ApiaryBuilding)Farm.Build("Apiary", new Vector3(820, 0, 830));
-            var hive = GameManager.Buildings.First(b => b is HiveBuidling);
-            var modal = Open<ApiaryBuildingModal>(apiary);
-            float paid = Sum("Hive");
-            modal.buyButton.onClick.Invoke();
+            var apiary = LogisticManager.Instance.GetAllBuildings<ApiaryBuilding>().FirstOrDefault() ?? (ApiaryBuilding)Farm.Build("Apiary", new Vector3(820, 0, 830));
+            GameManager.CameraController.MoveCamera(apiary.transform.position);
+            Game.Frames(60);
+            var before = apiary.Hives.ToList();
+            Open<ApiaryBuildingModal>(apiary).buyButton.onClick.Invoke();
             Vector3 at = apiary.transform.position;
             foreach (var (dx, dz) in new[] { (10f, 0f), (-10f, 0f), (0f, 10f), (0f, -10f), (10f, 10f), (-10f, -10f) })
             {
-                if (apiary.Hives.Count == 0)
+                if (apiary.Hives.Count == before.Count)
                 {
                     Farm.Click(at.x + dx, at.z + dz);
                 }
             }
-            Assert.Single(apiary.Hives);
-            Assert.True(apiary.Hives[0].transform.position.XZDistance(at) <= apiary.MaxDistanceToHive);
-            Assert.Equal(paid - hive.GetPrice, Sum("Hive"));
+            return apiary.Hives.Except(before).Single();
+        }
+
+        // A hive is placed near the apiary and paid; Sell lets the player pick one of the apiary's hives to demolish,
+        // which pays a third of its price back.
+        [Fact]
+        public void HiveIsBoughtNearTheApiaryAndSold()
+        {
+            float paid = Sum("Hive");
+            var hive = BuyHive();
+            var apiary = hive.Apiary;
+            float price = hive.GetPrice;
+            Assert.True(hive.transform.position.XZDistance(apiary.transform.position) <= apiary.MaxDistanceToHive);
+            Assert.Equal(paid - price, Sum("Hive"));
+
+            Open<ApiaryBuildingModal>(apiary).Sell();
+            Farm.Click(hive.transform.position.x, hive.transform.position.z);
+            FarmHost.Host.Key("Escape");
+            Assert.DoesNotContain(hive, apiary.Hives);
+            Assert.Equal(paid - price + Mathf.FloorToInt(price / 3f), Sum("Hive"));
+        }
+
+        // In the summer, with apple trees growing near its hive, the apiary's worker gathers the honey and carries it
+        // to a warehouse.
+        [Fact]
+        public void BeekeeperStoresTheHoneyOfTheAppleTrees()
+        {
+            var apiary = BuyHive().Apiary;
+            Assert.NotNull(Store());
+            Field field = new[] { 850f, 790f, 840f }.Select(x => Farm.NewField(new Vector3(x, 0, 850), 10, 10)).First(f => f != null);
+            Game.Console("days 100");
+            field.ShowModal();
+            Game.Frames(5);
+            Game.Console("sow appleseedlings");
+            FarmHost.Host.Key("Escape");
+            Hire();
+            Open<ApiaryBuildingModal>(apiary).ButtonAutoAssignStaff();
+            Assert.Single(apiary.AssignedStaff);
+            Game.Console("timescale 4");
+            try
+            {
+                Assert.True(Game.RunUntil(() => LogisticManager.Instance.GetWarehouseAmount("Honey") > 0f, 600));
+            }
+            finally
+            {
+                Game.Console("timescale 1");
+            }
+            Assert.True(SeasonsManager.Instance.CurrentTemperature >= 10f);
+            apiary.UnassignStaff(apiary.AssignedStaff[0]);
         }
 
         // A worker assigned to the shed fetches the food of the sliders' mix from a warehouse, feeds the cows and
@@ -166,7 +212,7 @@ namespace FarmManager.Tests
         {
             Assert.NotNull(Farm.Build("Warehouse", new Vector3(700, 0, 780)));
             var shed = (AnimalsBuilding)Farm.Build("Cowshed", new Vector3(690, 0, 740));
-            var worker = Hire();
+            Hire();
             for (int i = 0; i < 3; i++)
             {
                 shed.SpawnAnimal(AgeStage.Adult);
@@ -174,7 +220,7 @@ namespace FarmManager.Tests
             Game.Console("supply Wheat 20");
             var modal = Open<AnimalsBuildingModal>(shed);
             modal.ButtonAutoAssignStaff();
-            Assert.Equal(new[] { worker }, shed.AssignedStaff);
+            var worker = Assert.Single(shed.AssignedStaff);
             modal.extendedToggles[1].GetComponent<Toggle>().isOn = true;
             shed.FoodListItems[1].FoodSlider.value = 1f;
             Assert.Equal(new[] { 0f, 1f }, shed.FoodListItemsValue);
@@ -192,13 +238,15 @@ namespace FarmManager.Tests
         }
 
         // A worker assigned to the mill gets the input of the product mix (potatoes for chips) brought in from a
-        // warehouse. (No product comes out: ProducingCall calls Produce(staff) with no time, as written.)
+        // warehouse, mills it, and on a later round carries the chips to a warehouse. (The warehouses are emptied
+        // first: the mill takes all the stock of its input, one staff load a walk.)
         [Fact]
-        public void MillGetsTheInputOfItsMix()
+        public void MillGetsTheInputOfItsMixAndStoresTheProduct()
         {
             var mill = (ProductionBuilding)Farm.Build("Mill", new Vector3(800, 0, 850));
             Assert.NotNull(Store());
             var worker = Hire();
+            Game.Console("clearresources");
             Game.Console("supply Potatoes 100");
             mill.ShowModal();
             Game.Frames(5);
@@ -212,6 +260,7 @@ namespace FarmManager.Tests
             try
             {
                 Assert.True(Game.RunUntil(() => mill.StoredResources.Amount(mill.AvailableProductions[1].ResourceNeeded) > 0f, 300));
+                Assert.True(Game.RunUntil(() => LogisticManager.Instance.GetWarehouseAmount("Chips") > 0f, 900));
             }
             finally
             {

@@ -87,7 +87,7 @@ public class ProducingCall : BuildingCall
             {
                 yield return new WaitForSeconds(1);
 
-                Building.Produce(_staff);
+                Building.Produce(_staff, 1, 1);
                 _staff.DrainEnergy(TimeManager.TimeInDays(0.3f));
             }
             yield return new WaitForSeconds(2);
@@ -97,7 +97,8 @@ public class ProducingCall : BuildingCall
             _staff.DrainEnergy(_staff.Energy);
         }
 
-        yield return _staff.BackToHome();
+        yield return _staff.BackToHome(true);
+        LogisticManager.Instance.Unregister(this);
     }
 
 

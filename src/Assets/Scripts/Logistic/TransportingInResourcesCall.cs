@@ -258,7 +258,7 @@ public class TransportingInResourcesCall : BuildingCall
     {
         while (AreWarehousesWaiting)
         {
-            yield return GetResource(staff);
+            yield return GetResource(staff, false);
 
             yield return staff.GoToBuildingCoroutine(Building);
 
