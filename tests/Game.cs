@@ -29,6 +29,11 @@ namespace FarmManager.Tests
                 {
                     File.Delete(file);
                 }
+                // Autosave off, as a player sets it: its period is real time, which here runs by the frames, so the
+                // game's default (15 min) came within a long test, and a save still being written when the next began
+                // threw in the saving thread. The tests of autosave turn it on themselves.
+                PlayerPrefs.SetInt("Autosave", 0);
+                PlayerPrefs.Save();
             }
             Assert.True(Host.Boot(args), "the game did not start");
         }

@@ -77,6 +77,12 @@ namespace FarmManager.Tests
             Game.Frames(Host.FramesPerLine);
             Assert.Equal(quick, Wallet.Instance.Cash);
 
+            // The console's "load <name>" loads that save in place.
+            Game.Console("load first");
+            Assert.True(Host.Await(() => Wallet.Instance.Cash == first));
+            Game.Frames(Host.FramesPerLine);
+            Assert.Equal(objects, GameManager.UserObjectsRoot.GetComponentsInChildren<ISavable>().Length);
+
             TimeManager.AutoSaveTime = 1;
             Assert.True(Game.RunUntil(() => SavesManager.IsProcessing || Game.Saves.Contains("Autosave.save"), 90));
             Assert.True(Host.Await(() => !SavesManager.IsProcessing && Game.Saves.Contains("Autosave.save")));

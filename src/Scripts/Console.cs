@@ -191,7 +191,7 @@ namespace Assets.Scripts
                                     if (save == null)
                                         return;
 
-                                    StartCoroutine(SavesManager.LoadObjectsMB(save));
+                                    StartCoroutine(SavesManager.LoadObjectsMB(SavesManager.GetFullSave(save)));
                                     break;
                                 case "save":
                                     string name = null;
