@@ -323,5 +323,32 @@ namespace FarmManager.Tests
             FarmHost.Host.Key("Escape");
             Assert.False(land.BuingMode);
         }
+
+        // A warehouse built whole loses its destroyed stage; `prerenovate` reloads it damaged (stage 1) and shows the
+        // renovate button; in renovate mode a click on it pays a tenth of its price and the destroyed part is rebuilt.
+        [Fact]
+        public void DamagedWarehouseIsRenovatedFromTheActionsMenu()
+        {
+            Building built = Farm.Build("Warehouse", new Vector3(800, 0, 800));
+            Vector3 p = built.transform.position;
+            Assert.True(built.transform.Find("roof").GetComponent<MeshRenderer>().enabled && built.transform.Find("roof_destroyed") == null);
+            Game.Console("prerenovate");
+            var warehouse = LogisticManager.Instance.GetAllBuildings<WarehouseBuilding>().Single(w => w.transform.position == p);
+            Assert.True(warehouse.CanRenovate() && ActionsMenu.Instance.RenovateButton.activeSelf);
+            Assert.True(!warehouse.transform.Find("roof").GetComponent<MeshRenderer>().enabled && warehouse.transform.Find("roof_destroyed").gameObject.activeSelf);
+            ActionsMenu.Instance.RenovateAction();
+            float cash = Wallet.Instance.Cash;
+            Input.mousePosition = Camera.main.WorldToScreenPoint(p);
+            Game.Frames(2);
+            Input.PressMouseButton(0);
+            Game.Frames(1);
+            Input.ReleaseMouseButton(0);
+            Game.Frames(2);
+            Assert.Equal(cash - 4000f, Wallet.Instance.Cash);
+            Assert.True(warehouse.IsRenovating);
+            Assert.True(Game.RunUntil(() => !warehouse.IsRenovating, 30f));
+            Assert.False(warehouse.CanRenovate());
+            Assert.True(warehouse.transform.Find("roof").GetComponent<MeshRenderer>().enabled && warehouse.transform.Find("roof_destroyed") == null);
+        }
     }
 }

@@ -84,14 +84,14 @@ namespace FarmManager.Tests
         }
 
         // The machines market opened from the actions menu: a new machine of the name clicked, bought, the garage chosen.
-        static DeliveringMachineCall BuyMachine(string name, GarageBuilding garage, out float price, out float paid)
+        static DeliveringMachineCall BuyMachine(string name, GarageBuilding garage, out float price, out float paid, System.Func<MarketMachine, bool> used = null)
         {
             ActionsMenu.Instance.ShowMachinesMarketModal();
             Game.Frames(100);
             var modal = Game.Find<MachinesMarketModal>();
             modal.BuyToggle.isOn = true;
             Game.Frames(100);
-            var item = modal.GetComponentsInChildren<MachineListItem>().First(m => m.GetMachine().Name == name && m.GetMarketMachine().OverridenDurability == 1f);
+            var item = modal.GetComponentsInChildren<MachineListItem>().First(m => used != null ? used(m.GetMarketMachine()) : m.GetMachine().Name == name && m.GetMarketMachine().OverridenDurability == 1f);
             price = item.GetMarketMachine().GetPrice;
             item.Click();
             modal.BuyButton.onClick.Invoke();
@@ -169,6 +169,65 @@ namespace FarmManager.Tests
             Assert.Equal(Mathf.Round(GameManager.Machines.First(m => m.Name == "Tractor").GetPrice * durability * 0.7f) * 0.9f, sale.Amount, 1.0);
             Assert.True(tractor == null);
             Assert.True(call.Parking.Machine == null);
+        }
+
+        // A used vehicle bought worn (durability under 0.7; the market draws new used machines every 30 days) shows the
+        // renovation button in its modal; the mechanic works on it until it is 0.2 less worn, then the renovation is paid.
+        [Fact]
+        public void WornMachineIsRenovatedByTheMechanicFromItsModal()
+        {
+            MarketMachine worn = null;
+            for (int i = 0; i < 5 && (worn = MarketManager.Instance.Machines.FirstOrDefault(m => m.OverridenDurability < 0.7f && m.Machine is Assets.Scripts.Machines.Vehicle && m.Machine.VisibleInMarket)) == null; i++)
+            {
+                Game.Console("days 31");
+            }
+            var machine = Delivered(BuyMachine(null, garage, out _, out _, m => m == worn));
+            float destruction = machine.Destruction;
+            var modal = OpenModal(machine);
+            Assert.True(modal.CallMechanicRenovationButton.gameObject.activeSelf && modal.CallMechanicRenovationButton.interactable);
+            int payments = Wallet.Instance.GetHistory().Count;
+            modal.CallMechanicRenovationButton.onClick.Invoke();
+            Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.Any(c => c is RepairMachineCall), 150f));
+            Assert.InRange(machine.Destruction, destruction - 0.211f, destruction - 0.2f);
+            var paid = Wallet.Instance.GetHistory().Skip(payments).Single(t => t.Name == "WALLET.Pay.Mechanic");
+            Assert.Equal(-machine.RenovationCost(), paid.Amount);
+            modal.Close();
+        }
+
+        // Re-park from the machine's modal: the garage chooser lists a second garage; its click moves the machine to a parking there.
+        [Fact]
+        public void ParkedMachineIsMovedToAnotherGarageFromItsModal()
+        {
+            var second = (GarageBuilding)Farm.Build("Garage", new Vector3(820, 0, 740));
+            var tractor = Delivered(BuyMachine("Tractor", garage, out _, out _));
+            var old = tractor.GarageParking;
+            var modal = OpenModal(tractor);
+            modal.ReparkButton.onClick.Invoke();
+            Game.Frames(10);
+            Game.Find<GarageChooserModal>().GetComponentsInChildren<GarageListItem>().Single(g => g.Garage == second).Click();
+            Game.Frames(10);
+            Assert.Same(second, tractor.GarageParking.Garage);
+            Assert.Same(tractor, tractor.GarageParking.Machine);
+            Assert.True(old.Machine == null && tractor.IsParked);
+            modal.Close();
+        }
+
+        // A machine on its way (the bought tractor driven to its garage) shows the teleport buttons in its modal while it
+        // can be teleported; the teleport button puts it at its destination, where it parks at once.
+        [Fact]
+        public void DrivingMachineIsTeleportedFromItsModal()
+        {
+            var call = BuyMachine("Tractor", garage, out _, out _);
+            Assert.True(Game.RunUntil(() => call.Vehicle != null && call.Vehicle.CanBeTeleport, 30f));
+            var tractor = call.Vehicle;
+            var modal = OpenModal(tractor);
+            Game.Frames(40);
+            Assert.True(modal.BottomTeleportButtons.activeSelf && Vector3.Distance(tractor.transform.position, call.Parking.transform.position) > 100f);
+            modal.BottomTeleportButtons.GetComponentInChildren<UnityEngine.UI.Button>().onClick.Invoke();
+            Assert.True(Vector3.Distance(tractor.transform.position, call.Parking.transform.position) < 10f);
+            Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.Contains(call), 5f));
+            Assert.True(tractor.IsParked);
+            modal.Close();
         }
 
         // The owner's trade tab: the resource switched on, 10 kept; the trader (`trader`) sells the rest at the market's price.

@@ -1,10 +1,11 @@
 // Stand-in for Unity's animation: Animator keeps its parameters and a current state, Animation its clips,
 // AnimationCurve evaluates its keys (Hermite, as Unity). No controller asset is here: a trigger or Play enters the
 // state of that name; an int parameter enters the state named at that index of the `States` list (stand-in data,
-// e.g. the staff's states by their "State" value). Each state plays through at once: its behaviours get
-// OnStateEnter then OnStateExit, and the state stays current with normalizedTime 1. The default state (`States[0]`,
-// if the data lists states) is entered so at the animator's first animation step, unless the code entered a state
-// before. Play takes a state's short name too (the first state of `States` with that last part).
+// e.g. the staff's states by their "State" value; set again to its value, it plays that state again). Each state
+// plays through at once: its behaviours get OnStateEnter then OnStateExit, and the state stays current with
+// normalizedTime 1. The default state (`States[0]`, if the data lists states) is entered so at the animator's first
+// animation step, unless the code entered a state before. Play takes a state's short name too (the first state of
+// `States` with that last part).
 // Root motion: while a state listed in `RootMotion` (stand-in data: its clip's forward speed in m/s, and the float
 // parameter that multiplies the state's speed, if any) is current, the player loop moves the object forward.
 using System;
@@ -207,6 +208,13 @@ namespace UnityEngine
         {
             if (values.TryGetValue(name, out var old) && old is int i && i == value)
             {
+                // Set again (not from the state's own enter/exit) while its state is current: it plays again, as a one-shot
+                // state that went back to the default state in Unity (whose enter resets the parameter, e.g.
+                // StaffMesh.OnStateEnter) plays at the next set.
+                if (depth == 0 && value >= 0 && value < States.Length && Info(States[value]).fullPathHash == GetCurrentAnimatorStateInfo(0).fullPathHash)
+                {
+                    Played(state);
+                }
                 return;
             }
             values[name] = value;
