@@ -1,11 +1,11 @@
 // Jobs F and G (animals, bees, production, storage, utility buildings): started as the player starts them, checked on
 // their result. The game is started on a fixed terrain seed, so that the buildings land where the tests place them.
-// Not here (see the report): runaway.
 using System.Linq;
 using Assets.Scripts;
 using Assets.Scripts.Buildings;
 using Assets.Scripts.Models;
 using Assets.Scripts.AI;
+using Assets.Scripts.Tasks;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -135,6 +135,41 @@ namespace FarmManager.Tests
             Assert.True(Game.RunUntil(() => !shed.WaitingForInseminator, 300));
             Assert.True(shed.AssignedAnimals.Count > 3);
             Assert.True(Sum("WALLET.Pay.Inseminator") < inseminator);
+        }
+
+        // The console's runaway task sends a cow of the open shed off onto the farm's land; a click on it brings it back
+        // into the shed and the success panel shows the task (the place is drawn by Random: seeded here). The console's
+        // setsick/cure/setlove act on the open shed.
+        [Fact]
+        public void RunawayCowIsCaughtByAClick()
+        {
+            var shed = (AnimalsBuilding)Farm.Build("Cowshed", new Vector3(700, 0, 680));
+            shed.SpawnAnimal(AgeStage.Adult);
+            shed.SpawnAnimal(AgeStage.Adult);
+            Open<AnimalsBuildingModal>(shed);
+            Game.Console("setsick");
+            Assert.True(shed.IsSick);
+            Game.Console("cure");
+            Assert.False(shed.IsSick);
+            Game.Console("setlove");
+            Assert.True(shed.IsReadyForLove);
+
+            UnityEngine.Random.InitState(1234);
+            Game.Console("task animal");
+            var task = Assert.Single(TaskManager.Instance.CurrentTasks.OfType<AnimalRunAwayTask>());
+            var cow = task.Animal;
+            Assert.True(cow.RunAway);
+            FarmHost.Host.Key("Escape");
+            GameManager.CameraController.MoveCamera(cow.transform.position);
+            Game.Frames(60);
+            Farm.Click(cow.transform.position.x, cow.transform.position.z);
+            Assert.Empty(TaskManager.Instance.CurrentTasks.OfType<AnimalRunAwayTask>());
+            Assert.NotNull(Game.Find<SuccessPanel>());
+            Assert.False(cow.RunAway);
+            Game.Frames(2);
+            Assert.True(cow, "the caught cow is gone");
+            Assert.Contains(cow, shed.AssignedAnimals);
+            Assert.Contains(cow.GetComponentInParent<AnimalsSpawn>(), shed.AnimalsSpawns);
         }
 
         // The farm's apiary (built once for the class) and a hive bought through its modal: Buy opens the hive

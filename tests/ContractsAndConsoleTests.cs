@@ -200,6 +200,27 @@ namespace FarmManager.Tests
             Game.Console("money");
             Assert.Equal(cash + 10000f, Wallet.Instance.Cash, 1f);
 
+            // "campaignnext" in a free game (its one step) wins the scenario: the win modal shows, once. (Closed here:
+            // its "continue" would put a new scenario in, whose Awake the old one's OnDestroy then undoes.)
+            Game.Console("campaignnext");
+            var win = Assert.Single(UnityEngine.Object.FindObjectsOfType<ScenerioWinModal>());
+            win.Close();
+            Game.Console("campaignnext");
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType<ScenerioWinModal>());
+
+            // "tutorial <n>" shows that part's tutorial once the welcome tutorial is closed (one shows at a time).
+            Assert.True(Game.RunUntil(() => Game.Find<TutorialCampaign>() != null, 20f));
+            Game.Console("tutorial 4");
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<TutorialCampaign>());
+            Game.Find<TutorialCampaign>().OnButtonCancel();
+            Game.Frames(2);
+            Game.Console("tutorial 4");
+            var tutorial = Game.Find<TutorialCampaign>();
+            Assert.Equal(I2.Loc.LocalizationManager.GetTermTranslation("TUTORIAL.AnimalsWindowUI.Intro"), tutorial.headerDescription.GetComponent<Text>().text);
+            tutorial.OnButtonCancel();
+            Game.Frames(2);
+            Assert.False(TutorialCampaign.isActive);
+
             // "exit" hides the console that the back quote key showed.
             FarmHost.Host.Key("BackQuote");
             Assert.True(Assets.Scripts.Console.IsVisible);

@@ -62,7 +62,7 @@ namespace Assets.Scripts.Tasks
                     AnimalsSpawn spawn = AnimalsBuilding.GetBestAnimalSpawn();
                     Animal.AnimalsSpawn = spawn;
                     Animal.RunAway = false;
-                    spawn.Spawn(Animal);
+                    spawn.Spawn(Animal, true, false);
                 }
                 else
                 {
