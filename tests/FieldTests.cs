@@ -86,6 +86,33 @@ namespace FarmManager.Tests
             Game.Console("timescale 1");
         }
 
+        // Ploughing with machines: a tractor and a plough bought into a new garage, picked on the automatic tab; the
+        // driver takes the tractor out, hitches the plough, ploughs the field strip by strip, and both are parked again.
+        [Fact]
+        public void MachinePloughHitchedToATractorPloughsTheField()
+        {
+            Game.Console("timescale 10");
+            var garage = (GarageBuilding)(Farm.Build("Garage", new Vector3(700, 0, 820)) ?? Farm.Build("Garage", new Vector3(830, 0, 760)));
+            var tractor = (Assets.Scripts.Machines.Vehicle)MarketAndMachinesTests.Delivered(MarketAndMachinesTests.BuyMachine("Tractor", garage, out _, out _));
+            var plough = MarketAndMachinesTests.Delivered(MarketAndMachinesTests.BuyMachine("Plough", garage, out _, out _));
+            var field = Farm.NewField(new Vector3(770, 0, 810), 30, 10) ?? Farm.NewField(new Vector3(770, 0, 815), 30, 10);
+            var modal = OpenAction(field, m => m.Plowing());
+            modal.AutomaticToggle.Toggle.isOn = true;
+            modal.AutoFillAuto();
+            Game.Frames(5);
+            Assert.True(modal.DoJobBtn.interactable);
+            modal.DoJob();
+            var call = LogisticManager.Instance.Calls.OfType<CultivatingWithMachinesCall>().Single();
+            Assert.Same(plough, call.CultivatingMachine);
+            Game.Console("timescale 30");
+            Assert.True(Game.RunUntil(() => tractor.HasMachineAttached(plough), 300f), "plough not hitched");
+            var bounds = field.GetBounds();
+            Assert.True(Game.RunUntil(() => bounds.Contains(new Vector3(plough.transform.position.x, bounds.center.y, plough.transform.position.z)), 300f), "plough not on the field");
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Plowed, 900f), "field stayed " + field.State);
+            Assert.True(Game.RunUntil(() => tractor.IsParked && plough.IsParked, 300f), "machines not parked");
+            Game.Console("timescale 1");
+        }
+
         // Interrupting a plough: the question answered yes, the staff stop, the field goes back to its state before.
         [Fact]
         public void InterruptedPloughGivesTheFieldBack()
@@ -244,6 +271,29 @@ namespace FarmManager.Tests
             Game.Console("cure");
             Assert.False(field.HasFungs || field.HasInsects || field.HasHerbs);
             Assert.Equal(0f, field.Overripe);
+        }
+
+        // Hay by hand: grass sown and grown on the open field, scythed by hand (the scythe leaves hay), the hay raked into
+        // piles, the piles carried to the warehouse.
+        [Fact]
+        public void HandMadeHayReachesTheWarehouse()
+        {
+            var field = new[] { new Vector3(850, 0, 690), new Vector3(745, 0, 685), new Vector3(800, 0, 685), new Vector3(690, 0, 860) }
+                .Select(c => Farm.NewField(c, 20, 20)).First(f => f != null);
+            OpenField(field);
+            Game.Console("sow grassseeds");
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Growth, 60f), "not sown: " + field.State);
+            Game.Console("setfruiting");
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Fruiting, 60f), "not fruiting: " + field.State);
+            var grass = field.Resource.Plant.Product;
+            float stock = LogisticManager.Instance.GetResourceAmount(grass, false);
+            StartManual(field, m => m.Harvesting());
+            Game.Console("timescale 30");
+            Assert.True(Game.RunUntil(() => field.HayPiles.Count > 0, 900f), "no hay piles, field " + field.State);
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Simple, 900f), "field stayed " + field.State);
+            Game.Console("timescale 1");
+            Assert.Empty(field.HayPiles);
+            Assert.True(LogisticManager.Instance.GetResourceAmount(grass, false) > stock, "no grass in the warehouse");
         }
 
         // A field sown at once by the console's sow command, its modal left open.

@@ -84,7 +84,7 @@ namespace FarmManager.Tests
         }
 
         // The machines market opened from the actions menu: a new machine of the name clicked, bought, the garage chosen.
-        static DeliveringMachineCall BuyMachine(string name, GarageBuilding garage, out float price, out float paid, System.Func<MarketMachine, bool> used = null)
+        internal static DeliveringMachineCall BuyMachine(string name, GarageBuilding garage, out float price, out float paid, System.Func<MarketMachine, bool> used = null)
         {
             ActionsMenu.Instance.ShowMachinesMarketModal();
             Game.Frames(100);
@@ -104,7 +104,7 @@ namespace FarmManager.Tests
             return LogisticManager.Instance.Calls.OfType<DeliveringMachineCall>().Last();
         }
 
-        static Machine Delivered(DeliveringMachineCall call)
+        internal static Machine Delivered(DeliveringMachineCall call)
         {
             Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.Contains(call), 150f));
             return call.Parking.Machine;

@@ -78,11 +78,12 @@ public static class Extensions
         return p.x >= min.x && p.x <= max.x && p.z >= min.z && p.z <= max.z;
     }
 
-    // True if the point lies in the rectangle with the corners a and b on the ground plane.
+    // True if the point b lies in the rectangle with the corners p and a on the ground plane (its caller: a vehicle's
+    // destination lying between the vehicle and the machine it tows, i.e. driven over).
     public static bool XZPointInside(this Vector3 p, Vector3 a, Vector3 b)
     {
-        return p.x >= Mathf.Min(a.x, b.x) && p.x <= Mathf.Max(a.x, b.x)
-            && p.z >= Mathf.Min(a.z, b.z) && p.z <= Mathf.Max(a.z, b.z);
+        return b.x >= Mathf.Min(p.x, a.x) && b.x <= Mathf.Max(p.x, a.x)
+            && b.z >= Mathf.Min(p.z, a.z) && b.z <= Mathf.Max(p.z, a.z);
     }
 
     // The point of the segment a-b closest to p.

@@ -197,6 +197,7 @@ namespace UnityEngine
                 }
                 b.transform.position = p;
             }
+            Joint.Hold();
         }
 
         // ForceMode.Force over one physics step.
@@ -215,6 +216,34 @@ namespace UnityEngine
         public bool autoConfigureConnectedAnchor = true;
         public bool enablePreprocessing = true;
         public float massScale = 1f;
+
+        static readonly System.Collections.Generic.List<Joint> joints = new System.Collections.Generic.List<Joint>();
+        Quaternion? relative;
+
+        public Joint()
+        {
+            joints.Add(this);
+        }
+
+        // After the bodies moved: a joint's non-kinematic body keeps the rotation it had to the connected body when
+        // first held, and its anchor on the connected body's anchor (the locked motions the game's joints use).
+        internal static void Hold()
+        {
+            joints.RemoveAll(j => j.destroyed);
+            foreach (Joint j in joints)
+            {
+                Rigidbody body = j.GetComponent<Rigidbody>();
+                if (j.connectedBody == null || j.connectedBody.destroyed || body == null || body.isKinematic || !j.m_GameObject.Live)
+                {
+                    continue;
+                }
+                Transform t = j.transform, other = j.connectedBody.transform;
+                j.relative ??= Quaternion.Inverse(other.rotation) * t.rotation;
+                t.rotation = other.rotation * j.relative.Value;
+                t.position += other.TransformPoint(j.connectedAnchor) - t.TransformPoint(j.anchor);
+                body.velocity = j.connectedBody.velocity;
+            }
+        }
     }
 
     public class FixedJoint : Joint
