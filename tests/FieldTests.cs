@@ -8,7 +8,7 @@ using Xunit;
 
 namespace FarmManager.Tests
 {
-    // One farm for the class: the owner's house, three staff houses with six hired staff each, a warehouse.
+    // One farm for the class: the owner's house, four staff houses with six hired staff each, a warehouse.
     // (Staff stay busy after a manual sowing/cultivating/fertilising/watering call, so each job gets fresh staff.)
     public class FarmFixture
     {
@@ -23,12 +23,14 @@ namespace FarmManager.Tests
             Assert.NotNull(Farm.Build("Warehouse", new Vector3(800, 0, 800)));
             var second = (StaffBuilding)Farm.Build("StaffHouse", new Vector3(760, 0, 790));
             var third = (StaffBuilding)Farm.Build("StaffHouse", new Vector3(760, 0, 760));
-            Assert.All(new[] { House, second, third }, Assert.NotNull);
+            var fourth = (StaffBuilding)Farm.Build("StaffHouse", new Vector3(730, 0, 760));
+            Assert.All(new[] { House, second, third, fourth }, Assert.NotNull);
             for (int i = 0; i < 6; i++)
             {
                 owner.Hire(StaffHeader.Randomize(), House);
                 owner.Hire(StaffHeader.Randomize(), second);
                 owner.Hire(StaffHeader.Randomize(), third);
+                owner.Hire(StaffHeader.Randomize(), fourth);
             }
             Game.Frames(20);
         }
@@ -151,12 +153,7 @@ namespace FarmManager.Tests
         [Fact]
         public void ManualHarvestBringsTheCropToTheWarehouse()
         {
-            var field = AnyField(new Vector3(780, 0, 740), new Vector3(820, 0, 740), new Vector3(820, 0, 700));
-            OpenField(field);
-            Game.Console("sow wheatseeds");
-            Assert.True(Game.RunUntil(() => field.State == FieldState.Growth, 60f), "not sown: " + field.State);
-            Game.Console("setfruiting");
-            Assert.True(Game.RunUntil(() => field.State == FieldState.Fruiting, 60f), "not fruiting: " + field.State);
+            var field = FruitingField(AnyField(new Vector3(780, 0, 740), new Vector3(820, 0, 740), new Vector3(820, 0, 700)), "wheatseeds");
             var wheat = field.Resource.Plant.Product;
             float stock = LogisticManager.Instance.GetResourceAmount(wheat, false);
 
@@ -280,11 +277,7 @@ namespace FarmManager.Tests
         {
             var field = new[] { new Vector3(850, 0, 690), new Vector3(745, 0, 685), new Vector3(800, 0, 685), new Vector3(690, 0, 860) }
                 .Select(c => Farm.NewField(c, 20, 20)).First(f => f != null);
-            OpenField(field);
-            Game.Console("sow grassseeds");
-            Assert.True(Game.RunUntil(() => field.State == FieldState.Growth, 60f), "not sown: " + field.State);
-            Game.Console("setfruiting");
-            Assert.True(Game.RunUntil(() => field.State == FieldState.Fruiting, 60f), "not fruiting: " + field.State);
+            FruitingField(field, "grassseeds");
             var grass = field.Resource.Plant.Product;
             float stock = LogisticManager.Instance.GetResourceAmount(grass, false);
             StartManual(field, m => m.Harvesting());
@@ -303,6 +296,17 @@ namespace FarmManager.Tests
             OpenField(field);
             Game.Console("sow wheatseeds");
             Assert.True(Game.RunUntil(() => field.State == FieldState.Growth, 60f), "not sown: " + field.State);
+            return field;
+        }
+
+        // The field sown at once by the console's sow command and brought to fruiting by setfruiting, its modal left open.
+        static Field FruitingField(Field field, string seed)
+        {
+            OpenField(field);
+            Game.Console("sow " + seed);
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Growth, 60f), "not sown: " + field.State);
+            Game.Console("setfruiting");
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Fruiting, 60f), "not fruiting: " + field.State);
             return field;
         }
 
