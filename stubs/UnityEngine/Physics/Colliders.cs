@@ -1,5 +1,6 @@
 // Stand-in for Unity's colliders, rigidbody and joints: they keep their values; a collider's world bounds
-// (from its transform) are what Physics queries test. Rigidbodies move in the physics step (joints are not simulated).
+// (from its transform) are what Physics queries test. Rigidbodies move in the physics step; after it a joint holds
+// its body at the connected body's anchor.
 using System;
 
 namespace UnityEngine
