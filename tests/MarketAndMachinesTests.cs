@@ -198,7 +198,8 @@ namespace FarmManager.Tests
         [Fact]
         public void ParkedMachineIsMovedToAnotherGarageFromItsModal()
         {
-            var second = (GarageBuilding)Farm.Build("Garage", new Vector3(820, 0, 740));
+            // The farm's terrain is drawn at random: the first place where the garage can stand.
+            var second = (GarageBuilding)new[] { new Vector3(820, 0, 740), new Vector3(700, 0, 740), new Vector3(840, 0, 700) }.Select(p => Farm.Build("Garage", p)).First(b => b != null);
             var tractor = Delivered(BuyMachine("Tractor", garage, out _, out _));
             var old = tractor.GarageParking;
             var modal = OpenModal(tractor);

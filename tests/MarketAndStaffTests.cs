@@ -144,6 +144,7 @@ namespace FarmManager.Tests
         [Fact]
         public void EmployeeIsTrainedForPayDismissedWithAProRatedWageOrRelocated()
         {
+            UnityEngine.Random.InitState(1234); // the new staff's abilities are drawn: one under 1 to train
             var staff = Hire();
             var home = staff.Home;
             staff.ShowModal();
