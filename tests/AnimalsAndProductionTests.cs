@@ -254,6 +254,7 @@ namespace FarmManager.Tests
             }
             Game.Console("supply Wheat 20");
             var modal = Open<AnimalsBuildingModal>(shed);
+            Assert.True(Game.RunUntil(() => LogisticManager.Instance.Staff.Any(s => !s.IsBusy), 120), "no free staff");
             modal.ButtonAutoAssignStaff();
             var worker = Assert.Single(shed.AssignedStaff);
             modal.extendedToggles[1].GetComponent<Toggle>().isOn = true;
