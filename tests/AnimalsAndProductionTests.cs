@@ -254,9 +254,10 @@ namespace FarmManager.Tests
             }
             Game.Console("supply Wheat 20");
             var modal = Open<AnimalsBuildingModal>(shed);
-            Assert.True(Game.RunUntil(() => LogisticManager.Instance.Staff.Any(s => !s.IsBusy), 120), "no free staff");
-            modal.ButtonAutoAssignStaff();
-            var worker = Assert.Single(shed.AssignedStaff);
+            Assert.True(Game.RunUntil(() => LogisticManager.Instance.Staff.Any(s => s.CanBePicked), 120), "no free staff");
+            modal.AutoFillStaff();
+            var workers = shed.AssignedStaff.ToList();
+            Assert.NotEmpty(workers);
             modal.extendedToggles[1].GetComponent<Toggle>().isOn = true;
             shed.FoodListItems[1].FoodSlider.value = 1f;
             Assert.Equal(new[] { 0f, 1f }, shed.FoodListItemsValue);
@@ -270,7 +271,7 @@ namespace FarmManager.Tests
                 Game.Console("timescale 1");
             }
             Assert.Equal(0f, LogisticManager.Instance.GetWarehouseAmount("Wheat"));
-            shed.UnassignStaff(worker);
+            workers.ForEach(w => shed.UnassignStaff(w));
         }
 
         // A worker assigned to the mill gets the input of the product mix (potatoes for chips) brought in from a
