@@ -93,17 +93,10 @@ namespace FarmManager.Tests
         [Fact]
         public void MachinePloughHitchedToATractorPloughsTheField()
         {
-            Game.Console("timescale 10");
-            var garage = (GarageBuilding)(Farm.Build("Garage", new Vector3(700, 0, 820)) ?? Farm.Build("Garage", new Vector3(830, 0, 760)));
-            var tractor = (Assets.Scripts.Machines.Vehicle)MarketAndMachinesTests.Delivered(MarketAndMachinesTests.BuyMachine("Tractor", garage, out _, out _));
-            var plough = MarketAndMachinesTests.Delivered(MarketAndMachinesTests.BuyMachine("Plough", garage, out _, out _));
+            var tractor = (Assets.Scripts.Machines.Vehicle)Owned("Tractor");
+            var plough = Owned("Plough");
             var field = Farm.NewField(new Vector3(770, 0, 810), 30, 10) ?? Farm.NewField(new Vector3(770, 0, 815), 30, 10);
-            var modal = OpenAction(field, m => m.Plowing());
-            modal.AutomaticToggle.Toggle.isOn = true;
-            modal.AutoFillAuto();
-            Game.Frames(5);
-            Assert.True(modal.DoJobBtn.interactable);
-            modal.DoJob();
+            StartWithMachines(field, m => m.Plowing());
             var call = LogisticManager.Instance.Calls.OfType<CultivatingWithMachinesCall>().Single();
             Assert.Same(plough, call.CultivatingMachine);
             Game.Console("timescale 30");
@@ -113,6 +106,80 @@ namespace FarmManager.Tests
             Assert.True(Game.RunUntil(() => field.State == FieldState.Plowed, 900f), "field stayed " + field.State);
             Assert.True(Game.RunUntil(() => tractor.IsParked && plough.IsParked, 300f), "machines not parked");
             Game.Console("timescale 1");
+        }
+
+        // Fertilising with machines: a fertiliser spreader hitched to the tractor, loaded from the warehouse's stock,
+        // spreads it over the field; the field ends fertilised and the stock is used.
+        [Fact]
+        public void MachineFertiliserSpreaderFertilisesTheField()
+        {
+            Game.Console("supply Fertilizer 500");
+            var fertilizer = GameManager.AllResources.First(r => r.DisplayName == "Fertilizer");
+            float stock = LogisticManager.Instance.GetResourceAmount(fertilizer, false);
+            Owned("Tractor");
+            var spreader = Owned("FertilizerSpreader");
+            StartWithMachines(MachineField(), m => m.Fertilize(), "Fertilizer");
+            var call = LogisticManager.Instance.Calls.OfType<FertilizingWithMachinesCall>().Single();
+            Assert.Same(spreader, call.FertilizingMachine);
+            Game.Console("timescale 30");
+            Assert.True(Game.RunUntil(() => call.Field.State == FieldState.Fertilized, 900f), "field stayed " + call.Field.State);
+            Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.Contains(call), 300f), "the call stayed");
+            Game.Console("timescale 1");
+            Assert.True(LogisticManager.Instance.GetResourceAmount(fertilizer, false) < stock);
+        }
+
+        // Spraying with machines: a sprayer hitched to the tractor sprays herbicide from the warehouse over a weedy sown
+        // field; the weeds go.
+        [Fact]
+        public void MachineSprayerClearsTheWeeds()
+        {
+            Game.Console("supply Herbicide 300");
+            Owned("Tractor");
+            var sprayer = Owned("Sprayer");
+            var field = MachineField();
+            OpenField(field);
+            Game.Console("sow wheatseeds");
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Growth, 60f), "not sown: " + field.State);
+            Game.Console("setsick");
+            StartWithMachines(field, m => m.Spraying(), "Herbicide");
+            var call = LogisticManager.Instance.Calls.OfType<SprayingWithMachinesCall>().Single();
+            Assert.Same(sprayer, call.SprayingMachine);
+            Game.Console("timescale 30");
+            Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.Contains(call), 900f), "the call stayed, field " + field.State);
+            Game.Console("timescale 1");
+            Assert.False(field.HasHerbs);
+        }
+
+        // The farm's machine of that name, else one bought into the garage (built at the first call).
+        static Machine Owned(string name)
+        {
+            Game.Console("timescale 10");
+            var garage = LogisticManager.Instance.GetAllBuildings<GarageBuilding>().FirstOrDefault()
+                ?? (GarageBuilding)(Farm.Build("Garage", new Vector3(700, 0, 820)) ?? Farm.Build("Garage", new Vector3(830, 0, 760)));
+            return LogisticManager.Instance.Machines.FirstOrDefault(m => m.Name == name)
+                ?? MarketAndMachinesTests.Delivered(MarketAndMachinesTests.BuyMachine(name, garage, out _, out _));
+        }
+
+        // A 30 x 10 field, the least size for machines, at the first free of a few places.
+        static Field MachineField()
+        {
+            return new[] { new Vector3(770, 0, 690), new Vector3(840, 0, 700), new Vector3(700, 0, 860), new Vector3(840, 0, 860) }
+                .Select(c => Farm.NewField(c, 30, 10)).First(f => f != null);
+        }
+
+        // The job started on the automatic tab, its pickers auto-filled with the farm's machines.
+        static void StartWithMachines(Field field, System.Action<FieldModal> action, string resource = null)
+        {
+            var modal = OpenAction(field, action);
+            if (resource != null)
+            {
+                Pick(modal, resource);
+            }
+            modal.AutomaticToggle.Toggle.isOn = true;
+            modal.AutoFillAuto();
+            Game.Frames(5);
+            Assert.True(modal.DoJobBtn.interactable);
+            modal.DoJob();
         }
 
         // Interrupting a plough: the question answered yes, the staff stop, the field goes back to its state before.
