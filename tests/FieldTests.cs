@@ -9,7 +9,6 @@ using Xunit;
 namespace FarmManager.Tests
 {
     // One farm for the class: the owner's house, four staff houses with six hired staff each, a warehouse.
-    // (Staff stay busy after a manual sowing/cultivating/fertilising/watering call, so each job gets fresh staff.)
     public class FarmFixture
     {
         public readonly StaffBuilding House;
@@ -86,6 +85,7 @@ namespace FarmManager.Tests
             Assert.DoesNotContain(call, LogisticManager.Instance.Calls);
             Assert.True(Game.RunUntil(() => staff.All(s => s.IsHome), 120f), "staff not back home");
             Game.Console("timescale 1");
+            Assert.All(staff, s => Assert.True(s.CanBePicked));
         }
 
         // Ploughing with machines: a tractor and a plough bought into a new garage, picked on the automatic tab; the
@@ -163,7 +163,7 @@ namespace FarmManager.Tests
         // A 30 x 10 field, the least size for machines, at the first free of a few places.
         static Field MachineField()
         {
-            return new[] { new Vector3(770, 0, 690), new Vector3(840, 0, 700), new Vector3(700, 0, 860), new Vector3(840, 0, 860) }
+            return new[] { new Vector3(770, 0, 690), new Vector3(700, 0, 860), new Vector3(684, 0, 680), new Vector3(748, 0, 860), new Vector3(716, 0, 740), new Vector3(684, 0, 704), new Vector3(748, 0, 716) }
                 .Select(c => Farm.NewField(c, 30, 10)).First(f => f != null);
         }
 
@@ -209,8 +209,10 @@ namespace FarmManager.Tests
             var field = AnyField(new Vector3(720, 0, 850), new Vector3(720, 0, 720), new Vector3(860, 0, 700));
             StartManual(field, m => m.Sowing(), "WheatSeeds");
             Assert.Equal(FieldState.Seeding, field.State);
+            var staff = LogisticManager.Instance.Calls.OfType<SowingCall>().Single().StaffList.ToList();
             Game.Console("timescale 30");
             Assert.True(Game.RunUntil(() => field.State == FieldState.Growth, 600f), "field stayed " + field.State);
+            Assert.True(Game.RunUntil(() => staff.All(s => s.CanBePicked), 120f), "staff stayed busy");
             Assert.True(LogisticManager.Instance.GetResourceAmount(seeds, false) < stock);
             Assert.True(Game.RunUntil(() => field.Growth > 0f, 60f), "no growth");
             Game.Console("timescale 1");

@@ -136,6 +136,7 @@ public class CultivatingCall : PositionsCall
 		}
 		Synchronizer++;
 		yield return staff.BackToHome();
+		staff.IsBusy = false;
 	}
 	public override Call.Model GetModel()
 	{

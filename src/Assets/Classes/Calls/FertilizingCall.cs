@@ -130,6 +130,7 @@ public class FertilizingCall : PositionsCall
 		Synchronizer++;
 		yield return ReturnResource(staff);
 		yield return staff.BackToHome();
+		staff.IsBusy = false;
 	}
 	public override Call.Model GetModel()
 	{

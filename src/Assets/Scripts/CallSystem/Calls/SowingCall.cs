@@ -232,6 +232,7 @@ public class SowingCall : FieldCall
         StaffInHouseRelease(StaffList);
         yield return ReturnResource(staff);
         yield return staff.BackToHome();
+        staff.IsBusy = false;
     }
 
     private void StaffInHouseRelease(List<Staff> staffs)

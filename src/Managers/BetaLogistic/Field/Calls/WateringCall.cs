@@ -199,6 +199,7 @@ public class WateringCall : FieldCall
         Synchronizer++;
 
         yield return staff.BackToHome();
+        staff.IsBusy = false;
     }
 
     protected bool ShouldWork
