@@ -150,6 +150,48 @@ namespace FarmManager.Tests
             Assert.False(field.HasHerbs);
         }
 
+        // Sowing with machines: a seeder hitched to the tractor sows the field with seed from the warehouse; the field
+        // ends growing and the seed stock is used.
+        [Fact]
+        public void MachineSeederSowsTheField()
+        {
+            Game.Console("supply WheatSeeds 500");
+            var seeds = GameManager.AllResources.First(r => r.DisplayName == "WheatSeeds");
+            float stock = LogisticManager.Instance.GetResourceAmount(seeds, false);
+            Owned("Tractor");
+            var seeder = Owned("Seeder");
+            StartWithMachines(MachineField(), m => m.Sowing(), "WheatSeeds");
+            var call = LogisticManager.Instance.Calls.OfType<SowingWithMachinesCall>().Single();
+            Assert.Same(seeder, call.SowingMachine);
+            Game.Console("timescale 30");
+            Assert.True(Game.RunUntil(() => call.Field.State == FieldState.Growth, 900f), "field stayed " + call.Field.State);
+            Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.Contains(call), 300f), "the call stayed");
+            Game.Console("timescale 1");
+            float used = stock - LogisticManager.Instance.GetResourceAmount(seeds, false);
+            Assert.True(used >= call.Field.GetSeedResourceAmountForSowing(call.SeedResource) - 0.01f, "seed used " + used);
+        }
+
+        // Watering with machines: a watering tank hitched to the tractor drives over a sown field row by row; the
+        // humidity goes up and the call ends.
+        [Fact]
+        public void MachineWateringTankWetsTheField()
+        {
+            Owned("Tractor");
+            var tank = Owned("WateringTank");
+            var field = MachineField();
+            OpenField(field);
+            Game.Console("sow wheatseeds");
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Growth, 60f), "not sown: " + field.State);
+            float humidity = field.Humidity;
+            StartWithMachines(field, m => m.Watering());
+            var call = LogisticManager.Instance.Calls.OfType<WateringWithMachinesCall>().Single();
+            Assert.Same(tank, call.WateringMachine);
+            Game.Console("timescale 30");
+            Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.Contains(call), 900f), "the call stayed, field " + field.State);
+            Game.Console("timescale 1");
+            Assert.True(field.Humidity > Mathf.Min(humidity + 0.2f, 0.8f), "humidity " + humidity + " -> " + field.Humidity);
+        }
+
         // The farm's machine of that name, else one bought into the garage (built at the first call).
         static Machine Owned(string name)
         {
