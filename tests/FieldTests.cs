@@ -192,14 +192,20 @@ namespace FarmManager.Tests
             Assert.True(field.Humidity > Mathf.Min(humidity + 0.2f, 0.8f), "humidity " + humidity + " -> " + field.Humidity);
         }
 
-        // The farm's machine of that name, else one bought into the garage (built at the first call).
+        // The farm's machine of that name, else one bought into a garage with room for it (a new one when none has).
         static Machine Owned(string name)
         {
             Game.Console("timescale 10");
-            var garage = LogisticManager.Instance.GetAllBuildings<GarageBuilding>().FirstOrDefault()
-                ?? (GarageBuilding)(Farm.Build("Garage", new Vector3(700, 0, 820)) ?? Farm.Build("Garage", new Vector3(830, 0, 760)));
-            return LogisticManager.Instance.Machines.FirstOrDefault(m => m.Name == name)
-                ?? MarketAndMachinesTests.Delivered(MarketAndMachinesTests.BuyMachine(name, garage, out _, out _));
+            var owned = LogisticManager.Instance.Machines.FirstOrDefault(m => m.Name == name);
+            if (owned != null)
+            {
+                return owned;
+            }
+            var machine = GameManager.Machines.First(m => m.Name == name);
+            var garage = LogisticManager.Instance.GetAllBuildings<GarageBuilding>().FirstOrDefault(g => g.HasFreeSlot(machine))
+                ?? new[] { new Vector3(700, 0, 820), new Vector3(670, 0, 790), new Vector3(800, 0, 770), new Vector3(670, 0, 760) }
+                    .Select(p => (GarageBuilding)Farm.Build("Garage", p)).First(g => g != null);
+            return MarketAndMachinesTests.Delivered(MarketAndMachinesTests.BuyMachine(name, garage, out _, out _));
         }
 
         // A 30 x 10 field, the least size for machines, at the first free of a few places.
@@ -222,6 +228,47 @@ namespace FarmManager.Tests
             Game.Frames(5);
             Assert.True(modal.DoJobBtn.interactable);
             modal.DoJob();
+        }
+
+        // Harvesting wheat with machines: a combine with its header cuts the field, a tractor with a chest trailer takes
+        // the grain from the combine's pipe to the warehouse.
+        [Fact]
+        public void MachineCombineHarvestsIntoTheWarehouse()
+        {
+            Owned("Tractor");
+            var combine = Owned("CombineHarvester");
+            Owned("Header");
+            Owned("ChestTrailer");
+            var field = FruitingField(MachineField(), "wheatseeds");
+            var wheat = field.Resource.Plant.Product;
+            float stock = LogisticManager.Instance.GetResourceAmount(wheat, false);
+            StartWithMachines(field, m => m.Harvesting());
+            var call = LogisticManager.Instance.Calls.OfType<HarvestingWithCombineHarvesterCall>().Single();
+            Assert.Same(combine, call.CombineHarvester);
+            Game.Console("timescale 30");
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Cut, 900f), "field stayed " + field.State);
+            Assert.True(Game.RunUntil(() => LogisticManager.Instance.GetResourceAmount(wheat, false) > stock, 300f), "no wheat in the warehouse");
+            Game.Console("timescale 1");
+        }
+
+        // Harvesting tomatoes with machines: pickers fill crates and tip them into a chest trailer, which a tractor takes
+        // to the warehouse.
+        [Fact]
+        public void MachineChestTrailerTakesPickedTomatoesToTheWarehouse()
+        {
+            Owned("Tractor");
+            var trailer = Owned("ChestTrailer");
+            var field = FruitingField(MachineField(), "tomatoseeds");
+            var tomatoes = field.Resource.Plant.Product;
+            float stock = LogisticManager.Instance.GetResourceAmount(tomatoes, false);
+            StartWithMachines(field, m => m.Harvesting());
+            var call = LogisticManager.Instance.Calls.OfType<HarvestingWithChestTrailerAndKistenCall>().Single();
+            Assert.Same(trailer, call.Machine);
+            Assert.NotEmpty(call.HarvestingStaff);
+            Game.Console("timescale 30");
+            Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.Contains(call), 1800f), "the call stayed, field " + field.State);
+            Game.Console("timescale 1");
+            Assert.True(LogisticManager.Instance.GetResourceAmount(tomatoes, false) > stock, "no tomatoes in the warehouse");
         }
 
         // Interrupting a plough: the question answered yes, the staff stop, the field goes back to its state before.

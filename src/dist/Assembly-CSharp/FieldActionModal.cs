@@ -710,7 +710,7 @@ public class FieldActionModal
                 }
                 else
                 {
-                    f.Harvesting(trailer2.StaffPickers[0].Value, trailer2.Value as Vehicle, machine2.Value, machine.StaffPickers[0].Value, machine.Value as Vehicle, trailer.Value);
+                    f.Harvesting(machine2.StaffPickers[0].Value, machine2.Value as Vehicle, trailer2.Value, machine.StaffPickers[0].Value, machine.Value as Vehicle, trailer.Value);
                 }
                 f.HarvestAmount = 0;
                 break;

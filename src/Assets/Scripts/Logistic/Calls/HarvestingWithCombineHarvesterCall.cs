@@ -222,7 +222,7 @@ public class HarvestingWithCombineHarvesterCall : ChestTrailerCall
         Field.StartCoroutine(CombineHarvesterCoroutine(CombineHarvesterStaff, CombineHarvester, Machine, Field));
         yield return WaitForSynchronizer();
 
-        Field.FinishHarvesting(CombineHarvesterStaff, CombineHarvester, ArePositionsWaiting ? FieldState.Harvesting : FieldState.Clearing, _harvestedResource);
+        Field.FinishHarvesting(CombineHarvesterStaff, CombineHarvester, ArePositionsWaiting ? FieldState.Harvesting : FieldState.Cut, _harvestedResource);
         StopChestTrailerCoroutine();
         Field.RemoveHays();
         LogisticManager.Instance.Unregister(this);
