@@ -447,6 +447,52 @@ namespace FarmManager.Tests
             Assert.True(LogisticManager.Instance.GetResourceAmount(grass, false) > stock, "no grass in the warehouse");
         }
 
+        // Hay with machines: grass mown by the mower on the tractor (hay left lying), raked into piles by the rake (the
+        // baling call's windrower), the piles rolled into bales by the round baler, the bales taken by the bale trailer to
+        // the warehouse.
+        [Fact]
+        public void MachineHayIsMownBaledAndCollected()
+        {
+            Owned("Tractor");
+            var mower = Owned("Mower");
+            var rake = Owned("Rake");
+            var trailer = Owned("BaleTrailer");
+            var baler = Owned("RoundBaler");
+            var field = FruitingField(MachineField(), "grassseeds");
+            StartWithMachines(field, m => m.Harvesting());
+            Assert.Same(mower, LogisticManager.Instance.Calls.OfType<HarvestingWithMowerCall>().Single().Machine);
+            Game.Console("timescale 30");
+            Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.OfType<HarvestingWithMowerCall>().Any(), 900f), "not mown: " + field.State);
+            Assert.True(field.Hay.Count > 0 && field.State == FieldState.Bales, "no hay, field " + field.State);
+            StartWithMachines(field, m => m.Baling());
+            Assert.Same(rake, LogisticManager.Instance.Calls.OfType<BalingCall>().Single().Baler);
+            Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.OfType<BalingCall>().Any(), 900f), "not raked: " + field.State);
+            Assert.True(field.HayPiles.Count > 0, "no hay piles, field " + field.State);
+            var modal = OpenAction(field, m => m.Baling());
+            modal.AutomaticToggle.Toggle.isOn = true;
+            modal.AutoFillAuto();
+            Game.Frames(5);
+            modal.GetComponentsInChildren<MachinePicker>().Single(p => p.Value == rake).ChooseMachine();
+            Game.Frames(5);
+            Game.Find<MachineChooserModal>().GetComponentsInChildren<MachineListItem>().Single(i => i.GetMachine() == baler).Click();
+            Game.Frames(5);
+            modal.DoJob();
+            Assert.Same(baler, LogisticManager.Instance.Calls.OfType<BalingCall>().Single().Baler);
+            Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.OfType<BalingCall>().Any(), 900f), "not baled: " + field.State);
+            Assert.True(field.Bales.Count > 0, "no bales, field " + field.State);
+            Assert.Empty(field.HayPiles);
+            var hay = GameManager.Bale.Resource;
+            float stock = LogisticManager.Instance.GetResourceAmount(hay, false);
+            StartWithMachines(field, m => m.CollectingBales());
+            Assert.Same(trailer, LogisticManager.Instance.Calls.OfType<CollectingBalesCall>().Single().Trailer);
+            Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.OfType<CollectingBalesCall>().Any(), 900f), "not collected: " + field.State);
+            Game.Console("timescale 1");
+            Assert.Empty(field.Bales);
+            Assert.Empty(field.HayPiles);
+            Assert.Equal(FieldState.Bales, field.State);
+            Assert.True(LogisticManager.Instance.GetResourceAmount(hay, false) > stock, "no hay in the warehouse");
+        }
+
         // A field sown at once by the console's sow command, its modal left open.
         static Field SownField(params Vector3[] centers)
         {

@@ -197,7 +197,7 @@ public class BalingCall : FieldPositionsCall
 
         if (ShouldWork)
         {
-            yield return BalerStaff.DriveToFieldCoroutine(Field, GetNextPosition().Position);
+            yield return BalerStaff.DriveToFieldCoroutine(Field, GetNextPosition(false).Position);
         }
 
         var removedHay = new List<HayPile>();
