@@ -192,11 +192,11 @@ namespace FarmManager.Tests
             Assert.True(field.Humidity > Mathf.Min(humidity + 0.2f, 0.8f), "humidity " + humidity + " -> " + field.Humidity);
         }
 
-        // The farm's machine of that name, else one bought into a garage with room for it (a new one when none has).
-        static Machine Owned(string name)
+        // The farm's nth machine of that name, else one bought into a garage with room for it (a new one when none has).
+        static Machine Owned(string name, int nth = 1)
         {
             Game.Console("timescale 10");
-            var owned = LogisticManager.Instance.Machines.FirstOrDefault(m => m.Name == name);
+            var owned = LogisticManager.Instance.Machines.Where(m => m.Name == name).ElementAtOrDefault(nth - 1);
             if (owned != null)
             {
                 return owned;
@@ -248,6 +248,28 @@ namespace FarmManager.Tests
             Game.Console("timescale 30");
             Assert.True(Game.RunUntil(() => field.State == FieldState.Cut, 900f), "field stayed " + field.State);
             Assert.True(Game.RunUntil(() => LogisticManager.Instance.GetResourceAmount(wheat, false) > stock, 300f), "no wheat in the warehouse");
+            Game.Console("timescale 1");
+        }
+
+        // Harvesting potatoes with machines: a tractor pulls the potato harvester over the field, a second tractor with a
+        // chest trailer takes the potatoes to the warehouse.
+        [Fact]
+        public void MachinePotatoHarvesterFillsTheChestTrailer()
+        {
+            Owned("Tractor");
+            Owned("Tractor", 2);
+            var harvester = Owned("PotatoHarvester");
+            var trailer = Owned("ChestTrailer");
+            var field = FruitingField(MachineField(), "potatoseeds");
+            var potatoes = field.Resource.Plant.Product;
+            float stock = LogisticManager.Instance.GetResourceAmount(potatoes, false);
+            StartWithMachines(field, m => m.Harvesting());
+            var call = LogisticManager.Instance.Calls.OfType<HarvestingWithCombineHarvesterCall>().Single();
+            Assert.Same(harvester, call.Machine);
+            Assert.Same(trailer, call.ChestTrailer);
+            Game.Console("timescale 30");
+            Assert.True(Game.RunUntil(() => field.State == FieldState.Cut, 900f), "field stayed " + field.State);
+            Assert.True(Game.RunUntil(() => LogisticManager.Instance.GetResourceAmount(potatoes, false) > stock, 300f), "no potatoes in the warehouse");
             Game.Console("timescale 1");
         }
 

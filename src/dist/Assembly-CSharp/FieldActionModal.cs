@@ -698,7 +698,7 @@ public class FieldActionModal
             case FieldActionType.Harvesting:
                 if (_field.Resource.Plant.HarvestingMachine1.ToLower() == "potatoharvester")
                 {
-                    f.Harvesting(trailer2.StaffPickers[0].Value, trailer2.Value as Vehicle, machine2.Value, machine.StaffPickers[0].Value, machine.Value as Vehicle, trailer.Value, trailer.SelectedStaff.ToList());
+                    f.Harvesting(machine2.StaffPickers[0].Value, machine2.Value as Vehicle, trailer2.Value, machine.StaffPickers[0].Value, machine.Value as Vehicle, trailer.Value, trailer.SelectedStaff.ToList());
                 }
                 else if (_field.Resource.Plant.UseKistenForHarvest())
                 {
