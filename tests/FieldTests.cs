@@ -471,7 +471,8 @@ namespace FarmManager.Tests
 
         // Hay with machines: grass mown by the mower on the tractor (hay left lying), raked into piles by the rake (the
         // baling call's windrower), the piles rolled into bales by the round baler, the bales taken by the bale trailer to
-        // the warehouse.
+        // the warehouse. Mown, the field is Cut, as the field modal's baler button needs; raked, it is Bales, as its
+        // collect button needs.
         [Fact]
         public void MachineHayIsMownBaledAndCollected()
         {
@@ -485,11 +486,11 @@ namespace FarmManager.Tests
             Assert.Same(mower, LogisticManager.Instance.Calls.OfType<HarvestingWithMowerCall>().Single().Machine);
             Game.Console("timescale 30");
             Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.OfType<HarvestingWithMowerCall>().Any(), 900f), "not mown: " + field.State);
-            Assert.True(field.Hay.Count > 0 && field.State == FieldState.Bales, "no hay, field " + field.State);
+            Assert.True(field.Hay.Count > 0 && field.State == FieldState.Cut, "no hay, field " + field.State);
             StartWithMachines(field, m => m.Baling());
             Assert.Same(rake, LogisticManager.Instance.Calls.OfType<BalingCall>().Single().Baler);
             Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.OfType<BalingCall>().Any(), 900f), "not raked: " + field.State);
-            Assert.True(field.HayPiles.Count > 0, "no hay piles, field " + field.State);
+            Assert.True(field.HayPiles.Count > 0 && field.State == FieldState.Bales, "no hay piles, field " + field.State);
             var modal = OpenAction(field, m => m.Baling());
             modal.AutomaticToggle.Toggle.isOn = true;
             modal.AutoFillAuto();

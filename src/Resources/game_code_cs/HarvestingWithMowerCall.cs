@@ -155,7 +155,7 @@ public class HarvestingWithMowerCall : FieldPositionsCall
             FinishPosition(position);
         }
 
-        Field.FinishHarvesting(Staff, Vehicle, IsInterrupted ? FieldState.Fruiting : FieldState.Bales);
+        Field.FinishHarvesting(Staff, Vehicle, IsInterrupted ? FieldState.Fruiting : FieldState.Cut);
 
         if (Staff.IsInVehicle)
         {

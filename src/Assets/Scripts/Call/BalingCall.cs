@@ -267,7 +267,7 @@ public class BalingCall : FieldPositionsCall
 
         yield return BalerStaff.BackToHome(true);
 
-        Field.FinishBaling(ArePositionsWaiting ? FieldState.Interrupted : FieldState.Baled);
+        Field.FinishBaling(ArePositionsWaiting ? FieldState.Interrupted : FieldState.Bales);
 
         LogisticManager.Instance.Unregister(this);
         FinishCall();

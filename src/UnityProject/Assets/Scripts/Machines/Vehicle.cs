@@ -750,7 +750,7 @@ namespace Assets.Scripts.Machines
 
                     if(machine != null)
                     {
-                        Detach(machine);
+                        Detach(machine, true, false);
                         Attach(machine);
                     }
 
