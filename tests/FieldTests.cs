@@ -208,11 +208,12 @@ namespace FarmManager.Tests
             return MarketAndMachinesTests.Delivered(MarketAndMachinesTests.BuyMachine(name, garage, out _, out _));
         }
 
-        // A 30 x 10 field, the least size for machines, at the first free of a few places.
+        // A 30 x 10 field, the least size for machines, at the first free of a few places, else of the area where one fits.
         static Field MachineField()
         {
+            var area = Enumerable.Range(0, 19).SelectMany(z => Enumerable.Range(0, 7).Select(x => new Vector3(684 + x * 16, 0, 680 + z * 10)));
             return new[] { new Vector3(770, 0, 690), new Vector3(700, 0, 860), new Vector3(684, 0, 680), new Vector3(748, 0, 860), new Vector3(716, 0, 740), new Vector3(684, 0, 704), new Vector3(748, 0, 716) }
-                .Select(c => Farm.NewField(c, 30, 10)).First(f => f != null);
+                .Concat(area).Select(c => Farm.NewField(c, 30, 10)).First(f => f != null);
         }
 
         // The job started on the automatic tab, its pickers auto-filled with the farm's machines.
