@@ -196,6 +196,8 @@ namespace FarmManager.Tests
             date = TimeManager.Instance.Date;
             Game.Console("days");
             Assert.True((TimeManager.Instance.Date - date).TotalDays < 1);
+            // A line whose command throws is logged, and the next line still acts.
+            Game.Console("setweather Fog");
             cash = Wallet.Instance.Cash;
             Game.Console("money");
             Assert.Equal(cash + 10000f, Wallet.Instance.Cash, 1f);
