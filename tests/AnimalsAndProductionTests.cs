@@ -318,10 +318,10 @@ namespace FarmManager.Tests
             var line = modal.GetComponentsInChildren<WarehouseListItem>().Single(item => item.Resource.Resource.DisplayName == "Potatoes");
             float total = from.StoredResources.Amount(line.Resource.Resource) + to.StoredResources.Amount(line.Resource.Resource);
             Input.PressKey(KeyCode.LeftShift);
-            line.Click();
+            line.GetComponent<Button>().OnPointerClick(null);
             Input.ReleaseKey(KeyCode.LeftShift);
             Game.Frames(3);
-            Game.Find<WarehouseChooserModal>().GetComponentsInChildren<WarehouseBuildingListItem>().Single(item => item.Warehouse == to).Click();
+            Game.Find<WarehouseChooserModal>().GetComponentsInChildren<WarehouseBuildingListItem>().Single(item => item.Warehouse == to).GetComponent<Button>().OnPointerClick(null);
             Game.Frames(3);
             var mover = Game.Find<ResourceMoverModal>();
             mover.AmountInput.text = "50";

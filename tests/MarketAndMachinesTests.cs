@@ -93,11 +93,11 @@ namespace FarmManager.Tests
             Game.Frames(100);
             var item = modal.GetComponentsInChildren<MachineListItem>().First(m => used != null ? used(m.GetMarketMachine()) : m.GetMachine().Name == name && m.GetMarketMachine().OverridenDurability == 1f);
             price = item.GetMarketMachine().GetPrice;
-            item.Click();
+            item.GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
             modal.BuyButton.onClick.Invoke();
             Game.Frames(10);
             paid = Wallet.Instance.Cash;
-            Game.Find<GarageChooserModal>().GetComponentsInChildren<GarageListItem>().Single(g => g.Garage == garage).Click();
+            Game.Find<GarageChooserModal>().GetComponentsInChildren<GarageListItem>().Single(g => g.Garage == garage).GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
             paid -= Wallet.Instance.Cash;
             Game.Frames(10);
             Game.Find<MachinesMarketModal>().Close();

@@ -179,7 +179,7 @@ namespace FarmManager.Tests
             modal.RelocateButton.onClick.Invoke();
             Game.Frames(5);
             var chooser = GameManager.UIModelView.Modals.GetComponentInChildren<StaffHouseChooserModal>();
-            chooser.StaffHouseListContainer.GetComponentsInChildren<StaffHouseListItem>().Single(i => i.StaffHouse == other).Click();
+            chooser.StaffHouseListContainer.GetComponentsInChildren<StaffHouseListItem>().Single(i => i.StaffHouse == other).GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
             Game.Frames(2);
             Assert.Same(other, staff.Home);
             Assert.Contains(staff, other.Staff);
@@ -193,11 +193,12 @@ namespace FarmManager.Tests
             var mill = Farm.Build("Mill", new Vector3(760f, 0f, 800f));
             mill.ShowModal();
             Game.Frames(10);
-            var picker = GameManager.UIModelView.Modals.GetComponentsInChildren<StaffPicker>().First();
-            picker.ChooseStaff();
+            var modal = GameManager.UIModelView.Modals.GetComponentInChildren<ProductionBuildingModal>();
+            var picker = modal.GetComponentsInChildren<StaffPicker>().First();
+            picker.EmptyContainer.GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
             Game.Frames(5);
             var chooser = GameManager.UIModelView.Modals.GetComponentInChildren<StaffChooserModal>();
-            chooser.StaffListContainer.GetComponentsInChildren<StaffListItem>().Single(i => i.Staff == staff).Click();
+            chooser.StaffListContainer.GetComponentsInChildren<StaffListItem>().Single(i => i.Staff == staff).GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
             Game.Frames(10);
             Assert.Contains(staff, mill.AssignedStaff);
             Assert.Same(mill, staff.AssignedProductionBuilding);
