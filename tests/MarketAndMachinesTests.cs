@@ -50,7 +50,7 @@ namespace FarmManager.Tests
             (sell ? MarketModal.Instance.SellTab : MarketModal.Instance.BuyTab).isOn = true;
             (sell ? MarketModal.Instance.BuyTab : MarketModal.Instance.SellTab).isOn = false;
             Game.Frames(60);
-            MarketModal.Instance.GetComponentsInChildren<ResourceListItem>().First(i => i.Resource.Resource.DisplayName == resource).Click();
+            MarketModal.Instance.GetComponentsInChildren<ResourceListItem>().First(i => i.Resource.Resource.DisplayName == resource).GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
             MarketModal.Instance.AmountInput.text = amount.ToString();
             return MarketModal.Instance;
         }
@@ -63,7 +63,7 @@ namespace FarmManager.Tests
             var seeds = GameManager.GetResource("WheatSeeds");
             var market = Market(false, "WheatSeeds", 10);
             float cash = Wallet.Instance.Cash, stock = warehouse.StoredResources.Amount(seeds);
-            market.BuyAction();
+            market.BuyBtn.OnPointerClick(null);
             Assert.Equal(cash - 10 * Price("WheatSeeds"), Wallet.Instance.Cash, 2);
             Assert.Equal(stock, warehouse.StoredResources.Amount(seeds));
             Assert.True(Game.RunUntil(NoDelivery, 200f));
@@ -77,7 +77,8 @@ namespace FarmManager.Tests
             var seeds = GameManager.GetResource("PotatoSeeds");
             var market = Market(true, "PotatoSeeds", 5);
             float cash = Wallet.Instance.Cash, stock = warehouse.StoredResources.Amount(seeds);
-            market.SellAction();
+            Assert.True(market.SellBtn.gameObject.activeSelf && !market.BuyBtn.gameObject.activeSelf);
+            market.SellBtn.OnPointerClick(null);
             Assert.Equal(cash + 5 * Price("PotatoSeeds"), Wallet.Instance.Cash, 2);
             Assert.True(Game.RunUntil(NoDelivery, 200f));
             Assert.Equal(stock - 5, warehouse.StoredResources.Amount(seeds));
