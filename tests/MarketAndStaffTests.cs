@@ -212,8 +212,26 @@ namespace FarmManager.Tests
             var owners = LogisticManager.Instance.GetAllBuildings<OwnersBuilding>().Single();
             int staff = houses.Sum(h => h.Staff.Count);
 
-            owners.Hire(StaffHeader.Randomize(), null);
+            // The staff house's hire button opens the owner's hire view; a permanent worker is hired there.
+            var house = houses.First(h => h.HasAvailableBeds && !h.IsForSeasons);
+            house.ShowModal();
+            Game.Frames(10);
+            var modal = GameManager.UIModelView.Modals.GetComponentsInChildren<StaffBuildingModal>().Single(m => m.Building == house);
+            modal.StaffListContainer.GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.name.StartsWith("HireButton")).OnPointerClick(null);
+            Game.Frames(10);
+            var view = GameManager.UIModelView.Modals.GetComponentInChildren<OwnersBuildingModal>();
+            NewStaffListItem item = null;
+            Assert.True(Game.RunUntil(() => (item = view.NewStaffList.GetComponentsInChildren<NewStaffListItem>().FirstOrDefault(i => !i.Staff.IsSeasons && i.ButtonHire.interactable)) != null, 10f));
+            item.ButtonHire.OnPointerClick(null);
+            // With more than one staff house (another test builds one), the house is chosen in the chooser.
+            var chooser = GameManager.UIModelView.Modals.GetComponentInChildren<StaffHouseChooserModal>();
+            if (chooser != null)
+            {
+                chooser.StaffHouseListContainer.GetComponentsInChildren<StaffHouseListItem>().Single(i => i.StaffHouse == house).GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
+            }
+            Game.Frames(5);
             Assert.Equal(staff + 1, houses.Sum(h => h.Staff.Count));
+            view.Close();
             owners.Hire(StaffHeader.Randomize(true), null);
             Assert.Equal(staff + 1, houses.Sum(h => h.Staff.Count));
         }
