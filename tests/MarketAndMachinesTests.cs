@@ -244,8 +244,11 @@ namespace FarmManager.Tests
             owners.transform.Find("Tab8").GetComponent<UnityEngine.UI.Toggle>().isOn = true;
             Game.Frames(60);
             var item = owners.GetComponentsInChildren<TradeListItem>().First(i => i.Resource == fertilizer);
-            item.TradeAmount.text = "10";
-            item.TradeAmount.onEndEdit.Invoke("10");
+            item.TradeAmount.text = "9";
+            item.TradeAmount.onEndEdit.Invoke("9");
+            item.ButtonMore.OnPointerClick(null);
+            item.ButtonMore.OnPointerClick(null);
+            item.ButtonLess.OnPointerClick(null);
             item.ItemToggle.isOn = true;
             owners.Close();
             float stock = warehouse.StoredResources.Amount(fertilizer);
