@@ -204,7 +204,13 @@ namespace FarmManager.Tests
             Assert.True(hive.transform.position.XZDistance(apiary.transform.position) <= apiary.MaxDistanceToHive);
             Assert.Equal(paid - price, Sum("Hive"));
 
-            Open<ApiaryBuildingModal>(apiary).Sell();
+            // Without staff the modal opens on the workers' tab; the hives' tab lists a square for each hive.
+            var modal = Open<ApiaryBuildingModal>(apiary);
+            modal.extendedToggles[0].Toggle.isOn = true;
+            Game.Frames(2);
+            Assert.Equal(apiary.Hives.Count, modal.AnimalsNormalContainer.Cast<Transform>().Count(c => c.gameObject.activeSelf));
+            Assert.Equal(apiary.Hives.Count + 1, modal.AnimalsNormalContainer.childCount);
+            modal.Sell();
             Farm.Click(hive.transform.position.x, hive.transform.position.z);
             FarmHost.Host.Key("Escape");
             Assert.DoesNotContain(hive, apiary.Hives);

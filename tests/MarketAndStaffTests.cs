@@ -203,6 +203,15 @@ namespace FarmManager.Tests
             Assert.Contains(staff, mill.AssignedStaff);
             Assert.Same(mill, staff.AssignedProductionBuilding);
             Assert.False(staff.CanBePicked);
+
+            // The second place by the auto-fill button; the production tab then shows a slider for each product.
+            Hire();
+            modal.StaffContent.transform.Find("AutoFillButton").GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
+            Game.Frames(10);
+            Assert.Equal(2, mill.AssignedStaff.Distinct().Count());
+            modal.extendedToggles[0].Toggle.isOn = true;
+            Game.Frames(5);
+            Assert.Equal(((ProductionBuilding)mill).AvailableProductions.Count(p => p.ResourceProduced), modal.CurrentProduction.GetComponentsInChildren<ProductionListItem>().Length);
         }
 
         [Fact]
