@@ -246,7 +246,11 @@ namespace FarmHost
             menu.buldingsFilter = Ui("buldingsFilter", actions.transform).transform;
             Ui<Image>("Icon", Ui("Filter", menu.buldingsFilter, typeof(Toggle)).transform);
             menu.BuildingsList = Ui("BuildingsList", actions.transform).transform;
-            Ui("Item", menu.BuildingsList, typeof(Button));
+            // The item template: what SetBuildingButton and the list fill in (icon, price, size) and the hover listener.
+            GameObject item = Ui("Item", menu.BuildingsList, typeof(Button), typeof(HoverListener));
+            Ui<Image>("Icon", item.transform);
+            Ui<Text>("Price", item.transform);
+            Ui<Text>("Size", item.transform);
             menu.BuildingDescriptionPanel = Add<BuildingDescriptionPanel>(Ui("BuildingDescriptionPanel", actions.transform));
             menu.RoadDescription = Add<RoadDescription>(Ui("RoadDescription", actions.transform));
             menu.road1 = Ui("road1", actions.transform, typeof(HoverListener));

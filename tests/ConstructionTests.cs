@@ -23,7 +23,8 @@ namespace FarmManager.Tests
             Assert.Equal(cash - 50000f, Wallet.Instance.Cash);
             Assert.Null(Farm.Build("OwnersHouse", new Vector3(800, 0, 830)));
 
-            Building warehouse = Farm.Build("Warehouse", new Vector3(800, 0, 800));
+            // The warehouse's item pressed in the build menu's list; F1 and F2 answer after it.
+            Building warehouse = Farm.Build("Warehouse", new Vector3(800, 0, 800), fromList: true);
             Assert.NotNull(warehouse);
             Assert.Equal(cash - 90000f, Wallet.Instance.Cash);
 
@@ -40,12 +41,18 @@ namespace FarmManager.Tests
             Assert.Equal(50f, Mathf.Round(large.GetComponent<BoxCollider>().bounds.size.z));
             Assert.Null(Farm.NewField(new Vector3(870, 0, 700), 20, 20));
             Assert.Null(Farm.NewField(warehouse.transform.position, 20, 20));
+            Settle();
+            Vector3 p = OpenSpot(780, 714);
+            float x = Mathf.Floor(p.x / 4f) * 4f + 2f;
+            int roads = RoadsManager.Instance.Roads.Count;
+            Road(new Vector2(x, p.z - 20f), new Vector2(x, p.z + 20f));
+            Assert.True(RoadsManager.Instance.Roads.Count > roads);
 
-            // Not enough money: the wind turbine (90000) is not placed (once the trees under the fields are cut and sold).
+            // Not enough money: the wind turbine's (90000) item is disabled, nothing placed (once the trees under the fields and road are cut and sold).
             Settle();
             Game.Console("money " + (int)(89000f - Wallet.Instance.Cash));
             Assert.Equal(89000f, Wallet.Instance.Cash);
-            Assert.Null(Farm.Build("WindTurbine", new Vector3(820, 0, 820)));
+            Assert.Null(Farm.Build("WindTurbine", new Vector3(820, 0, 820), fromList: true));
             Assert.Equal(89000f, Wallet.Instance.Cash);
         }
 

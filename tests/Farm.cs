@@ -4,6 +4,7 @@ using System.Linq;
 using Assets.Scripts;
 using Assets.Scripts.Models;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace FarmManager.Tests
 {
@@ -30,14 +31,22 @@ namespace FarmManager.Tests
             Game.Frames(2);
         }
 
-        // The build list's handler for the building, then clicks on the terrain at the position, or near it where the
-        // selector finds it invalid (slope, water); built at once unless immediate is false. Null if not placed.
-        public static Building Build(string buildingName, Vector3 position, bool immediate = true)
+        // The build list's handler for the building (or, fromList, its item pressed in the build menu), then clicks on
+        // the terrain at the position, or near it where the selector finds it invalid (slope, water); built at once
+        // unless immediate is false. Null if not placed.
+        public static Building Build(string buildingName, Vector3 position, bool immediate = true, bool fromList = false)
         {
             Game.Console(immediate ? "buildimmediate 1" : "buildimmediate 0");
             Building prefab = GameManager.Buildings.First(b => b.Name == buildingName);
             var before = Placed<Building>();
-            UiManager.Instance.Building(prefab.gameObject);
+            if (fromList)
+            {
+                PressListItem(prefab);
+            }
+            else
+            {
+                UiManager.Instance.Building(prefab.gameObject);
+            }
             Building built = null;
             int[] steps = { 0, 1, -1, 2, -2 };
             for (int i = 0; i < 25 && built == null; i++)
@@ -54,6 +63,28 @@ namespace FarmManager.Tests
                 Game.RunUntil(() => !built.IsBeingBuilt, 30f);
             }
             return built;
+        }
+
+        // The build menu's toggle, then each group's filter in turn until its list shows the building's icon; that item
+        // is pressed (a disabled one does nothing), else the filter is turned off again.
+        static void PressListItem(Building prefab)
+        {
+            ActionsMenu menu = ActionsMenu.Instance;
+            menu.BuildActionButton.OnPointerClick(null);
+            Game.Frames(5);
+            foreach (Toggle filter in menu.buldingsFilter.GetComponentsInChildren<Toggle>())
+            {
+                filter.OnPointerClick(null);
+                Game.Frames(15);
+                Button item = menu.BuildingsList.GetComponentsInChildren<Button>().FirstOrDefault(b => b.transform.Find("Icon").GetComponent<Image>().sprite == prefab.GetIconSmall);
+                if (item != null)
+                {
+                    item.OnPointerClick(null);
+                    return;
+                }
+                filter.OnPointerClick(null);
+                Game.Frames(15);
+            }
         }
 
         // F1, then a drag over the area from its lower-left corner; the selector is put away after. Null if refused.
