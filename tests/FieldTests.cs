@@ -294,14 +294,18 @@ namespace FarmManager.Tests
             Assert.True(LogisticManager.Instance.GetResourceAmount(tomatoes, false) > stock, "no tomatoes in the warehouse");
         }
 
-        // Interrupting a plough: the question answered yes, the staff stop, the field goes back to its state before.
+        // Interrupting a plough from the field modal: the question answered yes, the staff stop, the field goes back to its state before.
         [Fact]
         public void InterruptedPloughGivesTheFieldBack()
         {
             var field = AnyField(new Vector3(800, 0, 850), new Vector3(780, 0, 700), new Vector3(740, 0, 700));
             var fieldModal = StartManual(field, m => m.Plowing());
             var call = LogisticManager.Instance.Calls.OfType<CultivatingCall>().Single(c => c.ListenerObject.GetMonoBehaviour() == field);
-            fieldModal.InterruptCurrentTask();
+            // The worked field's modal shows its size and locks its buttons; the working panel's interrupt button is pressed.
+            Assert.False(string.IsNullOrEmpty(fieldModal.Size.text));
+            Assert.False(fieldModal.PlowBtn.interactable);
+            Assert.False(fieldModal.HarvestBtn.interactable);
+            fieldModal.FieldWorking.transform.Find("InterruptBtn").GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
             Game.Frames(5);
             Game.Find<QuestionModal>().ButtonYesOnClick();
             Assert.True(call.IsInterrupted);
