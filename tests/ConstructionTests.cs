@@ -329,6 +329,7 @@ namespace FarmManager.Tests
             Assert.Equal(3, land.UserFields.Count(u => u.Owned));
             FarmHost.Host.Key("Escape");
             Assert.False(land.BuingMode);
+            Assert.DoesNotContain(land.UserFields, u => u.CanBuy);
         }
 
         // A warehouse built whole loses its destroyed stage; `prerenovate` reloads it damaged (stage 1) and shows the

@@ -203,6 +203,10 @@ namespace FarmManager.Tests
             Assert.Contains(staff, mill.AssignedStaff);
             Assert.Same(mill, staff.AssignedProductionBuilding);
             Assert.False(staff.CanBePicked);
+            // The picker shows the chosen staff's row instead of its empty slot.
+            Assert.True(picker.Container.gameObject.activeSelf);
+            Assert.False(picker.EmptyContainer.gameObject.activeSelf);
+            Assert.Same(staff, picker.Container.GetComponentInChildren<StaffListItem>().Staff);
 
             // The second place by the auto-fill button; the production tab then shows a slider for each product.
             Hire();

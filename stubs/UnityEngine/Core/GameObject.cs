@@ -185,18 +185,21 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
+        // The object itself is always searched, whatever its state; below it only the active children (and theirs)
+        // unless includeInactive, as Unity's documentation says. The plural follows the same rule.
         public T GetComponentInChildren<T>(bool includeInactive)
         {
-            if (includeInactive || activeInHierarchy)
+            T own = GetComponent<T>();
+            if (own != null)
             {
-                T own = GetComponent<T>();
-                if (own != null)
-                {
-                    return own;
-                }
+                return own;
             }
             foreach (Transform child in m_Transform.children)
             {
+                if (!includeInactive && !child.gameObject.activeSelf)
+                {
+                    continue;
+                }
                 T found = child.gameObject.GetComponentInChildren<T>(includeInactive);
                 if (found != null)
                 {
@@ -217,14 +220,13 @@ namespace UnityEngine
 
         void CollectInChildren<T>(List<T> list, bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy)
-            {
-                return;
-            }
             AddComponents(list);
             foreach (Transform child in m_Transform.children)
             {
-                child.gameObject.CollectInChildren(list, includeInactive);
+                if (includeInactive || child.gameObject.activeSelf)
+                {
+                    child.gameObject.CollectInChildren(list, includeInactive);
+                }
             }
         }
 
