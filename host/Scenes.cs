@@ -113,7 +113,7 @@ namespace FarmHost
             Add<TenkokuModule>(Go("Tenkoku DynamicSky", null));
 
             GameObject world = Go("Terrain", null);
-            world.transform.position = new Vector3(0, -30, 0);
+            world.transform.position = new Vector3(0, -12, 0);
             var grid = Add<TerrainGrid>(world);
             Add<DevelopementHelper>(world);
             grid.AstarPath = astar;
@@ -178,7 +178,7 @@ namespace FarmHost
             data.heightmapResolution = CellSize + 1;
             data.alphamapResolution = MapResolution;
             data.detailResolution = MapResolution;
-            data.size = new Vector3(CellSize, 100, CellSize);
+            data.size = new Vector3(CellSize, 40, CellSize);
             var splats = new SplatPrototype[Splats.Length];
             for (int i = 0; i < splats.Length; i++)
             {
@@ -189,7 +189,8 @@ namespace FarmHost
 
             GameObject go = Go("Terrain " + x + "," + z, parent, typeof(Terrain), typeof(TerrainCollider));
             go.layer = LayerMask.NameToLayer("Terrain");
-            // 30 m down with their parent (MainScene): TerrainGenerator's water line is 0.3 of the height (WaterHeight) and -0.3 m (WaterHeightAbsolute).
+            // 40 m high and 12 m down with their parent (MainScene): TerrainGenerator's water line, 0.3 of the height (WaterHeight),
+            // is at 0 m, by -0.3 m (WaterHeightAbsolute); the top at 28 m, within the -30..30 m that ForestRenderer's bounds hold.
             go.transform.localPosition = new Vector3(x * CellSize, 0, z * CellSize);
             var terrain = go.GetComponent<Terrain>();
             terrain.terrainData = data;
