@@ -242,6 +242,8 @@ namespace FarmManager.Tests
         {
             var glasshouse = (GlasshouseBuilding)Farm.Build("Glasshouse", new Vector3(740, 0, 690));
             ConstructionTests.Settle();
+            // The ground under it is levelled: its field lies flat on it.
+            Assert.InRange(glasshouse._field.GetComponent<BoxCollider>().bounds.size.y, 0f, 2f);
             Vector3 p = glasshouse.transform.position;
             Farm.Click(p.x, p.z);
             FieldModal modal = Object.FindObjectOfType<FieldModal>();

@@ -880,7 +880,7 @@ public class Building : MonoBehaviour, Call.Listener, IModelSelectable, ISavable
             p = Mathf.Clamp01(p);
             return Mathf.Lerp(vector3.y, avg, p);
 
-        });
+        }, false);
 
         transform.position = new Vector3(transform.position.x, avg, transform.position.z);
     }
