@@ -108,6 +108,11 @@ namespace FarmHost
 
             GameObject camera = Go("Main Camera", null, typeof(Camera), typeof(AudioListener), typeof(BoxCollider), typeof(CameraController));
             camera.tag = "MainCamera";
+            // The zoom's range (the code divides by MaxHeight - MinHeight), about the camera's start, 35 degrees down at
+            // 75 m (DefaultCameraPosition), which the least angle that the range gives at that height (MinAngle) keeps.
+            var controller = camera.GetComponent<CameraController>();
+            controller.MinHeight = 20;
+            controller.MaxHeight = 250;
 
             var astar = Add<AstarPath>(Go("A*", null));
             Add<TenkokuModule>(Go("Tenkoku DynamicSky", null));

@@ -150,6 +150,19 @@ namespace FarmManager.Tests
             Vector3 moved = camera.transform.position - first;
             Assert.True(Mathf.Abs(moved.x - 20f) < 1f && Mathf.Abs(moved.z - 20f) < 1f);
 
+            // The wheel, the mouse at the screen's middle: a notch forward brings the camera down, one back takes it up.
+            camera.DefaultCameraPosition();
+            Input.mousePosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
+            Game.Frames(5);
+            float height = camera.transform.position.y;
+            Input.Scroll(0.1f);
+            Game.Frames(60);
+            Assert.True(camera.transform.position.y < height - 5f, "wheel forward: " + height + " -> " + camera.transform.position.y);
+            height = camera.transform.position.y;
+            Input.Scroll(-0.1f);
+            Game.Frames(60);
+            Assert.True(camera.transform.position.y > height + 5f, "wheel back: " + height + " -> " + camera.transform.position.y);
+
             MiniMap map = Game.Find<MiniMap>();
             bool visible = map.Visible;
             map.ToggleMap();
