@@ -163,7 +163,21 @@ namespace FarmManager.Tests
             Game.Frames(60);
             Assert.True(camera.transform.position.y > height + 5f, "wheel back: " + height + " -> " + camera.transform.position.y);
 
+            // Two clicks on the minimap (its 256 pixel map of the owned land from the screen's 0, 0), as the event system
+            // sends them: the camera turns to look at the two places of the land under the clicks.
             MiniMap map = Game.Find<MiniMap>();
+            Bounds land = TerrainGrid.Instance.UserField.OwnedBounds;
+            foreach (Vector2 click in new[] { new Vector2(60f, 60f), new Vector2(200f, 180f) })
+            {
+                Input.mousePosition = click;
+                ((UnityEngine.EventSystems.IPointerClickHandler)map).OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null) { position = click });
+                Game.Frames(90);
+                Transform view = camera.transform;
+                Vector3 aimed = view.position - view.forward * (view.position.y / view.forward.y);
+                Vector3 place = land.min + new Vector3(click.x * land.size.x, 0f, click.y * land.size.z) / 256f;
+                Assert.True(Mathf.Abs(aimed.x - place.x) < 1.5f && Mathf.Abs(aimed.z - place.z) < 1.5f, "click " + click + ": looks at " + aimed + ", not " + place);
+            }
+
             bool visible = map.Visible;
             map.ToggleMap();
             Assert.NotEqual(visible, map.Visible);

@@ -6,7 +6,6 @@ namespace UnityEngine
     {
         [SerializeField] private Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
         [SerializeField] private Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
-        [SerializeField] private Vector2 m_AnchoredPosition;
         [SerializeField] private Vector2 m_SizeDelta = new Vector2(100f, 100f);
         [SerializeField] private Vector2 m_Pivot = new Vector2(0.5f, 0.5f);
 
@@ -20,16 +19,12 @@ namespace UnityEngine
         public Vector2 sizeDelta { get { return m_SizeDelta; } set { m_SizeDelta = value; } }
         public Vector2 pivot { get { return m_Pivot; } set { m_Pivot = value; } }
 
-        // Moving the anchored position moves the local position by the same amount.
+        // The local position's x and y (anchors taken at the parent's pivot), however it was moved: anchoredPosition,
+        // localPosition or position.
         public Vector2 anchoredPosition
         {
-            get { return m_AnchoredPosition; }
-            set
-            {
-                var delta = value - m_AnchoredPosition;
-                m_AnchoredPosition = value;
-                localPosition = localPosition + new Vector3(delta.x, delta.y, 0f);
-            }
+            get { return new Vector2(localPosition.x, localPosition.y); }
+            set { localPosition = new Vector3(value.x, value.y, localPosition.z); }
         }
 
         public Vector2 offsetMin
