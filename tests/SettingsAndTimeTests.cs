@@ -194,10 +194,39 @@ namespace FarmManager.Tests
             Assert.Contains(name, GameManager.Wallet.WatchedResourcesList);
             Assert.Contains(TopBar.Instance.WatchedResources, w => w.Resource.name == name);
 
-            // The welcome tutorial that the free game shows while TutorialEnabled is on (the default).
+            // The welcome tutorial that the free game shows while TutorialEnabled is on (the default). Its Start begins the
+            // tour of the HUD, whose first part is stepped through with Start and Next; the next parts are cancelled, the
+            // last closed with its Finish.
             var tutorial = Game.Find<TutorialCampaign>();
             Assert.NotNull(tutorial);
             Assert.True(TutorialCampaign.isActive);
+            tutorial = PressTutorial(tutorial, "Start");
+            Assert.NotNull(tutorial);
+            Assert.Same(tutorial, PressTutorial(tutorial, "Start"));
+            Assert.True(Game.RunUntil(() => tutorial.tutoriaInfoText.text.Length > 0, 60f), "no first step");
+            string step = tutorial.tutoriaInfoText.text;
+            Assert.Same(tutorial, PressTutorial(tutorial, "Next"));
+            Assert.True(Game.RunUntil(() => tutorial.tutoriaInfoText.text.Length > 0 && tutorial.tutoriaInfoText.text != step, 60f), "no second step");
+            var next = PressTutorial(tutorial, "Next");
+            Assert.True(tutorial == null && next != null, "the stepped tutorial is not followed by the next part");
+            for (int i = 0; i < 3; i++)
+            {
+                next = PressTutorial(next, "Cancel");
+                Assert.NotNull(next);
+            }
+            Assert.Null(PressTutorial(next, "Finish"));
+            Assert.False(TutorialCampaign.isActive);
+        }
+
+        // A button of the tutorial panel clicked; the tutorial panel then open (null if none).
+        static TutorialCampaign PressTutorial(TutorialCampaign panel, string button)
+        {
+            Transform found = panel.headerButton.transform.Find(button);
+            UnityEngine.UI.Button control = found != null ? found.GetComponent<UnityEngine.UI.Button>() : null;
+            Assert.True(control != null && control.isActiveAndEnabled, "the tutorial panel shows no " + button + " button");
+            control.OnPointerClick(null);
+            Game.Frames(30);
+            return Game.Find<TutorialCampaign>();
         }
 
         // The building modal's "show on map": the camera moves to look at the building.
