@@ -123,8 +123,9 @@ namespace FarmManager.Tests
             Game.Frames(Host.FramesPerLine);
         }
 
-        // The SmallFarm scenario from the menu's list starts from its own save; reaching its cash wins it. Then the
-        // pause menu (Esc), the way back to the main menu, Continue with no save (a new free game), and quit.
+        // The SmallFarm scenario from the menu's list starts from its own save; its chapter window's button closes it;
+        // reaching its cash wins it, and the win window's continue goes on as a free game. Then the pause menu (Esc),
+        // the way back to the main menu, Continue with no save (a new free game), and quit.
         [Fact]
         public void ScenarioFromTheListIsWonByItsCashThenExitContinueAndQuit()
         {
@@ -134,14 +135,17 @@ namespace FarmManager.Tests
             Assert.Equal("Small Farm", LogisticManager.Instance.FarmName);
             CampaignChapterModal chapter = null;
             Assert.True(Game.RunUntil(() => (chapter = Game.Find<CampaignChapterModal>()) != null, 10));
-            chapter.Close();
+            Click(chapter, "ButtonsCanvasGroup/ButtonClose");
             Game.Frames(60);
+            Assert.Null(Game.Find<CampaignChapterModal>());
             Assert.Null(Game.Find<ScenerioWinModal>());
 
+            // Won: its window's continue closes it.
             Game.Console("money 1500000");
             Assert.True(Game.RunUntil(() => Game.Find<ScenerioWinModal>()?.GameTime.text.EndsWith("min") == true, 10));
-            Game.Find<ScenerioWinModal>().ContinueFreeGame();
+            Click(Game.Find<ScenerioWinModal>(), "ButtonContinue");
             Game.Frames(5);
+            Assert.Null(Game.Find<ScenerioWinModal>());
 
             Host.Key("Escape");
             Game.Frames(60);
