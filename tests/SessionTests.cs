@@ -140,12 +140,13 @@ namespace FarmManager.Tests
             Assert.Null(Game.Find<CampaignChapterModal>());
             Assert.Null(Game.Find<ScenerioWinModal>());
 
-            // Won: its window's continue closes it.
+            // Won: its window's continue goes on with the free game's scenario.
             Game.Console("money 1500000");
             Assert.True(Game.RunUntil(() => Game.Find<ScenerioWinModal>()?.GameTime.text.EndsWith("min") == true, 10));
             Click(Game.Find<ScenerioWinModal>(), "ButtonContinue");
             Game.Frames(5);
             Assert.Null(Game.Find<ScenerioWinModal>());
+            Assert.Equal("FreeGame", Scenerio.Instance.Name);
 
             Host.Key("Escape");
             Game.Frames(60);

@@ -98,7 +98,7 @@ public class ScenerioWinModal : Modal {
     public void ContinueFreeGame()
     {
         var parent = s.gameObject.transform.parent;
-        Destroy(s.gameObject);
+        DestroyImmediate(s.gameObject);
         var scenerio = Instantiate(Resources.Load<Scenerio>("Scenerios/FreeGame/FreeGame"));
         scenerio.transform.SetParent(parent);
 
