@@ -115,7 +115,7 @@ namespace FarmHost
             controller.MaxHeight = 250;
 
             var astar = Add<AstarPath>(Go("A*", null));
-            Add<TenkokuModule>(Go("Tenkoku DynamicSky", null));
+            TenkokuModule sky = Add<TenkokuModule>(Go("Tenkoku DynamicSky", null));
 
             GameObject world = Go("Terrain", null);
             world.transform.position = new Vector3(0, -12, 0);
@@ -159,8 +159,25 @@ namespace FarmHost
             forest.QuadObject = Go("Quad", forest.transform, typeof(MeshFilter), typeof(MeshRenderer));
             forest.QuadObject.SetActive(false);
 
+            Effects(camera, grid.Water.gameObject, sky);
             Hud(camera.GetComponent<CameraController>());
             Finish();
+        }
+
+        // What the video settings switch (MenuWindow.RefreshQuality), gathered by the ComponentManager: the camera's
+        // image effects, the water's reflection and the sky's weather effects (TenkokuSettings.SetLevel).
+        static void Effects(GameObject camera, GameObject water, TenkokuModule sky)
+        {
+            var weather = Add<TenkokuSettings>(sky.gameObject);
+            weather.Module = sky;
+            weather.FxRainFog = Go("FxRainFog", sky.transform, typeof(ParticleSystem)).GetComponent<ParticleSystem>();
+            weather.FxRainSplash = Go("FxRainSplash", sky.transform, typeof(ParticleSystem)).GetComponent<ParticleSystem>();
+            weather.FxFog = Go("FxFog", sky.transform, typeof(ParticleSystem)).GetComponent<ParticleSystem>();
+            var manager = Add<ComponentManager>(Go("ComponentManager", null));
+            manager.TenkokuSettings = weather;
+            manager.AquasReflection = Add<AQUAS_Reflection>(water);
+            manager.Beautify = Add<BeautifyEffect.Beautify>(camera);
+            manager.AntiAliasing = Add<UnityStandardAssets.CinematicEffects.AntiAliasing>(camera);
         }
 
         static Projector Projector(string path, Transform parent)

@@ -18,20 +18,26 @@ namespace FarmManager.Tests
         {
             Game.Start();
             MenuWindow menu = GameManager.UIModelView.Menu;
-            menu.MainVolume.value = 0.3f;
-            menu.MusicVolume.value = 0.2f;
-            menu.SFXVolume.value = 0.6f;
-            Assert.Equal(0.3f, AudioManager.Instance.MasterVolume);
-            Assert.Equal(0.2f, AudioManager.Instance.MusicVolume);
-            Assert.Equal(0.6f, AudioManager.Instance.SFXVolume);
+            menu.MainVolume.value = 0.45f;
+            menu.MusicVolume.value = 0.8f;
+            menu.SFXVolume.value = 0f;
+            Assert.Equal(0.45f, AudioManager.Instance.MasterVolume);
+            Assert.Equal(0.8f, AudioManager.Instance.MusicVolume);
+            Assert.Equal(0f, AudioManager.Instance.SFXVolume);
 
+            // Custom quality: FX on, anti-aliasing, water and weather low (the presets set all four alike), borderless.
             menu.Overall.value = menu.Overall.options.Count - 1;
             menu.VSync.value = 1;
             menu.ShadowDistance.value = 2;
-            menu.FX.value = 0;
+            menu.FX.value = 1;
+            menu.AntiAliasing.value = 0;
+            menu.WaterMode.value = 0;
+            menu.WeatherMode.value = 0;
+            menu.BorderlessFullscreen.isOn = true;
             menu.ApplyVideo();
             Assert.Equal(1, QualitySettings.vSyncCount);
             Assert.Equal(200f, QualitySettings.shadowDistance);
+            VideoEffectsAre(true, false, false, false);
 
             menu.TemperatureScale.value = 1;
             menu.EdgeScroll.isOn = false;
@@ -46,15 +52,31 @@ namespace FarmManager.Tests
 
             Game.Start(true);
             menu = GameManager.UIModelView.Menu;
-            Assert.Equal(0.3f, AudioManager.Instance.MasterVolume);
-            Assert.Equal(0.2f, AudioManager.Instance.MusicVolume);
+            Assert.Equal(0.45f, AudioManager.Instance.MasterVolume);
+            Assert.Equal(0.8f, AudioManager.Instance.MusicVolume);
+            Assert.Equal(0f, AudioManager.Instance.SFXVolume);
+            Assert.Equal(new[] { 0.45f, 0.8f, 0f }, new[] { menu.MainVolume.value, menu.MusicVolume.value, menu.SFXVolume.value });
             Assert.Equal(menu.Overall.options.Count - 1, menu.Overall.value);
+            Assert.Equal(new[] { 1, 0, 0, 0 }, new[] { menu.FX.value, menu.AntiAliasing.value, menu.WaterMode.value, menu.WeatherMode.value });
+            Assert.True(menu.BorderlessFullscreen.isOn);
+            VideoEffectsAre(true, false, false, false);
             Assert.Equal(1, QualitySettings.vSyncCount);
             Assert.Equal(200f, QualitySettings.shadowDistance);
             Assert.False(GameManager.IsCelsius);
             Assert.True(InputExtension.AxisInvert);
             Assert.Equal(5, TimeManager.AutoSaveTime);
             Assert.False(menu.EnableTutorial.isOn);
+        }
+
+        // The Main scene's effects that the video choices switch, as MenuWindow.RefreshQuality finds them.
+        static void VideoEffectsAre(bool fx, bool antiAliasing, bool water, bool weather)
+        {
+            ComponentManager effects = ComponentManager.Instance;
+            Assert.Equal(fx, effects.Beautify.bloom);
+            Assert.Equal(antiAliasing, effects.AntiAliasing.enabled);
+            Assert.Equal(water, effects.AquasReflection.enabled);
+            Assert.Equal(!weather, effects.TenkokuSettings.Module.useLegacyClouds);
+            Assert.Equal(weather, effects.TenkokuSettings.FxFog.gameObject.activeSelf);
         }
 
     }

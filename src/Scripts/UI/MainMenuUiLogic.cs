@@ -272,7 +272,6 @@ public class MainMenuUiLogic : MonoBehaviour
         yield return null;
         AudioManager.Instance.IsMutedSFX = true;
         m_fSFXVolume = AudioManager.Instance.SFXVolume;
-        AudioManager.Instance.SFXVolume = 0;
 
         LoadingInfo.SetActive(true);
         StartCoroutine(SetTextCoroutine("PreloadingAssets"));

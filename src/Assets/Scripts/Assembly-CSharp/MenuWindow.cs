@@ -686,6 +686,7 @@ public class MenuWindow : MonoBehaviour
     {
         bool isCustom = Overall.value == Overall.options.Count - 1;
         SetCanvasToRes();
+        PlayerPrefs.SetInt("Borderless", BorderlessFullscreen.isOn ? 1 : 0);
         if (isCustom)
         {
             QualitySettings.shadowResolution = (ShadowResolution) ShadowsResolution.value;
