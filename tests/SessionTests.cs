@@ -125,7 +125,8 @@ namespace FarmManager.Tests
 
         // The SmallFarm scenario from the menu's list starts from its own save; its chapter window's button closes it;
         // reaching its cash wins it, and the win window's continue goes on as a free game. Then the pause menu (Esc),
-        // the way back to the main menu, Continue with no save (a new free game), and quit.
+        // the way back to the main menu, the campaign's start (behind the demo's check), Continue with no save (a new free
+        // game), and quit.
         [Fact]
         public void ScenarioFromTheListIsWonByItsCashThenExitContinueAndQuit()
         {
@@ -161,6 +162,21 @@ namespace FarmManager.Tests
             Game.Find<MainMenuQuestionModal>().ButtonYesOnClick();
             Assert.True(Game.RunUntil(() => GameManager.UIModelView == null && MainMenuUiLogic.Instance != null, 30));
             Game.Frames(30);
+            // The campaign stays behind the demo's check (its button off), but its start loads from its shipped save:
+            // the first step, the starting cash and the owned plot.
+            Assert.False(MainMenuUiLogic.Instance.Menu.NewCampaign.interactable);
+            MainMenuUiLogic.Instance.LoadCampaing();
+            Loaded();
+            Assert.True(Scenerio.Instance.IsCampaign);
+            Assert.Equal(0, Scenerio.Instance.currentStepNumber);
+            Assert.Equal(250000f, Wallet.Instance.Cash);
+            Assert.Contains(Game.Find<TerrainGrid>().UserField.UserFields, f => f.Owned && f.Position == new Vector3(768, 0, 768));
+            GameManager.UIModelView.Menu.ExitToMenuAction();
+            Game.Frames(2);
+            Game.Find<MainMenuQuestionModal>().ButtonYesOnClick();
+            Assert.True(Game.RunUntil(() => GameManager.UIModelView == null && MainMenuUiLogic.Instance != null, 30));
+            Game.Frames(30);
+
             Assert.True(Host.Await(() => MainMenuUiLogic.Instance.Menu.loadedSaveData != null));
             Assert.Empty(Game.Saves);
             MainMenuUiLogic.Instance.Menu.ContinueGameAction();
