@@ -66,6 +66,18 @@ namespace FarmManager.Tests
             Assert.True(InputExtension.AxisInvert);
             Assert.Equal(5, TimeManager.AutoSaveTime);
             Assert.False(menu.EnableTutorial.isOn);
+
+            // The controls view, from the pause menu: a row for each key, and its button closes it.
+            Host.Key("Escape");
+            Game.Frames(60);
+            menu.ControlWindow();
+            Game.Frames(60);
+            Transform controls = Game.Find<SaveGameQuestionModal>().transform;
+            Assert.Contains(controls.Find("Rows").GetComponentsInChildren<UnityEngine.UI.Text>(), t => t.text == "F5");
+            Assert.All(controls.Find("Rows").GetComponentsInChildren<UnityEngine.UI.Text>(), t => Assert.NotEmpty(t.text));
+            controls.Find("ButtonNo").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Game.Frames(5);
+            Assert.Null(Game.Find<SaveGameQuestionModal>());
         }
 
         // The Main scene's effects that the video choices switch, as MenuWindow.RefreshQuality finds them.
