@@ -315,23 +315,37 @@ namespace FarmManager.Tests
             Assert.Equal(FieldState.None, field.State);
         }
 
-        // Sowing by hand with seed in the warehouse: the staff fetch it, sow, the field grows with the days.
+        // Sowing by hand with seed in the warehouse: the staff fetch it, sow every plant (wheat, and potatoes whose 2 m
+        // spacing is the size of a worker's cell) with the seed the job window announces, the field grows with the days.
         [Fact]
         public void ManualSowingFinishesAndTheCropGrows()
         {
-            Game.Console("supply WheatSeeds 500");
-            var seeds = GameManager.AllResources.First(r => r.DisplayName == "WheatSeeds");
+            var wheat = ManualSowing("WheatSeeds", new Vector3(720, 0, 850), new Vector3(720, 0, 720), new Vector3(860, 0, 700));
+            ManualSowing("PotatoSeeds", new Vector3(780, 0, 850), new Vector3(820, 0, 850), new Vector3(840, 0, 820));
+            Game.Console("timescale 30");
+            Assert.True(Game.RunUntil(() => wheat.Growth > 0f, 60f), "no growth");
+            Game.Console("timescale 1");
+        }
+
+        static Field ManualSowing(string seedName, params Vector3[] centers)
+        {
+            Game.Console("supply " + seedName + " 500");
+            var seeds = GameManager.AllResources.OfType<SeedResource>().First(r => r.DisplayName == seedName);
             float stock = LogisticManager.Instance.GetResourceAmount(seeds, false);
-            var field = AnyField(new Vector3(720, 0, 850), new Vector3(720, 0, 720), new Vector3(860, 0, 700));
-            StartManual(field, m => m.Sowing(), "WheatSeeds");
+            var field = AnyField(centers);
+            StartManual(field, m => m.Sowing(), seedName);
             Assert.Equal(FieldState.Seeding, field.State);
+            float announced = field.GetSeedResourceAmountForSowing(seeds);
             var staff = LogisticManager.Instance.Calls.OfType<SowingCall>().Single().StaffList.ToList();
             Game.Console("timescale 30");
             Assert.True(Game.RunUntil(() => field.State == FieldState.Growth, 600f), "field stayed " + field.State);
             Assert.True(Game.RunUntil(() => staff.All(s => s.CanBePicked), 120f), "staff stayed busy");
-            Assert.True(LogisticManager.Instance.GetResourceAmount(seeds, false) < stock);
-            Assert.True(Game.RunUntil(() => field.Growth > 0f, 60f), "no growth");
             Game.Console("timescale 1");
+            var plants = field.GetPlantGroups().SelectMany(g => g.Plants).ToList();
+            Assert.True(plants.All(p => p.isSown), seedName + ": " + plants.Count(p => p.isSown) + " of " + plants.Count + " sown");
+            // The seed a worker carries is a float: the last plant's share may fall short by a rounding.
+            Assert.InRange(stock - LogisticManager.Instance.GetResourceAmount(seeds, false), announced - announced / plants.Count - 0.01f, announced + 0.01f);
+            return field;
         }
 
         // Harvesting by hand a fruiting field: the staff cut it and carry the crop to the warehouse.

@@ -24,6 +24,8 @@ public class FieldCall : Call
     protected List<Bounds> _waitingBounds = new List<Bounds>();
     private readonly HashSet<PlantMeshInfo> _plantsDone = new HashSet<PlantMeshInfo>();
     private readonly HashSet<PlantMeshInfo> _plantsReserved = new HashSet<PlantMeshInfo>();
+    private readonly List<(PlantMeshInfo plant, Vector3 from)> _plantsTaken = new List<(PlantMeshInfo, Vector3)>();
+    private bool _cellsGiven;
     private int _plantsCount;
 
     public DeliveringResourcesCall deliveringResourcesCall;
@@ -125,8 +127,8 @@ public class FieldCall : Call
         }
     }
 
-    // The waiting plant closest to the position. take: it leaves the waiting list now; reserve: other workers skip it
-    // until FinishPlant.
+    // The waiting plant closest to the position. take: it leaves the waiting list now, until GetNextBounds gives its
+    // cell; take or reserve: other workers skip it until FinishPlant.
     protected PlantMeshInfo GetNextPlant(Vector3 position, bool take = true, bool reserve = false)
     {
         PlantMeshInfo closest = null;
@@ -151,17 +153,29 @@ public class FieldCall : Call
         if (take)
         {
             _plantsWaiting.Remove(closest);
+            _plantsTaken.Add((closest, position));
         }
-        else if (reserve)
+        if (take || reserve)
         {
             _plantsReserved.Add(closest);
         }
         return closest;
     }
 
-    // The closest cell that still holds waiting plants; it is taken off the list (a worker puts it back if unfinished).
+    // The cell of the plant taken from the closest position (the worker's own), its taken plants back on the waiting
+    // list for the cell's loop; else the closest cell that still holds waiting plants; it is taken off the list (a
+    // worker puts it back if unfinished).
     protected Bounds? GetNextBounds(Vector3 position)
     {
+        if (_plantsTaken.Count > 0)
+        {
+            _cellsGiven = true;
+            var taken = _plantsTaken.OrderBy(t => XZSqrDistance(t.from, position)).First().plant;
+            var cell = CellBounds(CellOf(taken.AbsolutePosition), taken.AbsolutePosition.y);
+            _plantsWaiting.AddRange(_plantsTaken.Select(t => t.plant).Where(p => cell.Contains(p.AbsolutePosition)));
+            _plantsTaken.RemoveAll(t => cell.Contains(t.plant.AbsolutePosition));
+            return cell;
+        }
         while (_waitingBounds.Count > 0)
         {
             var index = 0;
@@ -194,6 +208,11 @@ public class FieldCall : Call
             return;
         }
         _plantsReserved.Remove(plant);
+        // Once cells are given, a worker may finish his plant while another worker got its cell: it stays taken.
+        if (!_cellsGiven)
+        {
+            _plantsTaken.RemoveAll(t => t.plant == plant);
+        }
         _plantsDone.Add(plant);
         if (Field != null)
         {
