@@ -280,37 +280,59 @@ namespace FarmManager.Tests
             workers.ForEach(w => shed.UnassignStaff(w));
         }
 
-        // A worker assigned to the mill gets the input of the product mix (potatoes for chips) brought in from a
-        // warehouse, mills it, and on a later round carries the chips to a warehouse. (The warehouses are emptied
-        // first: the mill takes all the stock of its input, one staff load a walk.)
+        // Two workers assigned to the mill get the inputs of a two-product mix (flour 0.6 from wheat, chips 0.4 from
+        // potatoes) brought in from a warehouse, one haul after the other, mill them, and carry both products to a
+        // warehouse; every unit of input taken from the warehouse is in a batch made, the mill's progress or its stock.
         [Fact]
         public void MillGetsTheInputOfItsMixAndStoresTheProduct()
         {
             var mill = (ProductionBuilding)Farm.Build("Mill", new Vector3(800, 0, 850));
             Assert.NotNull(Store());
-            var worker = Hire();
+            Hire();
+            Hire();
             Game.Console("clearresources");
+            Game.Console("supply Wheat 110");
             Game.Console("supply Potatoes 100");
+            var supplied = new[] { 110f, 100f };
+            var productions = mill.AvailableProductions;
+            var batches = productions.Select(p => Batches(p.ResourceProduced)).ToArray();
             mill.ShowModal();
             Game.Frames(5);
             var modal = Game.Find<ProductionBuildingModal>();
-            modal.AutoAttachStaff();
-            Assert.Contains(worker, mill.AssignedStaff);
+            modal.AutoFillStaff();
+            Game.Frames(5);
+            var workers = mill.AssignedStaff.ToList();
+            Assert.Equal(2, workers.Count);
             modal.RefreshProduction();
-            mill.ProductionListItems[1].FoodSlider.value = 1f;
-            Assert.Equal(new[] { 0f, 1f }, mill.ProductionListItemsValue);
-            Game.Console("timescale 4");
+            mill.ProductionListItems[0].FoodSlider.value = 0.6f;
+            mill.ProductionListItems[1].FoodSlider.value = 0.4f;
+            Assert.Equal(new[] { 0.6f, 0.4f }, mill.ProductionListItemsValue.Select(v => Mathf.Round(v * 100f) / 100f));
+            Game.Console("timescale 30");
             try
             {
-                Assert.True(Game.RunUntil(() => mill.StoredResources.Amount(mill.AvailableProductions[1].ResourceNeeded) > 0f, 300));
-                Assert.True(Game.RunUntil(() => LogisticManager.Instance.GetWarehouseAmount("Chips") > 0f, 900));
+                Assert.True(Game.RunUntil(() => LogisticManager.Instance.GetWarehouseAmount("Flour") > 0f && LogisticManager.Instance.GetWarehouseAmount("Chips") > 0f, 600), "flour " + LogisticManager.Instance.GetWarehouseAmount("Flour") + ", chips " + LogisticManager.Instance.GetWarehouseAmount("Chips"));
+                Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.OfType<TransportingInResourcesCall>().Any(), 300), "a haul stayed");
             }
             finally
             {
                 Game.Console("timescale 1");
             }
-            Assert.Equal(0f, mill.StoredResources.Amount(mill.AvailableProductions[0].ResourceNeeded));
-            mill.UnassignStaff(worker);
+            for (int i = 0; i < 2; i++)
+            {
+                var input = productions[i].ResourceNeeded;
+                float taken = supplied[i] - LogisticManager.Instance.GetResourceAmount(input, false);
+                float made = productions[i].ResourceAmountNeeded * (Batches(productions[i].ResourceProduced) - batches[i] + mill.ProgressProduction[i]);
+                Assert.InRange(mill.StoredResources.Amount(input) + made, taken - 1f, taken + 1f);
+            }
+            foreach (var worker in workers)
+            {
+                mill.UnassignStaff(worker);
+            }
+        }
+
+        static int Batches(Resource product)
+        {
+            return LogisticManager.Instance.ProducedResources.TryGetValue(product.DisplayName, out var history) ? history.Data.Count : 0;
         }
 
         // Shift-click on a stock line, a warehouse chosen, an amount moved.

@@ -528,7 +528,7 @@ namespace UnityEngine
             else if (y is IEnumerator nested)
             {
                 // A nested routine runs as a coroutine of the same owner; this one waits for it.
-                var child = new Coroutine(co.owner, nested, null) { nested = true };
+                var child = new Coroutine(co.owner, nested, null) { nested = true, parent = co };
                 lock (sync)
                 {
                     coroutines.Add(child);
@@ -575,6 +575,12 @@ namespace UnityEngine
                 if (!co.done && Ready(co, phase))
                 {
                     Step(co);
+                    // As in Unity, a routine waiting on a nested one goes on as soon as that one ends, before the
+                    // routines after it in the frame.
+                    for (var c = co; c.done && c.parent != null && !c.parent.done && c.parent.wait == c; c = c.parent)
+                    {
+                        Step(c.parent);
+                    }
                 }
             }
         }
@@ -628,6 +634,7 @@ namespace UnityEngine
         internal readonly IEnumerator routine;
         internal readonly string methodName;
         internal bool nested;
+        internal Coroutine parent;
         internal bool done;
         internal object wait;
         internal float resumeTime;
