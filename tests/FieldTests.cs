@@ -343,8 +343,8 @@ namespace FarmManager.Tests
             Game.Console("timescale 1");
             var plants = field.GetPlantGroups().SelectMany(g => g.Plants).ToList();
             Assert.True(plants.All(p => p.isSown), seedName + ": " + plants.Count(p => p.isSown) + " of " + plants.Count + " sown");
-            // The seed a worker carries is a float: the last plant's share may fall short by a rounding.
-            Assert.InRange(stock - LogisticManager.Instance.GetResourceAmount(seeds, false), announced - announced / plants.Count - 0.01f, announced + 0.01f);
+            // The seed a worker carries is a float: each worker may be left with a plant's share short by a rounding.
+            Assert.InRange(stock - LogisticManager.Instance.GetResourceAmount(seeds, false), announced - staff.Count * announced / plants.Count - 0.01f, announced + 0.01f);
             return field;
         }
 

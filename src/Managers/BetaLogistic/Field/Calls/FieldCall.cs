@@ -128,7 +128,7 @@ public class FieldCall : Call
     }
 
     // The waiting plant closest to the position. take: it leaves the waiting list now, until GetNextBounds gives its
-    // cell; take or reserve: other workers skip it until FinishPlant.
+    // cell; reserve: other workers skip it until FinishPlant.
     protected PlantMeshInfo GetNextPlant(Vector3 position, bool take = true, bool reserve = false)
     {
         PlantMeshInfo closest = null;
@@ -155,7 +155,7 @@ public class FieldCall : Call
             _plantsWaiting.Remove(closest);
             _plantsTaken.Add((closest, position));
         }
-        if (take || reserve)
+        else if (reserve)
         {
             _plantsReserved.Add(closest);
         }
