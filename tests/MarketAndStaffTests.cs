@@ -245,6 +245,8 @@ namespace FarmManager.Tests
             Game.Frames(5);
             Assert.Equal(staff + 1, houses.Sum(h => h.Staff.Count));
             view.Close();
+            modal.Close();
+            Game.Frames(2);
             owners.Hire(StaffHeader.Randomize(true), null);
             Assert.Equal(staff + 1, houses.Sum(h => h.Staff.Count));
         }
