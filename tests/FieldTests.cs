@@ -598,12 +598,12 @@ namespace FarmManager.Tests
         {
             var field = AnyField(new Vector3(720, 0, 830), new Vector3(680, 0, 720), new Vector3(680, 0, 690));
             var modal = OpenAction(field, m => m.Sowing());
-            Pick(modal, "PotatoSeeds");
+            Pick(modal, "TomatoSeeds");
             modal.AutoFillManual();
             Game.Frames(5);
             Assert.False(modal.DoJobBtn.interactable);
             Assert.True(modal.BuyMoreContent.gameObject.activeSelf);
-            var seeds = GameManager.AllResources.First(r => r.DisplayName == "PotatoSeeds");
+            var seeds = GameManager.AllResources.First(r => r.DisplayName == "TomatoSeeds");
             float ordered = LogisticManager.Instance.GetResourceAmount(seeds, true);
             float cash = Wallet.Instance.Cash;
             modal.BuyMore();
