@@ -93,12 +93,13 @@ namespace FarmManager.Tests
         [Fact]
         public void MachinePloughHitchedToATractorPloughsTheField()
         {
-            var tractor = (Assets.Scripts.Machines.Vehicle)Owned("Tractor");
+            Owned("Tractor");
             var plough = Owned("Plough");
             var field = Farm.NewField(new Vector3(770, 0, 810), 30, 10) ?? Farm.NewField(new Vector3(770, 0, 815), 30, 10);
             StartWithMachines(field, m => m.Plowing());
             var call = LogisticManager.Instance.Calls.OfType<CultivatingWithMachinesCall>().Single();
             Assert.Same(plough, call.CultivatingMachine);
+            var tractor = call.Vehicle;
             Game.Console("timescale 30");
             Assert.True(Game.RunUntil(() => tractor.HasMachineAttached(plough), 300f), "plough not hitched");
             var bounds = field.GetBounds();
