@@ -160,7 +160,7 @@ namespace FarmHost
             forest.QuadObject.SetActive(false);
 
             Effects(camera, grid.Water.gameObject, sky);
-            Hud(camera.GetComponent<CameraController>());
+            Hud(controller);
             Finish();
         }
 

@@ -194,22 +194,15 @@ namespace FarmManager.Tests
 
             // The highest tree of the farm's map cell, hovered in demolish mode with the camera over it, is outlined without error.
             var highest = ForestRenderer.Instance.GetTrees().Where(t => t != null && Mathf.Abs(t.transform.position.x - 768f) < 256f && Mathf.Abs(t.transform.position.z - 768f) < 256f).OrderByDescending(t => t.transform.position.y).First();
-            var errors = new System.Collections.Generic.List<string>();
-            System.Action<LogType, string> log = (type, text) =>
-            {
-                if (type == LogType.Exception)
-                {
-                    errors.Add(text);
-                }
-            };
             Vector3 view = Camera.main.transform.position;
             Camera.main.transform.position = highest.transform.position - Camera.main.transform.forward * 60f;
-            Debug.logged += log;
-            ActionsMenu.Instance.Demolish();
-            Input.mousePosition = Camera.main.WorldToScreenPoint(highest.GetComponentInChildren<Collider>().bounds.center);
-            Game.Frames(5);
-            FarmHost.Host.Key("Escape");
-            Debug.logged -= log;
+            var errors = Game.Exceptions(() =>
+            {
+                ActionsMenu.Instance.Demolish();
+                Input.mousePosition = Camera.main.WorldToScreenPoint(highest.GetComponentInChildren<Collider>().bounds.center);
+                Game.Frames(5);
+                FarmHost.Host.Key("Escape");
+            });
             Camera.main.transform.position = view;
             Assert.Empty(errors);
         }

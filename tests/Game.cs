@@ -65,6 +65,29 @@ namespace FarmManager.Tests
             return UnityEngine.Object.FindObjectOfType<T>();
         }
 
+        // The exceptions that the game logs while the action runs.
+        public static System.Collections.Generic.List<string> Exceptions(Action action)
+        {
+            var errors = new System.Collections.Generic.List<string>();
+            Action<LogType, string> log = (type, text) =>
+            {
+                if (type == LogType.Exception)
+                {
+                    errors.Add(text);
+                }
+            };
+            Debug.logged += log;
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Debug.logged -= log;
+            }
+            return errors;
+        }
+
         public static string ConsoleText => Find<Assets.Scripts.Console>().DisplayText.text;
 
         public static string[] Saves => Directory.GetFiles(Path.Combine(Application.persistentDataPath, "saves")).Select(Path.GetFileName).ToArray();

@@ -29,23 +29,15 @@ namespace FarmManager.Tests
 
             Game.Console("money 5000");
             // The "saved" line shows and hides after 2.5 s (its Animator is on the switched-off line itself).
-            var errors = new System.Collections.Generic.List<string>();
-            System.Action<LogType, string> log = (type, text) =>
+            Assert.Empty(Game.Exceptions(() =>
             {
-                if (type == LogType.Exception)
-                {
-                    errors.Add(text);
-                }
-            };
-            Debug.logged += log;
-            Game.Console("save first");
-            Assert.True(Host.Await(() => !SavesManager.IsProcessing && Game.Saves.Contains("first.save")));
-            Assert.Contains("first.savedata", Game.Saves);
-            Assert.True(menu.EscInfo.activeSelf);
-            Assert.True(Game.RunUntil(() => !menu.EscInfo.activeSelf, 5f));
-            Game.Frames(5);
-            Debug.logged -= log;
-            Assert.Empty(errors);
+                Game.Console("save first");
+                Assert.True(Host.Await(() => !SavesManager.IsProcessing && Game.Saves.Contains("first.save")));
+                Assert.Contains("first.savedata", Game.Saves);
+                Assert.True(menu.EscInfo.activeSelf);
+                Assert.True(Game.RunUntil(() => !menu.EscInfo.activeSelf, 5f));
+                Game.Frames(5);
+            }));
             float first = Wallet.Instance.Cash;
             var date = TimeManager.Instance.Date.Date;
             int objects = GameManager.UserObjectsRoot.GetComponentsInChildren<ISavable>().Length;

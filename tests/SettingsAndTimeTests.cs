@@ -312,18 +312,9 @@ namespace FarmManager.Tests
         [Fact]
         public void ViewsOpenFromTheirOpenersWithoutErrors()
         {
-            var errors = new System.Collections.Generic.List<string>();
-            // Exceptions only, but those of the trees that a new building cuts (TreeCutter: reported, not a view's).
-            Action<LogType, string> log = (type, text) =>
-            {
-                if (type == LogType.Exception && !text.Contains("TreeCutter"))
-                {
-                    errors.Add(text);
-                }
-            };
             Game.Start();
-            Debug.logged += log;
-            try
+            // Exceptions only, but those of the trees that a new building cuts (TreeCutter: reported, not a view's).
+            var errors = Game.Exceptions(() =>
             {
                 Field field = Farm.NewField(new Vector3(740, 0, 700), 20, 20);
                 Open<OwnersBuildingModal>(() => TimeAndHudTests.Owned<OwnersBuilding>("OwnersHouse", new Vector3(700, 0, 740)).ShowModal());
@@ -343,12 +334,8 @@ namespace FarmManager.Tests
                 Modal.CloseAll();
                 Game.Frames(5);
                 Assert.NotNull(Game.Find<ScenerioInfoWindow>());
-            }
-            finally
-            {
-                Debug.logged -= log;
-            }
-            Assert.Empty(errors);
+            });
+            Assert.Empty(errors.Where(text => !text.Contains("TreeCutter")));
         }
 
         static void Open<T>(Action opener) where T : Component
