@@ -241,6 +241,11 @@ namespace FarmHost
             bar.Animator = topBar.GetComponent<Animator>();
             bar.Money = Ui<Text>("Money", Ui("MoneyBox", Ui("MoneyPanel", topBar.transform).transform).transform);
             bar.MoneyChangeEffect = Ui("MoneyChangeEffect", topBar.transform, typeof(Text), typeof(Animator));
+            // The effect's clip ends with the animation event that calls MoneyEffect.AfterAnimation (TopBar.MoneyEffect).
+            Add<MoneyEffect>(bar.MoneyChangeEffect).topBar = bar;
+            var effect = bar.MoneyChangeEffect.GetComponent<Animator>();
+            effect.States = new[] { "MoneyChange" };
+            effect.Events = new[] { new Animator.StateEvent { State = "MoneyChange", Function = "AfterAnimation" } };
             bar.TrainingsManagment = Ui("TrainingsManagment", topBar.transform);
             bar.DynamicWatchedResource = Ui<DynamicWatchedResource>("DynamicWatchedResource", topBar.transform);
             bar.DynamicWatchedResource.Wrap = Ui("Wrap", bar.DynamicWatchedResource.transform);

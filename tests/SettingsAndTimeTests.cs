@@ -218,6 +218,13 @@ namespace FarmManager.Tests
             map.EnablePhotoMode();
             Assert.True(camera.FreeCamera);
 
+            // The top bar's cash follows each change (each one's animation ends with the effect's animation event).
+            foreach (int money in new[] { 5000, 3000, 100 })
+            {
+                Game.Console("money " + money);
+                Assert.Equal(Wallet.Instance.Cash.ToString("#,0", GameManager.NumberFormatter), TopBar.Instance.Money.text);
+            }
+
             TopBar.Instance.ChooseResource2();
             Game.Frames(30);
             var item = Game.Find<ResourceListItem>();

@@ -87,6 +87,10 @@ namespace UnityEngine
                 {
                     PlayerLoop.EnabledChanged(mb);
                 }
+                else if (value && this is Animator animator)
+                {
+                    animator.Enabled();
+                }
             }
         }
 

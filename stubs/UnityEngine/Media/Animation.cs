@@ -8,6 +8,9 @@
 // `States` with that last part).
 // Root motion: while a state listed in `RootMotion` (stand-in data: its clip's forward speed in m/s, and the float
 // parameter that multiplies the state's speed, if any) is current, the player loop moves the object forward.
+// Animation events (stand-in data `Events`: a state and the function that its clip's event calls): once the animator is
+// enabled, the animation step after sends its current state's events to the scripts of its object, as Unity's
+// AnimationEvent.
 using System;
 using System.Collections.Generic;
 
@@ -68,6 +71,7 @@ namespace UnityEngine
         public AnimatorCullingMode cullingMode;
         public AnimatorUpdateMode updateMode;
         public RootMotionState[] RootMotion = new RootMotionState[0];
+        public StateEvent[] Events = new StateEvent[0];
 
         [Serializable]
         public struct RootMotionState
@@ -77,8 +81,16 @@ namespace UnityEngine
             public string Multiplier;
         }
 
+        [Serializable]
+        public struct StateEvent
+        {
+            public string State;
+            public string Function;
+        }
+
         private static readonly List<Animator> moving = new List<Animator>();
         private static readonly List<Animator> starting = new List<Animator>();
+        private static readonly List<Animator> enabling = new List<Animator>();
 
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
         private readonly Dictionary<int, float> layerWeights = new Dictionary<int, float>();
@@ -161,8 +173,17 @@ namespace UnityEngine
             }
         }
 
-        // The animation step of the frame: a new animator enters its default state; each animator in a root-motion state
-        // moves its object forward.
+        // Enabled: its state's events go out at the animation step once it plays (enabled, its object active).
+        internal void Enabled()
+        {
+            if (Events.Length > 0 && !enabling.Contains(this))
+            {
+                enabling.Add(this);
+            }
+        }
+
+        // The animation step of the frame: a new animator enters its default state; an animator enabled sends its state's
+        // events; each animator in a root-motion state moves its object forward.
         internal static void ApplyRootMotion(float deltaTime)
         {
             for (int i = starting.Count - 1; i >= 0; i--)
@@ -175,6 +196,25 @@ namespace UnityEngine
                     {
                         a.Played(a.GetCurrentAnimatorStateInfo(0));
                     }
+                }
+            }
+            for (int i = enabling.Count - 1; i >= 0; i--)
+            {
+                Animator a = enabling[i];
+                if (a.isActiveAndEnabled && a.gameObject.Live)
+                {
+                    enabling.RemoveAt(i);
+                    foreach (StateEvent e in a.Events)
+                    {
+                        if (Info(e.State).fullPathHash == a.GetCurrentAnimatorStateInfo(0).fullPathHash)
+                        {
+                            Array.ForEach(a.GetComponents<MonoBehaviour>(), mb => PlayerLoop.SendMessage(mb, e.Function));
+                        }
+                    }
+                }
+                else if (a.destroyed || !a.enabled)
+                {
+                    enabling.RemoveAt(i);
                 }
             }
             for (int i = moving.Count - 1; i >= 0; i--)
