@@ -50,17 +50,23 @@ namespace FarmManager.Tests
             Assert.True(InputExtension.AxisInvert);
             Assert.Equal(5, TimeManager.AutoSaveTime);
 
+            // Then an overall choice, VSync off: MenuWindow stores its VSync after the choice's Save; the program's end writes it.
+            menu.Overall.value = 2;
+            menu.VSync.value = 0;
+            menu.ApplyVideo();
+            Host.End();
+
             Game.Start(true);
             menu = GameManager.UIModelView.Menu;
             Assert.Equal(0.45f, AudioManager.Instance.MasterVolume);
             Assert.Equal(0.8f, AudioManager.Instance.MusicVolume);
             Assert.Equal(0f, AudioManager.Instance.SFXVolume);
             Assert.Equal(new[] { 0.45f, 0.8f, 0f }, new[] { menu.MainVolume.value, menu.MusicVolume.value, menu.SFXVolume.value });
-            Assert.Equal(menu.Overall.options.Count - 1, menu.Overall.value);
-            Assert.Equal(new[] { 1, 0, 0, 0 }, new[] { menu.FX.value, menu.AntiAliasing.value, menu.WaterMode.value, menu.WeatherMode.value });
+            Assert.Equal(2, menu.Overall.value);
+            Assert.Equal(new[] { 1, 1, 1, 1 }, new[] { menu.FX.value, menu.AntiAliasing.value, menu.WaterMode.value, menu.WeatherMode.value });
             Assert.True(menu.BorderlessFullscreen.isOn);
-            VideoEffectsAre(true, false, false, false);
-            Assert.Equal(1, QualitySettings.vSyncCount);
+            VideoEffectsAre(true, true, true, true);
+            Assert.Equal(0, QualitySettings.vSyncCount);
             Assert.Equal(200f, QualitySettings.shadowDistance);
             Assert.False(GameManager.IsCelsius);
             Assert.True(InputExtension.AxisInvert);

@@ -103,7 +103,8 @@ namespace UnityEngine
         }
     }
 
-    // Stored in <persistentDataPath>/PlayerPrefs.json as { "int": {...}, "float": {...}, "string": {...} }.
+    // Stored in <persistentDataPath>/PlayerPrefs.json as { "int": {...}, "float": {...}, "string": {...} }, by Save and at
+    // the program's end (the host's End).
     public static class PlayerPrefs
     {
         static Dictionary<string, object> values;
