@@ -281,8 +281,17 @@ namespace FarmHost
             Ui<Text>("Size", item.transform);
             menu.BuildingDescriptionPanel = Add<BuildingDescriptionPanel>(Ui("BuildingDescriptionPanel", actions.transform));
             menu.RoadDescription = Add<RoadDescription>(Ui("RoadDescription", actions.transform));
-            menu.road1 = Ui("road1", actions.transform, typeof(HoverListener));
-            menu.road2 = Ui("road2", actions.transform, typeof(HoverListener));
+            menu.road1 = Ui("road1", actions.transform, typeof(HoverListener), typeof(Button));
+            menu.road2 = Ui("road2", actions.transform, typeof(HoverListener), typeof(Button));
+            menu.road1.GetComponent<Button>().onClick.AddPersistentListener(menu, "Road", "Paved");
+            menu.road2.GetComponent<Button>().onClick.AddPersistentListener(menu, "Road", "Dirt");
+            Click(Ui<Button>("MarketActionButton", actions.transform), menu, "ShowMarketModal");
+            menu.MachinesMarketActionButton = Ui<Button>("MachinesMarketActionButton", actions.transform);
+            Click(menu.MachinesMarketActionButton, menu, "ShowMachinesMarketModal");
+            Ui<Button>("OwnersBuildingActionButton", actions.transform).onClick.AddPersistentListener(menu, "ShowOwnersBuildingView", "0");
+            Click(Ui<Button>("DemolishActionButton", actions.transform), menu, "Demolish");
+            menu.RenovateButton = Ui("RenovateButton", actions.transform, typeof(Button));
+            Click(menu.RenovateButton.GetComponent<Button>(), menu, "RenovateAction");
 
             GameObject mini = Ui("MiniMap", canvas.transform, typeof(Animator));
             var map = Add<MiniMap>(mini);

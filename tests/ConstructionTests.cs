@@ -45,8 +45,9 @@ namespace FarmManager.Tests
             Vector3 p = OpenSpot(780, 714);
             float x = Mathf.Floor(p.x / 4f) * 4f + 2f;
             int roads = RoadsManager.Instance.Roads.Count;
-            Road(new Vector2(x, p.z - 20f), new Vector2(x, p.z + 20f));
+            Road(new Vector2(x, p.z - 20f), new Vector2(x, p.z + 20f), "road2");
             Assert.True(RoadsManager.Instance.Roads.Count > roads);
+            Assert.Equal("Dirt", RoadsManager.Instance.Roads.Last().TextureName);
 
             // Not enough money: the wind turbine's (90000) item is disabled, nothing placed (once the trees under the fields and road are cut and sold).
             Settle();
@@ -84,7 +85,7 @@ namespace FarmManager.Tests
         // a field, road or tree), then Escape ends the mode.
         internal static void Demolish(Vector3 point)
         {
-            ActionsMenu.Instance.Demolish();
+            Farm.Press("DemolishActionButton");
             Input.mousePosition = Camera.main.WorldToScreenPoint(point);
             Game.Frames(2);
             Input.PressMouseButton(0);
@@ -94,11 +95,11 @@ namespace FarmManager.Tests
             FarmHost.Host.Key("Escape");
         }
 
-        // F2 and the paved road's button, then a drag on the terrain from one cell to the other; Escape puts the selector away.
-        internal static void Road(Vector2 from, Vector2 to)
+        // F2 and a road's button (road1 paved, road2 dirt), then a drag on the terrain from one cell to the other; Escape puts the selector away.
+        internal static void Road(Vector2 from, Vector2 to, string button = "road1")
         {
             FarmHost.Host.Key("F2");
-            ActionsMenu.Instance.Road("Paved");
+            Farm.Press(button);
             Farm.PointAt(from.x, from.y);
             Game.Frames(3);
             Input.PressMouseButton(0);
@@ -198,7 +199,7 @@ namespace FarmManager.Tests
             Camera.main.transform.position = highest.transform.position - Camera.main.transform.forward * 60f;
             var errors = Game.Exceptions(() =>
             {
-                ActionsMenu.Instance.Demolish();
+                Farm.Press("DemolishActionButton");
                 Input.mousePosition = Camera.main.WorldToScreenPoint(highest.GetComponentInChildren<Collider>().bounds.center);
                 Game.Frames(5);
                 FarmHost.Host.Key("Escape");
@@ -360,7 +361,7 @@ namespace FarmManager.Tests
             var warehouse = LogisticManager.Instance.GetAllBuildings<WarehouseBuilding>().Single(w => w.transform.position == p);
             Assert.True(warehouse.CanRenovate() && ActionsMenu.Instance.RenovateButton.activeSelf);
             Assert.True(!warehouse.transform.Find("roof").GetComponent<MeshRenderer>().enabled && warehouse.transform.Find("roof_destroyed").gameObject.activeSelf);
-            ActionsMenu.Instance.RenovateAction();
+            Farm.Press("RenovateButton");
             float cash = Wallet.Instance.Cash;
             Input.mousePosition = Camera.main.WorldToScreenPoint(p);
             Game.Frames(2);

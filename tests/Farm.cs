@@ -65,6 +65,12 @@ namespace FarmManager.Tests
             return built;
         }
 
+        // A button of the actions menu pressed.
+        public static void Press(string button)
+        {
+            ActionsMenu.Instance.transform.Find(button).GetComponent<Button>().OnPointerClick(null);
+        }
+
         // The build menu's toggle, then each group's filter in turn until its list shows the building's icon; that item
         // is pressed (a disabled one does nothing), else the filter is turned off again.
         static void PressListItem(Building prefab)

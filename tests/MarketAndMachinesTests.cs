@@ -44,7 +44,7 @@ namespace FarmManager.Tests
         {
             if (MarketModal.Instance == null)
             {
-                ActionsMenu.Instance.ShowMarketModal();
+                Farm.Press("MarketActionButton");
                 Game.Frames(60);
             }
             (sell ? MarketModal.Instance.SellTab : MarketModal.Instance.BuyTab).isOn = true;
@@ -87,7 +87,7 @@ namespace FarmManager.Tests
         // The machines market opened from the actions menu: a new machine of the name clicked, bought, the garage chosen.
         internal static DeliveringMachineCall BuyMachine(string name, GarageBuilding garage, out float price, out float paid, System.Func<MarketMachine, bool> used = null)
         {
-            ActionsMenu.Instance.ShowMachinesMarketModal();
+            ActionsMenu.Instance.MachinesMarketActionButton.OnPointerClick(null);
             Game.Frames(100);
             var modal = Game.Find<MachinesMarketModal>();
             modal.BuyToggle.isOn = true;

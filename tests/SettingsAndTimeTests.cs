@@ -337,7 +337,7 @@ namespace FarmManager.Tests
                 Open<AnimalsBuildingModal>(() => TimeAndHudTests.Owned<AnimalsBuilding>("Cowshed", new Vector3(700, 0, 850)).ShowModal());
                 Open<ApiaryBuildingModal>(() => TimeAndHudTests.Owned<ApiaryBuilding>("Apiary", new Vector3(800, 0, 850)).ShowModal());
                 Open<WindTurbineBuildingModal>(() => TimeAndHudTests.Owned<WindTurbineBuilding>("WindTurbine", new Vector3(840, 0, 820)).ShowModal());
-                Open<MarketModal>(() => Game.Find<ActionsMenu>().ShowMarketModal());
+                Open<MarketModal>(() => Farm.Press("MarketActionButton"));
                 Open<MachinesMarketModal>(() => GameManager.UIModelView.ShowMachinesMarketModal());
                 field.ShowModal();
                 Game.Frames(30);
