@@ -305,6 +305,10 @@ namespace FarmHost
             var messages = Add<MessagesManager>(Ui("MessagesManager", canvas.transform));
             messages.ButtonOk = Ui<Button>("ButtonOk", messages.transform);
             Click(messages.ButtonOk, messages, "Ok");
+            messages.ButtonBuild = Ui<Button>("ButtonBuild", messages.transform);
+            Click(messages.ButtonBuild, messages, "Build");
+            messages.ButtonShowOnMap = Ui<Button>("ButtonShowOnMap", messages.transform);
+            Click(messages.ButtonShowOnMap, messages, "ShowOnMap");
 
             var console = Add<Assets.Scripts.Console>(Ui("Console", canvas.transform));
             console._camera = camera;

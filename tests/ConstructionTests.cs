@@ -17,7 +17,7 @@ namespace FarmManager.Tests
         {
             Game.Start(false, "--seed", "1234");
             float cash = Wallet.Instance.Cash;
-            Building house = Farm.Build("OwnersHouse", new Vector3(740, 0, 800));
+            Building house = Farm.Build("OwnersHouse", new Vector3(740, 0, 800), fromList: true);
             Assert.NotNull(house);
             Assert.False(house.IsBeingBuilt);
             Assert.Equal(cash - 50000f, Wallet.Instance.Cash);

@@ -72,9 +72,16 @@ namespace FarmManager.Tests
         }
 
         // The build menu's toggle, then each group's filter in turn until its list shows the building's icon; that item
-        // is pressed (a disabled one does nothing), else the filter is turned off again.
+        // is pressed (a disabled one does nothing), else the filter is turned off again. The owner's house, in no list:
+        // the owner's button, then the Build of the message that there is no house.
         static void PressListItem(Building prefab)
         {
+            if (prefab is Assets.Scripts.Buildings.OwnersBuilding)
+            {
+                Press("OwnersBuildingActionButton");
+                MessagesManager.Instance.ButtonBuild.OnPointerClick(null);
+                return;
+            }
             ActionsMenu menu = ActionsMenu.Instance;
             menu.BuildActionButton.OnPointerClick(null);
             Game.Frames(5);

@@ -276,7 +276,7 @@ namespace FarmManager.Tests
             return Game.Find<TutorialCampaign>();
         }
 
-        // The building modal's "show on map": the camera moves to look at the building.
+        // The building modal's and then a message's "show on map": the camera moves to look at the building.
         [Fact]
         public void ShowOnMapMovesTheCameraToTheObject()
         {
@@ -291,8 +291,21 @@ namespace FarmManager.Tests
             Modal.CloseAll();
             // Aimed as CameraController.MoveCamera aims: the view's axis meets the height 0 under the building.
             Transform view = camera.transform;
-            Vector3 off = view.position - view.forward * (view.position.y / view.forward.y) - house.transform.position;
-            Assert.True(Mathf.Abs(off.x) < 1f && Mathf.Abs(off.z) < 1f, "aimed off by " + off);
+            Func<Vector3> off = () => view.position - view.forward * (view.position.y / view.forward.y) - house.transform.position;
+            Assert.True(Mathf.Abs(off().x) < 1f && Mathf.Abs(off().z) < 1f, "aimed off by " + off());
+
+            camera.MoveCamera(house.transform.position + new Vector3(60f, 0f, 60f));
+            Game.Frames(90);
+            // A message about the house, shown once the messages before it (contract offers) are closed with their OK.
+            MessagesManager messages = MessagesManager.Instance;
+            messages.AddMessage(true, "BuildingNoPath", false, house.gameObject);
+            for (int i = 0; i < 10 && !messages.ButtonShowOnMap.gameObject.activeSelf; i++)
+            {
+                messages.ButtonOk.OnPointerClick(null);
+            }
+            messages.ButtonShowOnMap.OnPointerClick(null);
+            Game.Frames(90);
+            Assert.True(Mathf.Abs(off().x) < 1f && Mathf.Abs(off().z) < 1f, "message: aimed off by " + off());
         }
 
         // Tab shows the tooltips above the fields (a sown field's shows its crop), Tab again hides them.
