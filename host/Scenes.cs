@@ -301,6 +301,8 @@ namespace FarmHost
             map.RoadsLayer = Layer("RoadsLayer", mini.transform);
             map.ScreenCamera = Go("MiniMapCamera", null, typeof(Camera)).GetComponent<Camera>();
             map.ScreenCamera.orthographic = true;
+            Click(Ui<Button>("ToggleMapButton", mini.transform), map, "ToggleMap");
+            Click(Ui<Button>("PhotoModeButton", mini.transform), map, "EnablePhotoMode");
 
             var messages = Add<MessagesManager>(Ui("MessagesManager", canvas.transform));
             messages.ButtonOk = Ui<Button>("ButtonOk", messages.transform);

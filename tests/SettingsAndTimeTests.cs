@@ -219,9 +219,9 @@ namespace FarmManager.Tests
             }
 
             bool visible = map.Visible;
-            map.ToggleMap();
+            map.transform.Find("ToggleMapButton").GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
             Assert.NotEqual(visible, map.Visible);
-            map.EnablePhotoMode();
+            map.transform.Find("PhotoModeButton").GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
             Assert.True(camera.FreeCamera);
 
             // The top bar's cash follows each change (each one's animation ends with the effect's animation event).
