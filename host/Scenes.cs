@@ -247,6 +247,9 @@ namespace FarmHost
             effect.States = new[] { "MoneyChange" };
             effect.Events = new[] { new Animator.StateEvent { State = "MoneyChange", Function = "AfterAnimation" } };
             bar.TrainingsManagment = Ui("TrainingsManagment", topBar.transform);
+            // The add button first in the row where WatchedResource.Create puts the watched resources (SetChooseResource clears the rest).
+            bar.WatchedResourceAdd = Ui("WatchedResourceAdd", Ui("WatchedResources", topBar.transform).transform, typeof(Button));
+            Click(bar.WatchedResourceAdd.GetComponent<Button>(), bar, "ChooseResource2");
             bar.DynamicWatchedResource = Ui<DynamicWatchedResource>("DynamicWatchedResource", topBar.transform);
             bar.DynamicWatchedResource.Wrap = Ui("Wrap", bar.DynamicWatchedResource.transform);
             bar.DynamicWatchedResource.Icon = Ui<Image>("Icon", bar.DynamicWatchedResource.Wrap.transform);

@@ -231,7 +231,7 @@ namespace FarmManager.Tests
                 Assert.Equal(Wallet.Instance.Cash.ToString("#,0", GameManager.NumberFormatter), TopBar.Instance.Money.text);
             }
 
-            TopBar.Instance.ChooseResource2();
+            TopBar.Instance.WatchedResourceAdd.GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
             Game.Frames(30);
             var item = Game.Find<ResourceListItem>();
             Assert.NotNull(item);
