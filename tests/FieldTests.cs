@@ -308,7 +308,14 @@ namespace FarmManager.Tests
             Assert.False(fieldModal.HarvestBtn.interactable);
             fieldModal.FieldWorking.transform.Find("InterruptBtn").GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
             Game.Frames(5);
-            Game.Find<QuestionModal>().ButtonYesOnClick();
+            // Its question (which closed the field's modal) answered No leaves the job; asked again and answered Yes, it interrupts it.
+            SessionTests.Click(Game.Find<QuestionModal>(), "ButtonNo");
+            Game.Frames(5);
+            Assert.False(call.IsInterrupted);
+            Assert.Null(Game.Find<QuestionModal>());
+            SessionTests.Click(OpenField(field).FieldWorking.transform, "InterruptBtn");
+            Game.Frames(5);
+            SessionTests.Click(Game.Find<QuestionModal>(), "ButtonYes");
             Assert.True(call.IsInterrupted);
             Game.Console("timescale 30");
             Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.Contains(call), 120f), "the call stayed");

@@ -102,7 +102,7 @@ namespace FarmManager.Tests
         }
 
         // A button of a view, clicked: it reaches the handler its persistent call names.
-        static void Click(Component view, string button)
+        internal static void Click(Component view, string button)
         {
             view.transform.Find(button).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         }
