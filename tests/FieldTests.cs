@@ -55,9 +55,9 @@ namespace FarmManager.Tests
 
         static void Pick(FieldActionModal modal, string resource)
         {
-            modal.GetComponentInChildren<ResourcePicker>().ChooseResource();
+            SessionTests.Click(modal.GetComponentInChildren<ResourcePicker>(), "EmptyContainer");
             Game.RunUntil(() => Object.FindObjectsOfType<ResourceListItem>().Any(r => r.Resource.Resource.DisplayName == resource), 5);
-            Object.FindObjectsOfType<ResourceListItem>().First(r => r.Resource.Resource.DisplayName == resource).Click();
+            Object.FindObjectsOfType<ResourceListItem>().First(r => r.Resource.Resource.DisplayName == resource).GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
             Game.Frames(5);
         }
 
