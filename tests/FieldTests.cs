@@ -96,7 +96,7 @@ namespace FarmManager.Tests
             Owned("Tractor");
             var plough = Owned("Plough");
             var field = Farm.NewField(new Vector3(770, 0, 810), 30, 10) ?? Farm.NewField(new Vector3(770, 0, 815), 30, 10);
-            StartWithMachines(field, m => m.Plowing());
+            StartWithMachines(field, m => m.Plowing(), null, BuyFromChooser);
             var call = LogisticManager.Instance.Calls.OfType<CultivatingWithMachinesCall>().Single();
             Assert.Same(plough, call.CultivatingMachine);
             var tractor = call.Vehicle;
@@ -217,8 +217,25 @@ namespace FarmManager.Tests
                 .Concat(area).Select(c => Farm.NewField(c, 30, 10)).First(f => f != null);
         }
 
-        // The job started on the automatic tab, its pickers auto-filled with the farm's machines.
-        static void StartWithMachines(Field field, System.Action<FieldModal> action, string resource = null)
+        // The plough's picker opens the machine chooser, whose buy button opens the machines market on ploughs only.
+        static void BuyFromChooser(FieldActionModal modal)
+        {
+            modal.GetComponentsInChildren<MachinePicker>().First(p => p.Value.MachineTag == "plough").pickButton.OnPointerClick(null);
+            Game.Frames(5);
+            var chooser = Game.Find<MachineChooserModal>();
+            SessionTests.Click(chooser, "BuyButton");
+            Game.Frames(100);
+            var market = Game.Find<MachinesMarketModal>();
+            var items = market.GetComponentsInChildren<MachineListItem>();
+            Assert.NotEmpty(items);
+            Assert.All(items, i => Assert.Equal("plough", i.GetMachine().MachineTag));
+            market.Close();
+            chooser.Close();
+            Game.Frames(5);
+        }
+
+        // The job started on the automatic tab, its pickers auto-filled with the farm's machines (then the check, if any).
+        static void StartWithMachines(Field field, System.Action<FieldModal> action, string resource = null, System.Action<FieldActionModal> check = null)
         {
             var modal = OpenAction(field, action);
             if (resource != null)
@@ -229,6 +246,7 @@ namespace FarmManager.Tests
             modal.AutoFillAuto();
             Game.Frames(5);
             Assert.True(modal.DoJobBtn.interactable);
+            check?.Invoke(modal);
             modal.DoJob();
         }
 
