@@ -85,10 +85,16 @@ namespace FarmManager.Tests
             modal.Transfer();
             Game.Frames(3);
             var chooser = Game.Find<RelocateAnimalsChooserModal>();
-            chooser.TradeAmount.text = "1";
-            chooser.ChangeValueInput();
+            // The amount by + + - shows in the field; the buildings' list takes it when the field's edit ends.
+            var more = chooser.transform.Find("ButtonMore").GetComponent<Button>();
+            more.OnPointerClick(null);
+            more.OnPointerClick(null);
+            chooser.transform.Find("ButtonLess").GetComponent<Button>().OnPointerClick(null);
+            Assert.Equal("1", chooser.TradeAmount.text);
+            chooser.TradeAmount.OnPointerClick(null);
+            chooser.TradeAmount.DeactivateInputField();
             Game.Frames(1);
-            chooser.GetComponentsInChildren<AnimalsBuildingListItem>().Single(item => item.m_AnimalsBuildingNew == other).Click();
+            chooser.GetComponentsInChildren<AnimalsBuildingListItem>().Single(item => item.m_AnimalsBuildingNew == other).GetComponent<Button>().OnPointerClick(null);
             Assert.Single(shed.AssignedAnimals);
             Assert.Single(other.AssignedAnimals);
         }
