@@ -65,6 +65,14 @@ namespace FarmManager.Tests
             var shed = (AnimalsBuilding)Farm.Build("Cowshed", new Vector3(700, 0, 850));
             var other = (AnimalsBuilding)Farm.Build("Cowshed", new Vector3(760, 0, 850));
             Assert.NotNull(other);
+            // The species from the chooser's item (a cowshed keeps cows): the chooser closes, the food tab lists its foods.
+            Open<AnimalsBuildingModal>(other).ChooseAnimalButton.OnPointerClick(null);
+            Game.Frames(2);
+            Game.Find<AnimalChooserModal>().GetComponentsInChildren<AnimalListItem>().Single().GetComponent<Button>().OnPointerClick(null);
+            Game.Frames(2);
+            Assert.Null(Game.Find<AnimalChooserModal>());
+            Assert.Equal(other.CurrentAnimalPrefab.GetAllowedFood.Length, other.FoodListItems.Count);
+            FarmHost.Host.Key("Escape");
             for (int i = 0; i < 4; i++)
             {
                 shed.SpawnAnimal(AgeStage.Adult);
