@@ -72,6 +72,13 @@ namespace FarmManager.Tests
             Game.Frames(2);
             Assert.Null(Game.Find<AnimalChooserModal>());
             Assert.Equal(other.CurrentAnimalPrefab.GetAllowedFood.Length, other.FoodListItems.Count);
+            // On the food tab a slider turns auto feeding off; the auto button turns it back on.
+            var empty = Open<AnimalsBuildingModal>(other);
+            empty.extendedToggles[1].GetComponent<Toggle>().isOn = true;
+            other.FoodListItems[0].FoodSlider.value = 0.9f;
+            Assert.False(other.AutoFoodEnabled);
+            empty.transform.Find("AutoFoodButton").GetComponent<Button>().OnPointerClick(null);
+            Assert.True(other.AutoFoodEnabled);
             FarmHost.Host.Key("Escape");
             for (int i = 0; i < 4; i++)
             {
