@@ -309,6 +309,9 @@ namespace FarmManager.Tests
         {
             var mill = (ProductionBuilding)Farm.Build("Mill", new Vector3(800, 0, 850));
             Assert.NotNull(Store());
+            var shed = LogisticManager.Instance.GetAllBuildings<AnimalsBuilding>().OrderBy(b => b.transform.position.XZDistance(mill.transform.position)).FirstOrDefault()
+                ?? (AnimalsBuilding)Farm.Build("Cowshed", new Vector3(800, 0, 690));
+            Assert.NotNull(shed);
             Hire();
             Hire();
             Game.Console("clearresources");
@@ -349,6 +352,18 @@ namespace FarmManager.Tests
             {
                 mill.UnassignStaff(worker);
             }
+
+            // A production from cows (a mod's) lists the cowsheds, nearest first, with the cows each keeps: + + -, then
+            // the field's end-edit.
+            var cows = new Production2 { ResourceNeededName = "Cow", ResourceProducedName = "Flour", isOnRes = true };
+            var kept = ProductionListItem.Instantiate(modal.CurrentProduction, cows, null, mill).GetComponentsInChildren<AnimalsBuildingsListItem>().First();
+            kept.ButtonMore.OnPointerClick(null);
+            kept.ButtonMore.OnPointerClick(null);
+            kept.ButtonLess.OnPointerClick(null);
+            Assert.Equal("1", kept.TradeAmount.text);
+            kept.TradeAmount.OnPointerClick(null);
+            kept.TradeAmount.DeactivateInputField();
+            Assert.Equal(1, shed.TakeAboveAmount);
         }
 
         static int Batches(Resource product)
