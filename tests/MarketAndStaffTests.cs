@@ -102,6 +102,21 @@ namespace FarmManager.Tests
             Assert.Equal(Wallet.Instance.GetHistory(false, true).Count, rows.Length);
             Assert.DoesNotContain(rows, r => r.Text2.text == "77");
 
+            // Past 100 transactions the history has pages: page 2 by its button, then the previous and next buttons.
+            for (int i = 1; i <= 150; i++)
+            {
+                Wallet.Instance.Pay("Wages", i);
+            }
+            modal.Incomes.isOn = true;
+            Game.Frames(1);
+            var history = Wallet.Instance.GetHistory(true, true);
+            foreach (var (button, first) in new[] { (modal.HistoryItemButtons.transform.Find("Page2"), 100), (modal.HistoryPrevButton.transform, 0), (modal.HistoryNextButton.transform, 100) })
+            {
+                button.GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
+                Game.Frames(1);
+                Assert.Equal(history[first].Amount.ToString("0"), modal.TransactionsHistory.GetComponentsInChildren<TableItem>()[0].Text2.text);
+            }
+
             modal = OwnersView(2);
             modal.ReportOutcomeToggle.isOn = true;
             Game.Frames(2);

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Events: UnityAction delegates and UnityEvent(T...) with runtime listeners and the
-// persistent calls set in the inspector (target, method name, an optional argument), run before the runtime ones.
+// persistent calls set in the inspector (target, method name, an optional argument: a value or an object), run before
+// the runtime ones.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -19,6 +20,7 @@ namespace UnityEngine.Events
         public Object m_Target;
         public string m_MethodName;
         public string m_Argument;
+        public Object m_ObjectArgument;
 
         internal void Invoke(object[] args)
         {
@@ -33,7 +35,10 @@ namespace UnityEngine.Events
                     continue;
                 }
                 ParameterInfo[] ps = method.GetParameters();
-                object[] values = ps.Length == 0 ? new object[0] : ps.Length == args.Length && m_Argument == null ? args
+                // An object argument that is a GameObject stands for its component of the parameter's type.
+                object argument = m_ObjectArgument is GameObject arg && typeof(Component).IsAssignableFrom(ps.FirstOrDefault()?.ParameterType)
+                    ? arg.GetComponent(ps[0].ParameterType) : m_ObjectArgument;
+                object[] values = ps.Length == 0 ? new object[0] : argument != null ? new object[] { argument } : ps.Length == args.Length && m_Argument == null ? args
                     : new object[] { ps[0].ParameterType.IsEnum ? Enum.Parse(ps[0].ParameterType, m_Argument) : Convert.ChangeType(m_Argument, ps[0].ParameterType, CultureInfo.InvariantCulture) };
                 method.Invoke(target, values);
                 return;
