@@ -175,6 +175,14 @@ namespace FarmManager.Tests
             Assert.Equal(System.Math.Min(level + 0.2f, 1f), staff.Abilities[ability], 3);
             Assert.Equal(paid + 1, Wallet.Instance.GetHistory().Count(t => t.Name == "WALLET.Pay.StaffTrained" && t.Amount == -price));
 
+            // The head-cam button follows the worker's head; pressed again, it lets go.
+            var headCam = modal.transform.Find("HeadCamButton").GetComponent<UnityEngine.UI.Button>();
+            headCam.OnPointerClick(null);
+            Game.Frames(5);
+            Assert.True(GameManager.CameraController.IsHeadCam);
+            headCam.OnPointerClick(null);
+            Assert.False(GameManager.CameraController.IsHeadCam);
+
             staff.SetDeliveryPackage(true);
             modal.OnClickDelivery();
             Assert.False(staff.HasDeliveryPackage);
