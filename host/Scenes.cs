@@ -67,6 +67,10 @@ namespace FarmHost
             menu.WaterMode = Options("WaterMode", go.transform, "Low", "High");
             menu.WeatherMode = Options("WeatherMode", go.transform, "Low", "High");
             menu.FX = Options("FX", go.transform, "Off", "On");
+            Click(Ui<Button>("Apply", go.transform), menu, "ApplyVideo");
+            // The gameplay choices are applied as the video ones: a call on each change would store, while RestoreGameplay sets
+            // the controls one by one, the scene's values of the controls that it has not set yet.
+            Click(Ui<Button>("ApplyGameplay", go.transform), menu, "RefreshGameplay");
             Unset(menu, "EscInfo"); // EscInfoShow finds the "CanvasEsc" canvas
             menu.NewGame = Ui<Button>("NewGame", go.transform);
             menu.NewCampaign = Ui<Button>("NewCampaign", go.transform);
@@ -81,6 +85,8 @@ namespace FarmHost
             Click(menu.Continue, menu, "ContinueGameAction");
             Click(menu.BackToGame, menu, "Hide");
             Click(menu.ExitToMenu, menu, "ExitToMenuAction");
+            Click(Ui<Button>("Quit", go.transform), menu, "ExitQuestionWindow");
+            Click(Ui<Button>("Controls", go.transform), menu, "ControlWindow");
             menu.LoadGame.onValueChanged.AddPersistentListener(menu, "RefreshSavegames");
             menu.Scenerios.onValueChanged.AddPersistentListener(menu, "RefreshScenerios");
             return menu;
