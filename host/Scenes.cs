@@ -50,6 +50,12 @@ namespace FarmHost
             var menu = Add<MenuWindow>(go);
             menu.LoadGamesList = List<LoadGamePrefab>("LoadGamesList", go.transform, "LoadGame");
             menu.SaveGamesList = List<SaveGamePrefab>("SaveGamesList", go.transform, "SaveGame");
+            var save = menu.SaveGamesList.GetComponentInChildren<SaveGamePrefab>();
+            Click(Ui<Button>("Delete", save.transform), save, "RenoveSave");
+            // The new save: a name and its button, beside the list (whose refresh removes the items it holds).
+            var newSave = Add<SaveGamePrefab>(Ui("NewSave", menu.SaveGamesList.transform.parent));
+            newSave.NameInput = Ui<InputField>("NameInput", newSave.transform);
+            Click(Ui<Button>("Save", newSave.transform), newSave, "SaveGameAsNew");
             menu.SceneriosList = List<LoadScenerioPrefab>("SceneriosList", go.transform, "LoadScenerio");
             menu.SettingsToggles = Ui("SettingsToggles", Ui("Tabs", Ui("Settings", go.transform).transform).transform);
             menu.Language = Options("Language", go.transform, "English", "Polski", "Français", "Deutsch", "Español", "Русский",

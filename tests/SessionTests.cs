@@ -48,13 +48,18 @@ namespace FarmManager.Tests
             Assert.Contains("Quicksave.savedata", Game.Saves);
             float quick = Wallet.Instance.Cash;
 
-            Click(SaveGameQuestionModal.Choose("named"), "ButtonYes");
+            // A save by a new name, from the pause menu's new-save item; then its item's delete button.
+            Host.Key("Escape");
+            Game.Frames(60);
+            var newSave = menu.transform.Find("SaveGamesListScroll/NewSave").GetComponent<SaveGamePrefab>();
+            newSave.NameInput.text = "named";
+            Click(newSave, "Save");
             Assert.True(Host.Await(() => !SavesManager.IsProcessing && Game.Saves.Contains("named.save")));
             Assert.Contains("named.savedata", Game.Saves);
             SaveGamePrefab item = null;
             Assert.True(Game.RunUntil(() => (item = menu.SaveGamesList.GetComponentsInChildren<SaveGamePrefab>(true)
                 .FirstOrDefault(i => !(i is LoadGamePrefab) && i.Data != null && i.Data.SaveName == "named")) != null, 10));
-            item.RenoveSave();
+            Click(item, "Delete");
             Game.Frames(2);
             Click(Game.Find<MainMenuQuestionModal>(), "ButtonYes");
             Game.Frames(2);
