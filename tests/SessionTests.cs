@@ -204,7 +204,7 @@ namespace FarmManager.Tests
             Game.Find<MainMenuQuestionModal>().ButtonYesOnClick();
             Assert.True(Game.RunUntil(() => GameManager.UIModelView == null && MainMenuUiLogic.Instance != null, 30));
             Game.Frames(30);
-            MainMenuUiLogic.Instance.Menu.ExitQuestionWindow();
+            Click(MainMenuUiLogic.Instance.Menu, "Quit");
             Assert.True(Application.quitRequested);
         }
     }
