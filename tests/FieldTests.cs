@@ -528,7 +528,12 @@ namespace FarmManager.Tests
             var baler = Owned("RoundBaler");
             var field = FruitingField(MachineField(), "grassseeds");
             StartWithMachines(field, m => m.Harvesting());
-            Assert.Same(mower, LogisticManager.Instance.Calls.OfType<HarvestingWithMowerCall>().Single().Machine);
+            var mowing = LogisticManager.Instance.Calls.OfType<HarvestingWithMowerCall>().Single();
+            Assert.Same(mower, mowing.Machine);
+            // While it mows, the field's window lists the working staff.
+            FieldModal window = null;
+            Assert.Empty(Game.Exceptions(() => Game.RunUntil(() => (window = OpenField(field)).WorkingList.GetComponentInChildren<StaffWorkingListItem>() != null, 60f)));
+            Assert.Same(mowing.Staff, window.WorkingList.GetComponentInChildren<StaffWorkingListItem>().Staff);
             Game.Console("timescale 30");
             Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.OfType<HarvestingWithMowerCall>().Any(), 900f), "not mown: " + field.State);
             Assert.True(field.Hay.Count > 0 && field.State == FieldState.Cut, "no hay, field " + field.State);
