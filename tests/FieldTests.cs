@@ -516,8 +516,8 @@ namespace FarmManager.Tests
 
         // Hay with machines: grass mown by the mower on the tractor (hay left lying), raked into piles by the rake (the
         // baling call's windrower), the piles rolled into bales by the round baler, the bales taken by the bale trailer to
-        // the warehouse. Mown, the field is Cut, as the field modal's baler button needs; raked, it is Bales, as its
-        // collect button needs.
+        // the warehouse. Mown, and raked with its piles kept, the field is Cut, as the field modal's baler button needs;
+        // baled, it is Bales, as its collect button needs. Each job starts from its button.
         [Fact]
         public void MachineHayIsMownBaledAndCollected()
         {
@@ -535,13 +535,13 @@ namespace FarmManager.Tests
             Assert.Empty(Game.Exceptions(() => Game.RunUntil(() => (window = OpenField(field)).WorkingList.GetComponentInChildren<StaffWorkingListItem>() != null, 60f)));
             Assert.Same(mowing.Staff, window.WorkingList.GetComponentInChildren<StaffWorkingListItem>().Staff);
             Game.Console("timescale 30");
-            Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.OfType<HarvestingWithMowerCall>().Any(), 900f), "not mown: " + field.State);
+            Assert.True(Game.RunUntil(() => !field.JobWorking, 900f), "not mown: " + field.State);
             Assert.True(field.Hay.Count > 0 && field.State == FieldState.Cut, "no hay, field " + field.State);
-            StartWithMachines(field, m => m.Baling());
+            StartWithMachines(field, m => m.BalerBtn.OnPointerClick(null));
             Assert.Same(rake, LogisticManager.Instance.Calls.OfType<BalingCall>().Single().Baler);
-            Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.OfType<BalingCall>().Any(), 900f), "not raked: " + field.State);
-            Assert.True(field.HayPiles.Count > 0 && field.State == FieldState.Bales, "no hay piles, field " + field.State);
-            var modal = OpenAction(field, m => m.Baling());
+            Assert.True(Game.RunUntil(() => !field.JobWorking, 900f), "not raked: " + field.State);
+            Assert.True(field.HayPiles.Count > 0 && field.State == FieldState.Cut, "no hay piles, field " + field.State);
+            var modal = OpenAction(field, m => m.BalerBtn.OnPointerClick(null));
             modal.AutomaticToggle.Toggle.isOn = true;
             modal.AutoFillAuto();
             Game.Frames(5);
@@ -551,12 +551,12 @@ namespace FarmManager.Tests
             Game.Frames(5);
             modal.DoJob();
             Assert.Same(baler, LogisticManager.Instance.Calls.OfType<BalingCall>().Single().Baler);
-            Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.OfType<BalingCall>().Any(), 900f), "not baled: " + field.State);
+            Assert.True(Game.RunUntil(() => !field.JobWorking, 900f), "not baled: " + field.State);
             Assert.True(field.Bales.Count > 0, "no bales, field " + field.State);
             Assert.Empty(field.HayPiles);
             var hay = GameManager.Bale.Resource;
             float stock = LogisticManager.Instance.GetResourceAmount(hay, false);
-            StartWithMachines(field, m => m.CollectingBales());
+            StartWithMachines(field, m => m.CollectingBalesBtn.OnPointerClick(null));
             Assert.Same(trailer, LogisticManager.Instance.Calls.OfType<CollectingBalesCall>().Single().Trailer);
             Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.OfType<CollectingBalesCall>().Any(), 900f), "not collected: " + field.State);
             Game.Console("timescale 1");

@@ -267,7 +267,7 @@ public class BalingCall : FieldPositionsCall
 
         yield return BalerStaff.BackToHome(true);
 
-        Field.FinishBaling(ArePositionsWaiting ? FieldState.Interrupted : FieldState.Bales);
+        Field.State = ArePositionsWaiting ? FieldState.Interrupted : _isWindrower ? FieldState.Cut : FieldState.Bales;
 
         LogisticManager.Instance.Unregister(this);
         FinishCall();
