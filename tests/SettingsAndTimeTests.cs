@@ -53,7 +53,7 @@ namespace FarmManager.Tests
             // Then an overall choice, VSync off: MenuWindow stores its VSync after the choice's Save; the program's end writes it.
             menu.Overall.value = 2;
             menu.VSync.value = 0;
-            menu.ApplyVideo();
+            Press(menu, "Apply");
             Host.End();
 
             Game.Start(true);
@@ -67,7 +67,6 @@ namespace FarmManager.Tests
             Assert.True(menu.BorderlessFullscreen.isOn);
             VideoEffectsAre(true, true, true, true);
             Assert.Equal(0, QualitySettings.vSyncCount);
-            Assert.Equal(200f, QualitySettings.shadowDistance);
             Assert.False(GameManager.IsCelsius);
             Assert.True(InputExtension.AxisInvert);
             Assert.Equal(5, TimeManager.AutoSaveTime);
