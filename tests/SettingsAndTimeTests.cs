@@ -34,7 +34,7 @@ namespace FarmManager.Tests
             menu.WaterMode.value = 0;
             menu.WeatherMode.value = 0;
             menu.BorderlessFullscreen.isOn = true;
-            Press(menu, "Apply");
+            SessionTests.Click(menu, "Apply");
             Assert.Equal(1, QualitySettings.vSyncCount);
             Assert.Equal(200f, QualitySettings.shadowDistance);
             VideoEffectsAre(true, false, false, false);
@@ -44,7 +44,7 @@ namespace FarmManager.Tests
             menu.InvertY.isOn = true;
             menu.AutoSave.value = 1;
             menu.EnableTutorial.isOn = false;
-            Press(menu, "ApplyGameplay");
+            SessionTests.Click(menu, "ApplyGameplay");
             Assert.False(GameManager.IsCelsius);
             Assert.False(Assets.Scripts.CameraController.MoveOnScreenEdges);
             Assert.True(InputExtension.AxisInvert);
@@ -53,7 +53,7 @@ namespace FarmManager.Tests
             // Then an overall choice, VSync off: MenuWindow stores its VSync after the choice's Save; the program's end writes it.
             menu.Overall.value = 2;
             menu.VSync.value = 0;
-            Press(menu, "Apply");
+            SessionTests.Click(menu, "Apply");
             Host.End();
 
             Game.Start(true);
@@ -75,7 +75,7 @@ namespace FarmManager.Tests
             // The controls view, from the pause menu: a row for each key, and its button closes it.
             Host.Key("Escape");
             Game.Frames(60);
-            Press(menu, "Controls");
+            SessionTests.Click(menu, "Controls");
             Game.Frames(60);
             Transform controls = Game.Find<SaveGameQuestionModal>().transform;
             Assert.Contains(controls.Find("Rows").GetComponentsInChildren<UnityEngine.UI.Text>(), t => t.text == "F5");
@@ -83,14 +83,9 @@ namespace FarmManager.Tests
             controls.Find("ButtonNo").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
             Game.Frames(5);
             Assert.Null(Game.Find<SaveGameQuestionModal>());
-            Press(menu, "Quit");
-            Press(Game.Find<MainMenuQuestionModal>(), "ButtonYes");
+            SessionTests.Click(menu, "Quit");
+            SessionTests.Click(Game.Find<MainMenuQuestionModal>(), "ButtonYes");
             Assert.True(Application.quitRequested);
-        }
-
-        static void Press(Component view, string button)
-        {
-            view.transform.Find(button).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         }
 
         // The Main scene's effects that the video choices switch, as MenuWindow.RefreshQuality finds them.
