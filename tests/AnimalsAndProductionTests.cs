@@ -304,6 +304,7 @@ namespace FarmManager.Tests
         // Two workers assigned to the mill get the inputs of a two-product mix (flour 0.6 from wheat, chips 0.4 from
         // potatoes) brought in from a warehouse, one haul after the other, mill them, and carry both products to a
         // warehouse; every unit of input taken from the warehouse is in a batch made, the mill's progress or its stock.
+        // The flour's kept stock, set in its production item, is left in the warehouse by the wheat's order.
         [Fact]
         public void MillGetsTheInputOfItsMixAndStoresTheProduct()
         {
@@ -328,12 +329,27 @@ namespace FarmManager.Tests
             var workers = mill.AssignedStaff.ToList();
             Assert.Equal(2, workers.Count);
             modal.RefreshProduction();
+            // The flour's production turned on shows its kept stock: + + -, the field's end-edit; "take all" on, then off.
+            var flour = mill.ProductionListItems[0];
+            flour.ItemToggle.OnPointerClick(null);
+            flour.ButtonMore.OnPointerClick(null);
+            flour.ButtonMore.OnPointerClick(null);
+            flour.ButtonLess.OnPointerClick(null);
+            flour.TradeAmount.OnPointerClick(null);
+            flour.TradeAmount.DeactivateInputField();
+            Assert.Equal(1, productions[0].TakeAboveAmount);
+            flour.ButtonInfy.OnPointerClick(null);
+            Assert.True(productions[0].TakeAboveIsInfinity);
+            flour.ButtonInfy.OnPointerClick(null);
+            Assert.False(productions[0].TakeAboveIsInfinity);
             mill.ProductionListItems[0].FoodSlider.value = 0.6f;
             mill.ProductionListItems[1].FoodSlider.value = 0.4f;
             Assert.Equal(new[] { 0.6f, 0.4f }, mill.ProductionListItemsValue.Select(v => Mathf.Round(v * 100f) / 100f));
             Game.Console("timescale 30");
             try
             {
+                Assert.True(Game.RunUntil(() => LogisticManager.Instance.GetWarehouseAmount("Wheat") < 110f, 300), "no wheat ordered");
+                Assert.Equal(1f, LogisticManager.Instance.GetWarehouseAmount("Wheat"));
                 Assert.True(Game.RunUntil(() => LogisticManager.Instance.GetWarehouseAmount("Flour") > 0f && LogisticManager.Instance.GetWarehouseAmount("Chips") > 0f, 600), "flour " + LogisticManager.Instance.GetWarehouseAmount("Flour") + ", chips " + LogisticManager.Instance.GetWarehouseAmount("Chips"));
                 Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.OfType<TransportingInResourcesCall>().Any(), 300), "a haul stayed");
             }
@@ -364,6 +380,10 @@ namespace FarmManager.Tests
             kept.TradeAmount.OnPointerClick(null);
             kept.TradeAmount.DeactivateInputField();
             Assert.Equal(1, shed.TakeAboveAmount);
+            kept.ButtonInfy.OnPointerClick(null);
+            Assert.True(shed.TakeAboveIsInfinity);
+            kept.ButtonInfy.OnPointerClick(null);
+            Assert.False(shed.TakeAboveIsInfinity);
         }
 
         static int Batches(Resource product)
