@@ -313,7 +313,8 @@ namespace FarmManager.Tests
         }
 
         // Buy land from the M house: a click on a neighbouring plot, the modal's buy button pays the price it shows
-        // (40000 for the 2nd plot, then half of it more ×1.25^(owned-1)); the demo refuses a 4th.
+        // (40000 for the 2nd plot, then half of it more ×1.25^(owned-1)); the demo refuses a 4th. A plot declined with
+        // Cancel first leaves the next plot's click free to open its modal.
         [Fact]
         public void BuyLandPaysPerPlotUpToTheDemoLimit()
         {
@@ -325,17 +326,23 @@ namespace FarmManager.Tests
             modal.BuyNewLand.OnPointerClick(null);
             Game.Frames(3);
             Assert.True(land.BuingMode);
-            float[] prices = { 40000f, 65000f, 0f };
-            for (int i = 0; i < 3; i++)
+            BuyNewLandModal Click(UserFieldItem plot)
             {
-                UserFieldItem plot = land.UserFields.First(u => u.CanBuy);
                 Input.mousePosition = Camera.main.WorldToScreenPoint(plot.Position);
                 Game.Frames(2);
                 Input.PressMouseButton(0);
                 Game.Frames(1);
                 Input.ReleaseMouseButton(0);
                 Game.Frames(2);
-                BuyNewLandModal buy = Object.FindObjectOfType<BuyNewLandModal>();
+                return Object.FindObjectOfType<BuyNewLandModal>();
+            }
+            Click(land.UserFields.Last(u => u.CanBuy)).transform.Find("ButtonCancel").GetComponent<Button>().OnPointerClick(null);
+            Game.Frames(2);
+            float[] prices = { 40000f, 65000f, 0f };
+            for (int i = 0; i < 3; i++)
+            {
+                UserFieldItem plot = land.UserFields.First(u => u.CanBuy);
+                BuyNewLandModal buy = Click(plot);
                 float cash = Wallet.Instance.Cash;
                 Assert.Equal(i < 2, buy.ButtonBuy.interactable);
                 buy.ButtonBuy.OnPointerClick(null);
