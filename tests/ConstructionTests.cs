@@ -326,23 +326,16 @@ namespace FarmManager.Tests
             modal.BuyNewLand.OnPointerClick(null);
             Game.Frames(3);
             Assert.True(land.BuingMode);
-            BuyNewLandModal Click(UserFieldItem plot)
-            {
-                Input.mousePosition = Camera.main.WorldToScreenPoint(plot.Position);
-                Game.Frames(2);
-                Input.PressMouseButton(0);
-                Game.Frames(1);
-                Input.ReleaseMouseButton(0);
-                Game.Frames(2);
-                return Object.FindObjectOfType<BuyNewLandModal>();
-            }
-            Click(land.UserFields.Last(u => u.CanBuy)).transform.Find("ButtonCancel").GetComponent<Button>().OnPointerClick(null);
+            UserFieldItem declined = land.UserFields.Last(u => u.CanBuy);
+            Farm.Click(declined.Position.x, declined.Position.z);
+            Object.FindObjectOfType<BuyNewLandModal>().transform.Find("ButtonCancel").GetComponent<Button>().OnPointerClick(null);
             Game.Frames(2);
             float[] prices = { 40000f, 65000f, 0f };
             for (int i = 0; i < 3; i++)
             {
                 UserFieldItem plot = land.UserFields.First(u => u.CanBuy);
-                BuyNewLandModal buy = Click(plot);
+                Farm.Click(plot.Position.x, plot.Position.z);
+                BuyNewLandModal buy = Object.FindObjectOfType<BuyNewLandModal>();
                 float cash = Wallet.Instance.Cash;
                 Assert.Equal(i < 2, buy.ButtonBuy.interactable);
                 buy.ButtonBuy.OnPointerClick(null);
