@@ -43,12 +43,14 @@ public class Call
         if (building != null)
         {
             ListenerObject = building;
-            return;
         }
-        var field = LogisticManager.Instance.Fields.FirstOrDefault(f => f.Id == model.ListenerId);
-        if (field != null)
+        else
         {
-            ListenerObject = field;
+            var field = LogisticManager.Instance.Fields.FirstOrDefault(f => f.Id == model.ListenerId);
+            if (field != null)
+            {
+                ListenerObject = field;
+            }
         }
 
         if (model.ReservedResources != null)
@@ -244,7 +246,7 @@ public class Call
 
         staff.WaiteInHouse = true;
 
-        float amount = resource.GetAmountPerAction(callAreaSize);
+        float amount = staff.StoredResources.Take(resource, resource.GetAmountPerAction(callAreaSize));
         distributor.StoredResources.Add(resource, amount);
         distributor.WaiteInHouse = false;
 
@@ -321,7 +323,7 @@ public class Call
             if (warehouse != null)
             {
                 yield return staff.DriveToBuildingCoroutine(warehouse);
-                machine.StoredResources.Move(warehouse.StoredResources, machine.StoredResources.Resource, -1f, UnitsMetters);
+                machine.StoredResources.Move(warehouse.StoredResources, storedResource.Resource, -1f, UnitsMetters);
             }
             else
             {
