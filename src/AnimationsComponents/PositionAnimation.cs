@@ -8,6 +8,7 @@ public class PositionAnimation : AnimationComponent
 	bool AnimateX, AnimateY;
 	private RectTransform _rectTransform;
 	private Vector2 _startingPosition;
+	private bool _startingPositionSet;
 
 	public static PositionAnimation AddPositionAnimation(GameObject gameObject, Vector2 targetPosition, float duration, Action onEnd = null, AnimationType type = AnimationType.Linear, bool useWorldPosition = false, bool animateX = true, bool animateY = true)
 	{
@@ -25,8 +26,9 @@ public class PositionAnimation : AnimationComponent
 
 	void OnPositionAnimation(float t)
 	{
-		if (_rectTransform == null)
+		if (!_startingPositionSet)
 		{
+			_startingPositionSet = true;
 			_rectTransform = GetComponent<RectTransform>();
 			_startingPosition = UseWorldPosition ? (Vector2)transform.position : _rectTransform.anchoredPosition;
 		}
