@@ -350,7 +350,7 @@ public class AudioManager : UnitySingleton<AudioManager>
             var clip = resquest.asset as AudioClip;
 
 
-            _clips.Add(s, clip);
+            _clips[s] = clip;
 
             if (source != null)
             {
@@ -383,7 +383,7 @@ public class AudioManager : UnitySingleton<AudioManager>
             }
 
             _currentlyLoading.Remove(s);
-            _clips.Add(s, resquest.asset as AudioClip);
+            _clips[s] = resquest.asset as AudioClip;
             _sfxSource.PlayOneShot(_clips[s], 1f);
 
             yield return 0;
