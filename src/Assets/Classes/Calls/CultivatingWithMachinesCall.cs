@@ -166,7 +166,7 @@ public class CultivatingWithMachinesCall : FieldPositionsCall
 			yield return Staff.MachineMovementCoroutine(position.Position, false, GraphMaskExt.Vehicles, Vehicle.APPROXIMATION_CLOSE);
 			time = TimeManager.Instance.GameTime - time;
 			float distanceToPosition = CultivatingMachine.WorkPoint.transform.position.XZDistance(Vehicle.PathFindingPoint.transform.position);
-			float delay = distanceToPosition / (distance / time) * 2f;
+			float delay = (distance > 0f && time > 0f) ? distanceToPosition / (distance / time) * 2f : 0f;
 			if(_listener.GetMonoBehaviour() != null)
 				_listener.GetMonoBehaviour().StartCoroutine(WorkCoroutine(position, delay));
 			Staff.DrainEnergy(0.005f);
