@@ -85,7 +85,7 @@ namespace Assets.Scripts {
 
         public void Destroy() {
             if (ObjectsAssigned.Count == 0
-                || ObjectsAssigned.Count(item => item == null) == 0) {
+                || ObjectsAssigned.Count(item => item != null) == 0) {
                 UnitySingleton<RoadsManager>.Instance.DestroyRoad(this);
             }
         }
