@@ -157,6 +157,10 @@ public class StoredResources
                 var expireDate = StoredResourcesList[0].ExpireDate;
                 destination.Add(StoredResourcesList[0].Resource, Take(StoredResourcesList[0].Resource), expireDate, UseExpired);
             }
+            else
+            {
+                StoredResourcesList.RemoveAt(0);
+            }
         }
         return res;
     }
@@ -329,13 +333,14 @@ public class StoredResources
         if (reservedResource == null)
             return null;
 
-        reservedResource.Amount -= Mathf.Min(reservedResource.Amount, amount);
+        var taken = Mathf.Min(reservedResource.Amount, amount);
+        reservedResource.Amount -= taken;
         if (reservedResource.Amount == 0)
             ReservedStoredResourcesList.Remove(reservedResource);
 
         Building?.RefreshModalIfExists();
         
-        return new StoredResource(resource, amount, reservedResource.ExpireDate);
+        return new StoredResource(resource, taken, reservedResource.ExpireDate);
     }
 
     public void ReleaseReserved(Resource resource, float amount)
