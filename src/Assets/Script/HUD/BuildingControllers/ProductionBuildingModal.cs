@@ -82,10 +82,7 @@ public class ProductionBuildingModal : BuildingModal
         StartCoroutine(RefreshAmounts());
 
 
-        if (building.MaxAssignedStaffCount == 0)
-        {
-            StaffContent.SetActive(false);
-        }
+        StaffContent.SetActive(building.MaxAssignedStaffCount != 0);
     }
 
     private IEnumerator RefreshAmounts()
