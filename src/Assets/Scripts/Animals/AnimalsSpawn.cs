@@ -156,7 +156,10 @@ public class AnimalsSpawn : MonoBehaviour
             Animal animal = GetComponentInChildren<Animal>();
 
             if (animal)
-                Destroy(animal);
+            {
+                Animals.Remove(animal);
+                Destroy(animal.gameObject);
+            }
         }
     }
 
