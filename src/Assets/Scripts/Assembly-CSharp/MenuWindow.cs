@@ -1199,7 +1199,7 @@ public class MenuWindow : MonoBehaviour
 
         if (show)
         {
-            EscInfo.GetComponentInChildren<Text>().text = LocalizationManager.GetTermTranslation(sTranslate);
+            EscInfo.GetComponentInChildren<Text>(true).text = LocalizationManager.GetTermTranslation(sTranslate);
             EscInfo.SetActive(true);
         }
         else
@@ -1209,11 +1209,11 @@ public class MenuWindow : MonoBehaviour
 
         if (showUndeTopBar)
         {
-            EscInfo.GetComponentInChildren<Animator>().Play("EscSaveInfoShow");
+            EscInfo.GetComponentInChildren<Animator>(true).Play("EscSaveInfoShow");
         }
         else
         {
-            EscInfo.GetComponentInChildren<Animator>().Play("EscInfoShow");
+            EscInfo.GetComponentInChildren<Animator>(true).Play("EscInfoShow");
         }
     }
 
