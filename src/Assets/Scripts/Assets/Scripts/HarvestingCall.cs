@@ -70,6 +70,11 @@ public class HarvestingCall : FieldCall {
             }
 
         }
+        else if (this.waitForPlayerChoice)
+        {
+            QuestionModal.Choose("NoAvailableSpaceForHarvestingHeader", "NoAvailableSpaceForHarvestingBody",
+                       () => { this.SetPlayerChoice(true); }, () => { this.SetPlayerChoice(false); }, false);
+        }
         base.Execute();
 
         if (!this.waitForPlayerChoice)
