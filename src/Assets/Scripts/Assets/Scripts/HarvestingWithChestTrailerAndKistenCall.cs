@@ -158,6 +158,11 @@ public class HarvestingWithChestTrailerAndKistenCall : ChestTrailerCall {
             }
 
         }
+        else if (this.waitForPlayerChoice)
+        {
+            QuestionModal.Choose("NoAvailableSpaceForHarvestingHeader", "NoAvailableSpaceForHarvestingBody",
+                       () => { this.SetPlayerChoice(true); }, () => { this.SetPlayerChoice(false); }, false);
+        }
 
         base.Execute();
 
