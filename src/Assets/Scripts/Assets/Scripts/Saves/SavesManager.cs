@@ -549,13 +549,24 @@ public class SavesManager
     {
         var data = new SaveData();
 
-        using (Stream stream = File.Open(persistentDataPath + filePath + ".savedata", FileMode.Open))
+        try
         {
-            data = (SaveData)GetFormatter().Deserialize(stream);
-        }
+            using (Stream stream = File.Open(persistentDataPath + filePath + ".savedata", FileMode.Open))
+            {
+                data = (SaveData)GetFormatter().Deserialize(stream);
+            }
 
-        adapter.Data = data;
-        IsProcessing = false;
+            adapter.Data = data;
+        }
+        catch (Exception e)
+        {
+            Debug.LogException(e);
+            InitializedScene = true;
+        }
+        finally
+        {
+            IsProcessing = false;
+        }
     }
 
     public static List<SaveData> LoadSavedGames()
