@@ -89,6 +89,7 @@ public class StaffBuilding : Building
             return null;
         }
 
+        var spawnAtHome = position == null;
         if (position == null)
         {
             position = _spawn.transform.position;
@@ -99,7 +100,7 @@ public class StaffBuilding : Building
         staff.SetMesh(global::Staff.Mesh.Default, -1);
         staff.Home = this;
 
-        if (currentBuilding == null && position == null)
+        if (currentBuilding == null && spawnAtHome)
         {
             currentBuilding = this;
         }
