@@ -78,7 +78,7 @@ public class BalingCall : FieldPositionsCall
         Baler = LogisticManager.Instance.IsObjectFreeForCall(model.MachineId, this)
             ? LogisticManager.Instance.Machines.FirstOrDefault(m => m.Id == model.MachineId)
             : null;
-        if (BalerStaff == null || Tractor == null)
+        if (BalerStaff == null || Tractor == null || Baler == null)
         {
             IsExecuted = true;
             IsInterrupted = true;
