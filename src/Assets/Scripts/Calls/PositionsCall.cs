@@ -251,7 +251,7 @@ public class PositionsCall : Call
 	    {
 		    var doubleColumns = Mathf.CeilToInt(bounds.size.x / machineSize.x);
 		    var rows = Mathf.CeilToInt(bounds.size.z / machineSize.y);
-		    var shiftX = bounds.size.x % machineSize.y / 2f;
+		    var shiftX = bounds.size.x % machineSize.x / 2f;
 		    for (var i = 0; i < doubleColumns; i++)
 		    {
 			    var shouldSwitch = switchStartPosition && i % 2 == 1;
