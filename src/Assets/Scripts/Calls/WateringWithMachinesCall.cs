@@ -73,7 +73,7 @@ public class WateringWithMachinesCall : FieldPositionsCall
 	{
 		IsExecuted = true;
 
-        if (Vehicle == null || Staff == null || Field == null || WateringMachine == null)
+        if (Vehicle == null || Staff == null || Field == null || WateringMachine == null || (Field.Resource == null && WateringMachine.MachineTag.ToLower() == "watering"))
         {
             LogisticManager.Instance.Unregister(this);
             return;
