@@ -118,11 +118,12 @@ public class CollectingHayPilesCall : ChestTrailerCall
                 }
             }
 
-            if (!ArePlantsWaiting)
+            if (ArePlantsWaiting)
             {
-                this.Synchronizer++;
+                yield return staff.Rest();
             }
         }
+        this.Synchronizer++;
         yield return staff.BackToHome(true);
 
     }
