@@ -66,7 +66,7 @@ namespace Assets.Scripts.Loans
             get
             {
 
-                float rest = Amount - InstallmentPaid * OneRate;
+                float rest = Amount * (GetRate + 1) - InstallmentPaid * OneRate;
                 rest = Math.Min(OneRate, rest);
                 return rest;
 
