@@ -413,7 +413,7 @@ public class TimeManager : MonoBehaviour
 
 	public static float DeltaTimeInDays => TimeInDays(Time.deltaTime);
 
-	public static float DeltaTimeInYears => Time.deltaTime / 3.1536E+07f;
+	public static float DeltaTimeInYears => Time.deltaTime * GameTimeYearsMultiplier;
 
 	public static float TimeInDays(float deltaTime)
 	{
