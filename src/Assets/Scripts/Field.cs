@@ -1306,9 +1306,9 @@ namespace Assets.Scripts
                     }
             }
 
-            HayPiles.RemoveAll(item => item == null);
-            Hay.RemoveAll(item => item == null);
-            Bales.RemoveAll(item => item == null);
+            HayPiles.RemoveAll(item => item == null || QuickContains(min, max, item.position));
+            Hay.RemoveAll(item => item == null || QuickContains(min, max, item.position));
+            Bales.RemoveAll(item => item == null || QuickContains(min, max, item.transform.position));
 
             FieldDevastedQuality = 1f;
         }
@@ -2534,7 +2534,7 @@ namespace Assets.Scripts
                     return false;
                 case FieldState.Cut:
                 case FieldState.Dead:
-                    return !this.Resource || this.Resource.Plant.Perennial;
+                    return this.Resource != null && this.Resource.Plant.Perennial;
             }
 
             return true;
