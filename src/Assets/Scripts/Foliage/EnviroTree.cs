@@ -18,6 +18,7 @@ namespace Assets.Scripts.Foliage
         public Action onInstantiate;
 
         private List<Material> _materials;
+        private List<Material> _deadMaterials;
         bool destroyed;
 
         private bool JustSown
@@ -78,23 +79,23 @@ namespace Assets.Scripts.Foliage
 
         public void SetDead(bool value)
         {
-            if (_materials == null)
+            if (_deadMaterials == null)
             {
-                _materials = new List<Material>();
+                _deadMaterials = new List<Material>();
                 foreach (MeshRenderer mr in GetComponentsInChildren<MeshRenderer>())
                 {
                     for (int i = 0; i < mr.sharedMaterials.Length; i++)
                     {
                         if (mr.sharedMaterials[i].HasProperty("_Dead"))
                         {
-                            _materials.Add(mr.materials[i]);
+                            _deadMaterials.Add(mr.materials[i]);
                         }
                     }
                 }
             }
-            if (_materials != null)
+            if (_deadMaterials != null)
             {
-                foreach (Material m in _materials)
+                foreach (Material m in _deadMaterials)
                 {
                     m.SetFloat("_Dead", value ? 1 : 0);
                 }
