@@ -561,7 +561,7 @@ public class Staff : MonoBehaviour
         {
             return 0;
         }
-        var ability = Abilities.FirstOrDefault(item => item.Key.Name == abilityName).Key;
+        var ability = Abilities.FirstOrDefault(item => item.Key.Name.ToLower() == abilityName.ToLower()).Key;
         return Abilities[ability];
     }
 
@@ -1093,6 +1093,7 @@ public class Staff : MonoBehaviour
             IsReturningHome = false;
 
         }
+        IsReturningHome = false;
 
     }
 
