@@ -791,6 +791,7 @@ public static class GameManager
                 break;
             }
         _allResources.Add(r);
+        _allResourcesDictionary = null;
         _animalsAsResources = null;
         _animalResources = null;
         _fertilizeResource = null;
