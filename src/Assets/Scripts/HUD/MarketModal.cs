@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using I2.Loc;
 using System;
+using System.Globalization;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
@@ -93,7 +94,7 @@ public class MarketModal : Modal
         AmountInput.onValueChanged.AddListener((val) =>
         {
             float f = 0;
-            if (float.TryParse(val.Replace('.', ','), out f))
+            if (float.TryParse(val, NumberStyles.Float | NumberStyles.AllowThousands, GameManager.NumberFormatter, out f))
             {
                 OnAmountChanged(f, true);
             }
@@ -119,7 +120,7 @@ public class MarketModal : Modal
     {
         if (_amountLess)
         {
-            float value = float.Parse(AmountInput.text.Replace('.', ','));
+            float value = float.Parse(AmountInput.text, GameManager.NumberFormatter);
             _amountButtonTimer -= 0.05f;
             if (_amountButtonTimer <= _timerStart && _amountButtonTimer > _timerDec)
             {
@@ -144,7 +145,7 @@ public class MarketModal : Modal
         }
         if (_amountMore)
         {
-            float value = float.Parse(AmountInput.text);
+            float value = float.Parse(AmountInput.text, GameManager.NumberFormatter);
             _amountButtonTimer -= 0.05f;
             if (_amountButtonTimer <= _timerStart && _amountButtonTimer > _timerDec)
             {
@@ -169,7 +170,8 @@ public class MarketModal : Modal
         {
             if (selectedResource != null && selectedResource.Resource != null)
             {
-                float value = float.Parse(AmountInput.text);
+                float value;
+                float.TryParse(AmountInput.text, NumberStyles.Float | NumberStyles.AllowThousands, GameManager.NumberFormatter, out value);
                 float pricePerResource = MarketManager.Instance.GetPrices(selectedResource.Resource).LastPrice;
                 float price = pricePerResource * value;
                 bool buyAble = GameManager.Wallet.Cash > price;
@@ -839,7 +841,7 @@ public class MarketModal : Modal
     {
 		_amountLess = true;
 
-		float value = float.Parse(AmountInput.text);
+		float value = float.Parse(AmountInput.text, GameManager.NumberFormatter);
 		if (value % 1f > 0)
 			value = Mathf.Floor(value);
 		else
@@ -860,7 +862,7 @@ public class MarketModal : Modal
     {
         _amountMore = true;
 
-        float value = float.Parse(AmountInput.text);
+        float value = float.Parse(AmountInput.text, GameManager.NumberFormatter);
         value++;
         OnAmountChanged(value);
     }
@@ -875,7 +877,7 @@ public class MarketModal : Modal
         if (selectedResource == null || selectedResource.Resource == null)
             return;
 
-        float val = float.Parse(AmountInput.text);
+        float val = float.Parse(AmountInput.text, GameManager.NumberFormatter);
         val = val - val % selectedResource.Resource.BaseMarketAmount + selectedResource.Resource.BaseMarketAmount;
         OnAmountChanged(val);
 
@@ -885,7 +887,7 @@ public class MarketModal : Modal
     public void OnAmountChangeInput()
     {
         float amountF = 0;
-        bool res = float.TryParse(AmountInput.text, out amountF);
+        bool res = float.TryParse(AmountInput.text, NumberStyles.Float | NumberStyles.AllowThousands, GameManager.NumberFormatter, out amountF);
         OnAmountChanged(amountF, false);
     }
 
@@ -941,7 +943,7 @@ public class MarketModal : Modal
 
     public void OnMaxButton()
     {
-        float val = float.Parse(AmountInput.text);
+        float val = float.Parse(AmountInput.text, GameManager.NumberFormatter);
 
         float pricePerResource = MarketManager.Instance.GetPrices(selectedResource.Resource).LastPrice;
         if (Mode == 0)
@@ -959,7 +961,7 @@ public class MarketModal : Modal
 
         val = Mathf.Max(val, 0);
 
-        AmountInput.text = val.ToString();
+        AmountInput.text = val.ToString(GameManager.NumberFormatter);
         OnAmountChanged(val, true);
     }
 
@@ -1012,7 +1014,7 @@ public class MarketModal : Modal
 
     public void RefreshPrice()
     {
-        float value = float.Parse(AmountInput.text);
+        float value = float.Parse(AmountInput.text, GameManager.NumberFormatter);
         float pricePerResource = MarketManager.Instance.GetPrices(selectedResource.Resource).LastPrice;
         OverallPrice.text = (pricePerResource * value).ToString("#,0", GameManager.NumberFormatter);
 
@@ -1020,7 +1022,7 @@ public class MarketModal : Modal
 
     public void BuyAction()
     {
-        var wanted = float.Parse(AmountInput.text);
+        var wanted = float.Parse(AmountInput.text, GameManager.NumberFormatter);
         float bought = LogisticManager.Instance.Buy(new StoredResource(selectedResource.Resource, wanted));
 
         if (bought > 0)
@@ -1038,7 +1040,7 @@ public class MarketModal : Modal
 
     public void SellAction()
     {
-        var wanted = float.Parse(AmountInput.text);
+        var wanted = float.Parse(AmountInput.text, GameManager.NumberFormatter);
         var sold = LogisticManager.Instance.Sell(new StoredResource(selectedResource.Resource,
             wanted, selectedResource.ExpireDate), false);
 
@@ -1057,7 +1059,7 @@ public class MarketModal : Modal
 
     public void MoreAction()
     {
-        int wanted = int.Parse(AmountInput.text);
+        float wanted = float.Parse(AmountInput.text, GameManager.NumberFormatter);
 
         LogisticManager.Instance.CheckBuy(new StoredResource(selectedResource.Resource, wanted));
     }
