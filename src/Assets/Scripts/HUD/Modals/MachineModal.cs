@@ -200,7 +200,7 @@ public class MachineModal : Modal {
     }
 
     public void OnStaffClick(int staffNumber) {
-        var allSockets = Machine.StaffSockets.ToArray();
+        var allSockets = Machine.StaffSockets.Where(item => item.HasStaffAttached && !item.AttachedStaff.ExternalStaff).ToArray();
         if (staffNumber < allSockets.Length) {
             StaffModal.Instantiate(allSockets[staffNumber].AttachedStaff);
         }
