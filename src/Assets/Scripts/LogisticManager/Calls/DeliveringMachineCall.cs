@@ -14,6 +14,7 @@ public class DeliveringMachineCall : BuildingCall
     
     private MarketMachine marketMachine;
     private float _offset;
+    private UnityEngine.Coroutine _routine;
     Model m;
 
     protected DeliveringMachineCall(Parking parking, MarketMachine machine, float offset = 0f) : base(parking.Garage)
@@ -66,7 +67,7 @@ public class DeliveringMachineCall : BuildingCall
             return;
         }
         
-        Parking.Garage.StartCoroutine(Coroutine());
+        _routine = Parking.Garage.StartCoroutine(Coroutine());
         IsExecuted = true;
     }
     
@@ -91,7 +92,7 @@ public class DeliveringMachineCall : BuildingCall
             for (var index = 0; index < hits.Length; index++)
             {
                 var hit = hits[index];
-                startPosition += spawnForward.Value * 15f;
+                startPosition += (spawnForward ?? Vector3.forward) * 15f;
                 spawnAllowed = false;
                 break;
             }
@@ -166,18 +167,30 @@ public class DeliveringMachineCall : BuildingCall
 
     public void CancelImmediate()
     {
-        UnityEngine.Object.Destroy(Staff);
+        if (_routine != null && Parking != null && Parking.Garage != null)
+        {
+            Parking.Garage.StopCoroutine(_routine);
+            _routine = null;
+        }
+
+        if (Staff != null)
+        {
+            UnityEngine.Object.Destroy(Staff.gameObject);
+        }
 
         if (Machine != null)
         {
             marketMachine.Sell();
-            UnityEngine.Object.Destroy(Machine);
+            UnityEngine.Object.Destroy(Machine.gameObject);
         }
 
         if (Vehicle != null)
         {
-            marketMachine.Sell();
-            UnityEngine.Object.Destroy(Vehicle);
+            if (Machine == null)
+            {
+                marketMachine.Sell();
+            }
+            UnityEngine.Object.Destroy(Vehicle.gameObject);
         }
         
         LogisticManager.Instance.Unregister(this);
