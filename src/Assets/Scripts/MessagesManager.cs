@@ -105,7 +105,7 @@ public class MessagesManager : MonoBehaviour
     {
        
 
-        if (_pendingMessages.Any((Message item) => item == null || item.MessageKey == messageKey || _displayedMessage!=null && _displayedMessage.MessageKey==messageKey))
+        if (_pendingMessages.Any((Message item) => item != null && item.MessageKey == messageKey || _displayedMessage!=null && _displayedMessage.MessageKey==messageKey))
         {
             return;
         }
@@ -217,7 +217,7 @@ public class MessagesManager : MonoBehaviour
 		}
 		if (_displayedMessage.AutoClose && isActiveAndEnabled && gameObject.activeInHierarchy && gameObject.activeSelf)
 		{
-			base.StartCoroutine(AutoCloseCoroutine());
+			base.StartCoroutine("AutoCloseCoroutine");
 		}
 	}
 
