@@ -753,7 +753,7 @@ public class LogisticManager : MonoBehaviour
                 continue;
             }
 
-            bool hasActiveCall = Instance.Calls.Where(item => item.UsedObjects.Contains(machine.Id)).Any();
+            bool hasActiveCall = Instance.Calls.Where(item => item.UsedObjects != null && item.UsedObjects.Contains(machine.Id)).Any();
 
             if (!hasActiveCall)
             {
@@ -1058,6 +1058,11 @@ public class LogisticManager : MonoBehaviour
 
         foreach (WarehouseBuilding warehouse in warehouses)
         {
+            if (amountLeft <= 0)
+            {
+                break;
+            }
+
             if (withoutTruck)
             {
                 float taken = warehouse.StoredResources.Take(storedResource.Resource, amountLeft);
@@ -1071,8 +1076,10 @@ public class LogisticManager : MonoBehaviour
 
             if (existingCall != null && TrainingFactor.LogisticManagment)
             {
-                existingCall.AddSellingResource(storedResource);
-                amountSold += storedResource.Amount;
+                float amountToSell = warehouse.StoredResources.Check(storedResource.Resource, amountLeft, unitMatters: false);
+                existingCall.AddSellingResource(new StoredResource(storedResource.Resource, storedResource.Amount) { Amount = amountToSell });
+                amountLeft -= amountToSell;
+                amountSold += amountToSell;
             }
             else
             {
@@ -1253,7 +1260,7 @@ public class LogisticManager : MonoBehaviour
         for (int i = 0; i < buildings.Count && reserved < amount; i++)
         {
             float have = buildings[i].StoredResources.Amount(resource);
-            float toReserve = Mathf.Min(amount, have);
+            float toReserve = Mathf.Min(amount - reserved, have);
 
             if (buildings[i] is AnimalsBuilding)
             {
@@ -1267,6 +1274,11 @@ public class LogisticManager : MonoBehaviour
                 if (!aBuilding.TakeAboveIsInfinity && toReserve > have - aBuilding.TakeAboveAmount)
                 {
                     toReserve = have - aBuilding.TakeAboveAmount;
+                }
+
+                if (toReserve <= 0)
+                {
+                    continue;
                 }
             }
 
@@ -1482,7 +1494,7 @@ public class LogisticManager : MonoBehaviour
 
                     if (item.SellingResource != null)
                     {
-                        existingCall.AddResource(item.SellingResource.GetObject());
+                        existingCall.AddSellingResource(item.SellingResource.GetObject());
                     }
                 }
                 else
@@ -1506,7 +1518,7 @@ public class LogisticManager : MonoBehaviour
             {
                 foreach (TradeResourcesStruct keyVal in TradeResourcesS)
                 {
-                    if (keyVal.resource.DisplayName == item.Resource)
+                    if (keyVal.resource.name == item.Resource)
                     {
                         keyVal.infinityResource = item.ResourceInfinity;
                         keyVal.isOnRes = item.IsOnRes;
