@@ -122,7 +122,7 @@ public class ResourceMoverModal : Modal {
     {
         if (_amountLess)
         {
-            var amount = float.Parse(AmountInput.text.Replace('.', ','));
+            var amount = float.Parse(AmountInput.text);
             _amountButtonTimer -= 0.05f;
 
             if (_amountButtonTimer <= _timerStart && _amountButtonTimer > _timerDec)
