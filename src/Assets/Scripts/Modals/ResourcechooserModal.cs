@@ -77,6 +77,7 @@ public class ResourceChooserModal : BuildingModal
             {
                 Destroy(item.gameObject);
             }
+            items.Clear();
 
             NoResourceMessage.gameObject.SetActive(false);
 
@@ -142,8 +143,8 @@ public class ResourceChooserModal : BuildingModal
                                 {
 
                                     items.Insert(j, listItem);
-                                    items.RemoveAt(i + 1);
-                                    listItem.transform.SetSiblingIndex(j);
+                                    items.RemoveAt(j <= i ? i + 1 : i);
+                                    listItem.transform.SetSiblingIndex(j <= i ? j : j - 1);
 
                                     break;
                                 }
