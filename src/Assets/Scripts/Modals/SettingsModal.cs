@@ -27,8 +27,15 @@ public class SettingsModal : Modal
         MasterSlider.value = AudioManager.Instance.MasterVolume;
         FullScreen.isOn = Screen.fullScreen;
 
-        MiceSensitivity.value = 0.7f;
-        EdgeScroll.isOn = true;
+        MiceSensitivity.value = InputExtension.MiceSensitivity;
+        EdgeScroll.isOn = Assets.Scripts.CameraController.MoveOnScreenEdges;
+        InvertAxis.isOn = InputExtension.AxisInvert;
+        for (int i = 0; i < Resolutions.options.Count; i++)
+        {
+            var size = Resolutions.options[i].text.Split('x');
+            if (size.Length == 2 && size[0].Trim() == Screen.width.ToString() && size[1].Trim() == Screen.height.ToString())
+                Resolutions.value = i;
+        }
 
         ApplyChanges();
     }
