@@ -133,7 +133,7 @@ public class ModsManager : UnitySingleton<ModsManager>
     public Plant GetPlant(string name)
     {
         Plant product = GameManager.SeedResources.Select((SeedResource item) => item.Plant).FirstOrDefault((Plant item) => item.Product.DisplayName == name);
-        if (product == null)
+        if (product == null && Plants != null)
         {
             foreach (KeyValuePair<PlantMod, Plant> kvp in Plants)
             {
@@ -146,7 +146,7 @@ public class ModsManager : UnitySingleton<ModsManager>
                 }
             }
         }
-        if (product == null)
+        if (product == null && Plants != null)
         {
             PlantMod mod = Plants.Keys.FirstOrDefault<PlantMod>((PlantMod item) => item.ProductResource == name);
             if (mod != null)
