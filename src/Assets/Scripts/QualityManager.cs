@@ -42,6 +42,7 @@ namespace Assets.Scripts.Models
 			}
 			else
 			{
+				aa.enabled = true;
 				aa.mode = Antialiasing;
 			}
 
