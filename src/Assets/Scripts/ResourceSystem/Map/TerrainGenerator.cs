@@ -355,7 +355,7 @@ public static class TerrainGenerator
                     }
                 }
 
-                if (pointsWater / pointsDone < 0.4f) break;
+                if (pointsDone == 0 || pointsWater / pointsDone < 0.4f) break;
 
                 TerrainGrid.Instance.Seed = (int) (Random.value * int.MaxValue);
                 Random.InitState(TerrainGrid.Instance.Seed);
@@ -452,7 +452,7 @@ public static class TerrainGenerator
                 }
             }
 
-            if (pointsWater / pointsDone < 0.4f) break;
+            if (pointsDone == 0 || pointsWater / pointsDone < 0.4f) break;
 
             TerrainGrid.Instance.Seed = (int) (Random.value * int.MaxValue);
             Random.InitState(TerrainGrid.Instance.Seed);
@@ -1307,6 +1307,14 @@ public static class TerrainGenerator
             {
                 i = 0;
                 splatMapsPosInY++;
+            }
+        }
+
+        for (int k = 0; k < cellsToUpdate.Count; k++)
+        {
+            if (!_grid.CellsToRedrawDetails.Contains(cellsToUpdate[k]))
+            {
+                _grid.CellsToRedrawDetails.Enqueue(cellsToUpdate[k]);
             }
         }
     }
