@@ -241,6 +241,8 @@ public class RoadConnector : MonoBehaviour
 
         var hit = Physics.OverlapBox(Collider.bounds.center, Collider.size / 2);
 		_colliders.Clear();
+        var oldRoads = new List<Road>(roads);
+        roads.Clear();
 		foreach (var h in hit)
 		{
 			if (h.gameObject.IsRoad())
@@ -249,14 +251,21 @@ public class RoadConnector : MonoBehaviour
 
                 var road = h.gameObject.GetComponent<Road>();
 
-                if (road != null)
+                if (road != null && !roads.Contains(road))
                 {
                     roads.Add(road);
 
-                    road.Assign(building.gameObject);
+                    if (!oldRoads.Remove(road))
+                    {
+                        road.Assign(building.gameObject);
+                    }
                 }
             }
 		}
+        foreach (var oldRoad in oldRoads)
+        {
+            oldRoad.Unassign(building.gameObject);
+        }
         if (forceRedraw || prev != ConnectToRoad && Projector != null)
         {
             forceRedraw = false;
