@@ -329,17 +329,19 @@ public class SaveEditor : MonoBehaviour
 
 
 
-            using (Stream stream = File.Open("C:\\Users\\ExampleUser\\AppData\\LocalLow\\ExampleStudio\\Farm Manager 2018\\saves\\new.savedata", FileMode.Create))
-            {
-
-                SavesManager.GetFormatter().Serialize(stream, Save);
-                stream.Close();
-            }
-
             foreach (var item in Save.Objects)
             {
                 if (item.Id == default(Guid))
                     item.Id = Guid.NewGuid();
+            }
+
+            string copyDir = System.IO.Path.Combine(Application.persistentDataPath, "saves");
+            Directory.CreateDirectory(copyDir);
+            using (Stream stream = File.Open(System.IO.Path.Combine(copyDir, "new.savedata"), FileMode.Create))
+            {
+
+                SavesManager.GetFormatter().Serialize(stream, Save);
+                stream.Close();
             }
 
             StaffBuildings = Save.Objects.Where(item => item is StaffBuildingSerializableModel).Cast<StaffBuildingSerializableModel>().ToArray();
