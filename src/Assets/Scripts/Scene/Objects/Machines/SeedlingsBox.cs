@@ -89,7 +89,8 @@ public class SeedlingsBox : MonoBehaviour
             return null;
 
         var seedlingsBoxComponent = Create(gameObject, isTree);
-        seedlingsBoxComponent._parentTransportTool = transportTool;
+        if (seedlingsBoxComponent != null)
+            seedlingsBoxComponent._parentTransportTool = transportTool;
 
         return seedlingsBoxComponent;
     }
@@ -237,7 +238,7 @@ public class SeedlingsBox : MonoBehaviour
             for (var i = 0; i < change; i++)
             {
                 var seedlingChild = gameObject.transform.GetChild(i);
-                _meshRenderers.Remove(seedlingChild.GetComponent<MeshRenderer>());
+                _meshRenderers.Remove(seedlingChild.GetComponentInChildren<MeshRenderer>());
 
                 Destroy(seedlingChild.gameObject);
             }
