@@ -172,7 +172,7 @@ public class SeasonsManager : MonoBehaviour
             }
             else
             {
-                StartCoroutine(WeatherUpdate());
+                _weatherUpdateRoutine = StartCoroutine(WeatherUpdate());
                 StartCoroutine(WeatherInfoUpdate());
 
             }
@@ -241,10 +241,10 @@ public class SeasonsManager : MonoBehaviour
                 {
                     if (Snow > 0)
                     {
-                        var m = MaxTemperature * (SnowMultiplier * Time.deltaTime);
+                        var m = MaxTemperature * SnowMultiplier;
                         if (m != 0)
                         {
-                            Snow -= CurrentTemperature / m;
+                            Snow -= CurrentTemperature / m * Time.deltaTime;
                         }
                     }
                 }
@@ -638,11 +638,14 @@ public class SeasonsManager : MonoBehaviour
     public void OverrideWeather(WeatherType type)
     {
         WeatherOverriden = type;
-        StopCoroutine("WeatherUpdate");
+        if (_weatherUpdateRoutine != null)
+        {
+            StopCoroutine(_weatherUpdateRoutine);
+        }
         StopCoroutine("RandomizeWeather");
         StopCoroutine("WeatherTransition");
 
-        StartCoroutine(WeatherUpdate());
+        _weatherUpdateRoutine = StartCoroutine(WeatherUpdate());
 
     }
 
@@ -650,6 +653,7 @@ public class SeasonsManager : MonoBehaviour
     private WeatherTarget _weatherTarget;
     private WeatherTarget _weatherSource;
     private WeatherType? WeatherOverriden = null;
+    private Coroutine _weatherUpdateRoutine;
 
     private IEnumerator RandomizeWeather(float time)
     {
