@@ -145,7 +145,7 @@ namespace Assets.Scripts.Selectors
                 }
                 if (_collider != null && _selectorObj != null)
                 {
-                    if (_selectorObj.transform.localRotation.eulerAngles.y == 90 || _selectorObj.transform.localRotation.eulerAngles.y == 270)
+                    if (Mathf.RoundToInt(_selectorObj.transform.localRotation.eulerAngles.y) % 180 == 90)
                     {
                         point += Quaternion.Euler(0, 90, 0) * (_collider.center - offset);
                     }
