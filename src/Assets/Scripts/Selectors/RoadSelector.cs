@@ -168,7 +168,7 @@ namespace Assets.Scripts.Selectors
                 _selectedBounds.Encapsulate(new Bounds(new Vector3(pos.x, 0, pos.y),
                                         new Vector3(_width, 0, _width)));
 
-                if (position != _lastCell)
+                if (position != _lastCell && (!UsePath || _pathCoroutine == null))
                 {
                     _lastCell = position;
 
@@ -228,6 +228,7 @@ namespace Assets.Scripts.Selectors
 
             foreach (Projector projector in _projectors)
             {
+                Destroy(projector.material);
                 Destroy(projector.gameObject);
             }
 
@@ -300,6 +301,7 @@ namespace Assets.Scripts.Selectors
                 {
                     if (hit.collider.gameObject.name.Contains("Asphalt"))
                     {
+                        b = true;
                         break;
                     }
                     else
@@ -590,6 +592,17 @@ namespace Assets.Scripts.Selectors
             if (_text != null)
             {
                 Destroy(_text.gameObject);
+            }
+
+            if (_projectors != null)
+            {
+                foreach (Projector projector in _projectors)
+                {
+                    if (projector != null)
+                    {
+                        Destroy(projector.material);
+                    }
+                }
             }
         }
     }
