@@ -538,7 +538,9 @@ public class StaffCoroutines : MonoBehaviour
         if (building == null)
             yield break;
 
-        entrance = building.GetClosestEntranceForStuff(staff.transform.position);
+        Entrance closestEntrance = building.GetClosestEntranceForStuff(staff.transform.position, entranceEnable: entranceEnable);
+        if (closestEntrance != null)
+            entrance = closestEntrance;
         yield return StartCoroutine(GoThroughEntranceCoroutine(staff, entrance, true, building));
 
         staff.CurrentBuilding = building;
@@ -688,6 +690,10 @@ public class StaffCoroutines : MonoBehaviour
                     yield break;
                 }
             }
+        }
+        else
+        {
+            yield return staff.PathMovementCoroutine(entrance.WaypointOutside, GraphMaskExt.Staff);
         }
     }
     private IEnumerator CheckEntranceCoroutine(Staff staff, Building building, Vector3 destination)
