@@ -268,6 +268,12 @@ public class SteamHelper
             Debug.Log("SteamUGC.SubscribeItem(" + itemId + ") : " + handle);
 
             bool downloadItem = SteamUGC.DownloadItem(itemId, true);
+            if (!downloadItem)
+            {
+                loadingMod = false;
+            }
+
+            yield return new WaitUntil(() => loadingMod == false);
             {
                 ulong sizeOnDisk = 0L;
                 string mfolder = "";
