@@ -705,6 +705,7 @@ public class AnimalsBuilding : Building
 		{
             if(item == null)
             {
+				amounts.Add(0f);
 				continue;
             }
 			var amount = GetAvailableResources(item);
@@ -717,7 +718,7 @@ public class AnimalsBuilding : Building
 			var item = CurrentAnimalPrefab.GetAllowedFood[i];
 			if(item == null)
             {
-
+				FoodListItemsValue.Add(0f);
 				continue;
 			}
 			if (item.Unit == UnityOfMeasure.Amount || item.Unit == UnityOfMeasure.Unit)
