@@ -91,6 +91,7 @@ public class TrainingListItem : MonoBehaviour, IPointerEnterHandler, IPointerExi
             TrainButton.gameObject.SetActive(false);
             TrainingTime.gameObject.SetActive(false);
             TextDone.SetActive(false);
+            ProgressWrap.SetActive(true);
             Progress.fillAmount = training.Progress;
         }
         else
