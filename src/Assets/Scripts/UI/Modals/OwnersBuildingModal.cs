@@ -265,6 +265,7 @@ public class OwnersBuildingModal : BuildingModal
             LocalizationManager.GetTermTranslation("Market.DropDown.ChemicalResources")
         };
 
+        OverviewOptions.ClearOptions();
         OverviewOptions.AddOptions(WarehouseFilters.ToList());
 
         string[] ContractsFilters = new string[]
@@ -299,6 +300,7 @@ public class OwnersBuildingModal : BuildingModal
             LocalizationManager.GetTermTranslation("Economy.Period.Month")
         };
 
+        Period.ClearOptions();
         Period.AddOptions(periodFilters.ToList());
         Period.value = 1;
 
@@ -309,6 +311,7 @@ public class OwnersBuildingModal : BuildingModal
             LocalizationManager.GetTermTranslation("Economy.Period.Month")
         };
 
+        ReportDropdown.ClearOptions();
         ReportDropdown.AddOptions(periodReportFilters.ToList());
         ReportDropdown.value = 1;
 
@@ -628,7 +631,7 @@ public class OwnersBuildingModal : BuildingModal
             }
         }           
         StaffHeader newStaff = StaffHeader.Randomize(staff.IsSeasons);
-        _randomNewStaff.Add(newStaff);
+        StartCoroutine(AddStaffToList(newStaff));
         if ((NewEmployeesPernament.isOn == false && newStaff.IsSeasons == false) || (NewEmployeesSeasons.isOn == false && newStaff.IsSeasons == true))
         {
 
@@ -685,6 +688,12 @@ public class OwnersBuildingModal : BuildingModal
         }
     }
 
+    private IEnumerator AddStaffToList(StaffHeader staff)
+    {
+        yield return new WaitWhile(() => staffListLoading);
+        _randomNewStaff.Add(staff);
+    }
+
     private IEnumerator DeleteStaffFromList(StaffHeader staff)
     {
         yield return new WaitWhile(() => staffListLoading);
@@ -719,7 +728,7 @@ public class OwnersBuildingModal : BuildingModal
         GameObject _cItemPrefab = Contracts.transform.GetChild(0).gameObject;
         _cItemPrefab.gameObject.SetActive(false);
 
-        if (ContractsManager.Instance.ContractsActive != null && ContractsManager.Instance.ContractsActive.Count > 0)
+        if ((ContractsManager.Instance.ContractsActive != null && ContractsManager.Instance.ContractsActive.Count > 0) || ContractsOptions.value == 3)
         {
             if(ContractsOptions.value == 0 || ContractsOptions.value == 1)
             {
@@ -1161,6 +1170,8 @@ public class OwnersBuildingModal : BuildingModal
         }
 
         int iMin = int.MaxValue; int iMax = int.MinValue;
+        if (this.currentHistoryPage * this.historyPageMaxSize >= history.Count)
+            this.currentHistoryPage = 0;
         bool bPages = history.Count > this.historyPageMaxSize;
         for (int i = this.currentHistoryPage * this.historyPageMaxSize; i < history.Count; i++)
         {
@@ -1780,6 +1791,7 @@ public class OwnersBuildingModal : BuildingModal
 
                 foreach (HistoryListItemSaveData historyitem in historyData.Data)
                 {
+                    if (name != sResName) continue;
                     TransactionHistory item = new TransactionHistory(name, 0, historyitem.Amount, historyitem.Date, historyitem.Amount, null);
                     data.Add(item);
                 }
