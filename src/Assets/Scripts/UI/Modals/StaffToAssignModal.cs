@@ -39,6 +39,10 @@ public class StaffToAssignModal : Modal
             foreach (var item in _staffList)
             {
                 StaffListItem newStaffListItem = StaffListItem.Instantiate(StaffListContainer.transform, item, OnStaffListItemClick);
+                if (item == _selectedStaff)
+                {
+                    newStaffListItem.SetSelected(true);
+                }
                 _staffLIstItems.Add(newStaffListItem);
             }
         }
