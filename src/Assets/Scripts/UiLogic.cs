@@ -816,7 +816,8 @@ public class UiLogic : MonoBehaviour
     {
         if (enable == _isRenovating)
             return;
-        _isDemolishing = false;
+        if (enable)
+            _isDemolishing = false;
         _isRenovating = enable;
         if (setCursor)
             SetCursor(enable ? "renovation" : "default");
