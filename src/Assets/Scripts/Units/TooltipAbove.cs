@@ -199,9 +199,9 @@ public class TooltipAbove : MonoBehaviour
             int i = _tooltipsNames.IndexOf(n);
             if (i < 0) continue;
             _tooltipsNames.RemoveAt(i);
-            int key = _tooltipsGameObjectsDictionary.ElementAt(i).Key;
-            if (_tooltipsGameObjectsDictionary.ElementAt(i).Value != null)
-               Destroy(_tooltipsGameObjectsDictionary.ElementAt(i).Value);
+            int key = _tooltipsGameObjectsDictionary.Keys.OrderBy(k => k).ElementAt(i);
+            if (_tooltipsGameObjectsDictionary[key] != null)
+               Destroy(_tooltipsGameObjectsDictionary[key]);
             _tooltipsGameObjectsDictionary.Remove(key);
             TooltipsPanel.Instance.RemoveTooltip(key);
         }
@@ -235,7 +235,7 @@ public class TooltipAbove : MonoBehaviour
         if (refreshTooltips) return;
 
         refreshTooltips = true;
-        foreach (var tooltipGameObject in _tooltipsGameObjectsDictionary)
+        foreach (var tooltipGameObject in _tooltipsGameObjectsDictionary.OrderBy(t => t.Key))
         {
             if (_tooltipsNames[x] != null && _tooltipsNames.Count > x)
             {
