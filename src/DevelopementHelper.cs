@@ -42,6 +42,9 @@ public class DevelopementHelper : MonoBehaviour
             GameObject Dispatcher = new GameObject("Dispatcher");
             Dispatcher.AddComponent<UnityDispatcher>();
         }
+
+        if (!Skip)
+            StartCoroutine(Co());
     }
 
     IEnumerator Co()
