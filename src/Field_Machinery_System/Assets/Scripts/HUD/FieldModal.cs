@@ -213,9 +213,10 @@ public partial class FieldModal : BuildingModal
             bName += " " + Field.Counter;
             if (_field.Resource != null && _field.Resource.Plant != null)
             {
-                Plant.text = bName + " - " + _field.Resource.Plant.Product.LocalizedName;
+                Plant.text = bName;
                 if (_field.Resource.Plant.Product != null)
                 {
+                    Plant.text = bName + " - " + _field.Resource.Plant.Product.LocalizedName;
                     PlantIcon.sprite = _field.Resource.Plant.Product.Sprite;
                 }
             }
