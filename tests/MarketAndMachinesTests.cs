@@ -147,7 +147,7 @@ namespace FarmManager.Tests
         }
 
         // From the machine's modal: broken (setbroken) it is not sold; the mechanic repairs it; then it is sold at
-        // new price x durability x 0.7 (less the market's 10 %) and leaves its parking.
+        // the price its sell list shows, new price x (durability / 2 + 0.5) x 0.7 (less the market's 10 %), and leaves its parking.
         [Fact]
         public void BrokenMachineIsRepairedByTheMechanicAndSoldFromItsModal()
         {
@@ -164,10 +164,11 @@ namespace FarmManager.Tests
             Assert.True(Game.RunUntil(() => !LogisticManager.Instance.Calls.Any(c => c is RepairMachineCall), 150f));
             Assert.False(tractor.IsBroken);
             float durability = tractor.CurrentDurability;
+            Assert.True(durability < 1f);
             int sales = Wallet.Instance.GetHistory().Count;
             SellFromModal(tractor);
             var sale = Wallet.Instance.GetHistory().Skip(sales).Single(t => t.Name == "MACHINE.Tractor");
-            Assert.Equal(Mathf.Round(GameManager.Machines.First(m => m.Name == "Tractor").GetPrice * durability * 0.7f) * 0.9f, sale.Amount, 1.0);
+            Assert.Equal(Mathf.Round(GameManager.Machines.First(m => m.Name == "Tractor").GetPrice * (durability * 0.5f + 0.5f) * 0.7f) * 0.9f, sale.Amount, 1.0);
             Assert.True(tractor == null);
             Assert.True(call.Parking.Machine == null);
         }

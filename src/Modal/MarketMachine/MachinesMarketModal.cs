@@ -565,7 +565,7 @@ public class MachinesMarketModal : Modal
             return;
         }
 
-        _selectedMarketMachine.Price = Mathf.Round(GetNewMachinePrice(_selectedMarketMachine.Machine) * _selectedMarketMachine.Machine.CurrentDurability * 0.7f);
+        _selectedMarketMachine.Price = Mathf.Round(GetNewMachinePrice(_selectedMarketMachine.Machine) * (_selectedMarketMachine.Machine.CurrentDurability * 0.5f + 0.5f) * 0.7f);
 
         if(_onMachineClick != null)
         {
