@@ -248,11 +248,15 @@ public class SprayingWithMachinesCall : FieldPositionsCall
         {
             // stop spraying and get resource if machine doesnt have enough resource to work with this position
             if (MachineHasEnoughResource(SprayingMachine) == false
-                && AreWarehousesWaiting
-                && SprayingMachine.CurrentAnimatorState != MachineAnimatorState.Idle
-                && SprayingMachine.CurrentAnimatorState != MachineAnimatorState.StopWork)
+                && AreWarehousesWaiting)
             {
-                SprayingMachine.StopWork();
+                if (SprayingMachine.CurrentAnimatorState != MachineAnimatorState.Idle
+                    && SprayingMachine.CurrentAnimatorState != MachineAnimatorState.StopWork)
+                {
+                    SprayingMachine.StopWork();
+                }
+
+                yield return GetResourceDrive(Staff);
             }
 
             // break the working loop if machine doesnt have resource and there are no warehouses waiting
