@@ -698,7 +698,7 @@ namespace Assets.Scripts.Contracts
             {
                 if (contract.Bounds.size.x == bounds.size.x)
                 {
-                    if (contract.Bounds.size.y == bounds.size.y)
+                    if (contract.Bounds.size.z == bounds.size.z)
                         contractsToFinish.Add(contract);
                 }
             }
