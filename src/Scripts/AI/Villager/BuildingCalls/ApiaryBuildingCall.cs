@@ -107,6 +107,8 @@ public class ApiaryBuildingCall : BuildingCall
                     for (int i = 0; i < _apiaryBuilding.Hives.Count; i++)
                     {
                         var hive = _apiaryBuilding.Hives[i];
+                        if (hive == null)
+                            continue;
                         var hiveFeedingLocation = hive.HiveFeedingLocation.transform.position;
 
                         if (!IsInterrupted && hive != null)
