@@ -358,7 +358,7 @@ namespace Assets.Scripts
             if (!IsHeadCam)
             { 
                 // Move (desired) relative to trasform.pos
-                transform.Translate(desired * Time.fixedDeltaTime, Space.World);
+                transform.Translate(desired * Time.unscaledDeltaTime, Space.World);
             }else if (Input.GetMouseButtonDown(0))
             {
                 SkipTextDouble();
@@ -570,9 +570,12 @@ namespace Assets.Scripts
                 if (zoomToMouse)
                 {
                     var mPos = MouseGroundPosition();
-                    Vector3 toZoom = (mPos - transform.position).normalized;
-                    translateSpeed = Vector3.Lerp(transform.forward, toZoom, 0.8f) *
-                                     (nextScrollValue - _scrollCurrentLength) * 0.6f; ;
+                    if (mPos != Vector3.zero)
+                    {
+                        Vector3 toZoom = (mPos - transform.position).normalized;
+                        translateSpeed = Vector3.Lerp(transform.forward, toZoom, 0.8f) *
+                                         (nextScrollValue - _scrollCurrentLength) * 0.6f; ;
+                    }
                 }
 
                 Vector3 nextPosition = localPosition + translateSpeed;
