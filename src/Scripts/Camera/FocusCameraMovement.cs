@@ -37,12 +37,15 @@ public class FocusCameraMovement : MonoBehaviour
         _velocity = Vector3.zero;
         _movement = true;
         _rotation = true;
+
+        enabled = true;
     }
 
     public void Move(Vector3 targetPos, Vector3 targetForward, float smoothTime = SMOOTH_TIME)
     {
         _destinationPos = targetPos;
         _destinationForward = targetForward;
+        _focusedObject = null;
         _smoothTime = smoothTime;
         _velocity = Vector3.zero;
         _movement = true;
