@@ -330,13 +330,13 @@ public class Scenerio : MonoBehaviour
 
                     if (Steps[st].UnblockedBuildings != null)
                         for (int i = 0; i < Steps[st].UnblockedBuildings.Length; i++)
-                            Scenerio.BlockedBuildings.Remove(Steps[st].UnblockedBuildings[i].ToLower());
+                            Scenerio.BlockedBuildings.RemoveAll(b => b == Steps[st].UnblockedBuildings[i].ToLower());
                     if (Steps[st].UnblockedMachines != null)                    
                         for (int i = 0; i < Steps[st].UnblockedMachines.Length; i++)
-                            Scenerio.BlockedMachines.Remove(Steps[st].UnblockedMachines[i].ToLower());
+                            Scenerio.BlockedMachines.RemoveAll(m => m == Steps[st].UnblockedMachines[i].ToLower());
                     if (Steps[st].UnblockedResources != null)
                         for (int i = 0; i < Steps[st].UnblockedResources.Length; i++)
-                            Scenerio.BlockedResources.Remove(Steps[st].UnblockedResources[i].ToLower());
+                            Scenerio.BlockedResources.RemoveAll(r => r == Steps[st].UnblockedResources[i].ToLower());
                     if (Steps[st].BlockedBuildings != null)
                         for (int i = 0; i < Steps[st].BlockedBuildings.Length; i++)
                             Scenerio.BlockedBuildings.Add(Steps[st].BlockedBuildings[i].ToLower());
