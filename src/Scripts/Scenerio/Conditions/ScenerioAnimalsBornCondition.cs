@@ -50,7 +50,9 @@ public class ScenerioAnimalsBornCondition : ScenerioCondition
         return string.Format("{0}/{1}", _currentAmount, Amount);
     }
 
-    public override Sprite Image => GameManager.Animals.First(item => item.Name == Animal).Sprite;
+    public override Sprite Image => string.IsNullOrEmpty(Animal)
+        ? null
+        : GameManager.Animals.First(item => item.Name == Animal).Sprite;
 
 
     public override float GetAmount => Amount;
