@@ -205,12 +205,13 @@ public class ExternalBird : ExternalAnimal, StateMachine.Listener {
 					// Check for collider under destination position.
 					Collider[] hitColliders = Physics.OverlapSphere(_destinationPosition.Value, 1f, LayerMask.GetMask("Building"), QueryTriggerInteraction.Collide);
 					if(hitColliders.Any()) {
+						// Keep destination position it's the last try.
+						if(i == 9) {
+							Frighten(_destinationPosition.Value);
+						}
 						continue;
 					}
-					// Keep destination position it's the last try.
-					if(i == 9) {
-						Frighten(_destinationPosition.Value);
-					}
+					break;
 				}
 				break;
 			case ExternalBirdAnimatorStates.Idle_Jumping:
