@@ -107,17 +107,17 @@ public class WanderingCall : Call
 
         if(staffAbility != null)
         {
-            staffAbility.OrderByDescending(item => item.Value);
+            staffAbility = staffAbility.OrderByDescending(item => item.Value).ToList();
 
-            if (staffAbility[0].Key.name.ToLower() == "Animals")
+            if (staffAbility[0].Key.name.ToLower() == "animals")
             {
-                buildings
+                buildings = buildings
                 .Where(item => item.BuildingType == BuildingType.Animals)
                 .ToList();
             }
-            else if (staffAbility[0].Key.name.ToLower() == "Factory")
+            else if (staffAbility[0].Key.name.ToLower() == "factory")
             {
-                buildings
+                buildings = buildings
                 .Where(item => item.BuildingType == BuildingType.Production)
                 .ToList();
             }
