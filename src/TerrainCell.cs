@@ -118,7 +118,7 @@ public class TerrainCell : MonoBehaviour
                     {
                         continue;
                     }
-                    var invNoise = 1f - noise - SplatMaps[x, z, bottom];
+                    var invNoise = (1f - noise) / (1f - SplatMaps[x, z, bottom]);
 
                     for (var i = 0; i < _splatPrototypes; i++)
                     {
@@ -448,13 +448,13 @@ public class TerrainCell : MonoBehaviour
 
     private float[,,] CopySplatArray()
     {
-        var mass = new float[SplatMaps.GetLength(0), SplatMaps.GetLength(1), 5];
+        var mass = new float[SplatMaps.GetLength(0), SplatMaps.GetLength(1), SplatMaps.GetLength(2)];
 
         for (var i = 0; i < SplatMaps.GetLength(0); i++)
         {
             for (var j = 0; j < SplatMaps.GetLength(1); j++)
             {
-                for (var k = 0; k < 4; k++)
+                for (var k = 0; k < SplatMaps.GetLength(2); k++)
                 {
                     mass[i, j, k] = SplatMaps[i, j, k];
                 }
