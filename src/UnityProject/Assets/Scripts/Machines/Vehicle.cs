@@ -92,6 +92,8 @@ namespace Assets.Scripts.Machines
 
         private bool vehicleTeleported;
 
+        private Coroutine _recalculateSpeedCoroutine;
+
         private void Awake()
         {
             slowdownMask = LayerMask.GetMask("Machine");
@@ -254,7 +256,7 @@ namespace Assets.Scripts.Machines
             }
 
             //start recalculate speed
-            StartCoroutine(RecalculateDrivingSpeed());
+            _recalculateSpeedCoroutine = StartCoroutine(RecalculateDrivingSpeed());
         }
 
         private void DrawRayAndPosiotns()
@@ -492,8 +494,9 @@ namespace Assets.Scripts.Machines
 
             _pathStarted = true;
 
-            StopCoroutine(RecalculateDrivingSpeed());
-            StartCoroutine(RecalculateDrivingSpeed());
+            if (_recalculateSpeedCoroutine != null)
+                StopCoroutine(_recalculateSpeedCoroutine);
+            _recalculateSpeedCoroutine = StartCoroutine(RecalculateDrivingSpeed());
         }
 
         public IEnumerator RecalculateDrivingSpeed()
