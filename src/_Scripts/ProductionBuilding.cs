@@ -236,9 +236,13 @@ public class ProductionBuilding :
 
         foreach (var id in _saveModel2.AssignedStaff)
         {
-            var staff = LogisticManager.Instance.Staff.FirstOrDefault((item) => { return item.Id == id; });
+            Staff staff = null;
 
-            yield return new WaitUntil(() => { return staff != null; });
+            yield return new WaitUntil(() =>
+            {
+                staff = LogisticManager.Instance.Staff.FirstOrDefault((item) => { return item.Id == id; });
+                return staff != null;
+            });
 
             AssignStaff(staff);
         }
@@ -269,7 +273,8 @@ public class ProductionBuilding :
     {
         var staffList = LogisticManager.Instance.Staff.Where((staff) => { return !staff.IsBusy; }).ToList();
 
-        for (int i = 0; i < Mathf.Min(MaxAssignedStaffCount - AssignedStaff.Count, staffList.Count); i++)
+        var count = Mathf.Min(MaxAssignedStaffCount - AssignedStaff.Count, staffList.Count);
+        for (int i = 0; i < count; i++)
         {
             AssignStaff(staffList[i]);
         }
@@ -519,7 +524,7 @@ public class ProductionBuilding :
                     }
 
                     Vehicle vehicle = null;
-                    var machine = MachinesProduction.FirstOrDefault((m) => m.MachineTag == CurrentProuctionNew.ResourceNeeded.TransportMachineTag);
+                    var machine = MachinesProduction.FirstOrDefault((m) => m != null && m.MachineTag == CurrentProuctionNew.ResourceNeeded.TransportMachineTag);
                     if (machine != null)
                         vehicle = VehicleProduction.FirstOrDefault((v) => v.MachineTag == machine.VehicleTag);
 
@@ -558,8 +563,9 @@ public class ProductionBuilding :
                             var price = Balancer.AnimalSellPrice(asResourceAnimal, (int)asResourceAnimal.AgeStage);
                             for (int k=0;k<numberToTransport;k++)
                             {
-                                GameManager.Wallet.Sell("ANIMAL." + asResourceAnimal.Name, asResourceAnimal.BasePrice, Mathf.FloorToInt(numberToTransport));
+                                GameManager.Wallet.Sell("ANIMAL." + asResourceAnimal.Name, asResourceAnimal.BasePrice, 1);
                             }
+                            continue;
                         }
 
                         LogisticManager.Instance.Register(new TransportingOutResourcesCall(CurrentProuctionNew.ResourceNeeded
@@ -680,7 +686,8 @@ public class ProductionBuilding :
         }
         foreach (var machine in MachinesProduction)
         {
-            Destroy(machine.gameObject);
+            if (machine != null)
+                Destroy(machine.gameObject);
         }
 
         base.Destroy();
