@@ -310,6 +310,10 @@ public class FieldActionModal
                     {
                         needed = Field.GetResourceAmountForFertilizing(_resourcePicker.Value.Resource as FertilizingResource);
                     }
+                    else if (_actionType == FieldActionType.Spraying)
+                    {
+                        needed = Field.GetResourceAmountForSprying(_resourcePicker.Value.Resource as ChemicalResource);
+                    }
                     needed = Mathf.Ceil(needed);
                 }
                 
