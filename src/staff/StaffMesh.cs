@@ -351,6 +351,7 @@ public class StaffMesh : MonoBehaviour, StateMachine.Listener
         }
 
         _skinedMeshRenderer.materials = materials;
+        _meshRenderer.sharedMaterials = _skinedMeshRenderer.sharedMaterials;
     }
 
     public void SetColors(Color[] colors)
@@ -405,6 +406,7 @@ public class StaffMesh : MonoBehaviour, StateMachine.Listener
                 materials[materials.Length - 1] = this.Head.Materia;
                 materials[0].SetColor("_Color5", Head.SkinMultiplierColor);
                 _skinedMeshRenderer.materials = materials;
+                _meshRenderer.sharedMaterials = _skinedMeshRenderer.sharedMaterials;
             }
         }
     }
