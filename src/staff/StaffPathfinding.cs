@@ -24,10 +24,15 @@ public class StaffPathfinding : MonoBehaviour
 
     private void Update()
     {
+        if (!_destination.HasValue && _destinations.Count > 0)
+            _destination = _destinations[0];
         DrawDebugLines();
         
         if (CheckDestinationReached(gameObject.transform.position, DestinationReachApproximation, _destination))
+        {
             _destinations.Remove(_destination.Value);
+            _destination = null;
+        }
     }
 
     public void AddDestination(Vector3 destination)
