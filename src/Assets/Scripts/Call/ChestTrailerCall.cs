@@ -142,7 +142,7 @@ public class ChestTrailerCall : FieldPositionsCall
             if (warehouse != null)
             {
                 yield return staff.DriveToBuildingCoroutine(warehouse);
-                chestTrailer.StoredResources.Move(warehouse.StoredResources, chestTrailer.StoredResources.Resource);
+                chestTrailer.StoredResources.Move(warehouse.StoredResources, storedResource.Resource);
             }
             else
             {
