@@ -116,7 +116,7 @@ public class DeliveringAnimalsCall : AnimalsBuildingCall
             for (var index = 0; index < hits.Length; index++)
             {
                 var hit = hits[index];
-                startPosition += spawnForward.Value * 15f;
+                startPosition += (spawnForward ?? Vector3.forward) * 15f;
                 spawnAllowed = false;
                 break;
             }

@@ -46,7 +46,7 @@ public class DeliveringBuildingResourcesCall : BuildingCall
             for (var index = 0; index < hits.Length; index++)
             {
                 var hit = hits[index];
-                startPosition += spawnForward.Value * 15f;
+                startPosition += (spawnForward ?? Vector3.forward) * 15f;
                 spawnAllowed = false;
                 break;
             }
