@@ -122,7 +122,7 @@ public class TooltipAboveField : TooltipAbove
             case Assets.Scripts.FieldState.Bales:
             case Assets.Scripts.FieldState.CollectedBales:
             case Assets.Scripts.FieldState.Dead:
-                if (Field.Resource != null)
+                if (Field.Resource != null && Field.Resource.Plant.Product != null)
                     InfoIcon.sprite = Field.Resource.Plant.Product.Sprite;
                 break;
             case Assets.Scripts.FieldState.Plowing:
