@@ -92,6 +92,8 @@ namespace Assets.Scripts.Buildings
 			for (int i = 0; i < Hives.Count; i++)
 			{
 				HiveBuidling hive = Hives[i];
+				if (hive == null)
+					continue;
 
 				float distance = GameManager.CameraController.DistanceToPoint(hive.transform.position);
 

@@ -209,7 +209,7 @@ public class ApiaryBuildingModal : BuildingModal {
                 item.SetData(plantIter.Product.Sprite, null);
                 item.GetComponent<Toggle>().isOn = false;
                 item.GetComponent<Toggle>().interactable = false;
-                foreach (var field in _apiarybuilding.Hives.SelectMany(hive => hive.FieldsForPlant)) {
+                foreach (var field in _apiarybuilding.Hives.Where(hive => hive != null).SelectMany(hive => hive.FieldsForPlant)) {
                     if (plantIter == field.Resource.Plant) {
                         item.GetComponent<Toggle>().isOn = true;
                     }
