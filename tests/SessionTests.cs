@@ -27,6 +27,11 @@ namespace FarmManager.Tests
             Game.Frames(5);
             Assert.False(MainMenuUiLogic.LoadingGame);
 
+            // F8 before any quick-save: the load finds no file, and the game goes on with its saves and loads allowed.
+            Host.Key("F8");
+            Assert.True(Host.Await(() => !SavesManager.IsProcessing));
+            Assert.True(SavesManager.InitializedScene);
+
             Game.Console("money 5000");
             // The "saved" line shows and hides after 2.5 s (its Animator is on the switched-off line itself).
             Assert.Empty(Game.Exceptions(() =>
