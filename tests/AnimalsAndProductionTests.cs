@@ -114,7 +114,7 @@ namespace FarmManager.Tests
             Assert.Single(other.AssignedAnimals);
         }
 
-        // Buy pays the young animal's price at once; a pickup with the animal truck brings the cow to the shed.
+        // Buy pays the young animal's price at once; a pickup with the animal truck brings the cow to the shed, off the truck.
         [Fact]
         public void BoughtCowIsDelivered()
         {
@@ -126,6 +126,11 @@ namespace FarmManager.Tests
             Assert.Equal(cash - price, Wallet.Instance.Cash);
             Assert.NotNull(shed.DeliveringCall);
             Assert.True(Game.RunUntil(() => shed.AssignedAnimals.Count == 1, 300));
+            // The cow leaves the truck: nothing of it stays on the truck's spawn.
+            Game.Frames(2);
+            var truck = Object.FindObjectsOfType<AnimalsSpawn>().Single(s => s.AnimalsBuilding == null);
+            Assert.Empty(truck.Animals);
+            Assert.Equal(0, truck.transform.childCount);
             Assert.True(Game.RunUntil(() => shed.DeliveringCall == null, 30));
         }
 
