@@ -116,6 +116,10 @@ namespace FarmManager.Tests
                 Game.Frames(1);
                 Assert.Equal(history[first].Amount.ToString("0"), modal.TransactionsHistory.GetComponentsInChildren<TableItem>()[0].Text2.text);
             }
+            // From page 2, a filter that leaves one page lists that page.
+            modal.Outcomes.isOn = false;
+            Game.Frames(1);
+            Assert.Equal(Wallet.Instance.GetHistory(true, false).Count, modal.TransactionsHistory.GetComponentsInChildren<TableItem>().Length);
 
             modal = OwnersView(2);
             modal.ReportOutcomeToggle.isOn = true;
