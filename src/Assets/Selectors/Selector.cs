@@ -9,7 +9,7 @@ namespace Assets.Selectors
     public class Selector : MonoBehaviour
     {
         protected List<GameObject> _trees = new List<GameObject>();
-        protected List<Collider> bhe = new List<Collider>();
+        protected List<Collider> _collidingColliders = new List<Collider>();
 
         Action _onSelect;
         protected Action _onFailed;
@@ -24,7 +24,7 @@ namespace Assets.Selectors
         {
             get
             {
-                return bhe.Count > 0;
+                return _collidingColliders.Count > 0;
             }
         }
 

@@ -411,11 +411,11 @@ namespace Assets.Scripts.Selectors
                             if (IsCollidingWithWater(item.Collider))
                                 return false;
 
-                            foreach (UserFieldItem famr in TerrainGrid.Instance.UserField.UserFields)
+                            foreach (UserFieldItem userField in TerrainGrid.Instance.UserField.UserFields)
                             {
-                                if (famr.ColliderBounds.Intersects(item.Collider.bounds))
+                                if (userField.ColliderBounds.Intersects(item.Collider.bounds))
                                 {
-                                    if (!famr.Owned)
+                                    if (!userField.Owned)
                                         return false;
                                     found = true;
                                 }

@@ -251,17 +251,16 @@ namespace Assets.Scripts.Contracts
                                         select item).FirstOrDefault();
                     if( building == null)
                     {
-                      var buildinc = (from item in GameManager.Buildings
+                      var ownersBuildingTypes = (from item in GameManager.Buildings
                                           where item is Buildings.OwnersBuilding
                                           select item);
-                        var newbuilding = buildinc.Any() ? buildinc.OrderBy(item => item.GetPrice).First() : null;
+                        var newbuilding = ownersBuildingTypes.Any() ? ownersBuildingTypes.OrderBy(item => item.GetPrice).First() : null;
                         c = new BuildContract(newbuilding);
                     }
 
                     break;
                 case 1:
-                        var vdwb = LogisticManager.Instance.GetAllBuildings<AnimalsBuilding>().Where(item => Scenerio.CanBuild(item.Name));
-                        var available = vdwb.ToList();
+                        var available = LogisticManager.Instance.GetAllBuildings<AnimalsBuilding>().Where(item => Scenerio.CanBuild(item.Name)).ToList();
 
                         if (UnityEngine.Random.Range(0, available.Count) == 0)
                         {
@@ -286,12 +285,12 @@ namespace Assets.Scripts.Contracts
                         }
                     break;
                 case 2:
-                        var trb = LogisticManager.Instance.GetAllBuildings<StaffBuilding>();
-                        if (UnityEngine.Random.Range(0, trb.Count) == 0)
+                        var staffBuildings = LogisticManager.Instance.GetAllBuildings<StaffBuilding>();
+                        if (UnityEngine.Random.Range(0, staffBuildings.Count) == 0)
                         {
 
-                            StaffBuilding buildingS = trb.LastOrDefault();
-                            if (buildingS != null)
+                            StaffBuilding staffBuilding = staffBuildings.LastOrDefault();
+                            if (staffBuilding != null)
                             {
                                 c = new HireAStaffContract();
                             }
@@ -304,11 +303,11 @@ namespace Assets.Scripts.Contracts
                         }
                     break;
                 case 4:
-                        var trbb = (from item in GameManager.Buildings
+                        var staffBuildingTypes = (from item in GameManager.Buildings
                                     where item is StaffBuilding
                                     select item);
                     
-                    Building b = trbb.Any() ? trbb.OrderBy(item => item.GetPrice).First() : null;
+                    Building b = staffBuildingTypes.Any() ? staffBuildingTypes.OrderBy(item => item.GetPrice).First() : null;
                         if (b != null)
                         {
                             c = new BuildContract(b);
@@ -400,8 +399,8 @@ namespace Assets.Scripts.Contracts
                         contract = new BuildContract();
                         break;
                     case (int)ContractsType.BUY_MACHINE:
-                        var rmb = LogisticManager.Instance.GetAllBuildings<GarageBuilding>();
-                        if (rmb.Any(item => item.HasFreeSlot()))
+                        var garages = LogisticManager.Instance.GetAllBuildings<GarageBuilding>();
+                        if (garages.Any(item => item.HasFreeSlot()))
                             contract = new BuyMachineContract();
                         break;
                     case (int)ContractsType.FIELD:
@@ -536,7 +535,7 @@ namespace Assets.Scripts.Contracts
         #endregion On Events
         #region Coroutines
 
-        IEnumerator GetContractCoroutine(int contracNumber)
+        IEnumerator GetContractCoroutine(int contractNumber)
         {
             //Wait until current date non empty
             yield return new WaitUntil(() =>
@@ -549,7 +548,7 @@ namespace Assets.Scripts.Contracts
                 return (SavesManager.InitializedScene);
             });
             yield return new WaitForSecondsRealtime(7);
-            GetContractByGameplay(contracNumber);
+            GetContractByGameplay(contractNumber);
             GetContractByGameplay(4);
         }
 
