@@ -129,8 +129,8 @@ namespace Assets.Scripts.Fields {
             positionBuffer.SetData(matrices);
             _material.SetBuffer("positionBuffer", positionBuffer);
 
-            uint indexCount = Mesh != null ? Mesh.GetIndexCount((int)0) : 0;
-            args[0] = (uint)indexCount;
+            uint indexCount = Mesh != null ? Mesh.GetIndexCount(0) : 0;
+            args[0] = indexCount;
             args[1] = (uint)go.Count;
             if (argsBuffer == null)
                 argsBuffer = new ComputeBuffer(1, args.Length * sizeof(uint), ComputeBufferType.IndirectArguments);
@@ -225,8 +225,8 @@ namespace Assets.Scripts.Fields {
             positionBuffer.SetData(matrices);
             _material.SetBuffer("positionBuffer", positionBuffer);
 
-            uint indexCount = Mesh != null ? Mesh.GetIndexCount((int)0) : 0;
-            args[0] = (uint)indexCount;
+            uint indexCount = Mesh != null ? Mesh.GetIndexCount(0) : 0;
+            args[0] = indexCount;
             args[1] = (uint)go.Count;
             if (argsBuffer == null)
                 argsBuffer = new ComputeBuffer(1, args.Length * sizeof(uint), ComputeBufferType.IndirectArguments);

@@ -110,8 +110,8 @@ namespace Assets.Scripts {
                 positionBuffer[i].SetData(Matrices[i]);
                 _materials[i].SetBuffer("positionBuffer", positionBuffer[i]);
 
-                uint indexCount = Meshes[i] != null ? Meshes[i].GetIndexCount((int)0) : 0;
-                args[0] = (uint)indexCount;
+                uint indexCount = Meshes[i] != null ? Meshes[i].GetIndexCount(0) : 0;
+                args[0] = indexCount;
                 args[1] = (uint)Plants.Count;
                 if (argsBuffer[i] == null)
                     argsBuffer[i] = new ComputeBuffer(1, args.Length * sizeof(uint), ComputeBufferType.IndirectArguments);
@@ -130,8 +130,8 @@ namespace Assets.Scripts {
                 positionBuffer[index].SetData(FruitMatrices);
                 _materials[index].SetBuffer("positionBuffer", positionBuffer[index]);
 
-                var indexCount = FruitMesh.GetIndexCount((int)0);
-                args[0] = (uint)indexCount;
+                var indexCount = FruitMesh.GetIndexCount(0);
+                args[0] = indexCount;
                 args[1] = (uint)positionBuffer[index].count;
                 if (argsBuffer[index] == null)
                     argsBuffer[index] = new ComputeBuffer(1, args.Length * sizeof(uint), ComputeBufferType.IndirectArguments);

@@ -829,14 +829,14 @@ public class UiLogic : MonoBehaviour
         switch (cursor)
         {
             case "demolish":
-                Cursor.SetCursor((Texture2D)cursorDemolish, new Vector2(0, cursorDemolish.height), CursorMode.Auto);
+                Cursor.SetCursor(cursorDemolish, new Vector2(0, cursorDemolish.height), CursorMode.Auto);
                 Renovation(false, false);
                 break;
             case "renovation":
-                Cursor.SetCursor((Texture2D)cursorRenovation, new Vector2(0, cursorRenovation.height), CursorMode.Auto);
+                Cursor.SetCursor(cursorRenovation, new Vector2(0, cursorRenovation.height), CursorMode.Auto);
                 break;
             default:
-                Cursor.SetCursor((Texture2D)cursorDefault, Vector2.zero, CursorMode.Auto);
+                Cursor.SetCursor(cursorDefault, Vector2.zero, CursorMode.Auto);
                 Renovation(false, false);
                 break;
         }
