@@ -26,9 +26,7 @@ namespace Assets.Scripts.Tasks
         {
             get
             {
-                Sprite returner = Animal.Sprite;
-
-                return returner;
+                return Animal.Sprite;
             }
         }
 

@@ -20,9 +20,7 @@ namespace Assets.Scripts.Tasks
         {
             get
             {
-                Sprite returner = Resources.Load("magpie", typeof(Sprite)) as Sprite;
-
-                return returner;
+                return Resources.Load("magpie", typeof(Sprite)) as Sprite;
             }
         }
 

@@ -19,9 +19,7 @@ namespace Assets.Scripts.Tasks
         {
             get
             {
-                Sprite returner = Staff.Head.Icon;
-
-                return returner;
+                return Staff.Head.Icon;
             }
         }
 

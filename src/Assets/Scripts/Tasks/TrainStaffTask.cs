@@ -21,9 +21,7 @@ namespace Assets.Scripts.Tasks
         {
             get
             {
-                Sprite returner = Staff.Head.Icon;
-
-                return returner;
+                return Staff.Head.Icon;
             }
         }
 

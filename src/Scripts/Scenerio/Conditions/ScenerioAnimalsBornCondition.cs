@@ -61,8 +61,7 @@ public class ScenerioAnimalsBornCondition : ScenerioCondition
     {
         get
         {
-            var _counter = _currentAmount;
-            return _counter;
+            return _currentAmount;
         }
     }
 

@@ -47,8 +47,7 @@ public class ScenerioBuildingCondition : ScenerioCondition
     {
         get
         {
-            var _counter = LogisticManager.Instance.Buildings.Where(item => item.Name == this.Building).Count();
-            return _counter;
+            return LogisticManager.Instance.Buildings.Where(item => item.Name == this.Building).Count();
         }
     }
 }

@@ -42,8 +42,7 @@ public class ScenerioCashLostCondition : ScenerioCondition
     {
         get
         {
-            var _counter = Wallet.Instance.Cash;
-            return _counter;
+            return Wallet.Instance.Cash;
         }
     }
 }

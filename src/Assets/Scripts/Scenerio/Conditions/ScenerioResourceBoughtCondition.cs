@@ -67,8 +67,7 @@ public class ScenerioResourceBoughtCondition : ScenerioCondition
     {
         get
         {
-            float producedAmount = Mathf.Max(0, LogisticManager.Instance.GetBoughtAmount(GameManager.GetResource(Resource)) - AmountAtStart);
-            return producedAmount;
+            return Mathf.Max(0, LogisticManager.Instance.GetBoughtAmount(GameManager.GetResource(Resource)) - AmountAtStart);
         }
     }
 

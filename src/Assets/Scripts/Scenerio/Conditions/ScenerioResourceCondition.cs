@@ -67,8 +67,7 @@ public class ScenerioResourceCondition : ScenerioCondition
     {
         get
         {
-            float producedAmount = Mathf.Max(0, LogisticManager.Instance.GetResourceAmount(GameManager.GetResource(Resource), true) - AmountAtStart);
-            return producedAmount;
+            return Mathf.Max(0, LogisticManager.Instance.GetResourceAmount(GameManager.GetResource(Resource), true) - AmountAtStart);
         }
     }
 

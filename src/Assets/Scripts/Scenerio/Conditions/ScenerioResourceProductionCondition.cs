@@ -66,8 +66,7 @@ public class ScenerioResourceProductionCondition : ScenerioCondition
     {
         get
         {
-            float producedAmount = Mathf.Max(0, LogisticManager.Instance.GetProducedAmount(GameManager.GetResource(Resource)) - AmountAtStart);
-            return producedAmount;
+            return Mathf.Max(0, LogisticManager.Instance.GetProducedAmount(GameManager.GetResource(Resource)) - AmountAtStart);
         }
     }
 
