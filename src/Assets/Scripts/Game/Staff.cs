@@ -370,8 +370,8 @@ public class Staff : MonoBehaviour
     {
         float movmentSpeed = (StaffMesh.transform.position - transform.position).magnitude * (1 - WalkingSpeed);
         Energy -= movmentSpeed * ENERGY_MULTIP;
-        if (Energy < 0)
-            Energy = 0;
+        if (Energy < MIN_ENERGY)
+            Energy = MIN_ENERGY;
         transform.position = StaffMesh.transform.position;
         StaffMesh.transform.localPosition = Vector3.zero;
     }

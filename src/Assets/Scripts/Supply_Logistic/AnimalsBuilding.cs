@@ -639,7 +639,7 @@ public class AnimalsBuilding : Building
 	{
 		base.BuildCompleted();
         if (ContractsManager.Instance != null && _animalsSaveModel == null)
-            ContractsManager.Instance.GetContractByGameplay(1);//build animal building
+            ContractsManager.Instance.GetContractByGameplay(ContractGamePlay.OpenHRSD);//build animal building
         ChooseAnimal(CurrentAnimalPrefab);
 	}
 

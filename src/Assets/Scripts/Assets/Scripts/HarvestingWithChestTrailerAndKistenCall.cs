@@ -389,7 +389,7 @@ public class HarvestingWithChestTrailerAndKistenCall : ChestTrailerCall {
             {
                 if (s.IsResting)
                 {
-                    s.Energy = 1.0f;
+                    s.Energy = Staff.MAX_ENERGY;
                 }
             }
         }

@@ -97,7 +97,7 @@ public class Call
         {
             foreach (Staff staff in StaffList.Where(staff => staff.IsResting))
             {
-                staff.Energy = 1;
+                staff.Energy = Staff.MAX_ENERGY;
             }
         }
     }
