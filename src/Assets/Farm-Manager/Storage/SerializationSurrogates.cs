@@ -3,7 +3,7 @@ using System.Text;
 using System.Runtime.Serialization;
 using UnityEngine;
 
-sealed class ColorerializationSurrogate : ISerializationSurrogate
+sealed class ColorSerializationSurrogate : ISerializationSurrogate
 {
     // Method called to serialize a Color object
     public void GetObjectData(System.Object obj,
@@ -40,8 +40,8 @@ sealed class DateTimeSerializationSurrogate : ISerializationSurrogate
                                 SerializationInfo info, StreamingContext context)
     {
 
-        var seriliased = (DateTime)obj;
-        info.AddValue("Time", seriliased.ToString("yy-mm-dd HH:MM"));
+        var serialised = (DateTime)obj;
+        info.AddValue("Time", serialised.ToString("yy-mm-dd HH:MM"));
     }
 
     // Method called to deserialize a DateTime object

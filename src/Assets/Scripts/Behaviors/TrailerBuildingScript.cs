@@ -30,7 +30,7 @@ public partial class TrailerBuildingScript : MonoBehaviour
     public bool ActionAnimalsStart = false;
 
     private bool _actionAnimalsStarted = false;
-    private bool _sctionBuildingStarted = false;
+    private bool _actionBuildingStarted = false;
     
     private Building _building;
     private Staff _staff;
@@ -49,9 +49,9 @@ public partial class TrailerBuildingScript : MonoBehaviour
 
     private void Update()
     {
-        if (ActionBuildingStart && !_sctionBuildingStarted)
+        if (ActionBuildingStart && !_actionBuildingStarted)
         {
-            _sctionBuildingStarted = true;
+            _actionBuildingStarted = true;
 
             if (_building == null && BuildingPrefab != null)
             {

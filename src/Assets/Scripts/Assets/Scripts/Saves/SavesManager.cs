@@ -639,7 +639,7 @@ public class SavesManager
         var v3 = new Vector3SerializationSurrogate();
         surrogateSelector.AddSurrogate(typeof(Vector3), new System.Runtime.Serialization.StreamingContext(System.Runtime.Serialization.StreamingContextStates.All), v3);
 
-        var col = new ColorerializationSurrogate();
+        var col = new ColorSerializationSurrogate();
         surrogateSelector.AddSurrogate(typeof(Color), new System.Runtime.Serialization.StreamingContext(System.Runtime.Serialization.StreamingContextStates.All), col);
 
         var q = new QuaternionSerializationSurrogate();
