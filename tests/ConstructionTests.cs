@@ -17,6 +17,8 @@ namespace FarmManager.Tests
         {
             Game.Start(false, "--seed", "1234");
             float cash = Wallet.Instance.Cash;
+            // A message shown first does not keep the message with the house's Build option from coming.
+            MessagesManager.Instance.AddMessage(false, "BuildingNoPath", false);
             Building house = Farm.Build("OwnersHouse", new Vector3(740, 0, 800), fromList: true);
             Assert.NotNull(house);
             Assert.False(house.IsBeingBuilt);
