@@ -50,12 +50,13 @@ public class AssignedStaff : MonoBehaviour
 
     private void OnSelectNewStaff(Staff selectedStaff)
     {
-        if (selectedStaff == _lastStaffSelectedToChange)
+        if (selectedStaff == _lastStaffSelectedToChange.Staff)
             return;
 
-        _lastStaffSelectedToChange.SetData(selectedStaff, OnItemClick);
+        if (_lastStaffSelectedToChange.Staff != null)
+            _building.UnassignStaff(_lastStaffSelectedToChange.Staff);
 
-        _building.UnassignStaff(_lastStaffSelectedToChange.Staff);
+        _lastStaffSelectedToChange.SetData(selectedStaff, OnItemClick);
 
         if (selectedStaff != null)
             _building.AssignStaff(selectedStaff);
