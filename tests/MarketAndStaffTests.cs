@@ -211,6 +211,26 @@ namespace FarmManager.Tests
             Assert.Same(other, staff.Home);
             Assert.Contains(staff, other.Staff);
             Assert.DoesNotContain(staff, home.Staff);
+
+            // Once the worker is at the new home, with every bed taken, the chooser has no house to offer and closes:
+            // the worker keeps the home.
+            staff.ShowModal();
+            Game.Frames(5);
+            modal = GameManager.UIModelView.Modals.GetComponentsInChildren<StaffModal>().Single(m => m.GetStaff() == staff);
+            Assert.True(Game.RunUntil(() => modal.RelocateButton.interactable));
+            var beds = LogisticManager.Instance.GetAllBuildings<StaffBuilding>().ToDictionary(h => h, h => h.MaxAssignedStaffCount);
+            foreach (var house in beds.Keys)
+            {
+                house.MaxAssignedStaffCount = house.Staff.Count;
+            }
+            modal.RelocateButton.onClick.Invoke();
+            Game.Frames(5);
+            foreach (var house in beds.Keys)
+            {
+                house.MaxAssignedStaffCount = beds[house];
+            }
+            Assert.Same(other, staff.Home);
+            Assert.Contains(staff, other.Staff);
         }
 
         [Fact]

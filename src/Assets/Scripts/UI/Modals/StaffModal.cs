@@ -206,6 +206,9 @@ public class StaffModal : Modal
 
     public void RelocateStaff(Staff staff, StaffBuilding staffBuilding)
     {
+        if (staffBuilding == null)
+            return;
+
         var wasHome = staff.IsHome;
         if (staff.Home != null)
             staff.Home.Staff.Remove(staff);
