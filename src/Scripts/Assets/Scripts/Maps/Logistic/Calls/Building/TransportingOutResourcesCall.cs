@@ -32,6 +32,9 @@ public class TransportingOutResourcesCall : BuildingCall
     {
         _resource = model.ResourceModel.GetObject();
         _amount = model.Amount;
+        _productionBuilding = Building as ProductionBuilding;
+        Staff = LogisticManager.Instance.Staff.FirstOrDefault(s => s.Id == model.StaffId);
+        _vehicle = LogisticManager.Instance.Machines.FirstOrDefault(m => model.VehicleId != null && m.Id == model.VehicleId) as Vehicle;
     }
     #region static members
 
@@ -240,6 +243,8 @@ public class TransportingOutResourcesCall : BuildingCall
     {
         public Resource.Model ResourceModel;
         public float Amount;
+        public Guid StaffId;
+        public Guid? VehicleId;
 
         public Model()
         { }
@@ -248,6 +253,8 @@ public class TransportingOutResourcesCall : BuildingCall
         {
             ResourceModel = new Resource.Model(call._resource);
             Amount = call._amount;
+            StaffId = call.Staff.Id;
+            VehicleId = call._vehicle != null ? call._vehicle.Id : (Guid?)null;
         }
     }
 }
