@@ -39,6 +39,9 @@ public class TransportingInResourcesCall : BuildingCall
     {
         _resourceNeeded = model.ResourceModel.GetObject() as Resource;
         _amount = model.Amount;
+        _destinationBuilding = Building as ProductionBuilding;
+        Staff = LogisticManager.Instance.Staff.FirstOrDefault(s => s.Id == model.StaffId);
+        _vehicle = LogisticManager.Instance.Machines.FirstOrDefault(m => model.VehicleId != null && m.Id == model.VehicleId) as Vehicle;
     }
 
     public override void Execute()
@@ -302,6 +305,8 @@ public class TransportingInResourcesCall : BuildingCall
     {
         public Resource.Model ResourceModel;
         public float Amount;
+        public Guid StaffId;
+        public Guid? VehicleId;
 
         public Model() { }
 
@@ -310,6 +315,8 @@ public class TransportingInResourcesCall : BuildingCall
             ResourceModel = new Resource.Model(call._resourceNeeded);
 
             Amount = call._amount;
+            StaffId = call.Staff.Id;
+            VehicleId = call._vehicle != null ? call._vehicle.Id : (Guid?)null;
         }
     }
 }
