@@ -374,13 +374,13 @@ public class HarvestingWithCombineHarvesterCall : ChestTrailerCall
                 _machineStaffWorking = false;
             }
 
-            if (MachineStaff.Count > 0)
-                foreach (var s in MachineStaff)
-                    s.StartCoroutine(MachineStaffGoHomeCoroutine(s, Random.value * 3f));
-
             if (combineHarvester.StoredResources.HasAny || Machine.StoredResources.HasAny)
                 yield return SpillCorn(staff, combineHarvester);
         }
+
+        if (MachineStaff.Count > 0)
+            foreach (var s in MachineStaff)
+                s.StartCoroutine(MachineStaffGoHomeCoroutine(s, Random.value * 3f));
 
         if (combineHarvester.StoredResources.HasAny || Machine.StoredResources.HasAny)
             yield return SpillCorn(staff, combineHarvester);
