@@ -183,12 +183,12 @@ public class FieldPositionsCall : FieldCall {
     {
         List<FieldPosition> fieldPositions = new List<FieldPosition>();
         // loop through all columns
-        for (int j = rows[0].Count, i = 0; i < j; i++)
+        for (int j = rows.Max(row => row.Count), i = 0; i < j; i++)
         {
             FieldPosition position = new FieldPosition();
             for (int k = 0; k < rows.Count; k++)
             {
-                int n = fromBackSide ? j - 1 - i : i;
+                int n = fromBackSide ? rows[k].Count - 1 - i : i;
                 if (n >= rows[k].Count || n < 0)
                 {
                     continue;
