@@ -368,13 +368,18 @@ public static class TerrainGenerator
                 onEnd();
             }
         }
-        else if (useThread)
-        {
-            ThreadPool.QueueUserWorkItem((state) => GeneratingHeightFunction(onEnd));
-        }
         else
         {
-            GeneratingHeightFunction(onEnd);
+            // the owned fields' bounds are read here: the engine's colliders are main-thread only
+            var ownedFields = TerrainGrid.Instance.UserField.UserFields.Where(item => item.Owned).Select(item => item.Collider.bounds).ToList();
+            if (useThread)
+            {
+                ThreadPool.QueueUserWorkItem((state) => GeneratingHeightFunction(onEnd, ownedFields, checkWater));
+            }
+            else
+            {
+                GeneratingHeightFunction(onEnd, ownedFields, checkWater);
+            }
         }
     }
 
@@ -385,8 +390,9 @@ public static class TerrainGenerator
         return seed;
     }
 
-    private static void GeneratingHeightFunction(Action onEnd)
+    private static void GeneratingHeightFunction(Action onEnd, List<Bounds> ownedFields, bool checkWater)
     {
+        var random = new System.Random(TerrainGrid.Instance.Seed);
         do
         {
             for (var k = 0; k < _cells.GetLength(0); k++)
@@ -435,27 +441,25 @@ public static class TerrainGenerator
                 }
             }
 
+            if (!checkWater) break;
+
             float pointsDone = 0;
             float pointsWater = 0;
-            foreach (var item in TerrainGrid.Instance.UserField.UserFields)
+            foreach (var bounds in ownedFields)
             {
-                if (item.Owned)
+                for (var i = bounds.min.x; i < bounds.max.x; i++)
                 {
-                    for (var i = item.Collider.bounds.min.x; i < item.Collider.bounds.max.x; i++)
+                    for (var j = bounds.min.z; j < bounds.max.z; j++)
                     {
-                        for (var j = item.Collider.bounds.min.z; j < item.Collider.bounds.max.z; j++)
-                        {
-                            pointsDone++;
-                            if (GetHeightValue((int) i, (int) j) < WaterHeight) pointsWater++;
-                        }
+                        pointsDone++;
+                        if (GetHeightValue((int) i, (int) j) < WaterHeight) pointsWater++;
                     }
                 }
             }
 
             if (pointsDone == 0 || pointsWater / pointsDone < 0.4f) break;
 
-            TerrainGrid.Instance.Seed = (int) (Random.value * int.MaxValue);
-            Random.InitState(TerrainGrid.Instance.Seed);
+            TerrainGrid.Instance.Seed = (int) (random.NextDouble() * int.MaxValue);
             SetSeed(TerrainGrid.Instance.Seed);
         } while (true);
 
