@@ -41,7 +41,7 @@ public class TransportingInResourcesCall : BuildingCall
         _amount = model.Amount;
         _destinationBuilding = Building as ProductionBuilding;
         Staff = LogisticManager.Instance.Staff.FirstOrDefault(s => s.Id == model.StaffId);
-        _vehicle = LogisticManager.Instance.Machines.FirstOrDefault(m => model.VehicleId != null && m.Id == model.VehicleId) as Vehicle;
+        _vehicle = LogisticManager.Instance.Machines.FirstOrDefault(m => m.Id == model.VehicleId) as Vehicle;
     }
 
     public override void Execute()

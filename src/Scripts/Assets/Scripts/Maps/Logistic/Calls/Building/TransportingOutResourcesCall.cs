@@ -34,7 +34,7 @@ public class TransportingOutResourcesCall : BuildingCall
         _amount = model.Amount;
         _productionBuilding = Building as ProductionBuilding;
         Staff = LogisticManager.Instance.Staff.FirstOrDefault(s => s.Id == model.StaffId);
-        _vehicle = LogisticManager.Instance.Machines.FirstOrDefault(m => model.VehicleId != null && m.Id == model.VehicleId) as Vehicle;
+        _vehicle = LogisticManager.Instance.Machines.FirstOrDefault(m => m.Id == model.VehicleId) as Vehicle;
     }
     #region static members
 
